@@ -66,8 +66,8 @@ namespace Belvodex
                 }
                 // A full train within reach ends the search with a refusal; later trains are not
                 // tried.
-                if (Train.WagonIds(train).Count >= Train.MaxWagons)
-                    return Text.Get("msg_wagons_most", ("max", (object)Train.MaxWagons));
+                if (Train.WagonIds(train).Count >= Upgrades.MaxWagons(train))
+                    return Text.Get("msg_wagons_most", ("max", (object)Upgrades.MaxWagons(train)));
                 Network.ToOwner(train.m_uid, "bf_couple", new object[] { train.m_uid, wagon, true, 0 });
                 return null;
             }

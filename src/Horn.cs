@@ -465,49 +465,63 @@ namespace Belvodex
             return clip;
         }
 
-        // A WAV of 16 bit samples, which is what horn.wav is and what AudioClip.SetData handles without
-        // a resampler. RIFF, then chunks of 8 bytes of name and length: fmt for how it is laid out, data
-        // for the samples. Anything else is passed by as what it is.
+        /// <summary>A RIFF WAV with 16 bit PCM samples, in any channel count.</summary>
         private static AudioClip Read(BinaryReader reader)
         {
             if (new string(reader.ReadChars(4)) != "RIFF") return null;
-            // The RIFF size is skipped. Chunks are walked to the end of the stream instead.
             reader.ReadInt32();
             if (new string(reader.ReadChars(4)) != "WAVE") return null;
 
             int channels = 0, rate = 0, bits = 0;
-            // Only while a whole 8-byte chunk header is left.
+            // Chunks are walked until one has an 8-byte header left; a file that ends before a usable
+            // data chunk gives no clip.
             while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
             {
-                string name = new string(reader.ReadChars(4));
-                int size = reader.ReadInt32();
-                if (name == "fmt ")
+                var chunk = new string(reader.ReadChars(4));
+                var size = reader.ReadInt32();
+
+                if (chunk == "fmt ")
                 {
-                    short format = reader.ReadInt16();
+                    if (size < 16) return null;
+                    var format = reader.ReadInt16();
                     channels = reader.ReadInt16();
                     rate = reader.ReadInt32();
                     reader.ReadInt32();
                     reader.ReadInt16();
                     bits = reader.ReadInt16();
-                    // Skips whatever the fmt chunk holds past its first 16 bytes.
-                    reader.ReadBytes(size - 16);
-                    // Only PCM, format 1, at 16 bits is read.
-                    if (format != 1 || bits != 16) return null;
+                    Skip(reader, size - 16);
+                    // Only PCM format 1 with 16-bit samples is read; anything else gives no clip
+                    // rather than noise.
+                    if (format != 1 || bits != 16 || rate <= 0) return null;
                 }
-                else if (name == "data" && channels > 0)
+                else if (chunk == "data" && channels > 0)
                 {
-                    float[] samples = new float[size / 2];
-                    // Scaled into -1 to 1. For example, -32768 gives -1 and 16384 gives 0.5.
-                    for (int i = 0; i < samples.Length; ++i) samples[i] = reader.ReadInt16() / 32768f;
-                    // The length is given in frames. For example, 88200 stereo samples make 44100
-                    // frames, 1 s at 44100 Hz.
-                    AudioClip created = AudioClip.Create(Key, samples.Length / channels, channels, rate, false);
-                    created.SetData(samples, 0);
-                    return created;
+                    // the samples the file really holds, whatever its header says
+                    var left = reader.BaseStream.Length - reader.BaseStream.Position;
+                    // The header's size is read as unsigned and capped by the bytes left, so a bad
+                    // size cannot read past the end; two bytes make one sample.
+                    var samples = new float[(int)(System.Math.Min((long)(uint)size, left) / 2)];
+                    // A data chunk with less than one frame for every channel gives no clip.
+                    if (samples.Length / channels == 0) return null;
+                    for (var i = 0; i < samples.Length; i++) samples[i] = reader.ReadInt16() / 32768f;
+                    var clip = AudioClip.Create(Key, samples.Length / channels, channels, rate, false);
+                    clip.SetData(samples, 0);
+                    return clip;
                 }
-                else reader.ReadBytes(size + (size & 1));
+                else
+                {
+                    if (size < 0) return null;
+                    // An odd-sized chunk is followed by one pad byte, skipped with it.
+                    Skip(reader, (long)size + (size & 1)); // chunks are word aligned
+                }
             }
             return null;
+        }
+
+        private static void Skip(BinaryReader reader, long count)
+        {
+            var stream = reader.BaseStream;
+            stream.Position = System.Math.Min(stream.Position + count, stream.Length);
         }
 
         // From the whistle lever: blows this machine's own sound, heard like any whistle.

@@ -1029,8 +1029,8 @@ public static class Legs
         // shows none.
         foreach (var have in stock)
         {
-            var plus = have.transform.Find(PlusName);
-            if (plus != null) plus.gameObject.SetActive(false);
+            var label = have.transform.Find(PlusName);
+            if (label != null) label.gameObject.SetActive(false);
         }
 
         var need = PoleCost(piece);
@@ -1309,7 +1309,7 @@ public static class Legs
             // always be shut.
             if (PolesPicker.IsOpen) { PolesPicker.Close(true); return; }
 
-            if (Typing() || StationMenu.AnyOpen) { RailPlugin.Log.LogInfo($"rail poles: {key} ignored, a menu or a text field is open"); return; }
+            if (Typing() || StationMenu.Blocks) { RailPlugin.Log.LogInfo($"rail poles: {key} ignored, a menu or a text field is open"); return; }
 
             PolesPicker.Open(key);
         }

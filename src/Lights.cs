@@ -14,7 +14,6 @@ namespace Belvodex
     using System.Collections.Generic;
     using System.Linq;
     using UnityEngine;
-    using static Railroads.Texts;
 
     /// <summary>
     /// Torches on a cart's spots: the kinds a spot can hold, the pieces they

@@ -34,6 +34,8 @@ public static class LocoLayout
     {
         new(0.6f, 2.42f, -0.43f), new(0.6f, 2.42f, 1.17f), new(-0.6f, 2.42f, -0.43f), new(-0.6f, 2.42f, 1.17f),
     };
+    // The cow catcher, low in front of the buffer beam, and its box.
+    public static readonly Vector3 CatcherCenter = new(0, 0.45f, 3.4f), CatcherSize = new(2.2f, 0.9f, 0.8f);
 }
 
 /// What the axles feel of the engine: every part of it turns at a rate that is a share of the wheels', so one number drives the

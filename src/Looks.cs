@@ -15,7 +15,6 @@ namespace Belvodex
     using UnityEngine;
     using UnityEngine.Rendering;
     using Object = UnityEngine.Object;
-    using static Railroads.Texts;
 
     /// <summary>
     /// What a cart looks like: its paint and its wood, what each costs, the

@@ -86,7 +86,7 @@ public static class PolesPicker
     }
 
     // Close, as a row under the list.
-    var bottom = StationMenu.Button(panel, Text.Get("menu_close"), enabled: true, onClick: () => Close(byKey: false));
+    var bottom = StationMenu.Button(panel, Text.Get("menu_close"), enabled: true, click: () => Close(byKey: false));
     bottom.anchoredPosition = new Vector2(0f, -(height / 2f) + 40f);
     controls.Add(bottom.GetComponent<Image>());
 

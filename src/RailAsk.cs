@@ -483,10 +483,10 @@ weather <player> <name>: only on Test, the game of that player keeps that weathe
     /// <summary>Ends of track near a point that lead nowhere, with the nearest other end and why it does not join.</summary>
     private static string Track(Vector3 at, float radius)
     {
-        List<Line> lines = Graph.Lines.ToList();
+        List<Line> all = Graph.Lines.ToList();
         List<(float gap, string text)> probably = new();
         int inside = 0;
-        foreach (Line line in lines)
+        foreach (Line line in all)
         {
             bool counted = false;
             // Both ends of each line are checked; a line is counted once within the radius even
@@ -513,7 +513,7 @@ weather <player> <name>: only on Test, the game of that player keeps that weathe
                 float gap = float.MaxValue;
                 string beside = null;
                 float turn = 0;
-                foreach (Line other in lines)
+                foreach (Line other in all)
                 {
                     // Ends of the same piece are skipped, so a piece's own other line is never
                     // taken as the nearest end.

@@ -63,7 +63,7 @@ public class RailFireDoor : MonoBehaviour, Hoverable, Interactable
     if (m_nview == null || !m_nview.IsValid())
       return "";
     return Text.Get("fire_door") + "\n"
-        + Text.Get("hover_coal", ("fuel", Fuel.Name), ("coal", m_nview.GetZDO().GetInt("bf_coal")), ("most", Train.MaxCoal)) + "\n"
+        + Text.Get("hover_coal", ("fuel", Fuel.Name), ("coal", m_nview.GetZDO().GetInt("bf_coal")), ("most", Upgrades.MaxCoal(m_nview.GetZDO()))) + "\n"
         + Text.Get("action_add_coal", ("fuel", Fuel.Name));
   }
 
@@ -122,7 +122,7 @@ public class RailFireDoor : MonoBehaviour, Hoverable, Interactable
     Inventory inventory = user.GetInventory();
     ZDOID id = m_loco!.Id;
     // Read from this client's copy, which can be behind the owner's.
-    int room = Train.MaxCoal - m_nview!.GetZDO().GetInt("bf_coal");
+    int room = Upgrades.MaxCoal(m_nview!.GetZDO()) - m_nview.GetZDO().GetInt("bf_coal");
     if (room <= 0)
     {
       user.Message(MessageHud.MessageType.Center, Text.Get("msg_locomotive_full"));

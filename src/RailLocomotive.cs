@@ -220,7 +220,7 @@ namespace Belvodex
             ZDO zdo = m_nview.GetZDO();
             string state = Text.Pack(zdo.GetBool("bf_moving") ? "state_on_its_way" : zdo.GetLong("bf_driver") != 0 ? "state_driven" : "state_waiting");
             return Text.Get("hover_locomotive", ("state", state), ("fuel", Fuel.Name),
-                       ("coal", zdo.GetInt("bf_coal")), ("most", Upgrades.MaxCoal(zdo)), ("wagons", Train.WagonIds(zdo).Count), ("max", Train.MaxWagons))
+                       ("coal", zdo.GetInt("bf_coal")), ("most", Upgrades.MaxCoal(zdo)), ("wagons", Train.WagonIds(zdo).Count), ("max", Upgrades.MaxWagons(zdo)))
                    + "\n" + Text.Get("action_stations");
         }
 
@@ -260,41 +260,6 @@ namespace Belvodex
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {
             return false;
-        }
-    }
-
-    public static class Fuel
-    {
-        private static string warned;
-
-        public static GameObject Prefab
-        {
-            get
-            {
-                var objects = ObjectDB.instance;
-                GameObject item = objects != null ? objects.GetItemPrefab(Settings.Fuel) : null;
-                // A fuel the game does not have falls back to coal, with one warning per name
-                if (objects != null && (item == null || item.GetComponent<ItemDrop>() == null))
-                {
-                    if (warned != Settings.Fuel)
-                    {
-                        warned = Settings.Fuel;
-                        RailPlugin.Log.LogWarning("rail fuel: the game has no item " + Settings.Fuel + ", locomotives burn coal");
-                    }
-                    item = objects.GetItemPrefab("Coal");
-                }
-                return item;
-            }
-        }
-
-        public static string Name
-        {
-            get
-            {
-                GameObject item = Prefab;
-                ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
-                return drop != null ? drop.m_itemData.m_shared.m_name : "$item_coal";
-            }
         }
     }
 }

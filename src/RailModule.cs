@@ -123,8 +123,8 @@ namespace Belvodex
 
             // The windows of this assembly are closed before it goes.
             StationMenu.Close();
-            FeedbackWindow.Close(keepText: false);
-            WorkshopWindow.Close(keepText: false);
+            FeedbackWindow.Close(byKey: false);
+            WorkshopWindow.Close(byKey: false);
 
             DebugMenu.Unload();
             Health.Unload();

@@ -23,6 +23,13 @@ public static class Scan
 	public static List<ZDO> Wagons { get { Update(); return wagons; } }
 	public static List<ZDO> Stations { get { Update(); return stations; } }
 
+	// The same lists as they are kept, before RailObjects thins them
+	public static List<ZDO> RawLocomotives => Locomotives;
+	public static List<ZDO> RawWagons => Wagons;
+
+	// A locomotive, handcart or any wagon
+	public static bool IsVehicle(int prefabHash) => KindOf(prefabHash, out var kind) && (kind == Kind.Locomotive || kind == Kind.Wagon);
+
 	private static List<ZDO> tracks = new(), locomotives = new(), wagons = new(), stations = new();
 	private static Dictionary<int, Kind> kinds;
 	private static ZDOMan seeded;

@@ -583,7 +583,7 @@ namespace Belvodex
     /// <summary>
     /// Also true for InputAfterClose seconds after any close.
     /// </summary>
-    private static bool Blocks => IsOpen || FeedbackWindow.IsOpen || DebugMenu.IsOpen || WorkshopWindow.IsOpen || Time.time - closedTime < InputAfterClose;
+    internal static bool Blocks => IsOpen || FeedbackWindow.IsOpen || DebugMenu.IsOpen || WorkshopWindow.IsOpen || Time.time - closedTime < InputAfterClose;
 
     // closed by a key or the pad button it shares, the same key does not pause
     // at once or reopen the menu from its own press

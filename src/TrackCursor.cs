@@ -82,7 +82,7 @@ public struct TrackCursor
 
     // the step whose way out points most along heading, or, with side set, the
     // one furthest to that side (positive: right).
-    public static Step Straightest(List<Step> steps, Vector3 heading, int side)
+    public static Step Straightest(List<Step> steps, Vector3 heading, int side = 0)
     {
         // steps must not be empty. With score starting at MinValue the first is taken unless
         // another scores higher; ties keep the earlier.

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Belvodex
 {
     /// <summary>
-    /// Five upgrades for a locomotive, each at tier 0-3. A tier is a ZDO int on the
+    /// Six upgrades for a locomotive, each at tier 0-3. A tier is a ZDO int on the
     /// locomotive, and only its owner writes it.
     ///
     /// Each pays out as a share of the setting's value times tier / 3, so tier three is
@@ -24,8 +24,9 @@ namespace Belvodex
         public const string Box = "box";
         public const string Brake = "brake";
         public const string Wagons = "wagons";
+        public const string Catcher = "catcher";
 
-        public static readonly string[] Kinds = { Engine, Coal, Box, Brake, Wagons };
+        public static readonly string[] Kinds = { Engine, Coal, Box, Brake, Wagons, Catcher };
 
         public const string Rpc = "bf_upgrade";
 
@@ -106,6 +107,17 @@ namespace Belvodex
             return Settings.MaxWagons + Mathf.RoundToInt(Settings.UpgradeWagons * share);
         }
 
+        /// <summary>Any tier of the cow catcher breaks the fallen logs on the track</summary>
+        public static bool HasCatcher(ZDO loco)
+        {
+            return Share(loco, Catcher) > 0f;
+        }
+
+        public static float HitRate(ZDO loco)
+        {
+            return 1f + Settings.UpgradeCatcher / 100f * Share(loco, Catcher);
+        }
+
         /// <summary>Full load, kept at the same fraction of the grown train</summary>
         public static float FullLoad(ZDO loco)
         {
@@ -133,6 +145,8 @@ namespace Belvodex
                     return Text.Get("upgrade_box_at", ("coal", BoxAt(share)), ("fuel", Fuel.Name));
                 case Brake:
                     return Text.Get("upgrade_brake_at", ("percent", Mathf.RoundToInt(Settings.UpgradeBrake * share)));
+                case Catcher:
+                    return Text.Get("upgrade_catcher_at", ("percent", Mathf.RoundToInt(Settings.UpgradeCatcher * share)));
                 default:
                     return Text.Get("upgrade_wagons_at", ("count", WagonsAt(share)));
             }
@@ -152,6 +166,8 @@ namespace Belvodex
                     return BoxAt(share).ToString();
                 case Brake:
                     return "+" + Mathf.RoundToInt(Settings.UpgradeBrake * share) + "%";
+                case Catcher:
+                    return "+" + Mathf.RoundToInt(Settings.UpgradeCatcher * share) + "%";
                 default:
                     return WagonsAt(share).ToString();
             }

@@ -48,14 +48,8 @@ namespace BepInEx {
         public static string GameRootPath => root;
         public static string BepInExRootPath => Path.Combine(root, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
-        public static string ManagedPath => Path.Combine(root, "valheim_Data", "Managed");
-        public static string ExecutablePath => Path.Combine(root, "valheim");
-        public static string ProcessName => "valheim";
     }
 
     /// <summary>A plug-in: on construction it finds its PluginInfo (the one the host put into

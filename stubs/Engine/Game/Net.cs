@@ -56,12 +56,10 @@ public static class ZDOExtraData
 /// <summary>The game's shared key hashes.</summary>
 public static class ZDOVars
 {
-    public static readonly int s_creator = "creator".GetStableHashCode(), s_fuel = "fuel".GetStableHashCode(),
-        s_inUse = "inUse".GetStableHashCode(), s_items = "items".GetStableHashCode(), s_playerID = "playerID".GetStableHashCode(),
-        s_playerName = "playerName".GetStableHashCode(), s_support = "support".GetStableHashCode(), s_tag = "tag".GetStableHashCode(),
-        s_health = "health".GetStableHashCode(), s_text = "text".GetStableHashCode(), s_scaleHash = "scale".GetStableHashCode(),
-        s_relPos = "relPos".GetStableHashCode(), s_relRot = "relRot".GetStableHashCode(), s_velHash = "vel".GetStableHashCode(),
-        s_attachJoint = "attachJoint".GetStableHashCode(), s_creatorName = "creatorName".GetStableHashCode();
+    public static readonly int s_creator = ZDO.H("creator"), s_fuel = ZDO.H("fuel"), s_inUse = ZDO.H("inUse"), s_items = ZDO.H("items"),
+        s_playerID = ZDO.H("playerID"), s_playerName = ZDO.H("playerName"), s_support = ZDO.H("support"), s_tag = ZDO.H("tag"),
+        s_health = ZDO.H("health"), s_text = ZDO.H("text"), s_scaleHash = ZDO.H("scale"), s_relPos = ZDO.H("relPos"),
+        s_relRot = ZDO.H("relRot"), s_velHash = ZDO.H("vel"), s_attachJoint = ZDO.H("attachJoint"), s_creatorName = ZDO.H("creatorName");
 }
 
 public class ZDO
@@ -159,8 +157,26 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    // ---- values by key
-    static int H(string name) => name.GetStableHashCode();
+    // ---- values by key; the names of string keys are remembered for Values()
+    static readonly Dictionary<int, string> s_keyNames = new();
+    internal static int H(string name)
+    {
+        int hash = name.GetStableHashCode();
+        lock (s_keyNames) s_keyNames[hash] = name;
+        return hash;
+    }
+    static string KeyName(int hash) { lock (s_keyNames) return s_keyNames.TryGetValue(hash, out var n) ? n : hash.ToString(); }
+
+    /// <summary>Host-facing: every value held, by key name (the hash as text where no name is known), sorted by key.</summary>
+    public IEnumerable<(string key, object value)> Values()
+    {
+        var all = new List<(string key, object value)>();
+        void Add<T>(Dictionary<int, T> map) { foreach (var kv in map) all.Add((KeyName(kv.Key), kv.Value)); }
+        Add(m_floats); Add(m_vecs); Add(m_quats); Add(m_ints); Add(m_longs); Add(m_strings); Add(m_bytes); Add(m_ids);
+        foreach (var kv in m_connections) all.Add(("connection " + kv.Key, kv.Value));
+        all.Sort((a, b) => string.CompareOrdinal(a.key, b.key));
+        return all;
+    }
     void Put<T>(Dictionary<int, T> map, int hash, T value)
     {
         if (map.TryGetValue(hash, out var had) && EqualityComparer<T>.Default.Equals(had, value)) return;

@@ -539,7 +539,7 @@ public class RailPortal : MonoBehaviour
                     list = list ?? ZDOMan.instance.GetPortalList();
                     // The portal list is fetched once per run; after pairing, the matched portal
                     // has its connection set and is no longer free.
-                    ZDO? match = list.FirstOrDefault(p => p.GetString(ZDOVars.s_tag, "") == tag && p.GetConnectionZDOID(Link).IsNone());
+                    ZDO? match = list.FirstOrDefault(p => p != w && p.GetString(ZDOVars.s_tag, "") == tag && p.GetConnectionZDOID(Link).IsNone());
                     if (match is not null)
                     {
                         Game.instance.SetConnection(match, w.m_uid, true);

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -21,12 +20,15 @@ namespace RailHost
         // The game's items the mod asks for, and the hammer that carries the build pieces.
         static readonly string[] Items = { "Wood", "FineWood", "RoundLog", "ElderBark", "YggdrasilWood", "Stone", "Coal",
             "Iron", "IronNails", "Chain", "Tar", "Resin", "Copper", "Bronze", "BronzeNails", "Silver", "Guck",
-            "SurtlingCore", "GreydwarfEye", "Crystal", "Obsidian", "LeatherScraps", "DeerHide", "TrophyDeer", "Blackmetal" };
+            "SurtlingCore", "GreydwarfEye", "Crystal", "Obsidian", "LeatherScraps", "DeerHide", "TrophyDeer", "BlackMetal",
+            "Raspberry", "Blueberries", "MushroomYellow", "BoneFragments" };
         // The game's pieces that the mod copies or looks up by name, as plain objects.
-        static readonly string[] Builds = { "piece_groundtorch_wood", "piece_groundtorch", "piece_groundtorch_green",
-            "piece_groundtorch_blue", "piece_groundtorch_mist", "piece_dvergr_lantern_pole", "wood_pole2", "wood_pole_log",
-            "wood_floor", "wood_beam", "iron_grate", "portal_wood", "Cart", "piece_chest_wood", "piece_cookingstation",
-            "fire_pit", "bed", "piece_chair", "piece_table", "sign", "piece_workbench", "stone_pillar", "woodiron_pole" };
+        static readonly string[] Builds = { "wood_beam", "iron_grate", "stone_pillar", "piece_groundtorch_wood",
+            "piece_groundtorch", "piece_groundtorch_green", "piece_groundtorch_blue", "piece_groundtorch_mist",
+            "piece_dvergr_lantern_pole", "portal_wood", "piece_cookingstation", "fire_pit", "smelter", "itemstand",
+            "piece_drawbridge", "darkwood_beam", "wood_pole2", "wood_pole_log", "woodiron_pole", "darkwood_pole",
+            "ashwood_pole_2m", "blackmarble_column_1", "wood_beam_45", "wood_log_45", "woodiron_beam_45",
+            "darkwood_beam_45", "ashwood_wall_beam_45", "wood_floor" };
 
         public string Root { get; private set; }
         public Assembly Plugin { get; private set; }
@@ -119,7 +121,33 @@ namespace RailHost
             look.transform.SetParent(go.transform);
             look.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             look.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name };
+            Part(go, name);
             return go;
+        }
+
+        // The game's component that the mod looks for on some of its pieces: torches and the fire pit burn, the
+        // smelter takes coal, the portal and its trigger, the stand and the cooking station.
+        void Part(GameObject go, string name)
+        {
+            ItemDrop ItemOf(string item) => m_items.First(i => i.name == item).GetComponent<ItemDrop>();
+            if (name.Contains("torch") || name.Contains("lantern") || name == "fire_pit")
+                go.AddComponent<Fireplace>().m_fuelItem = ItemOf(name.Contains("torch_wood") || name == "fire_pit" ? "Wood" : "Resin");
+            else if (name == "smelter") go.AddComponent<Smelter>().m_fuelItem = ItemOf("Coal");
+            else if (name == "piece_cookingstation")
+            {
+                var slot = new GameObject("slot");
+                slot.transform.SetParent(go.transform);
+                go.AddComponent<CookingStation>().m_slots = new[] { slot.transform };
+            }
+            else if (name == "itemstand") go.AddComponent<ItemStand>();
+            else if (name == "portal_wood")
+            {
+                go.AddComponent<TeleportWorld>();
+                var trigger = new GameObject("trigger");
+                trigger.transform.SetParent(go.transform);
+                trigger.AddComponent<BoxCollider>().isTrigger = true;
+                trigger.AddComponent<TeleportWorldTrigger>();
+            }
         }
 
         public void Frames(int count)
@@ -168,11 +196,17 @@ namespace RailHost
                     Frames(1);
                     return string.Join("\n", global::Console.instance.TakeOutput());
                 case "text": TextInput.instance.Submit(rest); Frames(1); return "";
-                case "click": return Click(rest) ? "clicked " + rest : "no button " + rest;
+                case "click":
+                    if (!UiDriver.Click(rest)) return "no button " + rest;
+                    Frames(1);
+                    return "clicked " + rest;
                 case "frames": Frames(int.Parse(a[0])); return "";
                 case "seconds": Frames((int)Math.Ceiling(F(a[0]) / Step)); return "";
                 case "zdo": return Zdo(Target(a[0]));
-                case "windows": return Windows();
+                case "components":
+                    return string.Join("\n", Target(a[0]).GetComponentsInChildren<Component>(true)
+                        .Select(c => $"{c.gameObject.name}: {c.GetType().Name}"));
+                case "windows": return string.Join("\n", UiDriver.Texts());
                 case "messages": return Messages().Trim();
                 case "give": Player.Give(a[0], a.Length > 1 ? int.Parse(a[1]) : 1); return "";
                 case "peer": ZNet.instance.AddPeer(long.Parse(a[0]), a.Length > 1 ? a[1] : "peer" + a[0]); Frames(1); return "";
@@ -242,24 +276,6 @@ namespace RailHost
             var text = new StringBuilder($"{zdo.m_uid} owner {zdo.GetOwner()} at {zdo.GetPosition()}");
             foreach (var (key, value) in zdo.Values()) text.Append($"\n  {key} = {value}");
             return text.ToString();
-        }
-
-        // The texts of every window open now, one line each.
-        static string Windows()
-        {
-            var lines = Canvas.All.Where(c => c.isActiveAndEnabled).SelectMany(c => c.GetComponentsInChildren<TMP_Text>())
-                .Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t));
-            return string.Join("\n", lines);
-        }
-
-        static bool Click(string label)
-        {
-            var button = Canvas.All.Where(c => c.isActiveAndEnabled).SelectMany(c => c.GetComponentsInChildren<Button>())
-                .FirstOrDefault(b => b.IsInteractable() && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Trim() == label));
-            if (button == null) return false;
-            button.onClick.Invoke();
-            Engine.Frame(Step);
-            return true;
         }
 
         static string Messages()

@@ -428,7 +428,7 @@ public class ZDOMan
         bool server = ZNet.instance.IsServer();
         foreach (var zdo in m_objectsByID.Values)
         {
-            bool inArea = ZNetScene.InActiveArea(zdo.GetSector(), refZone, zdo.Distant);
+            bool inArea = ZNetScene.InActiveArea(ZNetScene.instance != null ? ZNetScene.instance.ZoneOf(zdo) : zdo.GetSector(), refZone, zdo.Distant);
             long owner = zdo.GetOwner();
             if (inArea)
             {

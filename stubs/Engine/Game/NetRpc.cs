@@ -7,6 +7,8 @@ using UnityEngine;
 public abstract class RoutedMethodBase
 {
     public abstract void Invoke(long sender, ZPackage pkg);
+    /// <summary>The parameter types after the sender.</summary>
+    public Type[] ParameterTypes => GetType().GetGenericArguments();
     protected static T Arg<T>(ZPackage pkg) => (T)ZRoutedRpc.ReadArg(typeof(T), pkg);
 }
 public class RoutedMethod : RoutedMethodBase
@@ -124,8 +126,31 @@ public class ZRoutedRpc
 
     /// <summary>Host-facing: delivers a call to this machine as if the peer senderPeer had sent it.</summary>
     public void SendAs(long senderPeer, string methodName, params object[] parameters) => SendAs(senderPeer, ZDOID.None, methodName, parameters);
-    public void SendAs(long senderPeer, ZDOID targetZDO, string methodName, params object[] parameters) =>
-        Deliver(Pack(senderPeer, m_id, targetZDO, methodName, parameters));
+    public void SendAs(long senderPeer, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        int hash = methodName.GetStableHashCode();
+        RoutedMethodBase f = null;
+        if (targetZDO.IsNone()) m_functions.TryGetValue(hash, out f);
+        else
+        {
+            var zdo = ZDOMan.instance?.GetZDO(targetZDO);
+            var view = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (view != null) f = view.GetFunction(hash);
+        }
+        Deliver(Pack(senderPeer, m_id, targetZDO, methodName, Coerce(f, parameters)));
+    }
+
+    /// <summary>Host arguments made the types the handler reads (a long given for an int, and so on).</summary>
+    static object[] Coerce(RoutedMethodBase f, object[] args)
+    {
+        var types = f?.ParameterTypes;
+        if (types == null || args == null || types.Length != args.Length) return args;
+        var fixedArgs = (object[])args.Clone();
+        for (int i = 0; i < types.Length; i++)
+            if (fixedArgs[i] != null && fixedArgs[i].GetType() != types[i] && fixedArgs[i] is IConvertible && typeof(IConvertible).IsAssignableFrom(types[i]))
+                fixedArgs[i] = Convert.ChangeType(fixedArgs[i], types[i], System.Globalization.CultureInfo.InvariantCulture);
+        return fixedArgs;
+    }
 
     RoutedRPCData Pack(long sender, long target, ZDOID targetZDO, string methodName, object[] parameters)
     {

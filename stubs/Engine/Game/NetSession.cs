@@ -295,6 +295,8 @@ public class ZNetView : MonoBehaviour
         ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
+    public RoutedMethodBase GetFunction(int hash) => m_functions.TryGetValue(hash, out var f) ? f : null;
+
     public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
     {
         if (m_functions.TryGetValue(data.m_methodHash, out var f)) f.Invoke(data.m_senderPeerID, data.m_parameters);
@@ -374,6 +376,13 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
+    /// <summary>The zone an object is in: where its instance stands when this machine owns it (its ZDO may not be synced yet), else its ZDO's sector.</summary>
+    public Vector2i ZoneOf(ZDO zdo)
+    {
+        if (zdo.IsOwner() && m_instances.TryGetValue(zdo, out var view) && view != null) return ZoneSystem.GetZone(view.transform.position);
+        return zdo.GetSector();
+    }
+
     // ---- areas: zones of 64 m; the active area reaches m_activeArea - 1 zones around, distant objects m_activeDistantArea more
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone) => InActiveArea(zone, refCenterZone, false);
     public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint), false);
@@ -411,7 +420,7 @@ public class ZNetScene : MonoBehaviour
             ZDO zdo = kv.Key; ZNetView view = kv.Value;
             if (view == null) { m_instances.Remove(zdo); zdo.Created = false; continue; }
             bool gone = !zdo.IsValid() || ZDOMan.instance.GetZDO(zdo.m_uid) != zdo;
-            if (!gone && InActiveArea(zdo.GetSector(), refZone, zdo.Distant)) continue;
+            if (!gone && InActiveArea(ZoneOf(zdo), refZone, zdo.Distant)) continue;
             if (!gone && !zdo.Persistent && zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
             view.ResetZDO();
             m_instances.Remove(zdo);

@@ -105,6 +105,7 @@ public class Player : Humanoid {
         capsule.radius = 0.4f;
         Player player = go.AddComponent<Player>();
         go.AddComponent<PlayerController>();
+        go.AddComponent<ZSyncTransform>();
         go.SetActive(true);
         if (profile != null) {
             player.m_playerID = profile.GetPlayerID();

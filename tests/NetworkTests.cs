@@ -1,0 +1,351 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using RailHost;
+using UnityEngine;
+using Xunit;
+
+namespace Belvodex.Tests
+{
+    // The session, the routed calls and the frame driver, driven as peers of the host would; objects
+    // are made as bare ZDOs at x 3000 where no piece is needed.
+    [Collection("world")]
+    public class NetworkTests
+    {
+        private readonly Loaded loaded;
+        public NetworkTests(Loaded loaded) { this.loaded = loaded; }
+
+        private World W => loaded.World;
+        private const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        private Type T(string name) => W.Plugin.GetType("Belvodex." + name, true);
+        private object Field(string type, string name) => T(type).GetField(name, Static).GetValue(null);
+        private void Field(string type, string name, object value) => T(type).GetField(name, Static).SetValue(null, value);
+        private object Call(string type, string name, params object[] args) => T(type).GetMethod(name, Static).Invoke(null, args);
+
+        private static ZDO Made(string prefab, float z) => ZDOMan.instance.CreateNewZDO(new Vector3(3000f, 0f, z), prefab.GetStableHashCode());
+        private static void Send(long peer, string rpc, params object[] args) => ZRoutedRpc.instance.SendAs(peer, rpc, args);
+        private string Joined(long peer) { W.Run("peer " + peer); return W.Run("sent"); }
+
+        private string Placed(string line) => W.Run(line).Split(' ')[0];
+
+        // What the pieces of a test cost, so the tests before it leave enough
+        private void Materials() { W.Run("give Wood 300"); W.Run("give Stone 100"); W.Run("give Chain 30"); }
+
+        private ZDO Zdo(string placed) => W.Target(placed).GetComponent<ZNetView>().GetZDO();
+        private void Coal(ZDO loco, int coal) => Send(ZDOMan.GetSessionID(), "bf_coal", loco.m_uid, coal, 0, ZDOMan.GetSessionID(), 0);
+
+        // Job 18: the locomotive's menu lists the stations the server knows, and a row sends the train there.
+        [Fact]
+        public void LocomotiveMenuSendsTheTrain()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 40 0 -64");
+            W.Run("place bf_track_straight_8 40 0 -56");
+            W.Run("place bf_track_straight_8 40 0 -48");
+            W.Run("use " + Placed("place bf_station 40 0 -50"));
+            W.Run("text Southgate");
+            string loco = Placed("place bf_locomotive 40 0 -62");
+            Coal(Zdo(loco), 20);
+            W.Run("use " + loco);
+            Assert.Contains("Southgate", W.Run("windows"));
+            Assert.Equal("clicked Southgate", W.Run("click Southgate"));
+            Assert.Equal("Southgate", Zdo(loco).GetString("bf_dest"));
+            Assert.Equal(1, Zdo(loco).GetInt("bf_trips"));
+        }
+
+        // Job 19: the console of a station sign lists the trains, each where it stands.
+        [Fact]
+        public void ConsoleListsTrains()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 50 0 -64");
+            W.Run("place bf_track_straight_8 50 0 -56");
+            W.Run("use " + Placed("place bf_station_sign 52.5 0 -50"));
+            W.Run("text Eastend");
+            string console = Placed("place bf_train_console 54 0 -48");
+            W.Run("place bf_locomotive 50 0 -62");
+            W.Run("use " + console);
+            string shown = W.Run("windows");
+            Assert.Contains("Call a train", shown);
+            Assert.Contains("at Eastend", shown);
+            W.Run("click Close");
+        }
+
+        // Job 20: a wagon in the slot behind a train joins it, and leaves it again.
+        [Fact]
+        public void WagonCouplesAndUncouples()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 60 0 -72");
+            W.Run("place bf_track_straight_8 60 0 -64");
+            W.Run("place bf_track_straight_8 60 0 -56");
+            ZDO loco = Zdo(Placed("place bf_locomotive 60 0 -60"));
+            string wagon = Placed("place bf_wagon 60 0 -65.3");
+            W.Run("use " + wagon + " alt");
+            var wagons = (System.Collections.Generic.IReadOnlyList<ZDOID>)Call("Train", "WagonIds", loco);
+            Assert.Equal(new[] { Zdo(wagon).m_uid }, wagons);
+            W.Run("use " + wagon + " alt");
+            Assert.Empty((System.Collections.Generic.IReadOnlyList<ZDOID>)Call("Train", "WagonIds", loco));
+        }
+
+        // Job 41: a train sent by a player and held by a raised drawbridge tells that player.
+        [Fact]
+        public void RaisedBridgeHoldsTheSentTrain()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 70 0 -72");
+            ZDO bridge = Zdo(Placed("place bf_track_drawbridge 70 0 -64"));
+            W.Run("place bf_track_straight_8 70 0 -48");
+            W.Run("use " + Placed("place bf_station 70 0 -44"));
+            W.Run("text Farbank");
+            ZDO loco = Zdo(Placed("place bf_locomotive 70 0 -68"));
+            Coal(loco, 50);
+            Joined(3014);
+            ZRoutedRpc.instance.SendAs(3014, bridge.m_uid, "bf_bridge_toggle");
+            W.Run("seconds 9");
+            ZDO station = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetString("bf_name") == "Farbank");
+            Send(3014, "bf_request", loco.m_uid, station.m_uid);
+            W.Run("seconds 5");
+            Assert.Contains("bf_tell(", W.Run("sent"));
+            Assert.True(loco.GetBool("bf_moving"));
+        }
+
+        // Jobs 4 and 43: a player who joins gets the server's settings and the map the others have.
+        [Fact]
+        public void JoiningPeerGetsSettingsAndMap()
+        {
+            W.Run("sent");
+            string sent = Joined(3001);
+            Assert.Contains("bf_rail_settings(ZPackage) to 3001", sent);
+            Assert.Contains("bf_rail_map(ZPackage) to 3001", sent);
+        }
+
+        // Job 5: an admin in debug mode opens the menu with its key, it lists the server's values, and a press sets one.
+        [Fact]
+        public void AdminMenuListsAndSets()
+        {
+            Field("Settings", "DebugMode", true);
+            try
+            {
+                W.Run("key J");
+                Assert.Contains("TopSpeed", W.Run("windows"));
+                Assert.Equal("clicked Everything", W.Run("click Everything"));
+                Assert.Equal("MobsOnly", Field("Settings", "Hits").ToString());
+                W.Run("key J");
+            }
+            finally
+            {
+                Call("Settings", "SetForTest", "Hits", "Everything");
+                Field("Settings", "DebugMode", false);
+            }
+        }
+
+        // Refused: a player who is no admin asks for the menu, and a peer sends what only the server sends.
+        [Fact]
+        public void CallsFromTheWrongPeerAreRefused()
+        {
+            Joined(3002);
+            Send(3002, "bf_rail_values_ask");
+            string sent = W.Run("sent");
+            Assert.Contains("bf_tell(", sent);
+            Assert.DoesNotContain("bf_rail_values(", sent);
+            Send(3002, "bf_rail_values", new ZPackage());
+            Send(3002, "bf_stations", ZDOID.None, new ZPackage());
+            Assert.Contains("peer3002 sent bf_rail_values, which only the server sends", loaded.Log);
+            Assert.Contains("peer3002 sent bf_stations, which only the server sends", loaded.Log);
+        }
+
+        // Job 6: in debug mode the server reads an edit of its file and sends it to every player.
+        [Fact]
+        public void ServerFileEditReachesPlayers()
+        {
+            string file = Directory.GetFiles(Path.Combine(W.Root, "BepInEx", "config")).Single();
+            string before = File.ReadAllText(file);
+            try
+            {
+                File.WriteAllText(file, before.Replace("DebugMode = false", "DebugMode = true"));
+                Call("Settings", "Load");
+                Joined(3003);
+                File.WriteAllText(file, File.ReadAllText(file).Replace("\nTopSpeed = 10", "\nTopSpeed = 12"));
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(5));
+                W.Run("seconds 3");
+                Assert.Equal(12f, (float)Field("Settings", "TopSpeed"));
+                Assert.Contains("bf_rail_settings(ZPackage) to 3003", W.Run("sent"));
+            }
+            finally
+            {
+                File.WriteAllText(file, before);
+                Call("Settings", "Load");
+            }
+        }
+
+        // Job 7: the minute line of the health log names the parts of the rail work the frames took.
+        [Fact]
+        public void HealthLogTimesTheParts()
+        {
+            W.Run("seconds 61");
+            string line = File.ReadAllLines(Path.Combine(W.Root, "BepInEx", "rail-health.log")).Last(l => l.Contains("rail health:"));
+            Assert.Contains(", graph ", line);
+            Assert.Contains(", server ", line);
+        }
+
+        // Job 8: the railask command is on the console once a world runs.
+        [Fact]
+        public void RailaskAnswersOnTheConsole()
+        {
+            Assert.Matches(@"\d+ trains, \d+ track lines and \d+ stations known on the server", W.Run("console railask trains"));
+        }
+
+        // Job 21: the controls go to the first who takes them, back only from that driver, and a train
+        // another peer owns is passed on to it.
+        [Fact]
+        public void DriveClaims()
+        {
+            ZDO loco = Made("bf_locomotive", 10);
+            Joined(3004);
+            Joined(3005);
+            Send(3004, "bf_drive", loco.m_uid, 3004L, true, 0);
+            Send(3005, "bf_drive", loco.m_uid, 3005L, true, 0);
+            Assert.Equal(3004L, loco.GetLong("bf_driver"));
+            Send(3005, "bf_drive", loco.m_uid, 3005L, false, 0);
+            Assert.Equal(3004L, loco.GetLong("bf_driver"));
+            Send(3004, "bf_drive", loco.m_uid, 3004L, false, 0);
+            Assert.Equal(0L, loco.GetLong("bf_driver"));
+            loco.SetOwner(3005);
+            Send(3004, "bf_drive", loco.m_uid, 3004L, true, 0);
+            Assert.Equal(0L, loco.GetLong("bf_driver"));
+            Assert.Contains($"bf_drive({loco.m_uid}, 3004, True, 1) to 3005", W.Run("sent"));
+        }
+
+        // Job 23: coal goes in up to the box, the paid coal that does not fit goes back to its sender.
+        [Fact]
+        public void CoalFillsTheBoxAndTheRestGoesBack()
+        {
+            ZDO loco = Made("bf_locomotive", 20);
+            Joined(3006);
+            Send(3006, "bf_coal", loco.m_uid, 30, 30, 3006L, 0);
+            Assert.Equal(30, loco.GetInt("bf_coal"));
+            Send(3006, "bf_coal", loco.m_uid, 80, 80, 3006L, 0);
+            Assert.Equal(100, loco.GetInt("bf_coal"));
+            Assert.Contains($"bf_coal_back({loco.m_uid}, 10) to 3006", W.Run("sent"));
+        }
+
+        // Job 24: the low coal warning shows to a player within the horn's reach.
+        [Fact]
+        public void LowCoalWarningShows()
+        {
+            W.Run("messages");
+            string packed = "\u0002msg_coal_low\u001ftrain\u001eTrain 9\u001fcoal\u001e3\u001ffuel\u001eCoal\u001fmeters\u001e30\u0003";
+            Send(3015, "bf_coal_low", packed, W.Player.transform.position);
+            Assert.Contains("Train 9 is low on Coal", W.Run("messages"));
+        }
+
+        // Job 29: a train another machine owns is drawn by following its data.
+        [Fact]
+        public void OtherMachinesTrainIsFollowed()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 80 0 -64");
+            ZDO loco = Zdo(Placed("place bf_locomotive 80 0 -60"));
+            Joined(3016);
+            loco.SetOwner(3016);
+            W.Run("frames 2");
+            Assert.NotNull(Call("Follow", "Now", loco.m_uid));
+        }
+
+        // Job 38: the server numbers a train that has no number.
+        [Fact]
+        public void ServerNumbersTrains()
+        {
+            ZDO loco = Made("bf_locomotive", 90);
+            W.Run("frames 1");
+            Assert.True(loco.GetInt("bf_train_number") > 0);
+        }
+
+        // Job 22: a pump reaches the cart's owner, which writes who holds which end.
+        [Fact]
+        public void PumpReachesTheCart()
+        {
+            ZDO cart = Made("bf_handcart", 30);
+            Send(3007, "bf_pump", cart.m_uid, 3007L, 1, 1, 0);
+            Assert.Equal(3007L, cart.GetLong("bf_front"));
+            Send(3007, "bf_pump", cart.m_uid, 3007L, 1, 2, 0);
+            Assert.Equal(0L, cart.GetLong("bf_front"));
+        }
+
+        // Job 25: the server asks a player for a horn it does not have.
+        [Fact]
+        public void ServerAsksForAnUnknownHorn()
+        {
+            Joined(3008);
+            Send(3008, "bf_horn_have", "a3008", "wav", 1000);
+            Assert.Contains("bf_horn_send(a3008) to 3008", W.Run("sent"));
+        }
+
+        // Job 30: a train held for a body the server has elsewhere gets the body's real data sent to its owner.
+        [Fact]
+        public void RefereeTellsTheOwner()
+        {
+            Joined(3009);
+            ZDO body = Made("bf_wagon", 100);
+            ZDO loco = Made("bf_locomotive", 40);
+            loco.Set("bf_halt_by", body.m_uid);
+            loco.Set("bf_halt_at", new Vector3(3000f, 0f, 40f));
+            loco.SetOwner(3009);
+            W.Run("frames 2");
+            Assert.Contains($"bf_not_there({loco.m_uid}, {body.m_uid}", W.Run("sent"));
+        }
+
+        // Job 31: with owners on a stranger's trip request is dropped and told, and an admin changes the allow list.
+        [Fact]
+        public void OwnersGateAndList()
+        {
+            Field("Settings", "TrainOwners", true);
+            try
+            {
+                ZDO loco = Made("bf_locomotive", 50);
+                ZDO station = Made("bf_station", 55);
+                loco.Set(ZDOVars.s_creator, 999L);
+                loco.Set("bf_allowed", "77 bob");
+                Joined(3010);
+                Send(3010, "bf_request", loco.m_uid, station.m_uid);
+                Assert.Contains("bf_tell(", W.Run("sent"));
+                Assert.Contains($"dropped bf_request of peer3010 for {loco.m_uid}", loaded.Log);
+                // Far from every player the game lets go of it; the list is written by its owner
+                loco.SetOwner(ZDOMan.GetSessionID());
+                Send(ZDOMan.GetSessionID(), "bf_allow", loco.m_uid, 77L, false);
+                Assert.Equal("", loco.GetString("bf_allowed"));
+            }
+            finally { Field("Settings", "TrainOwners", false); }
+        }
+
+        // Job 36: the server gives a flatbed its deck key, and tells a player where the flatbed of its bed is.
+        [Fact]
+        public void FlatbedKeyAndDeckBed()
+        {
+            ZDO flatbed = Made("bf_wagon_flat", 60);
+            W.Run("frames 1");
+            long key = flatbed.GetLong("bf_deck_key");
+            Assert.NotEqual(0L, key);
+            Joined(3011);
+            Send(3011, "bf_bed_ask", key);
+            Assert.Contains($"bf_bed_at({key}, True,", W.Run("sent"));
+        }
+
+        // Job 40: a tag reaches the wagon's owner, and the server pairs the wagon with the portal of that tag.
+        [Fact]
+        public void PortalWagonTagAndPairing()
+        {
+            Game.instance.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
+            ZDO wagon = Made("bf_wagon_portal", 70);
+            ZDO portal = Made("portal_wood", 80);
+            portal.Set(ZDOVars.s_tag, "north3000");
+            Send(3012, "bf_portal_tag", wagon.m_uid, "north3000", 0);
+            Assert.Equal("north3000", wagon.GetString(ZDOVars.s_tag));
+            W.Run("seconds 4");
+            Assert.Equal(portal.m_uid, wagon.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+        }
+    }
+}

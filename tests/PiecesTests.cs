@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Belvodex.Tests
+{
+    // The mod's prefabs, the hammer, the prices and the refunds, around x -80, z 20..70.
+    [Collection("world")]
+    public class PiecesTests
+    {
+        private readonly Loaded loaded;
+        public PiecesTests(Loaded loaded) { this.loaded = loaded; }
+
+        private static Piece PieceOf(string prefab) => ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+
+        // Job 2: every piece is in the scene and on the hammer, under the Railroads tab, with its price.
+        [Fact]
+        public void EveryPieceIsOnTheHammer()
+        {
+            var hammer = loaded.World.Player.GetBuildPieces().m_pieces;
+            foreach (var spec in Pieces.Specs)
+            {
+                var piece = PieceOf(spec.prefab);
+                Assert.Contains(piece.gameObject, hammer);
+                Assert.Equal(BuildTab.Tag, piece.m_usageTags);
+                Assert.NotEmpty(piece.m_resources);
+            }
+            Assert.NotNull(ZNetScene.instance.GetPrefab(TrainName.WorldPrefab));
+        }
+
+        // Job 3: pieces learned again are counted in one message, not told one by one.
+        [Fact]
+        public void LearningTellsOnce()
+        {
+            var player = loaded.World.Player;
+            loaded.World.Run("messages");
+            foreach (var name in new[] { "bf_wagon", "bf_handcart" }) player.m_knownRecipes.Remove(PieceOf(name).m_name);
+            player.UpdateKnownRecipesList();
+            var told = loaded.World.Run("messages").Split('\n');
+            Assert.Single(told, line => line.StartsWith("Unlock: Railroads"));
+            Assert.Contains(PieceOf("bf_wagon").m_name, player.m_knownRecipes);
+        }
+
+        // Job 17: a locomotive and a wagon set on track carry what their parts run on.
+        [Fact]
+        public void VehiclesCarryTheirParts()
+        {
+            var world = loaded.World;
+            world.Run("give Wood 200");
+            world.Run("give Chain 20");
+            world.Run("place bf_track_straight_8 -80 0 20");
+            world.Run("place bf_track_straight_8 -80 0 28");
+            Assert.StartsWith("#", world.Run("place bf_locomotive -80 0 24"));
+            var loco = world.Placed.Last();
+            Assert.StartsWith("#", world.Run("place bf_wagon -80 0 32"));
+            var wagon = world.Placed.Last();
+            foreach (var part in new[] { typeof(RailLocomotive), typeof(RailMotion), typeof(RailDrive), typeof(TrainLook), typeof(RailBody), typeof(RailCouplers) })
+                Assert.NotNull(loco.GetComponent(part));
+            foreach (var part in new[] { typeof(RailSeat), typeof(RailFireDoor), typeof(RailTrainName), typeof(WhistleLever), typeof(RailTorch), typeof(RailCouplerGrip) })
+                Assert.NotNull(loco.GetComponentInChildren(part, true));
+            foreach (var part in new[] { typeof(Container), typeof(RailCargo), typeof(RailBody), typeof(RailCouplers) })
+                Assert.NotNull(wagon.GetComponent(part));
+            Assert.NotNull(wagon.GetComponentInChildren<WagonSign>(true));
+            // The torches are copies of the game's: only their looks came along, no object of their own
+            Assert.Single(loco.GetComponentsInChildren<ZNetView>(true));
+        }
+
+        // Job 10: a piece gives back what it was paid, though its price changed since.
+        [Fact]
+        public void RemovedTrackGivesBackWhatWasPaid()
+        {
+            var world = loaded.World;
+            world.Run("give Wood 20");
+            world.Run("give Stone 20");
+            Assert.StartsWith("#", world.Run("place bf_track_straight -70 0 60"));
+            var track = world.Placed.Last();
+            Vector3 at = track.transform.position;
+            int was = Settings.TrackCost;
+            try
+            {
+                Settings.TrackCost = 50;
+                Pieces.Show();
+                Assert.Equal("removed", world.Run("remove #" + world.Placed.Count));
+            }
+            finally
+            {
+                Settings.TrackCost = was;
+                Pieces.Show();
+            }
+            var back = Object.FindObjectsOfType<ItemDrop>().Where(d => Vector3.Distance(d.transform.position, at) < 3f)
+                .GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
+            Assert.Equal(4, back.GetValueOrDefault("Wood") + back.GetValueOrDefault("RoundLog"));
+            Assert.Equal(2, back.GetValueOrDefault("Stone"));
+        }
+
+        // The price rules: TrackCost scales track only, at least 1 of each, 0 is free; Materials wins over both.
+        [Fact]
+        public void PricesFollowTheSettings()
+        {
+            int was = Settings.TrackCost;
+            string had = Settings.Materials;
+            try
+            {
+                Settings.TrackCost = 10;
+                Assert.Equal(new[] { ("Wood", 1), ("Stone", 1) }, Pieces.PriceNow("bf_track_straight_2").Select(r => (r.m_resItem.name, r.m_amount)));
+                Assert.Contains(Pieces.PriceNow("bf_locomotive"), r => r.m_resItem.name == "Wood" && r.m_amount == 80);
+                Settings.TrackCost = 0;
+                Assert.Empty(Pieces.PriceNow("bf_track_straight"));
+                Settings.Materials = "bf_track_straight = Bronze 3; bf_locomotive = Nothing 1";
+                Assert.Equal(new[] { ("Bronze", 3) }, Pieces.PriceNow("bf_track_straight").Select(r => (r.m_resItem.name, r.m_amount)));
+                Assert.True(Pieces.Priced("bf_track_straight"));
+                Assert.False(Pieces.Priced("bf_locomotive"));
+                Assert.Null(Pieces.PriceNow("wood_beam"));
+            }
+            finally
+            {
+                Settings.TrackCost = was;
+                Settings.Materials = had;
+            }
+        }
+
+        // A cost reads as items and amounts; a word that is no amount or no item fails it.
+        [Fact]
+        public void ParseCostReadsItemsAndAmounts()
+        {
+            Assert.True(Pieces.ParseCost("Wood 20, Tar 5", out var set));
+            Assert.Equal(new[] { ("Wood", 20), ("Tar", 5) }, set.Select(r => (r.m_resItem.name, r.m_amount)));
+            Assert.False(Pieces.ParseCost("Wood twenty", out _));
+            Assert.False(Pieces.ParseCost("Wood 2, Unobtainium 3", out _));
+        }
+    }
+}

@@ -433,6 +433,9 @@ public static class Pieces
             case Feedback.Prefab:
                 root.AddComponent<FeedbackPost>();
                 break;
+            case "bf_train_workshop":
+                root.AddComponent<TrainWorkshop>();
+                break;
             case Crossing.Lights:
             case Crossing.Barrier:
                 Crossing.Add(root, spec.prefab, (name, at, shown) => Part(root.transform, name, at, shown ?? moving), moving, materials["iron"]);

@@ -260,7 +260,8 @@ public static class Train
             foreach (RailObjects.Obstacle body in near)
                 if (Stands(body, point)) { blocker = body.Id; return Mathf.Max(0f, gone - Probe - overhang); }
         }
-        return look;
+        // Free as far as it looks
+        return float.MaxValue;
     }
 
     // Whether a point is within a body, in its own frame

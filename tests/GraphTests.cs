@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -9,9 +10,21 @@ namespace Belvodex.Tests
     public class GraphTests
     {
         private readonly Loaded loaded;
-        public GraphTests(Loaded loaded) { this.loaded = loaded; }
+        public GraphTests(Loaded loaded)
+        {
+            this.loaded = loaded;
+            // What the pieces of a test cost, as the tests share one player
+            foreach (string item in new[] { "Wood 200", "Stone 100", "Chain 20", "RoundLog 50" }) Run("give " + item);
+        }
 
         private string Run(string line) => loaded.World.Run(line);
+
+        // Placed from beside the point, so the aim does not first meet the track laid before it
+        private string Put(string prefab, float x, float z, float yaw = 0)
+        {
+            loaded.World.Player.transform.position = new Vector3(x + 5, 0, z);
+            return Run(FormattableString.Invariant($"place {prefab} {x} 0 {z} {yaw}"));
+        }
 
         // A track piece as the game keeps it, its object not loaded: the graph reads only the ZDO.
         private static ZDOID Lay(string prefab, float x, float z, float yaw)
@@ -71,24 +84,30 @@ namespace Belvodex.Tests
         [Fact]
         public void PlacedTrackJoinsIntoOneLine()
         {
-            GameObject first = Placed(Run("place bf_track_straight -400 0 400"));
-            Run("place bf_track_straight -400 0 404");
-            GameObject curve = Placed(Run("place bf_track_curve_left -400 0 408"));
+            GameObject first = Placed(Put("bf_track_straight", -400, 400));
+            Put("bf_track_straight", -400, 404.05f);
+            GameObject curve = Placed(Put("bf_track_curve_left", -400, 408.05f));
             Graph.Update();
             TrackCursor walk = new TrackCursor { line = Of(Id(first)), s = 0, dir = 1 };
             Assert.Equal(0f, walk.Walk(17.4f, (steps, back) => steps[0]), 3);
             Assert.Equal(Id(curve), walk.line.piece);
         }
 
-        // Job 8: railask track tells the ends that lead nowhere and why a near end does not join.
+        // Job 8: railask track tells why a near end does not join, and route the trip to a named station.
         [Fact]
-        public void RailaskTellsTrackEnds()
+        public void RailaskTellsTrackEndsAndRoute()
         {
-            Run("place bf_track_straight -420 0 400");
-            Run("place bf_track_straight -420 0 404.5");
-            string answer = Run("console railask track -420 404 6");
-            Assert.Contains("2 track lines within 6 m", answer);
-            Assert.Contains("0.50 m away and turned 0 degrees, too far to join, the limit is 0.3 m", answer);
+            Put("bf_track_straight_8", -420, 392);
+            Put("bf_track_straight_8", -420, 400.05f);
+            Put("bf_track_straight_8", -420, 408.6f);
+            GameObject station = Placed(Put("bf_station", -420, 405));
+            Run("use #" + (loaded.World.Placed.IndexOf(station) + 1));
+            Run("text Mill");
+            Put("bf_locomotive", -420, 395);
+            string track = Run("console railask track -420 408 6");
+            Assert.Contains("2 track lines within 6 m", track);
+            Assert.Contains("0.60 m away and turned 0 degrees, too far to join, the limit is 0.3 m", track);
+            Assert.Contains("to Mill: ", Run("console railask route -420 395 Mill"));
         }
 
         // Job 12: fitted track between two ends is a line joined to both.
@@ -121,6 +140,59 @@ namespace Belvodex.Tests
             Assert.Contains("Iron Gate, a sign at x -457 z 404 height 0, stops trains at x -460 z 404 height 0", Run("console railask stations"));
             Assert.StartsWith("#", Run("place bf_train_console -456 0 401"));
             Assert.StartsWith("refused", Run("place bf_train_console -480 0 401"));
+        }
+
+        // Job 15: a placed station gets its own id at once, and one kept without an id gets one when the session settles.
+        [Fact]
+        public void StationsGetIds()
+        {
+            Put("bf_track_straight_8", -480, 400);
+            ZDO placed = Placed(Put("bf_station", -480, 404)).GetComponent<ZNetView>().GetZDO();
+            ZDO kept = ZDOMan.instance.CreateNewZDO(new Vector3(-1480, 0, 400), Station.Hash);
+            Mend.NewSession();
+            Mend.Settle();
+            Assert.NotEqual(0L, placed.GetLong("bf_sid"));
+            Assert.NotEqual(0L, kept.GetLong("bf_sid"));
+            Assert.NotEqual(placed.GetLong("bf_sid"), kept.GetLong("bf_sid"));
+        }
+
+        // Job 13: with stone poles chosen, a station gets pillars under the corners of its deck and hides its own legs.
+        [Fact]
+        public void StationStandsOnPoles()
+        {
+            Legs.Chosen = Legs.Kind.Stone;
+            try
+            {
+                Put("bf_track_straight_8", -500, 440);
+                GameObject station = Placed(Put("bf_station", -500, 444));
+                Run("frames 2");
+                int pillars = ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetPrefab() == "stone_pillar".GetStableHashCode()
+                    && Vector3.Distance(z.GetPosition(), station.transform.position) < 6);
+                Assert.Equal(8, pillars);
+                Assert.False(station.transform.Find("legs").gameObject.activeSelf);
+            }
+            finally { Legs.Chosen = Legs.Kind.None; }
+        }
+
+        // Job 17: a locomotive placed beside the rail stands on it, facing along it.
+        [Fact]
+        public void LocomotiveSnapsOntoTheRail()
+        {
+            GameObject track = Placed(Put("bf_track_straight_8", -520, 400));
+            GameObject loco = Placed(Put("bf_locomotive", -519.6f, 404, 10));
+            Assert.True(Graph.Distance(Of(Id(track)), loco.transform.position) < 0.01f);
+            Assert.Equal(1f, Mathf.Abs(Vector3.Dot(loco.transform.forward, Vector3.forward)), 3);
+        }
+
+        // Job 42: a crossing watches the track it stands by and the other track its road crosses.
+        [Fact]
+        public void CrossingWatchesTheLinesOverItsRoad()
+        {
+            Put("bf_track_straight_8", -540, 480);
+            Put("bf_track_straight_8", -550, 480);
+            GameObject lights = Placed(Put("bf_crossing_lights", -537, 484));
+            Run("frames 2");
+            Assert.Contains($"crossing {Id(lights)} bf_crossing_lights: watches 2 tracks", loaded.Log);
         }
     }
 }

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Belvodex.Tests
 {
-    // The session, the routed calls and the frame driver, driven as peers of the host would; objects
-    // are made as bare ZDOs at x 3000 where no piece is needed.
+    // The session, the routed calls and the frame driver, driven as peers of the host would. Pieces
+    // stand at x 40 to 80, z -40 to -72; where no piece is needed, bare ZDOs are made at x 3000.
     [Collection("world")]
     public class NetworkTests
     {
@@ -108,7 +108,7 @@ namespace Belvodex.Tests
             ZDO station = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetString("bf_name") == "Farbank");
             Send(3014, "bf_request", loco.m_uid, station.m_uid);
             W.Run("seconds 5");
-            Assert.Contains("bf_tell(", W.Run("sent"));
+            Assert.Contains(W.Run("sent").Split('\n'), l => l.StartsWith("bf_tell(") && l.Contains("msg_bridge_holds") && l.EndsWith("to 3014"));
             Assert.True(loco.GetBool("bf_moving"));
         }
 

@@ -222,6 +222,7 @@ namespace RailHost
                 }
                 case "save": ZNet.instance.SaveWorld(Path.Combine(Root, "world.db")); return "saved";
                 case "load": Reload(); return "loaded";
+                case "reload": HotReload(); return "reloaded";
                 default: return "unknown command " + verb;
             }
         }
@@ -236,6 +237,21 @@ namespace RailHost
             Frames(1);
             Placed.Clear();
             Up(file);
+        }
+
+        // A hot loader's part: the module unloads, its patches come off, the map it returns is handed over, and
+        // the module loads again into the running world.
+        void HotReload()
+        {
+            var module = (Belvodex.Hot.IHotModule)Activator.CreateInstance(Plugin.GetType("Belvodex.RailModule"));
+            var host = (Belvodex.Hot.HotHost)Plugin.GetType("Belvodex.RailPlugin").GetField("Host").GetValue(null);
+            var handover = module.Unload();
+            host.Harmony.UnpatchAll(host.Harmony.Id);
+            host.Handover.Clear();
+            foreach (var pair in handover) host.Handover[pair.Key] = pair.Value;
+            Frames(1);
+            module.Load(host);
+            Frames(2);
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

@@ -232,8 +232,55 @@ public static class Network
         return Turns.Search(start, Saved.Lines(loco, "bf_trail"), rear);
     }
 
-    private static Trip Reach(Turns.Paths paths, ZDO station) =>
-        paths != null && Station.StopOf(station, out Line goal, out float stop) ? Turns.Reach(paths, goal, stop) : null;
+    // The shortest way, unless it backs up or turns back and a way straight on is not much longer (BackUpShare)
+    private static Trip Reach(Turns.Paths paths, ZDO station)
+    {
+        if (paths == null || !Station.StopOf(station, out Line goal, out float stop)) return null;
+        Trip best = Turns.Reach(paths, goal, stop);
+        if (best != null && best.fits && best.legs.All(leg => leg.way > 0)) return best;
+        Trip on = Forward(paths.start, goal, stop);
+        if (on == null) return best;
+        return best != null && best.fits && best.length <= on.length * Settings.BackUpShare / 100f ? best : on;
+    }
+
+    // The way driven forward only, through the switches either way, in one leg
+    private static Trip Forward(TrackCursor start, Line goal, float stop)
+    {
+        float ahead = start.dir > 0 ? stop - start.s : start.s - stop;
+        if (goal == start.line && ahead >= 0f) return Leg(ahead, stop, new List<LineId>());
+        Dictionary<(Line, bool), float> best = new Dictionary<(Line, bool), float>();
+        Dictionary<(Line, bool), (Line, bool)> from = new Dictionary<(Line, bool), (Line, bool)>();
+        Heap<(Line line, bool fromA)> open = new Heap<(Line, bool)>();
+        void Relax((Line, bool) to, float cost, (Line, bool)? was)
+        {
+            if (best.TryGetValue(to, out float had) && had <= cost) return;
+            best[to] = cost;
+            if (was != null) from[to] = was.Value;
+            open.Push(to, cost);
+        }
+        foreach (Step step in Graph.Next(start.line, start.dir > 0))
+            Relax((step.line, step.fromA), start.dir > 0 ? start.line.Length - start.s : start.s, null);
+        while (open.Count > 0)
+        {
+            var (key, cost) = open.Pop();
+            if (cost > best[key]) continue;
+            if (key.line == goal)
+            {
+                List<LineId> lines = new List<LineId>();
+                for ((Line, bool)? at = key; at != null; at = from.TryGetValue(at.Value, out var back) ? back : null) lines.Insert(0, at.Value.Item1.Id);
+                return Leg(cost + (key.fromA ? stop : goal.Length - stop), stop, lines);
+            }
+            foreach (Step step in Graph.Next(key.line, key.fromA)) Relax((step.line, step.fromA), cost + key.line.Length, key);
+        }
+        return null;
+    }
+
+    private static Trip Leg(float length, float stop, List<LineId> lines)
+    {
+        Trip trip = new Trip { length = length };
+        trip.legs.Add(new Leg { way = 1, stop = stop, lines = lines });
+        return trip;
+    }
 
     // The coal a trip of so many metres burns
     public static int Cost(float metres, ZDO loco)

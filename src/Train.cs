@@ -208,6 +208,7 @@ public static class Train
     // A train on a trip that nobody drives
     private static bool Sent(ZDO loco) => loco.GetBool("bf_moving", false) && loco.GetLong("bf_driver", 0L) == 0L;
 
+    // Going on along its route: the rake backing up before it follows the route's lines
     public static bool GoesForward(ZDO loco) => Sent(loco);
 
     // The way it goes along its own front: its trip's, else the way it rolls, else its gear's
@@ -250,10 +251,10 @@ public static class Train
         while (gone < look + overhang)
         {
             Line was = at.line;
-            float short_ = at.Walk(back ? -Probe : Probe, (steps, backward) => back
+            float cut = at.Walk(back ? -Probe : Probe, (steps, backward) => back
                 ? Behind(steps, ref rest, GoesForward(loco) ? lines : null, at.Forward, side)
                 : Onward(steps, at.Forward, lines, side));
-            if (short_ > 0.0001f) return Mathf.Max(0f, gone + Probe - short_);
+            if (cut > 0.0001f) return Mathf.Max(0f, gone + Probe - cut);
             if (at.line != was && Drawbridge.Holds(at.line)) { blocker = at.line.piece; return Mathf.Max(0f, gone - overhang); }
             gone += Probe;
             Vector3 point = at.Position;

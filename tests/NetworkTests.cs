@@ -9,7 +9,7 @@ using Xunit;
 namespace Belvodex.Tests
 {
     // The session, the routed calls and the frame driver, driven as peers of the host would. Pieces
-    // stand at x 40 to 80, z -40 to -72; where no piece is needed, bare ZDOs are made at x 3000.
+    // stand at x 20 to 80, z -40 to -72; where no piece is needed, bare ZDOs are made at x 3000.
     [Collection("world")]
     public class NetworkTests
     {
@@ -53,6 +53,18 @@ namespace Belvodex.Tests
             Assert.Equal("clicked Southgate", W.Run("click Southgate"));
             Assert.Equal("Southgate", Zdo(loco).GetString("bf_dest"));
             Assert.Equal(1, Zdo(loco).GetInt("bf_trips"));
+        }
+
+        // A station ahead on the line the train stands on, joined to nothing, is one leg straight on.
+        [Fact]
+        public void TripWithinOneLine()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 20 0 -64");
+            W.Run("use " + Placed("place bf_station 20 0 -58"));
+            W.Run("text Oneline");
+            W.Run("place bf_locomotive 20 0 -62");
+            Assert.Matches(@"to Oneline: \d+ m in 1 legs", W.Run("console railask route Oneline"));
         }
 
         // Job 19: the console of a station sign lists the trains, each where it stands.
@@ -325,7 +337,9 @@ namespace Belvodex.Tests
         [Fact]
         public void FlatbedKeyAndDeckBed()
         {
-            ZDO flatbed = Made("bf_wagon_flat", 60);
+            Materials();
+            W.Run("place bf_track_straight_8 30 0 -64");
+            ZDO flatbed = Zdo(Placed("place bf_wagon_flat 30 0 -60"));
             W.Run("frames 1");
             long key = flatbed.GetLong("bf_deck_key");
             Assert.NotEqual(0L, key);

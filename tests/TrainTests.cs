@@ -269,5 +269,23 @@ namespace Belvodex.Tests
             Assert.Equal(Z(standing).m_uid, zdo.GetZDOID(Referee.HaltBy));
             Assert.Contains($"the train {zdo.m_uid} to Over stands", loaded.Log);
         }
+
+        // Job 46: the driver of a train sits in its seat again after the module reloads, with the controls he had.
+        [Fact]
+        public void DriverIsReseatedAfterAReload()
+        {
+            Track(760, 0, 3);
+            GameObject loco = Place("bf_locomotive", 760, 10);
+            ZDOID id = Z(loco).m_uid;
+            UsePart(loco, "seat");
+            W.Run("key D");
+            W.Run("key W");
+            Assert.Equal("reloaded", W.Run("reload"));
+            W.Run("seconds 1");
+            Assert.IsType<RailSeat>(W.Player.m_doodadController);
+            Assert.Equal(id, ((RailSeat)W.Player.m_doodadController).Loco);
+            Assert.Equal((1f, 1), Train.Controls[id]);
+            W.Run("key Space");
+        }
     }
 }

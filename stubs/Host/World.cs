@@ -21,7 +21,7 @@ namespace RailHost
         static readonly string[] Items = { "Wood", "FineWood", "RoundLog", "ElderBark", "YggdrasilWood", "Stone", "Coal",
             "Iron", "IronNails", "Chain", "Tar", "Resin", "Copper", "Bronze", "BronzeNails", "Silver", "Guck",
             "SurtlingCore", "GreydwarfEye", "Crystal", "Obsidian", "LeatherScraps", "DeerHide", "TrophyDeer", "BlackMetal",
-            "Raspberry", "Blueberries", "MushroomYellow", "BoneFragments" };
+            "Raspberry", "Blueberries", "MushroomYellow", "BoneFragments", "RawMeat", "CookedMeat" };
         // The game's pieces that the mod copies or looks up by name, as plain objects.
         static readonly string[] Builds = { "wood_beam", "iron_grate", "stone_pillar", "piece_groundtorch_wood",
             "piece_groundtorch", "piece_groundtorch_green", "piece_groundtorch_blue", "piece_groundtorch_mist",
@@ -105,6 +105,15 @@ namespace RailHost
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             drop.m_itemData.m_shared.m_maxStackSize = name == "Hammer" ? 1 : 999;
             drop.m_itemData.m_dropPrefab = go;
+            // Cooked food is eaten, and has a look to lay on a table
+            if (name.StartsWith("Cooked"))
+            {
+                drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                var look = new GameObject("model");
+                look.transform.SetParent(go.transform);
+                look.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+                look.AddComponent<MeshRenderer>();
+            }
             return go;
         }
 
@@ -131,13 +140,20 @@ namespace RailHost
         {
             ItemDrop ItemOf(string item) => m_items.First(i => i.name == item).GetComponent<ItemDrop>();
             if (name.Contains("torch") || name.Contains("lantern") || name == "fire_pit")
-                go.AddComponent<Fireplace>().m_fuelItem = ItemOf(name.Contains("torch_wood") || name == "fire_pit" ? "Wood" : "Resin");
+            {
+                var burning = go.AddComponent<Fireplace>();
+                burning.m_fuelItem = ItemOf(name.Contains("torch_wood") || name == "fire_pit" ? "Wood" : "Resin");
+                // The fire pit's flame, shown while it burns
+                if (name == "fire_pit") (burning.m_enabledObject = new GameObject("fire")).transform.SetParent(go.transform);
+            }
             else if (name == "smelter") go.AddComponent<Smelter>().m_fuelItem = ItemOf("Coal");
             else if (name == "piece_cookingstation")
             {
                 var slot = new GameObject("slot");
                 slot.transform.SetParent(go.transform);
-                go.AddComponent<CookingStation>().m_slots = new[] { slot.transform };
+                var station = go.AddComponent<CookingStation>();
+                station.m_slots = new[] { slot.transform };
+                station.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat") });
             }
             else if (name == "itemstand") go.AddComponent<ItemStand>();
             else if (name == "portal_wood")

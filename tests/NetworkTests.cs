@@ -67,6 +67,42 @@ namespace Belvodex.Tests
             Assert.Matches(@"to Oneline: \d+ m in 1 legs", W.Run("console railask route Oneline"));
         }
 
+        // BackUpShare: a station just behind on a ring is backed to at 50 percent, and driven round to at 0.
+        [Fact]
+        public void SentTrainBacksUpOnlyWithinTheShare()
+        {
+            Vector3 at = new Vector3(3100f, 0f, 0f);
+            ZDOID first = ZDOID.None;
+            for (int i = 0; i < 16; i++)
+            {
+                Quaternion turn = Quaternion.Euler(0f, -22.5f * i, 0f);
+                ZDO piece = ZDOMan.instance.CreateNewZDO(at, "bf_track_curve_left".GetStableHashCode());
+                piece.SetRotation(turn);
+                if (i == 0) first = piece.m_uid;
+                at += turn * new Vector3(-1.8269f, 0f, 9.1844f);
+            }
+            Call("Graph", "Rebuild");
+            object line = ((System.Collections.IEnumerable)T("Graph").GetProperty("Lines").GetValue(null)).Cast<object>()
+                .First(l => (ZDOID)l.GetType().GetField("piece").GetValue(l) == first);
+            object cursor = Activator.CreateInstance(T("TrackCursor"));
+            foreach (var (name, value) in new (string, object)[] { ("line", line), ("s", 4.5f), ("dir", 1) })
+                cursor.GetType().GetField(name).SetValue(cursor, value);
+            ZDO loco = ZDOMan.instance.CreateNewZDO(new Vector3(3100f, 0f, 4.5f), "bf_locomotive".GetStableHashCode());
+            Call("Train", "Save", loco, cursor);
+            ZDO station = ZDOMan.instance.CreateNewZDO(new Vector3(3100f, 0f, 1f), "bf_station".GetStableHashCode());
+            Assert.Equal(-1, FirstWay(loco, station));
+            Field("Settings", "BackUpShare", 0);
+            try { Assert.Equal(1, FirstWay(loco, station)); }
+            finally { Field("Settings", "BackUpShare", 50); }
+        }
+
+        private int FirstWay(ZDO loco, ZDO station)
+        {
+            object trip = Call("Network", "Plan", loco, station);
+            object leg = ((System.Collections.IList)trip.GetType().GetField("legs").GetValue(trip))[0];
+            return (int)leg.GetType().GetField("way").GetValue(leg);
+        }
+
         // Job 19: the console of a station sign lists the trains, each where it stands.
         [Fact]
         public void ConsoleListsTrains()

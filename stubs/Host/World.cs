@@ -30,6 +30,17 @@ namespace RailHost
             "ashwood_pole_2m", "blackmarble_column_1", "wood_beam_45", "wood_log_45", "woodiron_beam_45",
             "darkwood_beam_45", "ashwood_wall_beam_45", "wood_floor" };
 
+        // The game's own words that the mod's texts take in.
+        static readonly Dictionary<string, string> Words = new Dictionary<string, string>
+        {
+            ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Shift", ["KEY_HotbarUse"] = "1", ["piece_use"] = "Use",
+            ["piece_useitem"] = "Use item", ["piece_fire_fuel"] = "Fuel", ["msg_outof"] = "Out of",
+            ["msg_fireadding"] = "Adding $1", ["msg_cantaddmore"] = "Can't add more $1", ["msg_blocked"] = "Blocked",
+            ["piece_portal_unconnected"] = "Not connected", ["piece_portal_tag"] = "Tag", ["piece_portal_connected"] = "Connected",
+            ["piece_portal_settag"] = "Set tag", ["piece_groundtorchwood"] = "Wood torch", ["msg_noteleport"] = "You can't teleport",
+            ["msg_blockedbyboss"] = "Blocked by a boss", ["hud_nothingtobuild"] = "Nothing to build",
+        };
+
         public string Root { get; private set; }
         public Assembly Plugin { get; private set; }
         public Player Player => Player.m_localPlayer;
@@ -64,6 +75,8 @@ namespace RailHost
         {
             if (m_prefabs == null)
             {
+                var english = Localization.Languages["English"] = new Dictionary<string, string>(Words);
+                foreach (var item in Items) english["item_" + item.ToLowerInvariant()] = item;
                 Localization.instance.SetupLanguage("English");
                 m_prefabs = new GameObject("_GamePrefabs");
                 m_prefabs.SetActive(false);
@@ -196,7 +209,12 @@ namespace RailHost
                     return $"#{Placed.Count} {a[0]} at {made.transform.position}";
                 }
                 case "remove": return Player.Remove(Target(a[0])) ? "removed" : "not removed " + Messages();
-                case "hover": Player.Hover(Target(a[0])); Frames(1); return Hud.instance.m_hoverName.text;
+                case "hover":
+                {
+                    var hovered = Player.Hover(Target(a[0]));
+                    Frames(1);
+                    return $"[{(hovered != null ? hovered.name : "nothing")}] {Hud.instance.m_hoverName.text}";
+                }
                 case "use":
                 {
                     bool done = Player.Use(Target(a[0]), a.Contains("alt"), a.Contains("hold"));

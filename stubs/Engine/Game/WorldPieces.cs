@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 
 /// <summary>A buildable piece: its name, cost, placing rules, snap points, creator, and what it gives back.</summary>
-public class Piece : MonoBehaviour, Hoverable {
+public class Piece : MonoBehaviour {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
@@ -79,8 +79,6 @@ public class Piece : MonoBehaviour, Hoverable {
 
     void OnDestroy() { s_allPieces.Remove(this); }
 
-    public string GetHoverText() => m_name;
-    public string GetHoverName() => m_name;
 
     /// <summary>Marks who built it: the id goes into the piece's ZDO.</summary>
     public void SetCreator(long uid, Splatform.PlatformUserID platformUserID = default) {

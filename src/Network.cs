@@ -420,6 +420,8 @@ public static class Network
         loco.Set(Heavy.TripCoal, Heavy.CoalRate(loco));
         loco.Set("bf_trips", loco.GetInt("bf_trips", 0) + 1);
         loco.Set(Drawbridge.SentBy, sender);
+        // The train whistles with the horn of the player who sent it
+        loco.Set(Horn.Key, Horn.SoundOf(sender));
         loco.Set("bf_moving", true);
         Halts.Forget(locoId);
         RailPlugin.Log.LogInfo($"rail: {RailAsk.Who(sender)} sent the train {locoId} to {to}, {trip.length:0} m in {trip.legs.Count} legs, {cost} coal");

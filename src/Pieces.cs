@@ -372,7 +372,7 @@ public static class Pieces
     private static GameObject Build(Spec spec, Dictionary<string, GameObject> byName)
     {
         bool vehicle = Placement.IsVehicle(spec.prefab);
-        var root = new GameObject(spec.prefab) { layer = LayerMask.NameToLayer(vehicle ? "vehicle" : "piece") };
+        var root = new GameObject(spec.prefab) { layer = LayerMask.NameToLayer("piece") };
         root.transform.SetParent(holder.transform, false);
         var view = root.AddComponent<ZNetView>();
         view.m_persistent = true;

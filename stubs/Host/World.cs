@@ -28,7 +28,7 @@ namespace RailHost
             "piece_dvergr_lantern_pole", "portal_wood", "piece_cookingstation", "fire_pit", "smelter", "itemstand",
             "piece_drawbridge", "darkwood_beam", "wood_pole2", "wood_pole_log", "woodiron_pole", "darkwood_pole",
             "ashwood_pole_2m", "blackmarble_column_1", "wood_beam_45", "wood_log_45", "woodiron_beam_45",
-            "darkwood_beam_45", "ashwood_wall_beam_45", "wood_floor" };
+            "darkwood_beam_45", "ashwood_wall_beam_45", "wood_floor", "bed" };
 
         // The game's own words that the mod's texts take in.
         static readonly Dictionary<string, string> Words = new Dictionary<string, string>
@@ -86,6 +86,10 @@ namespace RailHost
                 hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
                 m_items.Add(hammer);
                 m_builds = Builds.Select(Build).ToList();
+                // The hammer builds the game's own pieces too
+                hammer.GetComponent<PieceTable>().m_pieces.AddRange(m_builds);
+                m_builds.Add(Boar());
+                m_builds.Add(Log());
                 Heightmap.CreateGround(Vector3.zero, 2048f, 0f);
             }
             var db = new GameObject("_ObjectDB");
@@ -111,9 +115,12 @@ namespace RailHost
 
         GameObject Item(string name)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("item") };
             go.transform.SetParent(m_prefabs.transform);
             go.AddComponent<ZNetView>();
+            // A dropped item lies on its own body
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
             var drop = go.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             drop.m_itemData.m_shared.m_maxStackSize = name == "Hammer" ? 1 : 999;
@@ -147,6 +154,37 @@ namespace RailHost
             return go;
         }
 
+        // A creature that can be tamed, on its own body
+        GameObject Boar()
+        {
+            var go = new GameObject("Boar") { layer = LayerMask.NameToLayer("character") };
+            go.transform.SetParent(m_prefabs.transform);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>().mass = 20f;
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.center = new Vector3(0f, 0.5f, 0f);
+            capsule.height = 1f;
+            capsule.radius = 0.4f;
+            var boar = go.AddComponent<Character>();
+            boar.m_name = "$enemy_boar";
+            boar.m_health = 100f;
+            go.AddComponent<MonsterAI>();
+            go.AddComponent<Tameable>();
+            go.AddComponent<ZSyncTransform>();
+            return go;
+        }
+
+        // A fallen log
+        GameObject Log()
+        {
+            var go = new GameObject("beech_log");
+            go.transform.SetParent(m_prefabs.transform);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<TreeLog>();
+            go.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 4f);
+            return go;
+        }
+
         // The game's component that the mod looks for on some of its pieces: torches and the fire pit burn, the
         // smelter takes coal, the portal and its trigger, the stand and the cooking station.
         void Part(GameObject go, string name)
@@ -169,6 +207,7 @@ namespace RailHost
                 station.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat") });
             }
             else if (name == "itemstand") go.AddComponent<ItemStand>();
+            else if (name == "bed") go.AddComponent<Bed>();
             else if (name == "portal_wood")
             {
                 go.AddComponent<TeleportWorld>();

@@ -571,7 +571,8 @@ public class Player : Humanoid {
             Collider collider = hit.collider;
             if (collider == null || collider.isTrigger || collider.transform.IsChildOf(transform)) continue;
             if (m_placementGhost != null && collider.transform.IsChildOf(m_placementGhost.transform)) continue;
-            if (Vector3.Distance(m_eye.position, hit.point) >= m_maxPlaceDistance) return false;
+            // As the game: nothing is built on a body physics moves (a vehicle), the mod's patches answer for those
+            if (collider.attachedRigidbody != null || Vector3.Distance(m_eye.position, hit.point) >= m_maxPlaceDistance) return false;
             point = hit.point;
             normal = hit.normal;
             piece = collider.GetComponentInParent<Piece>();
@@ -625,6 +626,8 @@ public class Player : Humanoid {
     /// <summary>Places the piece where the ghost stands when the placement is valid and the cost is at hand.</summary>
     public bool TryPlacePiece(Piece piece) {
         if (piece == null || m_placementGhost == null) return false;
+        // As the game: the ghost is brought up to date (and the guard stones flash) before the status is read
+        UpdatePlacementGhost(true);
         if (m_placementStatus != PlacementStatus.Valid) {
             Message(MessageHud.MessageType.Center, m_placementStatus == PlacementStatus.PrivateZone ? "$msg_privatezone" : "$msg_invalidplacement");
             return false;

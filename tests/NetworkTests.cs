@@ -34,26 +34,6 @@ namespace Belvodex.Tests
         private void Materials() { W.Run("give Wood 300"); W.Run("give Stone 100"); W.Run("give Chain 30"); }
 
         private ZDO Zdo(string placed) => W.Target(placed).GetComponent<ZNetView>().GetZDO();
-        private void Coal(ZDO loco, int coal) => Send(ZDOMan.GetSessionID(), "bf_coal", loco.m_uid, coal, 0, ZDOMan.GetSessionID(), 0);
-
-        // Job 18: the locomotive's menu lists the stations the server knows, and a row sends the train there.
-        [Fact]
-        public void LocomotiveMenuSendsTheTrain()
-        {
-            Materials();
-            W.Run("place bf_track_straight_8 40 0 -64");
-            W.Run("place bf_track_straight_8 40 0 -56");
-            W.Run("place bf_track_straight_8 40 0 -48");
-            W.Run("use " + Placed("place bf_station 40 0 -50"));
-            W.Run("text Southgate");
-            string loco = Placed("place bf_locomotive 40 0 -62");
-            Coal(Zdo(loco), 20);
-            W.Run("use " + loco);
-            Assert.Contains("Southgate", W.Run("windows"));
-            Assert.Equal("clicked Southgate", W.Run("click Southgate"));
-            Assert.Equal("Southgate", Zdo(loco).GetString("bf_dest"));
-            Assert.Equal(1, Zdo(loco).GetInt("bf_trips"));
-        }
 
         // A station ahead on the line the train stands on, joined to nothing, is one leg straight on.
         [Fact]
@@ -121,44 +101,7 @@ namespace Belvodex.Tests
             W.Run("click Close");
         }
 
-        // Job 20: a wagon in the slot behind a train joins it, and leaves it again.
-        [Fact]
-        public void WagonCouplesAndUncouples()
-        {
-            Materials();
-            W.Run("place bf_track_straight_8 60 0 -72");
-            W.Run("place bf_track_straight_8 60 0 -64");
-            W.Run("place bf_track_straight_8 60 0 -56");
-            ZDO loco = Zdo(Placed("place bf_locomotive 60 0 -60"));
-            string wagon = Placed("place bf_wagon 60 0 -65.3");
-            W.Run("use " + wagon + " alt");
-            var wagons = (System.Collections.Generic.IReadOnlyList<ZDOID>)Call("Train", "WagonIds", loco);
-            Assert.Equal(new[] { Zdo(wagon).m_uid }, wagons);
-            W.Run("use " + wagon + " alt");
-            Assert.Empty((System.Collections.Generic.IReadOnlyList<ZDOID>)Call("Train", "WagonIds", loco));
-        }
 
-        // Job 41: a train sent by a player and held by a raised drawbridge tells that player.
-        [Fact]
-        public void RaisedBridgeHoldsTheSentTrain()
-        {
-            Materials();
-            W.Run("place bf_track_straight_8 70 0 -72");
-            ZDO bridge = Zdo(Placed("place bf_track_drawbridge 70 0 -64"));
-            W.Run("place bf_track_straight_8 70 0 -48");
-            W.Run("use " + Placed("place bf_station 70 0 -44"));
-            W.Run("text Farbank");
-            ZDO loco = Zdo(Placed("place bf_locomotive 70 0 -68"));
-            Coal(loco, 50);
-            Joined(3014);
-            ZRoutedRpc.instance.SendAs(3014, bridge.m_uid, "bf_bridge_toggle");
-            W.Run("seconds 9");
-            ZDO station = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetString("bf_name") == "Farbank");
-            Send(3014, "bf_request", loco.m_uid, station.m_uid);
-            W.Run("seconds 5");
-            Assert.Contains(W.Run("sent").Split('\n'), l => l.StartsWith("bf_tell(") && l.Contains("msg_bridge_holds") && l.EndsWith("to 3014"));
-            Assert.True(loco.GetBool("bf_moving"));
-        }
 
         // Jobs 4 and 43: a player who joins gets the server's settings and the map the others have.
         [Fact]

@@ -33,7 +33,7 @@ public class Piece : MonoBehaviour {
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
-    public bool m_enabled = true;
+    public new bool m_enabled = true;
     public PieceCategory m_category = PieceCategory.Misc;
     public UsageTagFlags m_usageTags = UsageTagFlags.None;
     public Requirement[] m_resources = new Requirement[0];

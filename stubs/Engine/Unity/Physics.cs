@@ -163,7 +163,7 @@ public class Collider : Component {
         }
     }
     internal virtual bool GetShape(out Shape shape) { shape = default; return false; }
-    internal bool Live => !m_destroyed && m_enabled && gameObject != null && gameObject.activeInHierarchy;
+    internal new bool Live => !m_destroyed && m_enabled && gameObject != null && gameObject.activeInHierarchy;
     public Bounds bounds => Live && GetShape(out Shape s) ? s.Aabb() : new Bounds(Vector3.zero, Vector3.zero);
     public Vector3 ClosestPoint(Vector3 position) => GetShape(out Shape s) ? s.Closest(position) : position;
     public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);

@@ -18,10 +18,9 @@ namespace RailHost
     {
         public const float Step = 0.05f;
         // The game's items the mod asks for, and the hammer that carries the build pieces.
-        static readonly string[] Items = { "Wood", "FineWood", "RoundLog", "ElderBark", "YggdrasilWood", "Stone", "Coal",
-            "Iron", "IronNails", "Chain", "Tar", "Resin", "Copper", "Bronze", "BronzeNails", "Silver", "Guck",
-            "SurtlingCore", "GreydwarfEye", "Crystal", "Obsidian", "LeatherScraps", "DeerHide", "TrophyDeer", "BlackMetal",
-            "Raspberry", "Blueberries", "MushroomYellow", "BoneFragments", "RawMeat", "CookedMeat" };
+        static readonly string[] Items = { "Wood", "RoundLog", "Stone", "Coal", "Iron", "Chain", "Tar", "Resin", "Copper",
+            "Bronze", "Silver", "Guck", "TrophyDeer", "BlackMetal", "Raspberry", "Blueberries", "MushroomYellow",
+            "BoneFragments", "RawMeat", "CookedMeat" };
         // The game's pieces that the mod copies or looks up by name, as plain objects.
         static readonly string[] Builds = { "wood_beam", "iron_grate", "stone_pillar", "piece_groundtorch_wood",
             "piece_groundtorch", "piece_groundtorch_green", "piece_groundtorch_blue", "piece_groundtorch_mist",

@@ -36,6 +36,9 @@ namespace Belvodex.Tests
         // Ten pieces of straight track along z from -300, a locomotive at -280 with coal, and a car coupled behind it
         private (ZDO loco, GameObject car) Train(float x, string car = "bf_wagon_flat")
         {
+            // Up from the seat of the train before
+            Me.StopDoodadControl();
+            Me.AttachStop();
             foreach (var item in new[] { "Wood 400", "Stone 200", "Chain 40" }) W.Run("give " + item);
             for (int i = 0; i < 10; i++) Place("bf_track_straight_8", x, -300 + 8 * i);
             ZDO loco = Z(Place("bf_locomotive", x, -280));
@@ -47,17 +50,19 @@ namespace Belvodex.Tests
             return (loco, wagon);
         }
 
+        // The placed object of a ZDO, as the commands name it
+        private string Of(ZDO zdo) => "#" + (W.Placed.FindIndex(go => go != null && Z(go) == zdo) + 1);
+
         // The train sent to a station 40 m ahead of it
         private void Send(ZDO loco, float x, string name)
         {
             Place("bf_station", x, -236);
             W.Run($"use #{W.Placed.Count}");
             W.Run("text " + name);
-            Me.Use(ZNetScene.instance.FindInstance(loco).gameObject);
-            W.Frames(1);
+            W.Run("use " + Of(loco));
             Assert.Equal("clicked " + name, W.Run("click " + name));
             // Off the track
-            Me.transform.position = new Vector3(x + 5f, 0f, -280f);
+            W.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} 0 -280", x + 5f));
         }
 
         // The driver in the seat, full ahead
@@ -65,19 +70,21 @@ namespace Belvodex.Tests
         {
             Me.StopDoodadControl();
             Me.AttachStop();
-            Me.Use(ZNetScene.instance.FindInstance(loco).transform.Find("seat").gameObject);
+            W.Run($"use {Of(loco)}/seat");
             W.Run("key W");
         }
 
-        private GameObject Spawn(string prefab, float x, float y, float z)
-            => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, y, z), Quaternion.identity);
+        private GameObject Spawn(string prefab, float x, float y, float z, string how = "")
+        {
+            Assert.StartsWith("#", W.Run(string.Format(CultureInfo.InvariantCulture, "spawn {0} {1} {2} {3} {4}", prefab, x, y, z, how)));
+            return W.Placed.Last();
+        }
 
         // A boar by a name of its own, for the log
         private Character Boar(string name, float x, float z, float y = 0f, bool tame = false)
         {
-            Character boar = Spawn("Boar", x, y, z).GetComponent<Character>();
+            Character boar = Spawn("Boar", x, y, z, tame ? "tame" : "").GetComponent<Character>();
             boar.m_name = name;
-            if (tame) boar.GetComponent<Tameable>().Tame();
             return boar;
         }
 
@@ -138,8 +145,8 @@ namespace Belvodex.Tests
             Character boar = Boar("riding boar", 330.8f, deck.z + 1f, deck.y, true);
             ItemDrop item = ItemDrop.DropItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Wood"), 1, deck + new Vector3(-1f, 0.15f, -1f), Quaternion.identity);
             Send(loco, 330, "Riding");
-            Me.transform.position = deck + Vector3.forward * 2f;
-            W.Frames(2);
+            W.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1} {2}", deck.x, deck.y, deck.z + 2f));
+            W.Frames(1);
             Vector3 train = flatbed.transform.position, player = Me.transform.position, creature = boar.transform.position, thing = item.transform.position;
             W.Run("seconds 15");
             float moved = flatbed.transform.position.z - train.z;
@@ -162,10 +169,13 @@ namespace Belvodex.Tests
                 wagon.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), (int)Upgrades.FullLoad(heavy));
                 W.Run("seconds 1.1");
                 Assert.Equal(Upgrades.FullLoad(heavy), heavy.GetFloat(Heavy.Load));
+                // Each 2 s after it was sent
                 Send(light, 350, "Light");
+                W.Run("seconds 2");
+                float lightSpeed = light.GetFloat("bf_speed");
                 Send(heavy, 360, "Heavy");
                 W.Run("seconds 2");
-                Assert.InRange(heavy.GetFloat("bf_speed") / light.GetFloat("bf_speed"), 0.4f, 0.6f);
+                Assert.InRange(heavy.GetFloat("bf_speed") / lightSpeed, 0.4f, 0.6f);
                 W.Run("seconds 25");
                 Assert.InRange(50 - heavy.GetInt("bf_coal"), 2 * (50 - light.GetInt("bf_coal")) - 1, 2 * (50 - light.GetInt("bf_coal")) + 1);
             }
@@ -186,7 +196,7 @@ namespace Belvodex.Tests
                 GameObject floor = Place("wood_floor", 380, at.z - 1.5f, Flatbed.Floor);
                 GameObject bed = Place("bed", 380, at.z + 1.5f, Flatbed.Floor);
                 Assert.NotNull(floor.GetComponentInParent<FlatbedDeck>());
-                Assert.Equal("used", W.Run($"use #{W.Placed.Count}").Split('\n')[0]);
+                Assert.Contains("$msg_spawnpointset", W.Run($"use #{W.Placed.Count}"));
                 Vector3 local = flatbed.transform.InverseTransformPoint(floor.transform.position);
                 Send(loco, 380, "Decked");
                 W.Run("seconds 15");
@@ -225,8 +235,7 @@ namespace Belvodex.Tests
         {
             var (loco, flatbed) = Train(420);
             GameObject floor = Place("wood_floor", 420, flatbed.transform.position.z, Flatbed.Floor);
-            Me.Use(ZNetScene.instance.FindInstance(loco).gameObject);
-            W.Frames(1);
+            W.Run("use " + Of(loco));
             Assert.True(StationMenu.IsOpen);
             Assert.Equal("reloaded", W.Run("reload"));
             Assert.False(StationMenu.IsOpen);

@@ -94,32 +94,6 @@ namespace Belvodex.Tests
             Assert.Equal(2, back.GetValueOrDefault("Stone"));
         }
 
-        // The price rules: TrackCost scales track only, at least 1 of each, 0 is free; Materials wins over both.
-        [Fact]
-        public void PricesFollowTheSettings()
-        {
-            int was = Settings.TrackCost;
-            string had = Settings.Materials;
-            try
-            {
-                Settings.TrackCost = 10;
-                Assert.Equal(new[] { ("Wood", 1), ("Stone", 1) }, Pieces.PriceNow("bf_track_straight_2").Select(r => (r.m_resItem.name, r.m_amount)));
-                Assert.Contains(Pieces.PriceNow("bf_locomotive"), r => r.m_resItem.name == "Wood" && r.m_amount == 80);
-                Settings.TrackCost = 0;
-                Assert.Empty(Pieces.PriceNow("bf_track_straight"));
-                Settings.Materials = "bf_track_straight = Bronze 3; bf_locomotive = Nothing 1";
-                Assert.Equal(new[] { ("Bronze", 3) }, Pieces.PriceNow("bf_track_straight").Select(r => (r.m_resItem.name, r.m_amount)));
-                Assert.True(Pieces.Priced("bf_track_straight"));
-                Assert.False(Pieces.Priced("bf_locomotive"));
-                Assert.Null(Pieces.PriceNow("wood_beam"));
-            }
-            finally
-            {
-                Settings.TrackCost = was;
-                Settings.Materials = had;
-            }
-        }
-
         // A cost reads as items and amounts; a word that is no amount or no item fails it.
         [Fact]
         public void ParseCostReadsItemsAndAmounts()

@@ -87,12 +87,12 @@ namespace Belvodex.Tests
             Run("place bf_track_straight_8 -600 0 -600");
             Run("place bf_track_straight_8 -600 0 -592");
             var station = Placed(Run("place bf_station -600 0 -588"));
-            W.Player.Use(station);
+            Run("use #" + W.Placed.Count);
             Run("text Lockside");
             ZDO loco = Zdo(Placed(Run("place bf_locomotive -600 0 -634")));
-            var lever = bridge.GetComponentInChildren<BridgeLever>().gameObject;
+            string lever = $"#{W.Placed.IndexOf(bridge) + 1}/lever_grip";
 
-            Assert.True(W.Player.Use(lever));
+            Assert.StartsWith("used", Run("use " + lever));
             Run("seconds 9");
             Assert.Equal(90f, Quaternion.Angle(Quaternion.identity, bridge.GetComponent<RailDrawbridge>().m_leaves[0].localRotation), 1);
             Send("bf_coal", loco.m_uid, 50, 0, ZDOMan.GetSessionID(), 0);
@@ -102,7 +102,7 @@ namespace Belvodex.Tests
             Assert.Contains("A raised drawbridge holds up", Run("messages"));
             Assert.True(loco.GetPosition().z < -616f && loco.GetBool("bf_moving"));
 
-            Assert.True(W.Player.Use(lever));
+            Assert.StartsWith("used", Run("use " + lever));
             Run("seconds 30");
             Assert.False(loco.GetBool("bf_moving"));
             Assert.True(loco.GetPosition().z > -592f);
@@ -114,22 +114,20 @@ namespace Belvodex.Tests
         {
             Materials();
             var bridge = Placed(Run("place bf_track_drawbridge -640 0 -616"));
-            var lever = bridge.GetComponentInChildren<BridgeLever>().gameObject;
-            W.Player.Use(lever);
+            string lever = $"#{W.Placed.Count}/lever_grip";
+            Run("use " + lever);
             Run("seconds 9");
             var boar = Creature(new Vector3(-640, 0, -612));
             try
             {
-                W.Player.Use(lever);
+                Run("use " + lever);
                 Run("seconds 9");
                 Assert.Equal(800f, boar.GetHealth());
             }
             finally { Object.Destroy(boar.gameObject); }
 
             Run("place bf_locomotive -640 0 -608");
-            Run("messages");
-            W.Player.Use(lever);
-            Assert.Contains("A train is on the bridge", Run("messages"));
+            Assert.Contains("A train is on the bridge", Run("use " + lever));
             Assert.False(Zdo(bridge).GetBool(Drawbridge.Up));
         }
 
@@ -179,7 +177,8 @@ namespace Belvodex.Tests
             Materials();
             Run("place bf_track_straight_8 -600 0 -440");
             Run("place bf_track_straight_8 -600 0 -432");
-            W.Player.Use(Placed(Run("place bf_station -600 0 -436")));
+            Run("place bf_station -600 0 -436");
+            Run("use #" + W.Placed.Count);
             Run("text Mapton");
             ZDO loco = Zdo(Placed(Run("place bf_locomotive -600 0 -438")));
             Run("seconds 8");
@@ -213,7 +212,8 @@ namespace Belvodex.Tests
         public void FeedbackPostOpensTheSite()
         {
             Run("give Wood 10");
-            W.Player.Use(Placed(Run("place bf_feedback_post -600 0 -400")));
+            Run("place bf_feedback_post -600 0 -400");
+            Run("use #" + W.Placed.Count);
             Assert.Contains(Text.Get("feedback_retired"), Run("windows"));
             Run("click " + Text.Get("feedback_open_site"));
             Assert.Equal(FeedbackWindow.ReportPage, Application.OpenedUrls.Last());
@@ -225,7 +225,8 @@ namespace Belvodex.Tests
         public void EscapeClosesTheNoticeOnly()
         {
             Run("give Wood 10");
-            W.Player.Use(Placed(Run("place bf_feedback_post -604 0 -400")));
+            Run("place bf_feedback_post -604 0 -400");
+            Run("use #" + W.Placed.Count);
             int opened = Application.OpenedUrls.Count;
             Run("key Escape");
             Assert.False(FeedbackWindow.IsOpen);
@@ -243,7 +244,8 @@ namespace Belvodex.Tests
             var ray = (Ray)vr.GetMethod("PlaceRay", Static).Invoke(null, null);
             Assert.Equal(GameCamera.instance.transform.position, ray.origin);
             Run("give Wood 10");
-            W.Player.Use(Placed(Run("place bf_feedback_post -608 0 -400")));
+            Run("place bf_feedback_post -608 0 -400");
+            Run("use #" + W.Placed.Count);
             Assert.True(FeedbackWindow.IsOpen);
             Run("key Escape");
             Assert.DoesNotContain("rail vr:", loaded.Log);

@@ -28,15 +28,15 @@ namespace Belvodex.Tests
             for (int i = 0; i < pieces; i++) Place("bf_track_straight_8", x, z0 + 8 * i);
         }
 
-        private string Use(GameObject go, string how = "") => W.Run($"use #{W.Placed.IndexOf(go) + 1} {how}");
+        // The object used as the use key does, a /part of it, or with alt
+        private string Use(GameObject go, string how = "") => W.Run($"use #{W.Placed.IndexOf(go) + 1}{(how.StartsWith("/") ? how : " " + how)}");
 
         private void UsePart(GameObject go, string part)
         {
             // Up from whatever seat or handle an earlier test left the player in
             W.Player.StopDoodadControl();
             W.Player.AttachStop();
-            W.Player.Use(go.transform.Find(part).gameObject);
-            W.Frames(1);
+            Use(go, "/" + part);
         }
 
         private GameObject Station(float x, float z, string name, float yaw = 0f)
@@ -195,8 +195,9 @@ namespace Belvodex.Tests
                 W.Run("seconds 0.6");
             }
             Assert.True(zdo.GetPosition().z > start + 2f, "pumped to " + zdo.GetPosition().z);
-            W.Player.StopDoodadControl();
-            W.Frames(1);
+            // The use key at nothing lets go
+            W.Run("look 680 30 40");
+            W.Run("use");
             Assert.Equal(0L, zdo.GetLong("bf_driver"));
         }
 

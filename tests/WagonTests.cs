@@ -18,6 +18,7 @@ namespace Belvodex.Tests
         // The player goes back, so a peer that joins later stands nowhere near these trains
         public void Dispose()
         {
+            Me.StopDoodadControl();
             if (Me.IsAttached()) Me.AttachStop();
             Me.transform.position = m_was;
             W.Run("frames 1");
@@ -38,30 +39,44 @@ namespace Belvodex.Tests
         private static GameObject Child(GameObject go, string name) =>
             go.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
 
-        private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+        // The placed object as the commands name it, or a part of it
+        private string Id(GameObject go, string part = "") => $"#{W.Placed.IndexOf(go) + 1}{(part != "" ? "/" + part : "")}";
 
-        private ItemDrop.ItemData Item(string prefab, int amount = 1)
+        // The player goes to a spot of a vehicle, in its own frame
+        private void Goto(GameObject go, float x, float y, float z)
         {
-            W.Run($"give {prefab} {amount}");
-            return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
+            Vector3 at = go.transform.TransformPoint(new Vector3(x, y, z));
+            W.Run(FormattableString.Invariant($"goto {at.x} {at.y} {at.z}"));
         }
 
-        // A tag typed on a portal
-        private void Tag(GameObject portal, string tag)
+        // The use key on the object or its part
+        private string Use(GameObject go, string part = "", string how = "") => W.Run($"use {Id(go, part)} {how}");
+
+        private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+
+        private void Item(string prefab, int amount = 1) => W.Run($"give {prefab} {amount}");
+
+        // A tag typed on a portal, or on the portal wagon's hull
+        private void Tag(GameObject portal, string tag, string part = "")
         {
-            Assert.True(Me.Interact(portal, false, false));
+            Assert.StartsWith("used", Use(portal, part));
             W.Run("text " + tag);
         }
 
         // The player steps into a portal's trigger
         private void Step(GameObject trigger)
         {
-            Me.transform.position = trigger.transform.position;
-            W.Run("frames 3");
+            Vector3 at = trigger.transform.position;
+            W.Run(FormattableString.Invariant($"goto {at.x} {at.y} {at.z}"));
+            W.Run("frames 2");
         }
 
-        // An item used on a spot, as the hotbar does on what is hovered
-        private bool Put(GameObject spot, ItemDrop.ItemData item) => Me.UseItem(Me.GetInventory(), item, false, spot);
+        // A game portal, as the scene makes it
+        private GameObject Gate(float x, float z)
+        {
+            Assert.StartsWith("#", W.Run($"spawn portal_wood {x} 0 {z}"));
+            return W.Placed.Last();
+        }
 
         private static string[] Boards(GameObject go, string canvas) => go.GetComponentsInChildren<TextMeshProUGUI>(true)
             .Where(t => t.GetComponentInParent<Canvas>(true).name == canvas).Select(t => t.text).ToArray();
@@ -73,23 +88,27 @@ namespace Belvodex.Tests
         {
             var car = OnTrack("bf_wagon_restaurant", 800, 310);
             Item("Coal");
-            Assert.True(Me.Interact(Child(car, "stovecoal"), false, false));
-            Assert.True(Put(Child(car, "stovetop"), Item("RawMeat")));
+            Assert.StartsWith("used", Use(car, "stovecoal"));
+            Item("RawMeat");
+            Assert.StartsWith("used RawMeat", W.Run($"useitem RawMeat {Id(car, "stovetop")}"));
             W.Run("seconds 11");
             Assert.Equal("CookedMeat", Zdo(car).GetString("slot0"));
             Assert.True(Child(car, "stovefire").activeSelf);
             Assert.NotNull(Child(car, "stoveflames"));
 
-            Assert.True(Me.Interact(Child(car, "bench"), false, false));
+            Assert.StartsWith("used", Use(car, "bench"));
             Assert.Equal(Stove.Comfort, SE_Rested.CalculateComfortLevel(Me));
-            Me.AttachStop();
+            W.Run("key Space");
 
-            var table = Child(car, "table");
-            table.GetComponent<Container>().GetInventory().MoveItemToThis(Me.GetInventory(), Item("CookedMeat"));
+            Item("CookedMeat");
+            W.Run($"put {Id(car, "table")} CookedMeat");
             W.Run("seconds 1");
-            Assert.NotNull(table.transform.Find("dish CookedMeat"));
+            Assert.NotNull(Child(car, "table").transform.Find("dish CookedMeat"));
 
-            Assert.True(Me.Interact(car, false, false));
+            // The sign is written at the wagon's side
+            Goto(car, 3f, 0f, 0f);
+            W.Run(FormattableString.Invariant($"look {car.transform.position.x + 1.2f} 1.2 {car.transform.position.z}"));
+            Assert.StartsWith("used [bf_wagon_restaurant", W.Run("use"));
             W.Run("text Dinner Car");
             Assert.All(Boards(car, "cafe sign"), text => Assert.Equal("Dinner Car", text));
         }
@@ -100,20 +119,21 @@ namespace Belvodex.Tests
         public void RestaurantRules()
         {
             var car = OnTrack("bf_wagon_restaurant", 815, 310);
-            Assert.True(Me.Interact(Child(car, "bench"), false, false));
+            Assert.StartsWith("used", Use(car, "bench"));
             Assert.NotEqual(Stove.Comfort, SE_Rested.CalculateComfortLevel(Me));
-            Me.AttachStop();
+            W.Run("key Space");
 
-            var hatch = Child(car, "stovecoal");
+            // On the floor in front of the stove, the hatch below its top
+            Goto(car, 0f, 1.3f, -2f);
             Item("Coal", Stove.MaxCoal);
-            for (int i = 0; i < Stove.MaxCoal; i++) Assert.True(Me.Interact(hatch, false, false));
-            W.Run("messages");
-            Assert.False(Me.Interact(hatch, false, false));
-            Assert.Contains(Text.Get("msg_stove_full"), W.Run("messages"));
+            for (int i = 0; i < Stove.MaxCoal; i++) Assert.StartsWith("used", Use(car, "stovecoal"));
+            string full = Use(car, "stovecoal");
+            Assert.StartsWith("not used", full);
+            Assert.Contains(Text.Get("msg_stove_full"), full);
 
-            var table = Child(car, "table").GetComponent<Container>().GetInventory();
-            table.MoveItemToThis(Me.GetInventory(), Item("RawMeat"));
-            Assert.Equal(0, table.NrOfItems());
+            Item("RawMeat");
+            Assert.StartsWith("0 RawMeat", W.Run($"put {Id(car, "table")} RawMeat"));
+            Assert.Equal(0, Child(car, "table").GetComponent<Container>().GetInventory().NrOfItems());
         }
 
         // Job 38: a wagon's crates stack up as it fills, its sign shows what is written, and a locomotive
@@ -122,14 +142,12 @@ namespace Belvodex.Tests
         public void WagonCargoSignAndTrainName()
         {
             var wagon = OnTrack("bf_wagon", 800, 340);
-            var box = wagon.GetComponent<Container>().GetInventory();
-            var load = new[] { "Wood", "Stone", "Resin", "Tar", "Copper" };
-            for (int i = 0; i < load.Length; i++) box.MoveItemToThis(Me.GetInventory(), Item(load[i]), 1, i, 0);
+            foreach (var item in new[] { "Wood", "Stone", "Resin", "Tar", "Copper" }) W.Run($"put {Id(wagon)} {item}");
             W.Run("seconds 1.5");
             // 5 of 18 slots: over 0 and 25 percent
             Assert.Equal(2, wagon.GetComponent<RailCargo>().m_stages.Count(s => s.activeSelf));
 
-            Assert.True(Me.Interact(Child(wagon, "sign"), false, false));
+            Assert.StartsWith("used", Use(wagon, "sign"));
             W.Run("text Hay for Southgate");
             W.Run("frames 2");
             Assert.All(Boards(wagon, "wagon board"), text => Assert.Equal("Hay for Southgate", text));
@@ -139,7 +157,7 @@ namespace Belvodex.Tests
             int number = Zdo(loco).GetInt(TrainName.Number);
             Assert.True(number > 0);
             Assert.All(Boards(loco, "train name board"), text => Assert.Equal("Train " + number, text));
-            Assert.True(Me.Interact(Child(loco, "train name"), false, false));
+            Assert.StartsWith("used", Use(loco, "train name"));
             W.Run("text Northern Star");
             W.Run("frames 2");
             Assert.All(Boards(loco, "train name board"), text => Assert.Equal("Northern Star", text));
@@ -166,8 +184,11 @@ namespace Belvodex.Tests
             var loco = OnTrack("bf_locomotive", 800, 370);
             var stand = Child(loco, "trophy");
             Vector3 drop = Child(stand, "drop").transform.position;
-            Assert.True(Put(stand, Item("TrophyDeer")));
-            W.Run("frames 2");
+            Item("TrophyDeer");
+            // In front of the locomotive, where the stand faces
+            Goto(loco, 0f, 0f, 6f);
+            Assert.StartsWith("used TrophyDeer", W.Run($"useitem TrophyDeer {Id(loco, "trophy")}"));
+            W.Run("frames 1");
             Assert.Equal("TrophyDeer", Zdo(loco).GetString("trophy_item"));
             Assert.Contains(stand.GetComponentsInChildren<Transform>(), t => t.name.StartsWith("TrophyDeer"));
             Assert.Equal("removed", W.Run("remove #" + W.Placed.Count));
@@ -181,8 +202,8 @@ namespace Belvodex.Tests
         public void PortalWagonPairsAndTeleports()
         {
             var car = OnTrack("bf_wagon_portal", 860, 310);
-            var gate = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), new Vector3(875, 0, 310), Quaternion.identity);
-            Tag(car.GetComponentInChildren<RailPortalBody>().gameObject, "north");
+            var gate = Gate(875, 310);
+            Tag(car, "north", "collider");
             Tag(gate, "north");
             W.Run("seconds 4");
             Assert.Equal(Zdo(gate).m_uid, Zdo(car).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
@@ -202,17 +223,17 @@ namespace Belvodex.Tests
             W.Run("place bf_track_straight_8 885 0 356");
             W.Run("place bf_wagon_portal 885 0 332");
             var car = W.Placed.Last();
-            var gate = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), new Vector3(870, 0, 340), Quaternion.identity);
-            Tag(car.GetComponentInChildren<RailPortalBody>().gameObject, "south");
+            var gate = Gate(870, 340);
+            Tag(car, "south", "collider");
             Tag(gate, "south");
-            Assert.True(Me.Interact(car.GetComponentInChildren<RailPortalBody>().gameObject, false, true));
+            Assert.StartsWith("used", Use(car, "collider", "alt"));
             ZRoutedRpc.instance.SendAs(ZDOMan.GetSessionID(), "bf_coal", Zdo(loco).m_uid, 20, 0, ZDOMan.GetSessionID(), 0);
             W.Run("seconds 3");
             Assert.Equal(Zdo(gate).m_uid, Zdo(car).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
 
-            Assert.True(Me.Interact(loco.GetComponentInChildren<RailSeat>().gameObject, false, false));
+            Assert.StartsWith("used", Use(loco, "seat"));
             W.Run("hold W"); W.Run("frames 3"); W.Run("release W"); W.Run("seconds 1");
-            Me.StopDoodadControl();
+            W.Run("use");
             W.Run("messages");
             Step(Child(car, "TELEPORT"));
             Assert.Contains(Text.Get("msg_moving"), W.Run("messages"));

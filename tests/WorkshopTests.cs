@@ -29,16 +29,6 @@ namespace Belvodex.Tests
 
         private int Count(string item) => loaded.World.Player.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
 
-        // A remote player with a character, as one who joined would have.
-        private static void Join(long uid, string name, long playerId)
-        {
-            var peer = ZNet.instance.AddPeer(uid, name);
-            var body = new ZDO(new ZDOID(uid, 1), Vector3.zero);
-            body.Set(ZDOVars.s_playerID, playerId);
-            ZDOMan.instance.m_objectsByID[body.m_uid] = body;
-            peer.m_characterID = body.m_uid;
-        }
-
         // Job 32: the workshop piece's use opens the window on the vehicles around it, each with its tabs.
         [Fact]
         public void WorkshopOpensOnTheTrainsAround()
@@ -69,7 +59,7 @@ namespace Belvodex.Tests
             Settings.TrainOwners = true;
             try
             {
-                Join(8101, "Bjorn", 81010);
+                world.Run("peer 8101 Bjorn");
                 var loco = Yard(640);
                 var zdo = Zdo(loco);
                 Assert.Equal(Game.instance.GetPlayerProfile().GetName(), zdo.GetString(Owners.NameKey));
@@ -81,7 +71,7 @@ namespace Belvodex.Tests
 
                 Assert.StartsWith("clicked", world.Run("click Players"));
                 Assert.StartsWith("clicked", world.Run("click Let Bjorn use it"));
-                Assert.Equal(81010, Assert.Single(Owners.Allowed(zdo)).Item1);
+                Assert.Equal(8101, Assert.Single(Owners.Allowed(zdo)).Item1);
                 Assert.Contains("Take Bjorn off", world.Run("windows"));
                 ZRoutedRpc.instance.SendAs(8101, zdo.m_uid, Upgrades.Rpc, Upgrades.Engine, 1);
                 world.Run("frames 1");
@@ -106,7 +96,7 @@ namespace Belvodex.Tests
             Settings.TrainOwners = true;
             try
             {
-                Join(8102, "Sigrun", 81020);
+                world.Run("peer 8102 Sigrun");
                 var loco = Yard(680);
                 WorkshopWindow.Close(false);
                 var zdo = Zdo(loco);
@@ -116,7 +106,7 @@ namespace Belvodex.Tests
                 Assert.Contains("bf_tell", world.Run("sent"));
 
                 Owners.HostIsAdmin = false;
-                zdo.Set(ZDOVars.s_creator, 81020L);
+                zdo.Set(ZDOVars.s_creator, 8102L);
                 var target = "#" + (world.Placed.IndexOf(loco) + 1);
                 Assert.Contains("This train belongs to", world.Run("use " + target));
                 Assert.StartsWith("not removed", world.Run("remove " + target));
@@ -177,8 +167,8 @@ namespace Belvodex.Tests
             world.Run("frames 1");
             // The fire door takes coal past the plain box
             view.GetZDO().Set("bf_coal", Settings.MaxCoal);
-            world.Player.Use(loco.GetComponentInChildren<RailFireDoor>().gameObject);
-            world.Run("frames 2");
+            world.Run($"use #{world.Placed.IndexOf(loco) + 1}/fire door");
+            world.Run("frames 1");
             Assert.Equal(Settings.MaxCoal + 1, view.GetZDO().GetInt("bf_coal"));
             Vector3 at = loco.transform.position;
             Assert.Equal("removed", world.Run("remove #" + (world.Placed.IndexOf(loco) + 1)));
@@ -251,7 +241,7 @@ namespace Belvodex.Tests
                 world.Run("seconds 7");
                 Assert.True(zdo.GetFloat("bf_torch0") < fuel);
                 fuel = zdo.GetFloat("bf_torch0");
-                Assert.True(world.Player.Use(torch.gameObject));
+                Assert.StartsWith("used", world.Run($"use #{world.Placed.IndexOf(loco) + 1}/torch0"));
                 Assert.Equal(fuel + 1f, zdo.GetFloat("bf_torch0"), 2);
 
                 Vector3 at = loco.transform.position;

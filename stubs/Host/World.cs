@@ -21,13 +21,33 @@ namespace RailHost
         static readonly string[] Items = { "Wood", "RoundLog", "Stone", "Coal", "Iron", "Chain", "Tar", "Resin", "Copper",
             "Bronze", "Silver", "Guck", "TrophyDeer", "BlackMetal", "Raspberry", "Blueberries", "MushroomYellow",
             "BoneFragments", "RawMeat", "CookedMeat" };
-        // The game's pieces that the mod copies or looks up by name, as plain objects.
-        static readonly string[] Builds = { "wood_beam", "iron_grate", "stone_pillar", "piece_groundtorch_wood",
-            "piece_groundtorch", "piece_groundtorch_green", "piece_groundtorch_blue", "piece_groundtorch_mist",
-            "piece_dvergr_lantern_pole", "portal_wood", "piece_cookingstation", "fire_pit", "smelter", "itemstand",
-            "piece_drawbridge", "darkwood_beam", "wood_pole2", "wood_pole_log", "woodiron_pole", "darkwood_pole",
-            "ashwood_pole_2m", "blackmarble_column_1", "wood_beam_45", "wood_log_45", "woodiron_beam_45",
-            "darkwood_beam_45", "ashwood_wall_beam_45", "wood_floor", "bed" };
+        // A 1 m cube, and a beam of 45 degrees (filled in before the table that names them)
+        static readonly Vector3 One = Vector3.one, Slant = new Vector3(0.2f, 0.2f, 2.83f);
+        // The game's pieces that the mod copies, spawns, prices or looks up by name, as plain objects: what each costs,
+        // what it is made of, and its size (a 1 m cube where the mod does not measure it; the beams of 45 degrees rise
+        // along z).
+        static readonly (string name, string cost, WearNTear.MaterialType material, Vector3 size)[] Builds =
+        {
+            ("wood_beam", "Wood 2", Wood, new Vector3(0.2f, 0.2f, 2f)), ("iron_grate", "Iron 2", Iron, One),
+            ("stone_pillar", "Stone 5", Stone, new Vector3(0.5f, 2f, 0.5f)), ("piece_groundtorch_wood", "Wood 2, Resin 2", Wood, One),
+            ("piece_groundtorch", "Iron 2, Resin 2", Iron, One), ("piece_groundtorch_green", "Iron 2, Guck 2", Iron, One),
+            ("piece_groundtorch_blue", "BlackMetal 2, Resin 2", Iron, One), ("piece_groundtorch_mist", "BlackMetal 2, Silver 2", Iron, One),
+            ("piece_dvergr_lantern_pole", "Copper 2, Resin 2", Iron, One), ("portal_wood", "Wood 20, Resin 10, Bronze 2", Wood, One),
+            ("piece_cookingstation", "Wood 2", Wood, One), ("fire_pit", "Stone 5, Wood 2", Stone, One),
+            ("smelter", "Stone 50, Copper 5", Stone, One), ("itemstand", "Wood 6", Wood, One),
+            ("piece_drawbridge", "RoundLog 18, Iron 4, Chain 2", Wood, One), ("darkwood_beam", "Wood 2, Tar 1", Wood, new Vector3(0.2f, 0.2f, 2f)),
+            ("wood_pole2", "Wood 1", Wood, new Vector3(0.2f, 2f, 0.2f)), ("wood_pole_log", "RoundLog 2", HardWood, new Vector3(0.3f, 2f, 0.3f)),
+            ("woodiron_pole", "Wood 1, Iron 1", Iron, new Vector3(0.2f, 2f, 0.2f)), ("darkwood_pole", "Wood 2, Tar 1", Wood, new Vector3(0.2f, 2f, 0.2f)),
+            ("ashwood_pole_2m", "Wood 2", HardWood, new Vector3(0.2f, 2f, 0.2f)), ("blackmarble_column_1", "Stone 6", Marble, new Vector3(0.6f, 2f, 0.6f)),
+            ("wood_beam_45", "Wood 2", Wood, Slant), ("wood_log_45", "RoundLog 2", HardWood, Slant),
+            ("woodiron_beam_45", "Wood 2, Iron 1", Iron, Slant), ("darkwood_beam_45", "Wood 2, Tar 1", Wood, Slant),
+            ("ashwood_wall_beam_45", "Wood 2", HardWood, Slant), ("wood_floor", "Wood 1", Wood, new Vector3(2f, 0.1f, 2f)),
+            ("bed", "Wood 8", Wood, One),
+        };
+        const WearNTear.MaterialType Wood = WearNTear.MaterialType.Wood, HardWood = WearNTear.MaterialType.HardWood,
+            Stone = WearNTear.MaterialType.Stone, Iron = WearNTear.MaterialType.Iron, Marble = WearNTear.MaterialType.Marble;
+        // The game's own names of the materials the mod asks for by name
+        static readonly Dictionary<string, string> Materials = new Dictionary<string, string> { ["darkwood_beam"] = "DarkWood_mat" };
 
         // The game's own words that the mod's texts take in.
         static readonly Dictionary<string, string> Words = new Dictionary<string, string>
@@ -46,6 +66,7 @@ namespace RailHost
         public readonly List<GameObject> Placed = new List<GameObject>();
         GameObject m_prefabs;
         List<GameObject> m_items, m_builds;
+        ObjectDB m_menuDB;
         GameObject[] m_scene;
 
         public static World Start(string root, string plugin = null)
@@ -84,6 +105,12 @@ namespace RailHost
                 var hammer = Item("Hammer");
                 hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
                 m_items.Add(hammer);
+                // The start menu's database, which each world's copies
+                var menu = new GameObject("_MenuObjectDB");
+                menu.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(menu);
+                (m_menuDB = menu.AddComponent<ObjectDB>()).m_items.AddRange(m_items);
+                menu.SetActive(true);
                 m_builds = Builds.Select(Build).ToList();
                 // The hammer builds the game's own pieces too
                 hammer.GetComponent<PieceTable>().m_pieces.AddRange(m_builds);
@@ -93,7 +120,7 @@ namespace RailHost
             }
             var db = new GameObject("_ObjectDB");
             db.SetActive(false);
-            db.AddComponent<ObjectDB>().m_items.AddRange(m_items);
+            db.AddComponent<ObjectDB>().CopyOtherDB(m_menuDB);
             db.SetActive(true);
             ZNet.CreateListenServer("World", m_items.Concat(m_builds));
             if (saved != null) ZNet.instance.LoadWorld(saved);
@@ -136,20 +163,32 @@ namespace RailHost
             return go;
         }
 
-        GameObject Build(string name)
+        GameObject Build((string name, string cost, WearNTear.MaterialType material, Vector3 size) spec)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(spec.name) { layer = LayerMask.NameToLayer("piece") };
             go.transform.SetParent(m_prefabs.transform);
             go.AddComponent<ZNetView>();
-            go.AddComponent<Piece>().m_name = "$piece_" + name;
-            go.AddComponent<WearNTear>();
-            var box = go.AddComponent<BoxCollider>();
-            box.size = Vector3.one;
-            var look = new GameObject("model");
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = "$piece_" + spec.name;
+            piece.m_resources = spec.cost.Split(',').Select(part => part.Trim().Split(' ')).Select(w => new Piece.Requirement
+            {
+                m_resItem = m_items.First(i => i.name == w[0]).GetComponent<ItemDrop>(), m_amount = int.Parse(w[1]), m_recover = true,
+            }).ToArray();
+            go.AddComponent<WearNTear>().m_materialType = spec.material;
+            var box = new GameObject("collider") { layer = go.layer };
+            box.transform.SetParent(go.transform, false);
+            // A floor's top is its origin, a pole or beam is about its middle, and the rest stand on it; a beam of 45
+            // degrees rises along z
+            if (spec.name.Contains("floor")) box.transform.localPosition = Vector3.down * spec.size.y / 2f;
+            else if (spec.size == One) box.transform.localPosition = Vector3.up * 0.5f;
+            if (spec.name.EndsWith("_45")) box.transform.localRotation = Quaternion.Euler(-45f, 0f, 0f);
+            box.AddComponent<BoxCollider>().size = spec.size;
+            var look = new GameObject("model") { layer = go.layer };
             look.transform.SetParent(go.transform);
             look.AddComponent<MeshFilter>().sharedMesh = new Mesh();
-            look.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name };
-            Part(go, name);
+            look.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"))
+                { name = Materials.TryGetValue(spec.name, out var named) ? named : spec.name };
+            Part(go, spec.name);
             return go;
         }
 
@@ -181,6 +220,11 @@ namespace RailHost
             go.AddComponent<ZNetView>();
             go.AddComponent<TreeLog>();
             go.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 4f);
+            // What a rolling log does to what it hits
+            var impact = go.AddComponent<ImpactEffect>();
+            impact.m_damages.m_blunt = impact.m_damages.m_chop = 20f;
+            impact.m_minVelocity = 1f;
+            impact.m_maxVelocity = 6f;
             return go;
         }
 
@@ -206,6 +250,13 @@ namespace RailHost
                 station.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat") });
             }
             else if (name == "itemstand") go.AddComponent<ItemStand>();
+            else if (name == "piece_drawbridge")
+            {
+                // The gate creaks open and shut
+                var door = go.AddComponent<Door>();
+                door.m_openEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Sound("sfx_gate_open") } };
+                door.m_closeEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Sound("sfx_gate_close") } };
+            }
             else if (name == "bed") go.AddComponent<Bed>();
             else if (name == "portal_wood")
             {
@@ -215,6 +266,16 @@ namespace RailHost
                 trigger.AddComponent<BoxCollider>().isTrigger = true;
                 trigger.AddComponent<TeleportWorldTrigger>();
             }
+        }
+
+        // A sound effect: a blank clip played where it is made
+        GameObject Sound(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(m_prefabs.transform);
+            go.AddComponent<AudioSource>().clip = AudioClip.Create(name, 4410, 1, 44100, false);
+            go.AddComponent<ZSFX>();
+            return go;
         }
 
         public void Frames(int count)
@@ -249,15 +310,73 @@ namespace RailHost
                 case "remove": return Player.Remove(Target(a[0])) ? "removed" : "not removed " + Messages();
                 case "hover":
                 {
-                    var hovered = Player.Hover(Target(a[0]));
+                    var hovered = Player.Hover(a.Length > 0 ? Target(rest) : null);
                     Frames(1);
-                    return $"[{(hovered != null ? hovered.name : "nothing")}] {Hud.instance.m_hoverName.text}";
+                    return $"[{Name(hovered)}] {Hud.instance.m_hoverName.text}";
                 }
                 case "use":
                 {
-                    bool done = Player.Use(Target(a[0]), a.Contains("alt"), a.Contains("hold"));
+                    // As the use key does on what the aim finds: pressed a frame, or held past the game's hold time
+                    var words = a.ToList();
+                    bool alt = false, hold = false;
+                    for (; words.Count > 0 && (words[^1] == "alt" || words[^1] == "hold"); words.RemoveAt(words.Count - 1))
+                        if (words[^1] == "alt") alt = true; else hold = true;
+                    var hovered = Player.Hover(words.Count > 0 ? Target(string.Join(" ", words)) : null);
+                    // A closed window holds the keys a moment: the player waits for them
+                    for (int wait = 0; wait < 10 && !Player.TakeInput(); wait++) Frames(1);
+                    bool taken = Player.TakeInput();
+                    Player.m_used = false;
+                    if (alt) ZInput.Press("AltPlace");
+                    ZInput.Press("Use");
+                    Frames(hold ? (int)Math.Ceiling(0.25f / Step) + 1 : 1);
+                    ZInput.Release("Use");
+                    ZInput.Release("AltPlace");
                     Frames(1);
-                    return (done ? "used" : "not used") + Messages();
+                    return $"{(Player.m_used ? "used" : "not used")} [{Name(hovered)}]{(taken ? "" : ", a window holds the keys")}" + Messages();
+                }
+                case "useitem":
+                {
+                    var item = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == a[0])
+                        ?? throw new ArgumentException("no " + a[0] + " in the inventory");
+                    bool done = Player.UseItemOn(Target(string.Join(" ", a.Skip(1))), item);
+                    Frames(1);
+                    return $"{(done ? "used" : "not used")} {a[0]} on [{Name(Player.GetHoverObject())}]" + Messages();
+                }
+                case "put":
+                {
+                    // As a player does with the container open: a stack of the inventory dragged to its first free slot
+                    bool counted = a.Length > 2 && int.TryParse(a[^1], out _);
+                    int count = counted ? int.Parse(a[^1]) : 1;
+                    string item = a[^(counted ? 2 : 1)];
+                    var target = Target(string.Join(" ", a.Take(a.Length - (counted ? 2 : 1))));
+                    var box = target.GetComponentInParent<Container>() ?? throw new ArgumentException(target.name + " is no container");
+                    var stack = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == item)
+                        ?? throw new ArgumentException("no " + item + " in the inventory");
+                    var inventory = box.GetInventory();
+                    var free = Enumerable.Range(0, inventory.GetWidth() * inventory.GetHeight())
+                        .Select(i => (x: i % inventory.GetWidth(), y: i / inventory.GetWidth())).FirstOrDefault(p => inventory.GetItemAt(p.x, p.y) == null);
+                    int had = inventory.CountItems(stack.m_shared.m_name);
+                    inventory.MoveItemToThis(Player.GetInventory(), stack, count, free.x, free.y);
+                    Frames(1);
+                    return $"{inventory.CountItems(stack.m_shared.m_name) - had} {item} put in {box.m_name}";
+                }
+                case "goto":
+                    Player.transform.position = V(a, 0);
+                    if (Player.m_body != null) Player.m_body.velocity = Vector3.zero;
+                    Frames(1);
+                    return "";
+                case "look":
+                    Player.SetLookDir(V(a, 0) - Player.m_eye.position);
+                    Frames(1);
+                    return "";
+                case "spawn":
+                {
+                    var prefab = ZNetScene.instance.GetPrefab(a[0]) ?? throw new ArgumentException("no prefab " + a[0]);
+                    var made = UnityEngine.Object.Instantiate(prefab, V(a, 1), Quaternion.identity);
+                    if (a.Contains("tame")) made.GetComponent<Tameable>().Tame();
+                    Placed.Add(made);
+                    Frames(1);
+                    return $"#{Placed.Count} {a[0]} at {made.transform.position}";
                 }
                 case "key": Input.Press(Key(a[0])); Frames(1); Input.Release(Key(a[0])); Frames(1); return "";
                 case "hold": Input.Press(Key(a[0])); return "";
@@ -281,11 +400,45 @@ namespace RailHost
                 case "windows": return string.Join("\n", UiDriver.Texts());
                 case "messages": return Messages().Trim();
                 case "give": Player.Give(a[0], a.Length > 1 ? int.Parse(a[1]) : 1); return "";
-                case "peer": ZNet.instance.AddPeer(long.Parse(a[0]), a.Length > 1 ? a[1] : "peer" + a[0]); Frames(1); return "";
-                case "send":
-                    ZRoutedRpc.instance.SendAs(long.Parse(a[0]), a[1], a.Skip(2).Select(Arg).ToArray());
+                case "peer":
+                {
+                    // Without a place the peer stands far from the origin, where no run lays track
+                    bool named = a.Length == 2 || a.Length == 5;
+                    ZNet.instance.AddPeer(long.Parse(a[0]), named ? a[1] : "peer" + a[0], a.Length > 3 ? V(a, named ? 2 : 1) : new Vector3(0f, 0f, 1000f));
                     Frames(1);
                     return "";
+                }
+                case "own": ZdoOf(Target(a[0])).SetOwner(long.Parse(a[1])); Frames(1); return "";
+                case "set":
+                {
+                    // That peer's data for the object, held here with the key set, comes in as the game's data does
+                    var zdo = ZdoOf(Target(a[1]));
+                    var values = new ZPackage();
+                    zdo.Serialize(values);
+                    values.SetPos(0);
+                    var sent = new ZDO();
+                    sent.Deserialize(values);
+                    Set(sent, a[2], Arg(a[3]));
+                    values = new ZPackage();
+                    sent.Serialize(values);
+                    var data = new ZPackage();
+                    data.Write(1);
+                    data.Write(zdo.m_uid); data.Write(zdo.OwnerRevision); data.Write(zdo.DataRevision + 1);
+                    data.Write(zdo.GetOwner()); data.Write(zdo.GetPosition()); data.Write(values);
+                    data.SetPos(0);
+                    ZDOMan.instance.RPC_ZDOData((ZNet.instance.GetPeer(long.Parse(a[0])) ?? throw new ArgumentException("no peer " + a[0])).m_rpc, data);
+                    Frames(1);
+                    return "";
+                }
+                case "send":
+                {
+                    // To an object where the rpc is preceded by @<target>
+                    bool aimed = a[1].StartsWith("@");
+                    ZRoutedRpc.instance.SendAs(long.Parse(a[0]), aimed ? ZdoOf(Target(a[1].Substring(1))).m_uid : ZDOID.None,
+                        a[aimed ? 2 : 1], a.Skip(aimed ? 3 : 2).Select(Arg).ToArray());
+                    Frames(1);
+                    return "";
+                }
                 case "sent":
                 {
                     var sent = ZRoutedRpc.instance.m_sent.Select(c => c.ToString()).ToList();
@@ -295,6 +448,14 @@ namespace RailHost
                 case "save": ZNet.instance.SaveWorld(Path.Combine(Root, "world.db")); return "saved";
                 case "load": Reload(); return "loaded";
                 case "reload": HotReload(); return "reloaded";
+                case "language": Localization.instance.SetupLanguage(a[0]); Frames(1); return "language " + Localization.instance.GetSelectedLanguage();
+                case "pins":
+                {
+                    var map = Minimap.instance;
+                    return string.Join("\n", map.m_pins.Select(p => $"{p.m_name} at {p.m_pos}")
+                        .Concat(map.m_mapImageLarge.GetComponentsInChildren<RawImage>(true).Where(i => i != map.m_mapImageLarge)
+                            .Select(i => $"layer {i.name} {(i.enabled && i.texture != null ? "shown" : "hidden")}")));
+                }
                 default: return "unknown command " + verb;
             }
         }
@@ -328,6 +489,27 @@ namespace RailHost
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        static Vector3 V(string[] a, int at) => new Vector3(F(a[at]), F(a[at + 1]), F(a[at + 2]));
+
+        static string Name(GameObject go) => go != null ? go.name : "nothing";
+
+        static ZDO ZdoOf(GameObject go) => go.GetComponent<ZNetView>()?.GetZDO() ?? throw new ArgumentException(go.name + " has no ZDO");
+
+        // A value set by its type, as Arg reads it
+        static void Set(ZDO zdo, string key, object value)
+        {
+            switch (value)
+            {
+                case int i: zdo.Set(key, i); break;
+                case long l: zdo.Set(key, l); break;
+                case float f: zdo.Set(key, f); break;
+                case bool b: zdo.Set(key, b); break;
+                case ZDOID id: zdo.Set(key, id); break;
+                case Vector3 v: zdo.Set(key, v); break;
+                default: zdo.Set(key, (string)value); break;
+            }
+        }
+
         static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
         // A typed argument of a routed call: int:, long:, float:, bool:, zdo:<target>, vec:x,y,z; else a string.
@@ -347,9 +529,20 @@ namespace RailHost
             }
         }
 
-        // #n is the n-th placed object, "player" the local player; else the nearest live object of that prefab.
+        // #n is the n-th placed (or spawned) object, "player" the local player; else the nearest live object of that
+        // prefab. <target>/<part> is the child of that name, one to aim at first, then the nearest.
         public GameObject Target(string name)
         {
+            int slash = name.IndexOf('/');
+            if (slash > 0)
+            {
+                var whole = Target(name.Substring(0, slash));
+                string part = name.Substring(slash + 1);
+                return whole.GetComponentsInChildren<Transform>(true).Where(t => t.name == part)
+                    .OrderBy(t => t.GetComponentsInChildren<Collider>().Any(c => c.enabled) ? 0 : 1)
+                    .ThenBy(t => Vector3.Distance(t.position, Player.transform.position)).FirstOrDefault()?.gameObject
+                    ?? throw new ArgumentException($"{whole.name} has no part {part}");
+            }
             if (name == "player") return Player.gameObject;
             if (name.StartsWith("#")) return Placed[int.Parse(name.Substring(1)) - 1];
             var found = UnityEngine.Object.FindObjectsOfType<ZNetView>()
@@ -360,7 +553,7 @@ namespace RailHost
 
         static string Zdo(GameObject go)
         {
-            var zdo = go.GetComponent<ZNetView>()?.GetZDO() ?? throw new ArgumentException(go.name + " has no ZDO");
+            var zdo = ZdoOf(go);
             var text = new StringBuilder($"{zdo.m_uid} owner {zdo.GetOwner()} at {zdo.GetPosition()}");
             foreach (var (key, value) in zdo.Values()) text.Append($"\n  {key} = {value}");
             return text.ToString();

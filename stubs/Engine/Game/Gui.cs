@@ -450,7 +450,8 @@ public class TextInput : MonoBehaviour {
 public class GameCamera : MonoBehaviour {
     public static GameCamera instance;
 
-    public float m_distance = 4f;
+    /// <summary>How far behind the eye: zoomed all the way in, the player's own view.</summary>
+    public float m_distance;
     public bool m_mouseCapture = true;
 
     private void Awake() {

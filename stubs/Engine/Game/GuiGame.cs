@@ -53,13 +53,15 @@ public class Game : MonoBehaviour {
         SpawnPlayer(point);
     }
 
-    /// <summary>The custom spawn point (a bed) when the profile has one, else the world's start.
-    /// False while the point is not known yet.</summary>
+    /// <summary>The custom spawn point (a bed) when the profile has one and a bed still stands there, else the
+    /// world's start, the point dropped. False while the point is not known yet.</summary>
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) {
         usedLogoutPoint = false;
         if (m_playerProfile != null && m_playerProfile.HaveCustomSpawnPoint()) {
             point = m_playerProfile.GetCustomSpawnPoint();
-            return true;
+            foreach (Bed bed in FindObjectsOfType<Bed>()) if (Vector3.Distance(bed.GetSpawnPoint(), point) < 1f) return true;
+            m_playerProfile.ClearCustomSpawnPoint();
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_beddestroyed");
         }
         point = m_spawnPoint;
         return true;

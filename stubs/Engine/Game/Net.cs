@@ -239,11 +239,26 @@ public class ZDO
     public bool RemoveFloat(string name) => Remove(name);
     public bool RemoveVec3(string name) => Remove(name);
 
-    // ---- saving
+    // ---- saving and sending
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_uid); pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
         pkg.Write(Persistent); pkg.Write(Distant); pkg.Write((byte)Type); pkg.Write(DataRevision);
+        Serialize(pkg);
+    }
+
+    /// <summary>Reads what Save wrote (the world load calls it for every saved object).</summary>
+    public void Load(ZPackage pkg, int version)
+    {
+        m_uid = pkg.ReadZDOID(); m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadVector3();
+        Persistent = pkg.ReadBool(); Distant = pkg.ReadBool(); Type = (ObjectType)pkg.ReadByte(); DataRevision = pkg.ReadUInt();
+        m_sector = ZoneSystem.GetZone(m_position);
+        Deserialize(pkg);
+    }
+
+    /// <summary>The values and connections, as they go to another machine.</summary>
+    public void Serialize(ZPackage pkg)
+    {
         pkg.Write(m_floats.Count); foreach (var kv in m_floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_vecs.Count); foreach (var kv in m_vecs) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_quats.Count); foreach (var kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
@@ -255,12 +270,10 @@ public class ZDO
         pkg.Write(m_connections.Count); foreach (var kv in m_connections) { pkg.Write((byte)kv.Key); pkg.Write(kv.Value); }
     }
 
-    /// <summary>Reads what Save wrote (the world load calls it for every saved object).</summary>
-    public void Load(ZPackage pkg, int version)
+    /// <summary>Takes in the values another machine sent, in place of those held.</summary>
+    public void Deserialize(ZPackage pkg)
     {
-        m_uid = pkg.ReadZDOID(); m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadVector3();
-        Persistent = pkg.ReadBool(); Distant = pkg.ReadBool(); Type = (ObjectType)pkg.ReadByte(); DataRevision = pkg.ReadUInt();
-        m_sector = ZoneSystem.GetZone(m_position);
+        m_floats.Clear(); m_vecs.Clear(); m_quats.Clear(); m_ints.Clear(); m_longs.Clear(); m_strings.Clear(); m_bytes.Clear(); m_ids.Clear(); m_connections.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_floats[pkg.ReadInt()] = pkg.ReadSingle();
         for (int n = pkg.ReadInt(); n > 0; n--) m_vecs[pkg.ReadInt()] = pkg.ReadVector3();
         for (int n = pkg.ReadInt(); n > 0; n--) m_quats[pkg.ReadInt()] = pkg.ReadQuaternion();
@@ -270,6 +283,13 @@ public class ZDO
         for (int n = pkg.ReadInt(); n > 0; n--) m_bytes[pkg.ReadInt()] = pkg.ReadByteArray();
         for (int n = pkg.ReadInt(); n > 0; n--) m_ids[pkg.ReadInt()] = pkg.ReadZDOID();
         for (int n = pkg.ReadInt(); n > 0; n--) m_connections[(ZDOExtraData.ConnectionType)pkg.ReadByte()] = pkg.ReadZDOID();
+    }
+
+    /// <summary>Points a connection that named one object at another, as a load that gave new ids does.</summary>
+    internal void Remap(Dictionary<ZDOID, ZDOID> ids)
+    {
+        foreach (var kv in new List<KeyValuePair<ZDOExtraData.ConnectionType, ZDOID>>(m_connections))
+            if (ids.TryGetValue(kv.Value, out var now)) m_connections[kv.Key] = now;
     }
 
     public override string ToString() => $"ZDO {m_uid} prefab {m_prefab} at {m_position}";
@@ -306,8 +326,15 @@ public class ZDOMan
     {
         var uid = new ZDOID(m_sessionID, m_nextUid++);
         while (m_objectsByID.ContainsKey(uid)) uid = new ZDOID(m_sessionID, m_nextUid++);
-        var zdo = new ZDO(uid, position) { m_prefab = prefabHash };
+        var zdo = CreateNewZDO(uid, position, prefabHash);
         zdo.SetOwnerInternal(m_sessionID);
+        return zdo;
+    }
+
+    /// <summary>An object under the id another machine gave it.</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash)
+    {
+        var zdo = new ZDO(uid, position) { m_prefab = prefabHash };
         m_objectsByID[uid] = zdo;
         AddToSector(zdo);
         AddIfPortal(zdo, prefabHash);
@@ -414,6 +441,27 @@ public class ZDOMan
     public void RequestZDO(ZDOID id) { }
 
     public void AddPeer(ZNetPeer peer) { }
+
+    /// <summary>Objects' data from another machine: each object held here takes in what is newer than its own.</summary>
+    public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var id = pkg.ReadZDOID();
+            uint ownerRevision = pkg.ReadUInt(), dataRevision = pkg.ReadUInt();
+            long owner = pkg.ReadLong();
+            var position = pkg.ReadVector3();
+            var data = pkg.ReadPackage();
+            var zdo = GetZDO(id);
+            if (zdo == null || dataRevision <= zdo.DataRevision) continue;
+            zdo.OwnerRevision = ownerRevision;
+            zdo.SetOwnerInternal(owner);
+            zdo.InternalSetPosition(position);
+            zdo.Deserialize(data);
+            zdo.DataRevision = dataRevision;
+            m_zdosRecvLastSec++;
+        }
+    }
     public void RemovePeer(ZNetPeer peer)
     {
         foreach (var zdo in m_objectsByID.Values) if (zdo.GetOwner() == peer.m_uid) zdo.SetOwner(0L);
@@ -473,15 +521,19 @@ public class ZDOMan
         LoadChunks(reader, version, count);
     }
 
+    /// <summary>Each saved object comes in with a new id of this session, its connections following it.</summary>
     public void LoadChunks(BinaryReader reader, int version, int count)
     {
+        var ids = new Dictionary<ZDOID, ZDOID>();
         for (int i = 0; i < count; i++)
         {
             var zdo = new ZDO();
             zdo.Load(new ZPackage(reader.ReadBytes(reader.ReadInt32())), version);
+            ids[zdo.m_uid] = zdo.m_uid = new ZDOID(m_sessionID, m_nextUid++);
             m_objectsByID[zdo.m_uid] = zdo;
             AddToSector(zdo);
             AddIfPortal(zdo, zdo.GetPrefab());
         }
+        foreach (var zdo in m_objectsByID.Values) zdo.Remap(ids);
     }
 }

@@ -151,16 +151,22 @@ public class ZNet : MonoBehaviour
         return list;
     }
 
-    /// <summary>Host-facing: a remote player joins. The peer comes in through OnNewConnection and RPC_PeerInfo
-    /// (which hands it to ZRoutedRpc.AddPeer, whose m_onNewPeer fires, and to ZDOMan.AddPeer), as a real join does.</summary>
-    public ZNetPeer AddPeer(long uid, string name)
+    /// <summary>Host-facing: a remote player joins where it stands. The peer comes in through OnNewConnection and
+    /// RPC_PeerInfo (which hands it to ZRoutedRpc.AddPeer, whose m_onNewPeer fires, and to ZDOMan.AddPeer), then its
+    /// character's object with its player id (the peer's uid here), as a real join does.</summary>
+    public ZNetPeer AddPeer(long uid, string name, Vector3 refPos)
     {
         var peer = new ZNetPeer(new ZSocket2(name), false);
         OnNewConnection(peer);
         var info = new ZPackage();
-        info.Write(uid); info.Write(name); info.Write(m_referencePosition);
+        info.Write(uid); info.Write(name); info.Write(refPos);
         info.SetPos(0);
         RPC_PeerInfo(peer.m_rpc, info);
+        var character = m_zdoMan.CreateNewZDO(new ZDOID(uid, 1), refPos, "Player".GetStableHashCode());
+        character.SetOwnerInternal(uid);
+        character.Set(ZDOVars.s_playerID, uid);
+        character.Set(ZDOVars.s_playerName, name);
+        peer.m_characterID = character.m_uid;
         return peer;
     }
 
@@ -185,6 +191,7 @@ public class ZNet : MonoBehaviour
         m_peers.Remove(peer);
         m_routedRpc.RemovePeer(peer);
         m_zdoMan.RemovePeer(peer);
+        m_zdoMan.HandleDestroyedZDO(peer.m_characterID);
     }
 
     // ---- host-facing world save and load

@@ -174,6 +174,8 @@ public class Character : MonoBehaviour, Hoverable {
         if (Heightmap.GetGroundHeight(transform.position, out float h) && transform.position.y - h < 0.15f) m_onGround = true;
     }
 
+    const float Grip = 20f;
+
     protected virtual void FixedUpdate() {
         float dt = Time.fixedDeltaTime;
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
@@ -183,8 +185,10 @@ public class Character : MonoBehaviour, Hoverable {
         float speed = m_run ? m_runSpeed : m_speed;
         Vector3 want = m_staggerTimer > 0f ? Vector3.zero : m_moveDir * speed;
         if (m_body != null && !m_body.isKinematic) {
+            // The feet take hold by so much a second, so the push of a hit fades and is not undone at once
             Vector3 v = m_body.velocity;
-            if (m_onGround || want.sqrMagnitude > 0f) { v.x = want.x; v.z = want.z; }
+            Vector3 flat = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), want, Grip * dt);
+            if (m_onGround || want.sqrMagnitude > 0f) { v.x = flat.x; v.z = flat.z; }
             m_body.velocity = v;
         } else if (want.sqrMagnitude > 0f) {
             transform.position += want * dt;

@@ -56,6 +56,8 @@ public class Player : Humanoid {
 
     public long m_playerID;
     public string m_playerName = "";
+    /// <summary>Whether the last press of the use key used something (host-facing).</summary>
+    public bool m_used;
     /// <summary>Every message this player was told, newest last (host-facing).</summary>
     public readonly List<string> m_messages = new List<string>();
 
@@ -187,16 +189,18 @@ public class Player : Humanoid {
         if (this != m_localPlayer) return;
         bool takeInput = TakeInput();
         UpdateHover();
-        if (takeInput && !InPlaceMode()) {
+        // The use key works with the hammer in hand too; a steered doodad is let go of first
+        if (takeInput) {
             bool alt = ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltKeys");
             if (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse")) {
                 m_useHoldTimer = 0f;
-                if (m_hovering != null) Interact(m_hovering, false, alt);
-                else if (m_doodadController != null) StopDoodadControl();
-                else if (IsAttached()) AttachStop();
+                if (m_doodadController != null) { StopDoodadControl(); m_used = true; }
+                else if (m_hovering != null) m_used = Interact(m_hovering, false, alt);
+                else if (IsAttached()) { AttachStop(); m_used = true; }
+                else m_used = false;
             } else if (ZInput.GetButton("Use") || ZInput.GetButton("JoyUse")) {
                 m_useHoldTimer += dt;
-                if (m_useHoldTimer > 0.2f && m_hovering != null) { m_useHoldTimer = 0f; Interact(m_hovering, true, alt); }
+                if (m_useHoldTimer > 0.2f && m_hovering != null) { m_useHoldTimer = 0f; m_used = Interact(m_hovering, true, alt); }
             }
         }
         UpdatePlacement(takeInput, dt);
@@ -212,8 +216,11 @@ public class Player : Humanoid {
     protected void LateUpdate() {
         if (m_attached) {
             if (m_attachPoint == null) { AttachStop(); return; }
+            // The body sits as the attach point does; the eye keeps looking where it looked
+            Quaternion look = m_eye.rotation;
             transform.position = m_attachPoint.position;
             transform.rotation = m_attachPoint.rotation;
+            m_eye.rotation = look;
             if (m_body != null) m_body.velocity = Vector3.zero;
         }
     }
@@ -288,21 +295,28 @@ public class Player : Humanoid {
         return target != null && target.Interact(this, hold, alt);
     }
 
-    /// <summary>Turns the eye (and the camera) toward a point, first stepping within reach of it (host-facing).</summary>
+    /// <summary>Turns the eye (and the camera) toward a point, first stepping within reach of it unless seated (host-facing).</summary>
     public void Aim(Vector3 point, float reach) {
-        Vector3 eye = m_eye.position;
-        if (Vector3.Distance(eye, point) > reach) {
-            Vector3 away = eye - point;
-            away.y = 0f;
-            if (away.sqrMagnitude < 1e-4f) away = -transform.forward;
-            Vector3 feet = point + away.normalized * (reach * 0.5f);
-            feet.y = point.y;
-            if (Heightmap.GetGroundHeight(feet, out float ground) && ground > feet.y - 3f) feet.y = Mathf.Max(ground, point.y - 1f);
-            transform.position = feet;
-            if (m_body != null) m_body.velocity = Vector3.zero;
-        }
+        Vector3 away = m_eye.position - point;
+        away.y = 0f;
+        if (away.sqrMagnitude < 1e-4f) away = -transform.forward;
+        if (Vector3.Distance(m_eye.position, point) > reach && !IsAttached()) Step(point, away, reach * 0.5f);
         SetLookDir(point - m_eye.position);
         if (GameCamera.instance != null) GameCamera.instance.transform.SetPositionAndRotation(m_eye.position, m_eye.rotation);
+    }
+
+    /// <summary>Stands so far from a point along a flat way, a little lower than it where the ground allows; turned
+    /// about the point a quarter at a time where the eye would be inside something.</summary>
+    void Step(Vector3 point, Vector3 away, float distance) {
+        Vector3 feet = transform.position;
+        for (int turn = 0; turn < 8; turn++) {
+            feet = point + Quaternion.Euler(0f, (turn % 2 == 0 ? 45f : -45f) * ((turn + 1) / 2), 0f) * away.normalized * distance;
+            feet.y = point.y;
+            if (Heightmap.GetGroundHeight(feet, out float ground) && ground > feet.y - 3f) feet.y = Mathf.Max(ground, point.y - 1f);
+            if (!Physics.OverlapSphere(feet + m_eye.localPosition, 0.2f, m_removeRayMask & ~LayerMask.GetMask("terrain")).Any(c => !c.isTrigger)) break;
+        }
+        transform.position = feet;
+        if (m_body != null) m_body.velocity = Vector3.zero;
     }
 
     static Vector3 AimPoint(GameObject target) {
@@ -315,12 +329,6 @@ public class Player : Humanoid {
         if (target != null) Aim(AimPoint(target), m_maxInteractDistance * 0.6f);
         UpdateHover();
         return m_hovering;
-    }
-
-    /// <summary>Looks at an object and uses what is hovered there, as the use key does (host-facing).</summary>
-    public bool Use(GameObject target, bool alt = false, bool hold = false) {
-        GameObject hovered = Hover(target);
-        return hovered != null && Interact(hovered, hold, alt);
     }
 
     /// <summary>Looks at an object and uses an item of the inventory on what is hovered there (host-facing).</summary>
@@ -342,6 +350,8 @@ public class Player : Humanoid {
         m_attachAnimation = attachAnimation ?? "";
         m_sleeping = isBed;
         if (hideWeapons) HideHandItems();
+        // A seated eye sits lower than a standing one
+        m_eye.localPosition = new Vector3(0f, m_height * (isBed ? 0.2f : 0.6f), 0f);
         transform.position = attachPoint.position;
         transform.rotation = attachPoint.rotation;
         if (m_body != null) { m_body.velocity = Vector3.zero; m_body.isKinematic = true; }
@@ -354,6 +364,7 @@ public class Player : Humanoid {
         m_sleeping = false;
         Transform point = m_attachPoint;
         m_attachPoint = null;
+        m_eye.localPosition = new Vector3(0f, m_height * 0.9f, 0f);
         if (point != null) transform.position = point.position + point.rotation * m_detachOffset;
         if (m_body != null) { m_body.isKinematic = false; m_body.velocity = Vector3.zero; }
         StopDoodadControl();
@@ -577,6 +588,8 @@ public class Player : Humanoid {
             normal = hit.normal;
             piece = collider.GetComponentInParent<Piece>();
             heightmap = collider.GetComponent<Heightmap>();
+            // On the ground, at the ground's own height
+            if (heightmap != null && Heightmap.GetGroundHeight(point, out float ground)) point.y = ground;
             waterSurface = collider.gameObject.layer == waterLayer ? collider : null;
             return true;
         }
@@ -732,6 +745,11 @@ public class Player : Humanoid {
         UpdatePlacementGhost(false);
         m_lastPlaced = null;
         if (!TryPlacePiece(piece)) return null;
+        // The builder steps aside, to the piece's left, out of what now stands where it stood
+        Vector3 feet = transform.position;
+        if (Physics.OverlapCapsule(feet + Vector3.up * 0.4f, feet + Vector3.up * 1.4f, 0.4f)
+                .Any(c => !c.isTrigger && c.transform.IsChildOf(m_lastPlaced.transform)))
+            Step(m_lastPlaced.transform.position, m_lastPlaced.transform.rotation * Vector3.left, m_maxPlaceDistance * 0.4f);
         return m_lastPlaced;
     }
 

@@ -49,6 +49,8 @@ public static class Network
         // A session whose object went with its scene unannounced is ended first
         if (registered.Count > 0) EndSession();
         Settings.Load();
+        // The pieces came onto the hammer before the file was read: its prices and switches count from this world
+        if (IsServer) Settings.Applied();
         // Nothing kept from the last world counts in this one
         Mend.NewSession();
         FarTrack.NewSession();

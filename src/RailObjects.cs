@@ -266,6 +266,31 @@ public static class RailObjects
     }
 
     /// <summary>
+    /// New data for a train body came in from its owner, so it counts again.
+    /// </summary>
+    [HarmonyPatch(typeof(ZDO), nameof(ZDO.Deserialize))]
+    private static class Arrived
+    {
+        private static void Postfix(ZDO __instance)
+        {
+            if (Scan.IsVehicle(__instance.GetPrefab())) Heard(__instance.m_uid);
+        }
+    }
+
+    /// <summary>
+    /// A train body that is destroyed is asked for and doubted no more.
+    /// </summary>
+    [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.HandleDestroyedZDO))]
+    private static class Destroyed
+    {
+        private static void Prefix(ZDOMan __instance, ZDOID uid)
+        {
+            var zdo = __instance.GetZDO(uid);
+            if (zdo != null && Scan.IsVehicle(zdo.GetPrefab())) Forget(uid);
+        }
+    }
+
+    /// <summary>
     /// Rebuilds the lists once per frame, scan pass and change of the sets.
     /// </summary>
     private static void Build()

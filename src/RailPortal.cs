@@ -206,7 +206,8 @@ public class RailPortal : MonoBehaviour
     }
 
     // Stepping into the wagon portal: to its paired portal, directly when
-    // that stands still, through the server when it rides a flatbed.
+    // that stands still, through the server when it is a wagon or rides a
+    // flatbed.
     public void Enter(Player player)
     {
         if (m_nview == null || !m_nview.IsValid() || player.IsTeleporting()) return;
@@ -227,7 +228,7 @@ public class RailPortal : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, Text.Get("msg_moving"));
             return;
         }
-        if (Riding(other))
+        if (other.GetPrefab() == Hash || Riding(other))
         {
             Ask(far);
             return;

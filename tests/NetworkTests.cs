@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -287,6 +288,28 @@ namespace Belvodex.Tests
             loco.SetOwner(3009);
             W.Run("frames 2");
             Assert.Contains($"bf_not_there({loco.m_uid}, {body.m_uid}", W.Run("sent"));
+        }
+
+        // Job 30: on a client, a train the server says is not there is left out of the way until its owner's data
+        // comes in.
+        [Fact]
+        public void DoubtedTrainComesBackWithItsData()
+        {
+            Materials();
+            W.Run("place bf_track_straight_8 60 0 -72");
+            string placed = Placed("place bf_locomotive 60 0 -68");
+            ZDO loco = Zdo(placed);
+            Joined(3018);
+            W.Run($"own {placed} 3018");
+            ZNet.instance.m_isServer = false;
+            try
+            {
+                Call("RailObjects", "Doubt", loco.m_uid, "the server has it no more");
+                Assert.DoesNotContain(loco, (List<ZDO>)Call("RailObjects", "Locomotives"));
+                W.Run($"set 3018 {placed} bf_speed float:0");
+                Assert.Contains(loco, (List<ZDO>)Call("RailObjects", "Locomotives"));
+            }
+            finally { ZNet.instance.m_isServer = true; }
         }
 
         // Job 31: with owners on a stranger's trip request is dropped and told, and an admin changes the allow list.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -92,6 +93,30 @@ namespace Belvodex.Tests
                 .GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
             Assert.Equal(4, back.GetValueOrDefault("Wood") + back.GetValueOrDefault("RoundLog"));
             Assert.Equal(2, back.GetValueOrDefault("Stone"));
+        }
+
+        // The file's prices count from the first world it is entered with, though the hammer was set up before the
+        // session read the file.
+        [Fact]
+        public void FilePricesCountFromTheFirstWorld()
+        {
+            var world = loaded.World;
+            string file = Directory.GetFiles(Path.Combine(world.Root, "BepInEx", "config")).Single();
+            string before = File.ReadAllText(file);
+            int Count(string item) => world.Player.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
+            try
+            {
+                File.WriteAllText(file, before.Replace("\nTrackCost = 100", "\nTrackCost = 50"));
+                Assert.Equal("loaded", world.Run("load"));
+                int wood = Count("Wood"), stone = Count("Stone");
+                Assert.StartsWith("#", world.Run("place bf_track_straight_8 -60 0 40"));
+                Assert.Equal((wood - 4, stone - 2), (Count("Wood"), Count("Stone")));
+            }
+            finally
+            {
+                File.WriteAllText(file, before);
+                world.Run("load");
+            }
         }
 
         // A cost reads as items and amounts; a word that is no amount or no item fails it.

@@ -7,7 +7,7 @@ using Xunit;
 namespace Belvodex.Tests
 {
     // The restaurant, the wagon's cargo and sign, train names, the trophy stand and the portal wagon,
-    // each on its own track at x 800 to 885, z 300 to 380.
+    // each on its own track at x 800 to 920, z 290 to 380.
     [Collection("world")]
     public class WagonTests : IDisposable
     {
@@ -212,6 +212,36 @@ namespace Belvodex.Tests
             Assert.True(Vector3.Distance(Me.transform.position, car.transform.position) < 3f);
             Step(Child(car, "TELEPORT"));
             Assert.True(Vector3.Distance(Me.transform.position, gate.transform.position) < 3f);
+        }
+
+        // A portal wagon paired with another lands the player once at the far wagon, through the server, and not
+        // while the far wagon's train moves.
+        [Fact]
+        public void PortalWagonToWagon()
+        {
+            var near = OnTrack("bf_wagon_portal", 900, 300);
+            var loco = OnTrack("bf_locomotive", 920, 306);
+            W.Run("place bf_wagon_portal 920 0 299");
+            var far = W.Placed.Last();
+            Assert.StartsWith("used", Use(far, "collider", "alt"));
+            Tag(near, "east", "collider");
+            Tag(far, "east", "collider");
+            W.Run("seconds 4");
+            Assert.Equal(Zdo(far).m_uid, Zdo(near).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+
+            Step(Child(near, "TELEPORT"));
+            W.Run("seconds 2");
+            Assert.True(Vector3.Distance(Me.transform.position, far.transform.position) < 3f);
+
+            Zdo(loco).Set("bf_coal", 20);
+            Assert.StartsWith("used", Use(loco, "seat"));
+            W.Run("hold W"); W.Run("frames 3"); W.Run("release W"); W.Run("seconds 1");
+            W.Run("use");
+            W.Run("messages");
+            Step(Child(near, "TELEPORT"));
+            W.Run("seconds 1");
+            Assert.Contains(Text.Get("msg_moving"), W.Run("messages"));
+            Assert.True(Vector3.Distance(Me.transform.position, near.transform.position) < 3f);
         }
 
         // A portal wagon refuses travel while its train moves, both stepping into it and coming to it through

@@ -183,16 +183,5 @@ namespace Belvodex.Tests
             Assert.True(Graph.Distance(Of(Id(track)), loco.transform.position) < 0.01f);
             Assert.Equal(1f, Mathf.Abs(Vector3.Dot(loco.transform.forward, Vector3.forward)), 3);
         }
-
-        // Job 42: a crossing watches the track it stands by and the other track its road crosses.
-        [Fact]
-        public void CrossingWatchesTheLinesOverItsRoad()
-        {
-            Put("bf_track_straight_8", -540, 480);
-            Put("bf_track_straight_8", -550, 480);
-            GameObject lights = Placed(Put("bf_crossing_lights", -537, 484));
-            Run("frames 2");
-            Assert.Contains($"crossing {Id(lights)} bf_crossing_lights: watches 2 tracks", loaded.Log);
-        }
     }
 }

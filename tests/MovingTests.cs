@@ -92,6 +92,40 @@ namespace Belvodex.Tests
 
         private static void Near(float expected, float actual, float within = 0.1f) => Assert.InRange(actual, expected - within, expected + within);
 
+        // Job 25: the horn key in the seat whistles: it plays for the player within the horn's reach and not for one
+        // beyond it, and the boar within the scare's reach runs from it while one beyond stays.
+        [Fact]
+        public void WhistleIsHeardAndScaresWithinItsReach()
+        {
+            var (loco, _) = Train(460, null);
+            Character near = Boar("boar by the whistle", 466, -276), far = Boar("boar out of the scare", 466, -250);
+            Vector3 stood = near.transform.position;
+            bool Playing() => ZNetScene.instance.FindInstance(loco).GetComponentsInChildren<AudioSource>().Any(a => a.name == Horn.Key && a.isPlaying);
+            W.Run($"use {Of(loco)}/seat");
+            W.Run("key H");
+            Assert.True(Playing());
+            W.Run("seconds 1");
+            Assert.True(Vector3.Distance(near.transform.position, loco.GetPosition()) > Vector3.Distance(stood, loco.GetPosition()));
+            Assert.Contains("boar by the whistle runs from the whistle", loaded.Log);
+            Assert.DoesNotContain("boar out of the scare runs", loaded.Log);
+
+            float was = Settings.HornReach;
+            Settings.HornReach = 30f;
+            try
+            {
+                W.Run("use");
+                W.Run("goto 460 0 -240");
+                W.Run("peer 3021");
+                W.Run($"send 3021 bf_whistle zdo:{Of(loco)} own");
+                Assert.False(Playing());
+            }
+            finally
+            {
+                Settings.HornReach = was;
+                ZNet.instance.RemovePeer(3021);
+            }
+        }
+
         // Job 26: a driven train hits the boar standing on its track, and its cow catcher breaks the log lying there.
         [Fact]
         public void TrainHitsWhatStandsOnItsTrack()

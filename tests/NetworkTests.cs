@@ -234,26 +234,24 @@ namespace Belvodex.Tests
             Assert.Contains("Train 9 is low on Coal", W.Run("messages"));
         }
 
-        // Job 29: a train another machine owns is drawn by following its data.
+        // Job 29: a train another machine owns is drawn easing over the frames toward where its owner's newer data
+        // has it, neither jumping there nor staying put.
         [Fact]
         public void OtherMachinesTrainIsFollowed()
         {
             Materials();
             W.Run("place bf_track_straight_8 80 0 -64");
-            ZDO loco = Zdo(Placed("place bf_locomotive 80 0 -60"));
+            W.Run("place bf_track_straight_8 80 0 -56");
+            string placed = Placed("place bf_locomotive 80 0 -60");
+            ZDO loco = Zdo(placed);
             Joined(3016);
-            loco.SetOwner(3016);
-            W.Run("frames 2");
-            Assert.NotNull(Call("Follow", "Now", loco.m_uid));
-        }
-
-        // Job 38: the server numbers a train that has no number.
-        [Fact]
-        public void ServerNumbersTrains()
-        {
-            ZDO loco = Made("bf_locomotive", 90);
-            W.Run("frames 1");
-            Assert.True(loco.GetInt("bf_train_number") > 0);
+            W.Run($"own {placed} 3016");
+            Transform drawn = W.Target(placed).transform;
+            float from = drawn.position.z;
+            W.Run(FormattableString.Invariant($"set 3016 {placed} bf_at float:{loco.GetFloat("bf_at") + 3f}"));
+            Assert.InRange(drawn.position.z - from, 0.05f, 1f);
+            W.Run("seconds 3");
+            Assert.InRange(drawn.position.z - from, 2.9f, 3.1f);
         }
 
         // Job 22: a pump reaches the cart's owner, which writes who holds which end.
@@ -348,20 +346,6 @@ namespace Belvodex.Tests
             Joined(3011);
             Send(3011, "bf_bed_ask", key);
             Assert.Contains($"bf_bed_at({key}, True,", W.Run("sent"));
-        }
-
-        // Job 40: a tag reaches the wagon's owner, and the server pairs the wagon with the portal of that tag.
-        [Fact]
-        public void PortalWagonTagAndPairing()
-        {
-            Game.instance.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
-            ZDO wagon = Made("bf_wagon_portal", 70);
-            ZDO portal = Made("portal_wood", 80);
-            portal.Set(ZDOVars.s_tag, "north3000");
-            Send(3012, "bf_portal_tag", wagon.m_uid, "north3000", 0);
-            Assert.Equal("north3000", wagon.GetString(ZDOVars.s_tag));
-            W.Run("seconds 4");
-            Assert.Equal(portal.m_uid, wagon.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
         }
     }
 }

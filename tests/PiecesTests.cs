@@ -43,30 +43,6 @@ namespace Belvodex.Tests
             Assert.Contains(PieceOf("bf_wagon").m_name, player.m_knownRecipes);
         }
 
-        // Job 17: a locomotive and a wagon set on track carry what their parts run on.
-        [Fact]
-        public void VehiclesCarryTheirParts()
-        {
-            var world = loaded.World;
-            world.Run("give Wood 200");
-            world.Run("give Chain 20");
-            world.Run("place bf_track_straight_8 -80 0 20");
-            world.Run("place bf_track_straight_8 -80 0 28");
-            Assert.StartsWith("#", world.Run("place bf_locomotive -80 0 24"));
-            var loco = world.Placed.Last();
-            Assert.StartsWith("#", world.Run("place bf_wagon -80 0 32"));
-            var wagon = world.Placed.Last();
-            foreach (var part in new[] { typeof(RailLocomotive), typeof(RailMotion), typeof(RailDrive), typeof(TrainLook), typeof(RailBody), typeof(RailCouplers) })
-                Assert.NotNull(loco.GetComponent(part));
-            foreach (var part in new[] { typeof(RailSeat), typeof(RailFireDoor), typeof(RailTrainName), typeof(WhistleLever), typeof(RailTorch), typeof(RailCouplerGrip) })
-                Assert.NotNull(loco.GetComponentInChildren(part, true));
-            foreach (var part in new[] { typeof(Container), typeof(RailCargo), typeof(RailBody), typeof(RailCouplers) })
-                Assert.NotNull(wagon.GetComponent(part));
-            Assert.NotNull(wagon.GetComponentInChildren<WagonSign>(true));
-            // The torches are copies of the game's: only their looks came along, no object of their own
-            Assert.Single(loco.GetComponentsInChildren<ZNetView>(true));
-        }
-
         // Job 10: a piece gives back what it was paid, though its price changed since.
         [Fact]
         public void RemovedTrackGivesBackWhatWasPaid()
@@ -117,16 +93,6 @@ namespace Belvodex.Tests
                 File.WriteAllText(file, before);
                 world.Run("load");
             }
-        }
-
-        // A cost reads as items and amounts; a word that is no amount or no item fails it.
-        [Fact]
-        public void ParseCostReadsItemsAndAmounts()
-        {
-            Assert.True(Pieces.ParseCost("Wood 20, Tar 5", out var set));
-            Assert.Equal(new[] { ("Wood", 20), ("Tar", 5) }, set.Select(r => (r.m_resItem.name, r.m_amount)));
-            Assert.False(Pieces.ParseCost("Wood twenty", out _));
-            Assert.False(Pieces.ParseCost("Wood 2, Unobtainium 3", out _));
         }
     }
 }

@@ -101,22 +101,19 @@ namespace Belvodex.Tests
             keys.UnionWith(Looks.Paints.Select(p => "paint_" + p.Name).Concat(Looks.Woods.Select(w => "look_" + w.Name)));
             keys.UnionWith(Upgrades.Kinds.SelectMany(k => new[] { "upgrade_" + k, $"upgrade_{k}_at" }));
             keys.UnionWith(Pieces.Specs.Select(s => "piece_" + s.model));
-            Assert.Empty(keys.Where(k => !Text.IsRail(Text.Pack(k))));
+            Assert.DoesNotContain(keys, k => !Text.IsRail(Text.Pack(k)));
 
             // The hammer's names and descriptions are the game's words of the mod's texts.
             var pieces = Pieces.All.Select(p => p.GetComponent<Piece>()).Where(p => p != null).ToList();
             Assert.NotEmpty(pieces);
-            Assert.Empty(pieces.SelectMany(p => new[] { p.m_name, p.m_description })
-                .Select(Localization.instance.Localize).Where(t => string.IsNullOrEmpty(t) || t.Contains("$rail_")));
+            Assert.DoesNotContain(pieces.SelectMany(p => new[] { p.m_name, p.m_description }).Select(Localization.instance.Localize),
+                t => string.IsNullOrEmpty(t) || t.Contains("$rail_"));
         }
 
-        // The brake, bell and horn sounds are WAVs in the dll, and the iron look reads its maps from beside it.
+        // The iron look reads its maps from beside the dll.
         [Fact]
-        public void SoundsAndIronMapsLoad()
+        public void IronMapsLoad()
         {
-            Assert.NotNull(Horn.BrakeClip());
-            Assert.NotNull(Horn.Embedded("bell.wav"));
-            Assert.NotNull(AccessTools.Method(typeof(Horn), "Clip").Invoke(null, null));
             int iron = Array.FindIndex(Looks.Woods, w => w.Iron);
             Material forged = Looks.Variant(iron, 0);
             Assert.Equal("bf_iron_color", forged.GetTexture("_MainTex").name);

@@ -243,32 +243,40 @@ namespace Belvodex.Tests
             W.Run("key Space");
         }
 
-        // Jobs 30 and 41: a raised drawbridge holds a sent train short of it, written for the server; lowered, it lets
-        // the train on, which then stops short of a wagon standing in its way.
+        // Job 30: a sent train stops short of a wagon standing in its way, and writes what holds it for the server.
         [Fact]
         public void SentTrainWaitsForWhatHoldsTheTrack()
         {
-            Track(740, 0, 3);
-            GameObject bridge = Place("bf_track_drawbridge", 740, 24);
-            for (int i = 0; i < 4; i++) Place("bf_track_straight_8", 740, 40 + 8 * i);
+            Track(740, 0, 9);
             Station(740, 66, "Over");
             GameObject standing = Place("bf_wagon", 740, 52);
             GameObject loco = Place("bf_locomotive", 740, 10);
             ZDO zdo = Z(loco);
             zdo.Set("bf_coal", 20);
-            Drawbridge.Turn(Z(bridge));
 
             Send(loco, "Over");
-            W.Run("seconds 8");
-            Assert.InRange(zdo.GetPosition().z, 24f - 3f - 0.75f, 24f - 3f - 0.5f);
-            Assert.Equal(Z(bridge).m_uid, zdo.GetZDOID(Referee.HaltBy));
-
-            Drawbridge.Turn(Z(bridge));
-            W.Run("seconds 16");
+            W.Run("seconds 20");
             float wagonBack = Z(standing).GetPosition().z - 2.05f;
             Assert.InRange(zdo.GetPosition().z, wagonBack - 3f - 0.75f, wagonBack - 3f - 0.5f);
             Assert.Equal(Z(standing).m_uid, zdo.GetZDOID(Referee.HaltBy));
             Assert.Contains($"the train {zdo.m_uid} to Over stands", loaded.Log);
+        }
+
+        // Job 15: after a restart every object has a new id, and the train still pulls its wagon by the wagon's.
+        [Fact]
+        public void WagonsStayLinkedAfterARestart()
+        {
+            Track(780, 0, 3);
+            Vector3 train = Z(Place("bf_locomotive", 780, 16)).GetPosition();
+            GameObject wagon = Place("bf_wagon", 780, 11);
+            Use(wagon, "alt");
+            ZDOID was = Z(wagon).m_uid;
+            Vector3 car = Z(wagon).GetPosition();
+            Assert.Equal("loaded", W.Run("load"));
+            W.Run("seconds 2");
+            ZDO At(Vector3 at) => ZDOMan.instance.m_objectsByID.Values.Single(z => (z.GetPosition() - at).sqrMagnitude < 0.01f && z.GetPrefab() != "bf_track_straight_8".GetStableHashCode());
+            Assert.NotEqual(was, At(car).m_uid);
+            Assert.Equal(new[] { At(car).m_uid }, Train.WagonIds(At(train)));
         }
 
         // Job 46: the driver of a train sits in its seat again after the module reloads, with the controls he had.

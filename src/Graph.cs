@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// The track as lines, and where each line goes on at its ends
+/// <summary>The track as lines, and where each line goes on at its ends.</summary>
 public static class Graph
 {
     // Two ends join when they are this close and the way on turns less than Sharpest,
@@ -25,15 +25,16 @@ public static class Graph
     private static List<ZDO> built;
     private static HashSet<ZDO> builtSet = new HashSet<ZDO>();
 
+    /// <summary>Every line of the track known here.</summary>
     public static IEnumerable<Line> Lines => lines;
 
-    // Raised whenever the lines are made again
+    /// <summary>Raised whenever the lines are made again.</summary>
     public static int Version { get; private set; }
 
-    // What a train runs onto past one end of a line, never null
+    /// <summary>What a train runs onto past one end of a line, never null.</summary>
     public static List<Step> Next(Line line, bool atB) => atB ? line.nextAtB : line.nextAtA;
 
-    // The line nearest a point, within so many metres, and how far along it
+    /// <summary>The line nearest a point, within so many metres, and how far along it.</summary>
     public static bool Nearest(Vector3 point, float within, out Line line, out float s)
     {
         line = null;
@@ -51,7 +52,7 @@ public static class Graph
         return line != null;
     }
 
-    // Makes the lines again when the track has changed
+    /// <summary>Makes the lines again when the track has changed.</summary>
     public static void Update()
     {
         var tracks = Scan.Tracks;
@@ -65,6 +66,7 @@ public static class Graph
         Rebuild();
     }
 
+    /// <summary>Makes the lines again from every track piece, changed or not, and joins their ends.</summary>
     public static void Rebuild()
     {
         built = Scan.Tracks;
@@ -130,6 +132,7 @@ public static class Graph
         Version++;
     }
 
+    /// <summary>The line with the given id, null when it is not known here.</summary>
     public static Line Find(LineId id)
     {
         foreach (var (line, atB) in Near(id.a))
@@ -137,13 +140,14 @@ public static class Graph
         return null;
     }
 
-    // Whether a line is part of a junction piece, and which
+    /// <summary>Whether a line is part of a junction piece, and which.</summary>
     public static bool Junction(Line line, out string model) => junctions.TryGetValue(line.piece, out model);
 
+    /// <summary>How far a point is from the nearest point of a line.</summary>
     public static float Distance(Line line, Vector3 point) => Mathf.Sqrt(Closest(line, point, out _));
 
-    // Where the lines cross the way from one point to another: the nearest point of each line
-    // within side of it across, and height above or below it
+    /// <summary>Where the lines cross the way from one point to another: the nearest point of each line
+    /// within side of it across, and height above or below it.</summary>
     public static IEnumerable<(Line line, float s)> Crossed(Vector3 from, Vector3 to, float side, float height)
     {
         var reach = new Bounds(from, Vector3.zero);
@@ -172,7 +176,7 @@ public static class Graph
         return found;
     }
 
-    // What a track piece is and how it was placed
+    /// <summary>What a track piece is and how it was placed.</summary>
     public static bool Placed(ZDOID piece, out string kind, out Vector3 at, out Quaternion rot)
     {
         var zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(piece) : null;

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// The session of a world and every routed call of the railway: who the server is, who owns a
-// body, and the calls sent toward them
+/// <summary>The session of a world and every routed call of the railway: who the server is, who owns a
+/// body, and the calls sent toward them.</summary>
 public static class Network
 {
     // A call passed on this many times is dropped, so two peers that each take the other for the
@@ -20,13 +20,14 @@ public static class Network
     private static GameObject session;
     private static readonly List<string> registered = new List<string>();
 
+    /// <summary>Whether this game is the server of the world.</summary>
     public static bool IsServer => ZNet.instance != null && ZNet.instance.IsServer();
 
-    // The server's peer; on the server its own session, so a call to it runs here
+    /// <summary>The server's peer; on the server its own session, so a call to it runs here.</summary>
     public static long Server => ZNet.instance == null ? 0L : IsServer ? ZDOMan.GetSessionID()
         : ZNet.instance.GetServerPeer()?.m_uid ?? 0L;
 
-    // Carries the Simulation while a world runs, null outside one
+    /// <summary>Carries the Simulation while a world runs, null outside one.</summary>
     public static GameObject Session => session;
 
     // A world starts with the game; a module loaded into a running game starts it from its catch-up
@@ -42,6 +43,7 @@ public static class Network
         private static void Prefix() => EndSession();
     }
 
+    /// <summary>Starts the railway once a world: clears what the last world kept and registers the routed calls.</summary>
     public static void StartSession()
     {
         // Once a world; both the game's start and the catch-up of a module may ask
@@ -84,6 +86,7 @@ public static class Network
         RailPlugin.Log.LogInfo($"rail session: {(IsServer ? "the server" : "a client")} of {ZNet.instance.GetWorldName()}, {registered.Count} routed calls");
     }
 
+    /// <summary>Ends the session: takes out its routed calls and destroys its object.</summary>
     public static void EndSession()
     {
         if (session == null && registered.Count == 0) return;
@@ -154,7 +157,7 @@ public static class Network
         RailPlugin.Log.LogInfo($"rail session: {RailAsk.Who(peer)} joined and got the settings");
     }
 
-    // A centre message for a peer, packed as Text.Pack packs it
+    /// <summary>A centre message for a peer, packed as Text.Pack packs it.</summary>
     public static void Tell(long peer, string packed)
     {
         if (peer == ZDOMan.GetSessionID()) Show(packed);
@@ -170,13 +173,13 @@ public static class Network
     private static void Show(string packed) =>
         Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Text.Show(packed));
 
-    // The rail data from the server is still on its way
+    /// <summary>The rail data from the server is still on its way.</summary>
     public static void TellWaiting(Humanoid user)
     {
         user?.Message(MessageHud.MessageType.Center, Text.Get("msg_waiting"));
     }
 
-    // A routed call to whoever owns the object, else to the server
+    /// <summary>A routed call to whoever owns the object, else to the server.</summary>
     public static void ToOwner(ZDOID id, string rpc, params object[] args)
     {
         if (ZRoutedRpc.instance == null) return;
@@ -184,8 +187,8 @@ public static class Network
         ZRoutedRpc.instance.InvokeRoutedRPC(owner != 0 && ZNet.instance.IsConnected(owner) ? owner : Server, rpc, args);
     }
 
-    // True where this peer owns the object and should write it; otherwise the call goes on
-    // toward the owner, with forward, and this returns false
+    /// <summary>True where this peer owns the object and should write it; otherwise the call goes on
+    /// toward the owner, with forward, and this returns false.</summary>
     public static bool Owned(ZDO zdo, int hops, string rpc, out bool mine, params object[] forward)
     {
         mine = zdo != null && zdo.IsOwner();
@@ -207,6 +210,7 @@ public static class Network
         return false;
     }
 
+    /// <summary>True when the server sent the call; from anyone else it is logged and refused.</summary>
     public static bool FromServer(long sender, string rpc)
     {
         if (sender == Server && sender != 0) return true;
@@ -214,6 +218,7 @@ public static class Network
         return false;
     }
 
+    /// <summary>True when the owner of the object sent the call; from anyone else it is logged and refused.</summary>
     public static bool FromOwner(long sender, ZDOID id, string rpc)
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(id);
@@ -222,7 +227,7 @@ public static class Network
         return false;
     }
 
-    // The way to a station, null when there is none
+    /// <summary>The way to a station, null when there is none.</summary>
     public static Trip Plan(ZDO loco, ZDO station) => Reach(Search(loco), station);
 
     // One search from a train serves every station asked of it
@@ -284,14 +289,14 @@ public static class Network
         return trip;
     }
 
-    // The coal a trip of so many metres burns
+    /// <summary>The coal a trip of so many metres burns.</summary>
     public static int Cost(float metres, ZDO loco)
     {
         if (Settings.FreeCoal || Train.MetersPerCoal <= 0f) return 0;
         return Mathf.CeilToInt(metres / Train.MetersPerCoal * Heavy.CoalRate(loco));
     }
 
-    // Who holds track along a trip: a drawbridge that is up, or a body of another train on its lines
+    /// <summary>Who holds track along a trip: a drawbridge that is up, or a body of another train on its lines.</summary>
     public static List<string> Holders(ZDO loco, Trip trip)
     {
         List<string> held = new List<string>();
@@ -308,7 +313,7 @@ public static class Network
         return held;
     }
 
-    // Why a train waits, null when it does not: what its owner wrote it holds for, as the server has it
+    /// <summary>Why a train waits, null when it does not: what its owner wrote it holds for, as the server has it.</summary>
     public static string Waiting(ZDOID loco)
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(loco);
@@ -319,7 +324,7 @@ public static class Network
         return $"its owner holds it for {RailAsk.Kind(by)} {by} at {said}, which {(body != null ? "the server has at " + RailAsk.Spot(body.GetPosition()) : "the server does not have")}";
     }
 
-    // The name of a place, packed: the nearest station with a name, and how far it is
+    /// <summary>The name of a place, packed: the nearest station with a name, and how far it is.</summary>
     public static string Place(Vector3 point)
     {
         ZDO near = Station.All().Where(s => s.GetString("bf_name", "").Length > 0)

@@ -7,14 +7,16 @@ using Object = UnityEngine.Object;
 
 namespace Belvodex;
 
-// Builds every piece of the railway from the game's own prefabs and materials, and puts them
-// on the hammer
+/// <summary>Builds every piece of the railway from the game's own prefabs and materials, and puts them
+/// on the hammer.</summary>
 public static class Pieces
 {
-    // What a piece is made from, and what it costs before the settings
+    /// <summary>What a piece is made from, and what it costs before the settings.</summary>
     public class Spec
     {
+        /// <summary>The prefab's name, and the model it is made from.</summary>
         public string prefab, model;
+        /// <summary>The wood, stone and chains it costs before the settings.</summary>
         public int wood, stone, chains;
     }
 
@@ -82,25 +84,31 @@ public static class Pieces
     private static PieceTable hammer;
     private static Piece vanillaPiece;
 
+    /// <summary>Every prefab the plug-in has built.</summary>
     public static IEnumerable<GameObject> All => built;
 
+    /// <summary>What every piece is made from and costs, in the hammer's order.</summary>
     public static IEnumerable<Spec> Specs => specs;
 
-    // Whether the hammer shows the pieces now
+    /// <summary>Whether the hammer shows the pieces now.</summary>
     public static bool OnHammer => hammer != null && holder != null && hammer.m_pieces.Any(p => p != null && Ours(p));
 
+    /// <summary>The wood of the pieces, made to stay still on something that moves.</summary>
     public static Material MovingWood { get; private set; }
 
+    /// <summary>The game's smoke, for the chimney's puffs.</summary>
     public static GameObject SmokePuff { get; private set; }
 
+    /// <summary>The template of the line drawn from a console's desk to the sign it calls to.</summary>
     public static GameObject ConnectionLine { get; private set; }
 
+    /// <summary>The fire pit's effect of fuel put in, played when coal goes into a fire box or a stove.</summary>
     public static EffectList CoalAdded { get; private set; }
 
-    // The width of the cafe sign's text for each metre of its height
+    /// <summary>The width of the cafe sign's text for each metre of its height.</summary>
     public static float CafeShape => 6f;
 
-    // Builds the pieces once, false while the game's parts they are made from are missing
+    /// <summary>Builds the pieces once, false while the game's parts they are made from are missing.</summary>
     public static bool Ensure(List<GameObject> scenePrefabs)
     {
         if (holder != null) return true;
@@ -146,6 +154,7 @@ public static class Pieces
         return true;
     }
 
+    /// <summary>Takes the game's hammer and puts the pieces on it.</summary>
     public static void AddToHammer(ObjectDB db)
     {
         var table = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
@@ -158,6 +167,7 @@ public static class Pieces
         Show();
     }
 
+    /// <summary>Takes the pieces off the hammer and destroys what was built.</summary>
     public static void Unload()
     {
         if (hammer != null) hammer.m_pieces.RemoveAll(p => p != null && Ours(p));
@@ -175,7 +185,7 @@ public static class Pieces
         Looks.Unload();
     }
 
-    // Puts the pieces on the hammer again, with the prices and switches of now
+    /// <summary>Puts the pieces on the hammer again, with the prices and switches of now.</summary>
     public static void Show()
     {
         if (hammer == null || holder == null || ObjectDB.instance == null) return;
@@ -196,6 +206,7 @@ public static class Pieces
         Prices();
     }
 
+    /// <summary>Logs what every piece, look and upgrade costs now.</summary>
     public static void Prices()
     {
         if (ObjectDB.instance == null) return;
@@ -205,6 +216,7 @@ public static class Pieces
 
     private static string Told(Piece.Requirement[] price) => string.Join(", ", price.Select(r => r.m_resItem.name + " " + r.m_amount));
 
+    /// <summary>Colours every name board gold or dark, as GlowingBoards says.</summary>
     public static void ShowGlow()
     {
         foreach (var board in Object.FindObjectsOfType<TextMeshProUGUI>(true))
@@ -213,11 +225,13 @@ public static class Pieces
 
     private static void Glow(TextMeshProUGUI board) => board.color = Settings.GlowingBoards ? Gold : Dark;
 
+    /// <summary>Whether a piece is one of the railway's.</summary>
     public static bool Ours(GameObject piece) => piece != null && SpecOf(Utils.GetPrefabName(piece)) != null;
 
+    /// <summary>The spec of a prefab, null for a piece of someone else.</summary>
     public static Spec SpecOf(string prefab) => specs.FirstOrDefault(s => s.prefab == prefab);
 
-    // Reads a cost such as "Wood 20, Tar 20"; empty is free
+    /// <summary>Reads a cost such as "Wood 20, Tar 20"; empty is free.</summary>
     public static bool ParseCost(string cost, out Piece.Requirement[] requirements)
     {
         requirements = new Piece.Requirement[0];
@@ -245,7 +259,7 @@ public static class Pieces
         return null;
     }
 
-    // What a piece costs now, null for a piece of someone else
+    /// <summary>What a piece costs now, null for a piece of someone else.</summary>
     public static Piece.Requirement[] PriceNow(string prefab)
     {
         var spec = SpecOf(prefab);
@@ -274,11 +288,11 @@ public static class Pieces
         return price.ToArray();
     }
 
-    // Whether the Materials setting prices the piece, so what it was paid is kept item by item
+    /// <summary>Whether the Materials setting prices the piece, so what it was paid is kept item by item.</summary>
     public static bool Priced(string prefab) => SpecOf(prefab) != null && Named(prefab) != null;
 
-    // Takes out of a copy what makes it work, so only its look is left; gives how many parts went.
-    // Colliders go too unless told to stay.
+    /// <summary>Takes out of a copy what makes it work, so only its look is left; gives how many parts went.
+    /// Colliders go too unless told to stay.</summary>
     public static int Strip(GameObject copy, bool colliders = true)
     {
         int gone = 0;
@@ -293,7 +307,7 @@ public static class Pieces
         return gone;
     }
 
-    // The material of a copy on something that moves: one without ripples, made once
+    /// <summary>The material of a copy on something that moves: one without ripples, made once.</summary>
     public static Material TorchMaterial(Material material)
     {
         if (material == null || !(material.HasProperty("_RippleDistance") || material.HasProperty("_ValueNoise"))) return material;
@@ -301,8 +315,8 @@ public static class Pieces
         return made;
     }
 
-    // A copy of a material that stays still on a moving object: the game's ripples and noise
-    // wave by the world position
+    /// <summary>A copy of a material that stays still on a moving object: the game's ripples and noise
+    /// wave by the world position.</summary>
     public static Material Moveable(Material material)
     {
         var made = new Material(material) { name = material.name + " moving" };
@@ -312,7 +326,7 @@ public static class Pieces
         return made;
     }
 
-    // Sets a board's text as it is and sizes it to fit
+    /// <summary>Sets a board's text as it is and sizes it to fit.</summary>
     public static void Fit(TextMeshProUGUI board, string text)
     {
         board.richText = false;
@@ -322,7 +336,7 @@ public static class Pieces
         Glow(board);
     }
 
-    // A dish of an item, to stand on a table
+    /// <summary>A dish of an item, to stand on a table.</summary>
     public static GameObject Dish(GameObject item, int layer, float size, out MeshRenderer[] used)
     {
         used = new MeshRenderer[0];

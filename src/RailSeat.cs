@@ -2,9 +2,10 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// The driver's seat of a locomotive: who sits there drives it
+/// <summary>The driver's seat of a locomotive: who sits there drives it.</summary>
 public class RailSeat : MonoBehaviour, Hoverable, Interactable, IDoodadController
 {
+    /// <summary>Where the driver sits.</summary>
     public Transform m_attach;
 
     ZNetView m_nview;
@@ -20,13 +21,17 @@ public class RailSeat : MonoBehaviour, Hoverable, Interactable, IDoodadControlle
 
     ZNetView View => m_nview != null ? m_nview : m_nview = GetComponentInParent<ZNetView>();
 
-    // The locomotive the seat is on
+    /// <summary>The locomotive the seat is on.</summary>
     public ZDOID Loco => IsValid() ? View.GetZDO().m_uid : ZDOID.None;
 
+    /// <summary>The prompt to sit down.</summary>
     public string GetHoverText() => Text.Get("action_sit");
+    /// <summary>The seat's name.</summary>
     public string GetHoverName() => Text.Get("seat");
+    /// <summary>The hover text is drawn at the seat itself.</summary>
     public float GetHoverOffset() => 0f;
 
+    /// <summary>Sits the player down, and asks to drive when nobody does.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         // Held repeats are ignored, so one press sits once
@@ -51,8 +56,10 @@ public class RailSeat : MonoBehaviour, Hoverable, Interactable, IDoodadControlle
         return true;
     }
 
+    /// <summary>Items do nothing on the seat.</summary>
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    /// <summary>Gets the player up and gives up the controls, unless the use key blows the whistle.</summary>
     public void OnUseStop(Player player)
     {
         // The use key aimed at the whistle lever blows it, and the driver stays
@@ -77,6 +84,7 @@ public class RailSeat : MonoBehaviour, Hoverable, Interactable, IDoodadControlle
         if (player.IsAttached()) player.AttachStop();
     }
 
+    /// <summary>Turns the driver's move keys into the speed lever and the switch, and takes the train to move it.</summary>
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
         if (!IsValid()) return;
@@ -113,9 +121,12 @@ public class RailSeat : MonoBehaviour, Hoverable, Interactable, IDoodadControlle
         Train.Controls[id] = (gear, side);
     }
 
+    /// <summary>The seat is what the player controls.</summary>
     public Component GetControlledComponent() => this;
 
+    /// <summary>Where the seat is.</summary>
     public Vector3 GetPosition() => transform.position;
 
+    /// <summary>Whether the seat and its locomotive are still loaded.</summary>
     public bool IsValid() => this != null && View != null && View.IsValid();
 }

@@ -2,10 +2,10 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// Lives on Network.Session and drives what the railway does every frame
+/// <summary>Lives on Network.Session and drives what the railway does every frame.</summary>
 public class Simulation : MonoBehaviour
 {
-    // Whether another machine steps the trains, and this game only draws them
+    /// <summary>Whether another machine steps the trains, and this game only draws them.</summary>
     public static bool Remote { get; private set; }
 
     // The console command is the game's for good, once it is added

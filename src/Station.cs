@@ -4,13 +4,15 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// A station on the track, or a station sign beside it, where trains are sent to stop
+/// <summary>A station on the track, or a station sign beside it, where trains are sent to stop.</summary>
 public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
+    /// <summary>The prefab hash of the station.</summary>
     public static readonly int Hash = "bf_station".GetStableHashCode();
+    /// <summary>The prefab hash of the station sign.</summary>
     public static readonly int SignHash = "bf_station_sign".GetStableHashCode();
 
-    // Set on a station whose own legs hold it up
+    /// <summary>Set on a station whose own legs hold it up.</summary>
     public const string Bare = "bf_bare";
 
     private const string NameRpc = "bf_station_name";
@@ -22,18 +24,19 @@ public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
     // How far a console looks for the sign it calls to
     private const float ConsoleReach = 16f;
 
-    // A sign rather than a station
+    /// <summary>A sign rather than a station.</summary>
     public bool m_sign;
 
     private ZNetView m_nview;
     private static readonly System.Random random = new System.Random();
 
-    // Stations and signs
+    /// <summary>Stations and signs.</summary>
     public static IEnumerable<ZDO> All() => Scan.Stations.Where(z => z.IsValid());
 
+    /// <summary>Whether it is a station sign rather than a station.</summary>
     public static bool IsSign(ZDO station) => station.GetPrefab() == SignHash;
 
-    // Where a train sent there stops
+    /// <summary>Where a train sent there stops.</summary>
     public static bool StopPoint(ZDO station, out Vector3 point)
     {
         point = default;
@@ -42,13 +45,14 @@ public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
         return true;
     }
 
+    /// <summary>The line and the place along it where a train sent there stops.</summary>
     public static bool StopOf(ZDO station, out Line line, out float s)
         => IsSign(station) ? FindStop(station.GetPosition(), out line, out s) : Graph.Nearest(station.GetPosition(), OnRail, out line, out s);
 
-    // The stop a station placed at a point would have
+    /// <summary>The stop a station placed at a point would have.</summary>
     public static bool FindStop(Vector3 point, out Line line, out float s) => Graph.Nearest(point, SignReach, out line, out s);
 
-    // Whether another station stands too near
+    /// <summary>Whether another station stands too near.</summary>
     public static bool Crowded(Vector3 point)
     {
         foreach (var zdo in All())
@@ -61,11 +65,12 @@ public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
         return false;
     }
 
+    /// <summary>The nearest station sign within a console's reach of a point, null when there is none.</summary>
     public static ZDO NearestSign(Vector3 point)
         => All().Where(z => IsSign(z) && (z.GetPosition() - point).sqrMagnitude < ConsoleReach * ConsoleReach)
             .OrderBy(z => (z.GetPosition() - point).sqrMagnitude).FirstOrDefault();
 
-    // Gives a station its own id, "bf_sid"
+    /// <summary>Gives a station its own id, "bf_sid".</summary>
     public static void GiveId(ZDO station)
     {
         var taken = new HashSet<long>(All().Select(z => z.GetLong("bf_sid", 0)));
@@ -95,19 +100,25 @@ public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
     }
 
     // TextReceiver
+    /// <summary>The station's name, empty when it has none.</summary>
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("bf_name", "") : "";
+    /// <summary>Sends a new name to the station's owner, cleaned.</summary>
     public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC(NameRpc, TrainName.Clean(text)); }
 
     // Hoverable
+    /// <summary>The station's name and how to set it.</summary>
     public string GetHoverText()
     {
         var name = GetText();
         return (string.IsNullOrEmpty(name) ? Text.Get("hover_station_unnamed") : Text.Get("hover_station", ("name", name))) + "\n" + Text.Get("action_set_name");
     }
 
+    /// <summary>The piece's name, station or sign.</summary>
     public string GetHoverName() => Text.Get(m_sign ? "piece_station_sign" : "piece_station");
+    /// <summary>The hover text is drawn at the station itself.</summary>
     public float GetHoverOffset() => 0;
 
+    /// <summary>Asks the player for the station's name.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || alt) return false;
@@ -115,5 +126,6 @@ public class Station : MonoBehaviour, Hoverable, Interactable, TextReceiver
         return true;
     }
 
+    /// <summary>Items do nothing on a station.</summary>
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

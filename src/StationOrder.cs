@@ -1,6 +1,6 @@
 namespace Belvodex;
 
-// How the station menu lists the stations: by their names, or the nearest first
+/// <summary>How the station menu lists the stations: by their names, or the nearest first.</summary>
 public enum StationOrder
 {
     Name,

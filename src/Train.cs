@@ -4,11 +4,14 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// A train's state, kept on its locomotive's ZDO, and the step its owner takes with it
+/// <summary>A train's state, kept on its locomotive's ZDO, and the step its owner takes with it.</summary>
 public static class Train
 {
+    /// <summary>The prefab hash of the locomotive.</summary>
     public static readonly int LocomotiveHash = "bf_locomotive".GetStableHashCode();
+    /// <summary>The prefab hash of the plain wagon.</summary>
     public static readonly int WagonHash = "bf_wagon".GetStableHashCode();
+    /// <summary>The prefab hash of the restaurant wagon.</summary>
     public static readonly int RestaurantHash = "bf_wagon_restaurant".GetStableHashCode();
 
     // How far each car reaches ahead of its middle and behind it, to where it couples, as its model's couplers stand
@@ -42,32 +45,37 @@ public static class Train
     // The coal burnt since the last whole one, by train
     private static readonly Dictionary<ZDOID, float> burnt = new Dictionary<ZDOID, float>();
 
-    // One car of a train as it is laid out on the track
+    /// <summary>One car of a train as it is laid out on the track.</summary>
     public class Body
     {
+        /// <summary>The car's id.</summary>
         public ZDOID id;
-        // Coupled the other way round, its front to the back of the train
+        /// <summary>Coupled the other way round, its front to the back of the train.</summary>
         public bool flipped;
+        /// <summary>Where the car stands along its line.</summary>
         public TrackCursor cursor;
+        /// <summary>Where the car stands in the world.</summary>
         public Vector3 position;
+        /// <summary>The way the track runs where the car stands.</summary>
         public Quaternion rotation;
 
-        // The way the car's own front looks
+        /// <summary>The way the car's own front looks.</summary>
         public Quaternion Facing => flipped ? rotation * Quaternion.Euler(0f, 180f, 0f) : rotation;
     }
 
-    // The driver's pull and gear, by train
+    /// <summary>The driver's pull and gear, by train.</summary>
     public static readonly Dictionary<ZDOID, (float, int)> Controls = new Dictionary<ZDOID, (float, int)>();
 
-    // The metres one coal lasts at a burn rate of 1, none while coal is free
+    /// <summary>The metres one coal lasts at a burn rate of 1, none while coal is free.</summary>
     public static float MetersPerCoal => Settings.FreeCoal ? 0f : 100f / Settings.CoalPer100;
 
+    /// <summary>The wagons coupled to a locomotive, the first behind it first.</summary>
     public static IReadOnlyList<ZDOID> WagonIds(ZDO loco) => Saved.Ids(loco, "bf_wagons");
 
-    // Locomotives and handcarts
+    /// <summary>Locomotives and handcarts.</summary>
     public static List<ZDO> Trains() => Scan.Locomotives;
 
-    // The locomotive pulling a wagon, null when none does
+    /// <summary>The locomotive pulling a wagon, null when none does.</summary>
     public static ZDO Pulling(ZDOID wagon)
     {
         foreach (ZDO loco in Scan.Locomotives)
@@ -75,9 +83,10 @@ public static class Train
         return null;
     }
 
+    /// <summary>Whether a wagon of the train is coupled the other way round.</summary>
     public static bool Flipped(ZDO loco, ZDOID wagon) => Saved.Ids(loco, "bf_flips").Contains(wagon);
 
-    // Half the length of a car
+    /// <summary>Half the length of a car.</summary>
     public static float Half(ZDOID car)
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(car);
@@ -85,11 +94,13 @@ public static class Train
         return FrontOf(zdo != null ? zdo.GetPrefab() : WagonHash);
     }
 
+    /// <summary>How far a car of this prefab reaches ahead of its middle, to where it couples.</summary>
     public static float FrontOf(int prefab) => Ends.TryGetValue(prefab, out var ends) ? ends.front : Ends[WagonHash].front;
 
+    /// <summary>How far a car of this prefab reaches behind its middle, to where it couples.</summary>
     public static float BackOf(int prefab) => Ends.TryGetValue(prefab, out var ends) ? ends.back : Ends[WagonHash].back;
 
-    // Where a body stands on the track, false when its line is not known here
+    /// <summary>Where a body stands on the track, false when its line is not known here.</summary>
     public static bool Load(ZDO body, out TrackCursor cursor)
     {
         cursor = default;
@@ -109,6 +120,7 @@ public static class Train
         return true;
     }
 
+    /// <summary>Writes where a body stands on the track, for Load to read.</summary>
     public static void Save(ZDO body, TrackCursor cursor)
     {
         Saved.SetLines(body, "bf_line", new[] { cursor.line.Id });
@@ -116,7 +128,7 @@ public static class Train
         body.Set("bf_dir", cursor.dir);
     }
 
-    // The cars from the head back, along the lines behind it, or ahead when backing up
+    /// <summary>The cars from the head back, along the lines behind it, or ahead when backing up.</summary>
     public static List<Body> Layout(ZDO loco, TrackCursor head, IReadOnlyList<LineId> trail, IReadOnlyList<LineId> ahead, out LineQueue rest)
         => Lay(loco, head, trail, ahead, loco.GetInt("bf_switch", 0), out rest, null);
 
@@ -149,6 +161,7 @@ public static class Train
         };
     }
 
+    /// <summary>Moves the cars loaded here to where they stand, and aims their couplers.</summary>
     public static void Draw(List<Body> bodies)
     {
         if (ZNetScene.instance == null) return;
@@ -161,7 +174,7 @@ public static class Train
         RailCouplers.Aim(bodies);
     }
 
-    // The way at a fork the lines behind the train take
+    /// <summary>The way at a fork the lines behind the train take.</summary>
     public static Step? FromTrail(List<Step> steps, ref LineQueue trail, Vector3 forward, int side = 0)
     {
         LineQueue look = trail;
@@ -175,6 +188,7 @@ public static class Train
         return steps.Count == 0 ? null : TrackCursor.Straightest(steps, -forward, -side);
     }
 
+    /// <summary>The step at a fork that goes onto the given line, null when none does.</summary>
     public static Step? Onto(List<Step> steps, LineId line)
     {
         foreach (Step step in steps)
@@ -208,7 +222,7 @@ public static class Train
     // A train on a trip that nobody drives
     private static bool Sent(ZDO loco) => loco.GetBool("bf_moving", false) && loco.GetLong("bf_driver", 0L) == 0L;
 
-    // Going on along its route: the rake backing up before it follows the route's lines
+    /// <summary>Going on along its route: the rake backing up before it follows the route's lines.</summary>
     public static bool GoesForward(ZDO loco) => Sent(loco);
 
     // The way it goes along its own front: its trip's, else the way it rolls, else its gear's
@@ -218,7 +232,7 @@ public static class Train
     // The lines a trip drives this leg, and those its rake or front enters past the stop
     private static List<LineId> Lines(ZDO loco) => Sent(loco) ? Saved.Lines(loco, "bf_route").Concat(Saved.Lines(loco, "bf_after")).ToList() : new List<LineId>();
 
-    // The metres free in front of the train, and what stands there
+    /// <summary>The metres free in front of the train, and what stands there.</summary>
     public static float FreeAhead(ZDO loco, out ZDOID blocker)
     {
         blocker = ZDOID.None;
@@ -274,7 +288,7 @@ public static class Train
         return Mathf.Abs(local.x) < Wide && Mathf.Abs(local.y) < High && local.z < FrontOf(body.Prefab) && local.z > -BackOf(body.Prefab);
     }
 
-    // The metres left to the stop of this leg
+    /// <summary>The metres left to the stop of this leg.</summary>
     public static float Left(ZDO loco)
         => Load(loco, out TrackCursor at) ? Left(at, loco.GetInt("bf_way", 1) < 0 ? -1 : 1, Saved.Lines(loco, "bf_route"), loco.GetFloat("bf_stop", 0f), out _) : 0f;
 
@@ -299,23 +313,25 @@ public static class Train
         return left;
     }
 
+    /// <summary>The legs of the trip after this one, empty when there are none.</summary>
     public static IReadOnlyList<Leg> LaterLegs(ZDO loco)
     {
         byte[] bytes = loco.GetByteArray("bf_legs");
         return bytes == null || bytes.Length == 0 ? new List<Leg>() : Trip.Read(new ZPackage(bytes));
     }
 
-    // On a trip, even while held, or still rolling
+    /// <summary>On a trip, even while held, or still rolling.</summary>
     public static bool Rolling(ZDO loco) => loco.GetBool("bf_moving", false) || Mathf.Abs(loco.GetFloat("bf_speed", 0f)) > 0.01f;
 
-    // Whether it has coal and burns it
+    /// <summary>Whether it has coal and burns it.</summary>
     public static bool Fired(ZDO loco)
         => !Handcart.Is(loco) && (Settings.FreeCoal || loco.GetInt("bf_coal", 0) > 0)
            && (loco.GetBool("bf_moving", false) || loco.GetLong("bf_driver", 0L) != 0L);
 
+    /// <summary>The top speed of a locomotive with its engine upgrade, or of a handcart pumped by two.</summary>
     public static float TopSpeedOf(ZDO loco) => Handcart.Is(loco) ? Settings.HandcartTopSpeedTwo : Settings.TopSpeed * Upgrades.SpeedRate(loco);
 
-    // Where a locomotive and so many wagons would stand behind a head
+    /// <summary>Where a locomotive and so many wagons would stand behind a head.</summary>
     public static List<(Vector3, Quaternion)> Ghost(TrackCursor head, int wagons)
     {
         List<(Vector3, Quaternion)> poses = new List<(Vector3, Quaternion)>();
@@ -333,8 +349,8 @@ public static class Train
         return poses;
     }
 
-    // The owner's step: the speed from the trip or the driver, the walk along the track, the coal it burns, the stop it
-    // reaches, and the cars laid out behind. Null when the train stands on no track known here
+    /// <summary>The owner's step: the speed from the trip or the driver, the walk along the track, the coal it burns, the stop it
+    /// reaches, and the cars laid out behind. Null when the train stands on no track known here.</summary>
     public static List<Body> Step(ZDO loco, float dt)
     {
         if (!Load(loco, out TrackCursor head)) return null;

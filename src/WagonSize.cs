@@ -2,11 +2,12 @@ using UnityEngine;
 
 namespace Belvodex;
 
-// The storage of a wagon is as large as WagonColumns by WagonRows. A wagon that holds items in
-// the columns or rows a smaller size takes away keeps them, and shows them until they are empty
-// the next time the size is set.
+/// <summary>The storage of a wagon is as large as WagonColumns by WagonRows. A wagon that holds items in
+/// the columns or rows a smaller size takes away keeps them, and shows them until they are empty
+/// the next time the size is set.</summary>
 public static class WagonSize
 {
+    /// <summary>Gives the wagon prefabs and the wagons there are the size the settings say.</summary>
     public static void Apply()
     {
         int columns = Settings.WagonColumns, rows = Settings.WagonRows;

@@ -238,17 +238,6 @@ namespace BepInEx.Configuration {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry) {
-            lock (ioLock) {
-                if (Entries.TryGetValue(configDefinition, out var found) && found is ConfigEntry<T> typed) { entry = typed; return true; }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         // --- reading and writing the file ---
 
         /// <summary>Reads the file again: bound entries take its values, the rest are kept as orphans.</summary>
@@ -322,8 +311,6 @@ namespace BepInEx.Configuration {
             set => throw new InvalidOperationException("Entries are added with Bind");
         }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
         public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return Entries.Keys.ToList(); } }
         public ICollection<ConfigEntryBase> Values { get { lock (ioLock) return Entries.Values.ToList(); } }
         public int Count { get { lock (ioLock) return Entries.Count; } }
@@ -382,12 +369,6 @@ namespace BepInEx.Configuration {
 
         public string Serialize() => allKeys == null ? "" : string.Join(" + ", allKeys);
 
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-        private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
-
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", allKeys);
 
         public bool Equals(KeyboardShortcut other) =>
@@ -418,14 +399,6 @@ namespace BepInEx.Configuration {
 
         public static bool CanConvert(Type type) => type.IsEnum || Converters.ContainsKey(type) || Numbers.Contains(type);
 
-        public static bool AddConverter(Type type, TypeConverter converter) {
-            if (Converters.ContainsKey(type)) return false;
-            Converters.Add(type, converter);
-            return true;
-        }
-
-        public static TypeConverter GetConverter(Type type) => Converters.TryGetValue(type, out var c) ? c : null;
-
         public static string ConvertToString(object value, Type valueType) {
             if (Converters.TryGetValue(valueType, out var converter)) return converter.ConvertToString(value, valueType);
             if (valueType.IsEnum) return value.ToString();
@@ -439,9 +412,6 @@ namespace BepInEx.Configuration {
             if (Numbers.Contains(valueType)) return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
             throw new InvalidOperationException($"Cannot convert to type {valueType}");
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
 
         private static string Escape(string text) {
             if (string.IsNullOrEmpty(text)) return string.Empty;

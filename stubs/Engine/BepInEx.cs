@@ -45,7 +45,6 @@ namespace BepInEx {
             Directory.CreateDirectory(PluginPath);
         }
 
-        public static string GameRootPath => root;
         public static string BepInExRootPath => Path.Combine(root, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");

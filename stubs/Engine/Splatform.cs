@@ -46,12 +46,6 @@ namespace Splatform {
     public static class PlatformManager {
         private static readonly LocalPlatform Platform = new LocalPlatform();
         public static IDistributionPlatform DistributionPlatform => Platform;
-
-        /// <summary>Host only: who the local user is.</summary>
-        public static void SetLocalUser(string platform, string userID, string displayName) {
-            Platform.User.PlatformUserID = new PlatformUserID(platform, userID);
-            Platform.User.DisplayName = displayName;
-        }
     }
 
     /// <summary>The machine's graphics preferences, read by key; unset keys give the default.</summary>
@@ -62,10 +56,5 @@ namespace Splatform {
             Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) =>
             Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") =>
-            Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static void SetInt(string key, int value) => Values[key] = value;
-        public static void SetFloat(string key, float value) => Values[key] = value;
-        public static void SetString(string key, string value) => Values[key] = value;
     }
 }

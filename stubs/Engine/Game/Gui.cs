@@ -158,8 +158,6 @@ public class Hud : MonoBehaviour {
         public void Rebuild() {
             m_pieceLists = new List<IPieceList> { new ByUsagePieceList("$hud_buildmenu") };
         }
-
-        public IReadOnlyList<IPieceList> PieceLists => m_pieceLists;
     }
 }
 
@@ -424,9 +422,6 @@ public class TextInput : MonoBehaviour {
         m_text = sign?.GetText() ?? "";
         m_panel.SetActive(true);
     }
-
-    /// <summary>Host-facing: what the field asks for, null when it is closed.</summary>
-    public string Topic => IsVisible() ? m_topic.text : null;
 
     /// <summary>Host-facing: types the text and presses Enter; the receiver gets it (cut to the limit).</summary>
     public bool Submit(string text) {

@@ -64,12 +64,6 @@ public class Localization {
         SetupLanguage("English");
     }
 
-    /// <summary>Host-facing: a new instance, as on a restart of the game; English until SetupLanguage.</summary>
-    public static void Reset() {
-        m_instance = null;
-        _ = instance;
-    }
-
     public string GetSelectedLanguage() => m_language;
 
     /// <summary>Loads the words of a language (English under those it lacks).</summary>
@@ -225,9 +219,6 @@ public class Chat : Terminal {
     private void OnDestroy() {
         if (instance == this) instance = null;
     }
-
-    /// <summary>Host-facing: puts the cursor into the chat field, or takes it out.</summary>
-    public void SetFocus(bool focused) { m_focused = focused; }
 }
 
 public class Console : Terminal {

@@ -49,8 +49,6 @@ public struct ZDOID : IEquatable<ZDOID>
 public static class ZDOExtraData
 {
     public enum ConnectionType : byte { None, Portal, SyncTransform, Spawned }
-    public static ZDOID GetConnection(ZDOID zid, ConnectionType type) => ZDOMan.instance?.GetZDO(zid)?.GetConnectionZDOID(type) ?? ZDOID.None;
-    public static void SetConnection(ZDOID zid, ConnectionType type, ZDOID target) => ZDOMan.instance?.GetZDO(zid)?.SetConnection(type, target);
 }
 
 /// <summary>The game's shared key hashes.</summary>
@@ -59,7 +57,7 @@ public static class ZDOVars
     public static readonly int s_creator = ZDO.H("creator"), s_fuel = ZDO.H("fuel"), s_inUse = ZDO.H("inUse"), s_items = ZDO.H("items"),
         s_playerID = ZDO.H("playerID"), s_playerName = ZDO.H("playerName"), s_support = ZDO.H("support"), s_tag = ZDO.H("tag"),
         s_health = ZDO.H("health"), s_text = ZDO.H("text"), s_scaleHash = ZDO.H("scale"), s_relPos = ZDO.H("relPos"),
-        s_relRot = ZDO.H("relRot"), s_velHash = ZDO.H("vel"), s_attachJoint = ZDO.H("attachJoint"), s_creatorName = ZDO.H("creatorName");
+        s_relRot = ZDO.H("relRot"), s_velHash = ZDO.H("vel"), s_attachJoint = ZDO.H("attachJoint");
 }
 
 public class ZDO
@@ -138,7 +136,6 @@ public class ZDO
         OutsideZones = true;
     }
     public void SetDistant(bool distant) { if (Distant == distant) return; Distant = distant; IncreaseDataRevision(); }
-    public void SetType(ObjectType type) { if (Type == type) return; Type = type; IncreaseDataRevision(); }
 
     // ---- owner
     public long GetOwner() => m_owner;
@@ -223,7 +220,6 @@ public class ZDO
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(H(name), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(H(name));
     public bool GetVec3(int hash, out Vector3 value) => m_vecs.TryGetValue(hash, out value);
-    public bool GetVec3(string name, out Vector3 value) => GetVec3(H(name), out value);
 
     /// <summary>Drops the key from every kind of value.</summary>
     public bool Remove(int hash)
@@ -234,10 +230,6 @@ public class ZDO
         return any;
     }
     public bool Remove(string name) => Remove(H(name));
-    public bool RemoveInt(string name) => Remove(name);
-    public bool RemoveLong(string name) => Remove(name);
-    public bool RemoveFloat(string name) => Remove(name);
-    public bool RemoveVec3(string name) => Remove(name);
 
     // ---- saving and sending
     public void Save(ZPackage pkg)
@@ -300,7 +292,6 @@ public class ZDOMan
     public static ZDOMan instance;
     static long s_sessionID;
     public static long GetSessionID() => s_sessionID;
-    public long GetMyID() => m_sessionID;
 
     readonly long m_sessionID;
     uint m_nextUid = 1;

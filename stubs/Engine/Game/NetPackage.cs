@@ -22,7 +22,6 @@ public class ZPackage
     }
     public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
@@ -36,7 +35,6 @@ public class ZPackage
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] array) { m_writer.Write(array?.Length ?? 0); if (array != null) m_writer.Write(array); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
@@ -53,7 +51,6 @@ public class ZPackage
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
-    public char ReadChar() => m_reader.ReadChar();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());

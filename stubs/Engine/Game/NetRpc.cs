@@ -110,9 +110,7 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B, K>(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     /// <summary>A call to this machine (or everybody) runs here through RPC_RoutedRPC; one for another peer is recorded in m_sent.</summary>

@@ -25,7 +25,6 @@ public class ZRpc
 {
     readonly ISocket m_socket;
     public ZRpc(ISocket socket) => m_socket = socket;
-    public ISocket GetSocket() => m_socket;
 }
 
 public class ZNetPeer
@@ -123,20 +122,15 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => m_uid;
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public double GetTimeSeconds() => m_netTime;
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
     public int GetSyncedSimulationDistance() => ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
     public bool IsConnected(long uid) => uid == m_uid || GetPeer(uid) != null;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers.FindAll(p => p.IsReady()));
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
-    public int GetNrOfPlayers() => m_peers.Count + (m_isDedicated ? 0 : 1);
     public bool ListContainsId(List<string> list, string id) => list.Contains(id);
 
     public List<PlayerInfo> GetPlayerList()
@@ -271,24 +265,14 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
-    public void SetPersistent(bool persistent) { if (IsValid()) m_zdo.Persistent = persistent; }
-    public void SetLocalScale(Vector3 scale)
-    {
-        transform.localScale = scale;
-        if (IsValid() && m_syncInitialScale && IsOwner()) m_zdo.Set(ZDOVars.s_scaleHash, scale);
-    }
     /// <summary>Takes the object and its ZDO away, as the game does.</summary>
     public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>To the ZDO's owner (everybody when it has none).</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -338,8 +322,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => PrefabName(go.name).GetStableHashCode();
-    public bool IsAreaReady(Vector3 point) => true;
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id)
@@ -390,9 +372,6 @@ public class ZNetScene : MonoBehaviour
         return zdo.GetSector();
     }
 
-    // ---- areas: zones of 64 m; the active area reaches m_activeArea - 1 zones around, distant objects m_activeDistantArea more
-    public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone) => InActiveArea(zone, refCenterZone, false);
-    public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint), false);
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) => InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(refPoint), false);
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone, bool distant)
     {

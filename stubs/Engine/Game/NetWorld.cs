@@ -22,7 +22,6 @@ public class ZoneSystem : MonoBehaviour
 
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
-    public float m_waterLevel = 30f;
     /// <summary>Flat ground at this height, unless the host gives m_heightAt.</summary>
     public float m_groundHeight;
     public Func<Vector3, float> m_heightAt;
@@ -45,24 +44,18 @@ public class ZoneSystem : MonoBehaviour
 
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public static SectorIndex GetSectorIndex(Vector3 point) { var z = GetZone(point); return new SectorIndex(z.x, z.y); }
 
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zone) =>
         ZNetScene.InActiveArea(zone, GetZone(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero), true);
     public bool IsZoneReadyForType(Vector2i zone, ZDO.ObjectType type) => IsZoneLoaded(zone);
-    public bool IsActiveAreaLoaded() => true;
 
     public float GetGroundHeight(Vector3 p) => m_heightAt != null ? m_heightAt(p) : m_groundHeight;
-    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = GetGroundHeight(p); return true; }
-    public float GetSolidHeight(Vector3 p) => GetGroundHeight(p);
 
     // ---- global keys: lower-case names, with an optional value after a space ("activebosses 2")
     static string Name(GlobalKeys key) => key.ToString().ToLowerInvariant();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.ContainsKey(Name(key));
-    public bool GetGlobalKey(string name) => m_globalKeys.ContainsKey(name.ToLowerInvariant().Split(' ')[0]);
     public bool GetGlobalKey(GlobalKeys key, out float value)
     {
         value = 0f;
@@ -70,15 +63,11 @@ public class ZoneSystem : MonoBehaviour
         float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         return true;
     }
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys[Name(key)] = "";
-    public void SetGlobalKey(GlobalKeys key, float value) => m_globalKeys[Name(key)] = value.ToString(CultureInfo.InvariantCulture);
     public void SetGlobalKey(string name)
     {
         var parts = name.ToLowerInvariant().Split(new[] { ' ' }, 2);
         m_globalKeys[parts[0]] = parts.Length > 1 ? parts[1] : "";
     }
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(Name(key));
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant().Split(' ')[0]);
     public List<string> GetGlobalKeys()
     {
         var list = new List<string>();
@@ -124,13 +113,10 @@ public class ZInput
 
     public static bool GetButton(string name) { var k = KeyOf(name); return k != KeyCode.None && Input.GetKey(k); }
     public static bool GetButtonDown(string name) { var k = KeyOf(name); return k != KeyCode.None && Input.GetKeyDown(k); }
-    public static bool GetButtonUp(string name) { var k = KeyOf(name); return k != KeyCode.None && Input.GetKeyUp(k); }
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static float GetMouseScrollWheel() => Input.GetAxis("Mouse ScrollWheel");
     public static bool IsGamepadActive() => GamepadActive;
-    public static bool IsGamepadEnabled() => GamepadActive;
 }
 
 /// <summary>Keeps an object's place in its ZDO: the owner writes it each frame, the others draw it from there.</summary>

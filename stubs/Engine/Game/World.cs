@@ -96,11 +96,8 @@ public class Character : MonoBehaviour, Hoverable {
     public virtual bool IsAttached() => false;
     public SEMan GetSEMan() => m_seman;
     public float GetRadius() => m_radius;
-    public float GetHeight() => m_height;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (m_height * 0.5f);
     public Vector3 GetMoveDir() => m_moveDir;
-    public Vector3 GetLookDir() => m_lookDir;
-    public Vector3 GetVelocity() => m_body != null ? m_body.velocity : Vector3.zero;
     public bool IsOnGround() => m_onGround;
     public float GetMaxHealth() => m_health;
 
@@ -138,7 +135,6 @@ public class Character : MonoBehaviour, Hoverable {
     }
 
     public void Stagger(Vector3 forceDirection) { m_staggerTimer = 1f; }
-    public bool IsStaggering() => m_staggerTimer > 0f;
 
     protected virtual void OnDeath() {
         m_dead = true;
@@ -221,8 +217,6 @@ public class Humanoid : Character {
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) {
@@ -244,11 +238,6 @@ public class Humanoid : Character {
     public void HideHandItems(bool onlyRightHand = false, bool animation = true) {
         if (m_rightItem != null) { m_hiddenRightItem = m_rightItem; UnequipItem(m_rightItem); }
         if (!onlyRightHand && m_leftItem != null) { m_hiddenLeftItem = m_leftItem; UnequipItem(m_leftItem); }
-    }
-
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true) {
-        if (m_hiddenRightItem != null) { EquipItem(m_hiddenRightItem); m_hiddenRightItem = null; }
-        if (!onlyRightHand && m_hiddenLeftItem != null) { EquipItem(m_hiddenLeftItem); m_hiddenLeftItem = null; }
     }
 
     /// <summary>Uses an item from the inventory on what is hovered, if it takes it.</summary>

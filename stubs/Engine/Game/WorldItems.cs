@@ -19,27 +19,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable {
         [Serializable]
         public class SharedData {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
-            public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
-            public float m_foodBurnTime;
-            public float m_foodRegen;
-            public int m_toolTier;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
-            public HitData.DamageTypes m_damages;
-            public StatusEffect m_consumeStatusEffect;
         }
 
         public int m_stack = 1;
@@ -64,18 +51,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable {
 
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public float GetNonStackedWeight() => m_shared.m_weight;
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Torch;
         public override string ToString() => m_shared.m_name + " x" + m_stack;
     }
 
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     public Rigidbody m_body;
 
@@ -180,8 +162,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable {
         drop.Save();
         return drop;
     }
-
-    public static void OnCreateNew(GameObject go) { }
 }
 
 /// <summary>A grid of item stacks: adding, stacking, counting, removing, moving between inventories, saving.</summary>
@@ -200,24 +180,19 @@ public class Inventory {
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public void GetAllItems(string name, List<ItemDrop.ItemData> items) => items.AddRange(m_inventory.Where(i => i.m_shared.m_name == name));
     public int NrOfItems() => m_inventory.Count;
     public int NrOfItemsIncludingStacks() => m_inventory.Sum(i => i.m_stack);
     public float SlotsUsedPercentage() => (float)m_inventory.Count / Mathf.Max(1, m_width * m_height) * 100f;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
     public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
     public void Changed() { m_onChanged?.Invoke(); }
 
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
-        m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
@@ -236,9 +211,6 @@ public class Inventory {
             if (item.m_shared.m_name == name && item.m_stack < item.m_shared.m_maxStackSize) room += item.m_shared.m_maxStackSize - item.m_stack;
         return room;
     }
-
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
-        m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_stack < i.m_shared.m_maxStackSize);
 
     Vector2i? FindEmptySlot(bool topFirst = true) {
         for (int y = 0; y < m_height; y++)
@@ -360,13 +332,6 @@ public class Inventory {
         return true;
     }
 
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
-    public void RemoveAll() {
-        m_inventory.Clear();
-        Changed();
-    }
-
     /// <summary>The whole stack from another inventory into this one, wherever it fits.</summary>
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item) {
         if (item == null || fromInventory == null || !fromInventory.ContainsItem(item)) return;
@@ -384,10 +349,6 @@ public class Inventory {
         if (!AddItem(copy, amount, x, y)) return false;
         fromInventory.RemoveItem(item, amount);
         return true;
-    }
-
-    public void MoveAll(Inventory fromInventory) {
-        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList()) MoveItemToThis(fromInventory, item);
     }
 
     public void Save(ZPackage pkg) {
@@ -454,19 +415,12 @@ public class Inventory {
 
 /// <summary>A chest (or a wagon's storage): its inventory kept in its ZDO, opened by a use.</summary>
 public class Container : MonoBehaviour, Hoverable, Interactable {
-    public enum PrivacySetting { Private, Group, Public }
-
     public string m_name = "Container";
     public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
-    public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
     public EffectList m_openEffects = new EffectList();
-    public EffectList m_closeEffects = new EffectList();
-    public GameObject m_open;
-    public GameObject m_closed;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -535,20 +489,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable {
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
     }
 
-    /// <summary>Moves a stack (or part) from a user's inventory into this one, as the inventory window does (host-facing).</summary>
-    public bool Store(Humanoid user, ItemDrop.ItemData item, int amount = -1) {
-        if (user == null || item == null) return false;
-        if (amount < 0 || amount >= item.m_stack) {
-            int before = m_inventory.NrOfItemsIncludingStacks();
-            m_inventory.MoveItemToThis(user.GetInventory(), item);
-            return m_inventory.NrOfItemsIncludingStacks() > before;
-        }
-        for (int y = 0; y < m_inventory.GetHeight(); y++)
-            for (int x = 0; x < m_inventory.GetWidth(); x++)
-                if (m_inventory.GetItemAt(x, y) == null) return m_inventory.MoveItemToThis(user.GetInventory(), item, amount, x, y);
-        return false;
-    }
-
     /// <summary>Moves a stack from this inventory into a user's (host-facing).</summary>
     public bool Take(Humanoid user, ItemDrop.ItemData item) {
         if (user == null || item == null || !m_inventory.ContainsItem(item)) return false;
@@ -584,12 +524,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable {
 
 /// <summary>How an item is crafted.</summary>
 public class Recipe : ScriptableObject {
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 /// <summary>The database of items, recipes and status effects.</summary>
@@ -628,18 +562,6 @@ public class ObjectDB : MonoBehaviour {
         UpdateRegisters();
         return m_itemByHash.TryGetValue(hash, out item) ? item : null;
     }
-
-    public GameObject GetItemPrefab(ItemDrop.ItemData data) =>
-        m_items.FirstOrDefault(i => i != null && i.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name == data.m_shared.m_name);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-
-    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith) =>
-        m_items.Where(i => i != null).Select(i => i.GetComponent<ItemDrop>())
-            .Where(d => d != null && d.m_itemData.m_shared.m_itemType == type && d.gameObject.name.StartsWith(startWith)).ToList();
 }
 
 /// <summary>A stand that shows one item (a trophy), kept in its ZDO, dropped when taken down.</summary>

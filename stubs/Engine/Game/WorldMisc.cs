@@ -37,7 +37,6 @@ public class BaseAI : MonoBehaviour {
 
     public virtual bool UpdateAI(float dt) => m_character != null;
 
-    public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alert) { m_alerted = alert; }
 
     public void StopMoving() {
@@ -139,12 +138,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable {
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
     public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName", "") : "";
-    public bool IsMine() => Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
-
-    public bool IsCurrent() {
-        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-        return IsMine() && profile != null && profile.HaveCustomSpawnPoint() && Vector3.Distance(profile.GetCustomSpawnPoint(), GetSpawnPoint()) < 1f;
-    }
 
     public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position + Vector3.up * 0.5f;
 
@@ -179,7 +172,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable {
 
 /// <summary>A portal: its tag, its link to the far portal, and sending a player through.</summary>
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver {
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
     public Color m_colorUnconnected = Color.white;
@@ -530,18 +522,13 @@ public class Incinerator : MonoBehaviour {
 public class AudioMan : MonoBehaviour {
     public static AudioMan instance;
     public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
-    public UnityEngine.Audio.AudioMixerGroup m_masterMixer;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 }
 
 /// <summary>A smelter: its fuel item is what the mod reads.</summary>
 public class Smelter : MonoBehaviour {
-    public string m_name = "Smelter";
     public ItemDrop m_fuelItem;
-    public int m_maxFuel = 10;
-    public int m_maxOre = 10;
-    public float m_secPerProduct = 10f;
     public ZNetView m_nview;
     void Awake() { m_nview = GetComponent<ZNetView>(); }
 }
@@ -563,7 +550,6 @@ public class Vagon : MonoBehaviour {
 
     void OnDestroy() { m_instances.Remove(this); }
     public bool IsAttached() => m_attachedTo != null;
-    public bool IsAttached(Character character) => m_attachedTo == character;
 }
 
 public class Ship : MonoBehaviour {
@@ -631,20 +617,9 @@ public class TreeLog : MonoBehaviour {
     }
 }
 
-public class Location : MonoBehaviour {
-    public static readonly List<Location> s_allLocations = new List<Location>();
-    public float m_exteriorRadius = 20f;
-    public bool m_noBuild = true;
-    void Awake() { s_allLocations.Add(this); }
-    void OnDestroy() { s_allLocations.Remove(this); }
-    public static bool IsInsideNoBuildLocation(Vector3 point) =>
-        s_allLocations.Any(l => l != null && l.m_noBuild && Vector3.Distance(l.transform.position, point) < l.m_exteriorRadius);
-}
-
 /// <summary>A ward: only its permitted players may build or open things within its radius.</summary>
 public class PrivateArea : MonoBehaviour {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public string m_name = "Guard stone";
     public float m_radius = 10f;
     public bool m_enabledByDefault = true;
     public ZNetView m_nview;
@@ -677,8 +652,6 @@ public class PrivateArea : MonoBehaviour {
         }
         return true;
     }
-
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) => false;
 }
 
 /// <summary>An area with effects (heat, fire, a base, no monsters...), the box of its collider.</summary>
@@ -690,7 +663,6 @@ public class EffectArea : MonoBehaviour {
     public static readonly List<KeyValuePair<Bounds, EffectArea>> s_BurningAreas = new List<KeyValuePair<Bounds, EffectArea>>();
 
     public Type m_type = Type.None;
-    public string m_statusEffect = "";
     public KeyValuePair<Bounds, EffectArea> burnCloseToArea;
     Collider m_collider;
 
@@ -708,8 +680,6 @@ public class EffectArea : MonoBehaviour {
         s_BurningAreas.Remove(burnCloseToArea);
     }
 
-    public Type GetEffectType() => m_type;
-
     bool Covers(Vector3 point, float radius) {
         if (m_collider == null) m_collider = GetComponent<Collider>();
         if (m_collider == null) return Vector3.Distance(transform.position, point) <= radius;
@@ -720,8 +690,6 @@ public class EffectArea : MonoBehaviour {
 
     public static EffectArea IsPointInsideArea(Vector3 point, Type type, float radius = 0f) =>
         s_allAreas.FirstOrDefault(a => a != null && a.isActiveAndEnabled && (a.m_type & type) != 0 && a.Covers(point, radius));
-
-    public static int GetBaseValue(Vector3 point, float radius) => s_allAreas.Count(a => a != null && (a.m_type & Type.PlayerBase) != 0 && a.Covers(point, radius));
 }
 
 /// <summary>A list of effect prefabs made together at a place.</summary>
@@ -734,9 +702,7 @@ public class EffectList {
         public int m_variant = -1;
         public bool m_attach;
         public bool m_follow;
-        public bool m_inheritParentRotation;
         public bool m_inheritParentScale;
-        public bool m_multiplyParentVisualScale;
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
@@ -780,7 +746,6 @@ public class HitData {
         public bool HaveDamage() => m_damage > 0f || m_blunt > 0f || m_slash > 0f || m_pierce > 0f || m_chop > 0f || m_pickaxe > 0f
             || m_fire > 0f || m_frost > 0f || m_lightning > 0f || m_poison > 0f || m_spirit > 0f;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public DamageTypes Clone() => this;
         public void Modify(float multiplier) {
@@ -790,21 +755,13 @@ public class HitData {
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable;
-    public bool m_blockable;
-    public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public string m_statusEffect = "";
-    public float m_healthReturn;
     public HitType m_hitType;
     public byte m_itemWorldLevel;
-    public Skills.SkillType m_skill;
     public ZDOID m_attacker = ZDOID.None;
 
     public HitData() { }
@@ -813,13 +770,6 @@ public class HitData {
     public HitData Clone() => (HitData)MemberwiseClone();
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-    public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
-    public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
-    public Character GetAttacker() {
-        if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
-        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
-        return go != null ? go.GetComponent<Character>() : null;
-    }
 
     /// <summary>The hit packed for a routed call.</summary>
     public ZPackage Write() {
@@ -859,17 +809,10 @@ public class HitData {
 /// <summary>What something does to what it strikes while moving fast (a rolling log).</summary>
 public class ImpactEffect : MonoBehaviour {
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_destroyEffect = new EffectList();
-    public float m_hitDestroyChance;
     public float m_minVelocity;
     public float m_maxVelocity;
-    public bool m_damageToSelf;
-    public bool m_damagePlayers = true;
-    public bool m_damageFish;
     public int m_toolTier;
     public HitData.DamageTypes m_damages;
-    public int m_triggerMask;
-    public float m_interval = 0.5f;
 }
 
 /// <summary>A tile of terrain: flat ground at its height over its square, with a collider on the terrain layer.</summary>
@@ -878,7 +821,6 @@ public class Heightmap : MonoBehaviour {
     public int m_width = 64;
     public float m_scale = 1f;
     public float m_height;
-    public bool m_isDistantLod;
     BoxCollider m_collider;
 
     void Awake() {
@@ -903,13 +845,6 @@ public class Heightmap : MonoBehaviour {
         Vector3 p = point - transform.position;
         return Mathf.Abs(p.x) <= half && Mathf.Abs(p.z) <= half;
     }
-
-    public bool GetHeight(Vector3 worldPos, out float height) {
-        height = m_height;
-        return IsPointInside(worldPos);
-    }
-
-    public float GetHeight(Vector3 worldPos) => m_height;
 
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h != null && h.IsPointInside(point));
 
@@ -965,11 +900,9 @@ public class ZSFX : MonoBehaviour {
     }
 
     public void Stop() { if (m_audioSource != null) m_audioSource.Stop(); }
-    public bool IsPlaying() => m_audioSource != null && m_audioSource.isPlaying;
     public void FadeOut() { Stop(); }
     public void SetPitchModifier(float p) { m_pitchModifier = p; Apply(); }
     public void SetVolumeModifier(float v) { m_volumeModifier = v; Apply(); }
-    public float GetVolumeModifier() => m_volumeModifier;
 
     void Apply() {
         if (m_audioSource == null) return;
@@ -982,9 +915,6 @@ public class ZSFX : MonoBehaviour {
 public class Skills : MonoBehaviour {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10,
         Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
-    public readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
-    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float l) ? l : 0f;
-    public float GetSkillFactor(SkillType skill) => Mathf.Clamp01(GetSkillLevel(skill) / 100f);
 }
 
 /// <summary>An effect on a character for a while.</summary>
@@ -992,26 +922,17 @@ public class StatusEffect : ScriptableObject {
     [Flags]
     public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
 
-    public string m_name = "";
-    public string m_tooltip = "";
-    public Sprite m_icon;
     public float m_ttl;
     public StatusAttribute m_attributes;
-    public Character m_character;
     public float m_time;
 
-    public int NameHash() => name.GetStableHashCode();
-    public virtual void Setup(Character character) { m_character = character; }
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-    public virtual void ResetTime() { m_time = 0f; }
     public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
 }
 
 /// <summary>Resting: the comfort of the place counts toward how long it lasts.</summary>
 public class SE_Rested : StatusEffect {
-    public float m_baseTTL = 300f;
-    public float m_TTLPerComfortLevel = 60f;
     public const float c_ComfortRadius = 10f;
 
     /// <summary>One, plus the best comfort of each comfort group among the pieces near the player.</summary>
@@ -1040,19 +961,6 @@ public class SEMan {
     public Character m_character;
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false) {
-        if (statusEffect == null) return null;
-        StatusEffect had = m_statusEffects.FirstOrDefault(s => s.NameHash() == statusEffect.NameHash());
-        if (had != null) { if (resetTime) had.ResetTime(); return had; }
-        StatusEffect copy = statusEffect.Clone();
-        copy.Setup(m_character);
-        m_statusEffects.Add(copy);
-        return copy;
-    }
-
-    public bool RemoveStatusEffect(int nameHash) => m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0;
-    public bool HaveStatusEffect(int nameHash) => m_statusEffects.Any(s => s.NameHash() == nameHash);
-    public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
     public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_statusEffects.Any(s => (s.m_attributes & value) != 0);
 
     public void Update(float dt) {
@@ -1081,10 +989,6 @@ public static class Utils {
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    public static Vector3 FlattenXZ(Vector3 v) => new Vector3(v.x, 0f, v.z);
-    public static float DistanceSqr(Vector3 v0, Vector3 v1) => (v1 - v0).sqrMagnitude;
-
     public static string GetPrefabName(GameObject gameObject) => gameObject == null ? "" : GetPrefabName(gameObject.name);
 
     public static string GetPrefabName(string name) {
@@ -1104,8 +1008,4 @@ public static class Utils {
         }
         return null;
     }
-
-    public static bool IsEnabledInheirarcy(GameObject go, GameObject root) => go != null && go.activeInHierarchy;
-    public static double GetTimeSinceStartup() => Time.realtimeSinceStartup;
-    public static float SmoothStep(float p_Min, float p_Max, float p_X) => Mathf.SmoothStep(p_Min, p_Max, p_X);
 }

@@ -20,7 +20,6 @@ public class Piece : MonoBehaviour {
     public class Requirement {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -39,33 +38,18 @@ public class Piece : MonoBehaviour {
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
     public EffectList m_placeEffect = new EffectList();
-    public bool m_groundPiece;
     public bool m_groundOnly;
-    public bool m_cultivatedGroundOnly;
     public bool m_waterPiece;
-    public bool m_clipGround;
-    public bool m_clipEverything;
     public bool m_noInWater;
     public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
     public bool m_notOnFloor;
-    public bool m_noClipping;
     public bool m_onlyInTeleportArea;
-    public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
     public int m_comfort;
     public ComfortGroup m_comfortGroup = ComfortGroup.None;
-    public GameObject m_comfortObject;
-    public bool m_isUpgrade;
     public float m_extraPlacementDistance;
     public bool m_primaryTarget;
     public bool m_randomTarget = true;
-    public bool m_targetNonPlayerBuilt = true;
 
     public ZNetView m_nview;
     long m_creator;
@@ -89,16 +73,11 @@ public class Piece : MonoBehaviour {
         }
     }
 
-    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-    public bool CanBeRemoved() => m_canBeRemoved;
     /// <summary>The world key under which this piece costs nothing.</summary>
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
     public float GetRadius() => 1f;
 
     public void SetInvalidPlacementHeightlight(bool enabled) { m_invalidPlacement = enabled; }
-    public bool IsInvalidPlacementHeightlighted() => m_invalidPlacement;
 
     /// <summary>Gives back the recoverable part of what it cost, dropped as items where it stood.</summary>
     public void DropResources(HitData hitData = null) {
@@ -139,15 +118,11 @@ public class Piece : MonoBehaviour {
         foreach (Piece piece in s_allPieces)
             if (piece != null && piece.gameObject.activeInHierarchy && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
-
-    public static List<Piece> GetAllPieces() => s_allPieces;
 }
 
 /// <summary>A tool's list of buildable pieces and which one is selected.</summary>
 public class PieceTable : MonoBehaviour {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public Piece.PieceCategory m_selectedCategory;
     public int m_selectedPiece;
     public List<Piece> m_availablePieces = new List<Piece>();
@@ -170,16 +145,10 @@ public class PieceTable : MonoBehaviour {
         return pieces[Mathf.Clamp(m_selectedPiece, 0, pieces.Count - 1)];
     }
 
-    public int GetSelectedIndex() => m_selectedPiece;
-
     public void SetSelectedPiece(Piece piece) {
         int i = GetPieces().FindIndex(p => p == piece || p.name == piece.name);
         if (i >= 0) { m_selectedPiece = i; m_selectedCategory = piece.m_category; }
     }
-
-    public void SetSelected(int index) { m_selectedPiece = index; }
-    public void NextPiece() { m_selectedPiece = (m_selectedPiece + 1) % Mathf.Max(1, GetPieces().Count); }
-    public void PrevPiece() { int n = Mathf.Max(1, GetPieces().Count); m_selectedPiece = (m_selectedPiece + n - 1) % n; }
 }
 
 /// <summary>A piece's health, its support from what it rests on, its wear, and its breaking.</summary>
@@ -200,19 +169,11 @@ public class WearNTear : MonoBehaviour {
     public float m_health = 100f;
     public MaterialType m_materialType = MaterialType.Wood;
     public bool m_supports = true;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_autoCreateFragments;
     /// <summary>A piece that never moves (its support may be kept); false for pieces riding something.</summary>
     public bool m_staticPosition = true;
     public Vector3 m_comOffset = Vector3.zero;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_switchEffect = new EffectList();
-    public GameObject m_new;
-    public GameObject m_worn;
-    public GameObject m_broken;
-    public GameObject m_wet;
     public Action m_onDestroyed;
     public Action m_onDamaged;
 
@@ -256,7 +217,6 @@ public class WearNTear : MonoBehaviour {
 
     public float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / Mathf.Max(1f, m_health));
 
     public float GetSupport() {
         if (m_nview == null || !m_nview.IsValid()) return m_support;
@@ -397,18 +357,13 @@ public class WearNTear : MonoBehaviour {
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
-
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
 }
 
 /// <summary>A workbench or other station pieces need near them.</summary>
 public class CraftingStation : MonoBehaviour, Hoverable {
     public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
-    public Sprite m_icon;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
 
     void Awake() { s_allStations.Add(this); }
     void OnDestroy() { s_allStations.Remove(this); }

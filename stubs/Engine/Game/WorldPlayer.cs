@@ -38,7 +38,6 @@ public class Player : Humanoid {
 
     public HashSet<string> m_knownRecipes = new HashSet<string>();
     public HashSet<string> m_knownMaterial = new HashSet<string>();
-    public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     public bool m_attached;
@@ -137,14 +136,8 @@ public class Player : Humanoid {
     public override string GetHoverText() => GetPlayerName();
     public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public string GetPlayerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("playerName", m_playerName) : m_playerName;
-    public void SetPlayerID(long playerID, string name) {
-        m_playerID = playerID;
-        m_playerName = name;
-        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); m_nview.GetZDO().Set("playerName", name); }
-    }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public static List<Player> GetPlayers() => s_players;
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange) {
         Player best = null;
@@ -157,21 +150,14 @@ public class Player : Humanoid {
         return best;
     }
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) {
-        foreach (Player p in s_players) if (p != null && Vector3.Distance(p.transform.position, point) < range) players.Add(p);
-    }
-
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool inChat = false) {
         m_messages.Add(msg);
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-    public int GetComfortLevel() => m_comfortLevel;
-
     // ---- stamina and skills ----
     public bool HaveStamina(float amount = 0f) => m_stamina > amount || m_noPlacementCost;
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); }
-    public float GetStamina() => m_stamina;
     public float GetSkillFactor(Skills.SkillType skill) => 0f;
 
     // ---- the frame ----
@@ -263,7 +249,6 @@ public class Player : Humanoid {
     }
 
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     public void FindHoverObject(out GameObject hover, out Character hoverCreature) {
         hover = null;
@@ -370,8 +355,6 @@ public class Player : Humanoid {
         StopDoodadControl();
     }
 
-    public bool IsSleeping() => m_sleeping;
-
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
 
     public void StopDoodadControl() {
@@ -380,8 +363,6 @@ public class Player : Humanoid {
         m_doodadController = null;
         if (controller.IsValid()) controller.OnUseStop(this);
     }
-
-    public IDoodadController GetDoodadController() => m_doodadController;
 
     // ---- teleporting ----
 
@@ -411,7 +392,6 @@ public class Player : Humanoid {
     // ---- known pieces ----
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
 
     void OnInventoryChanged() {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
@@ -440,7 +420,6 @@ public class Player : Humanoid {
     // ---- building ----
 
     public bool NoCostCheat() => m_noPlacementCost;
-    public void SetNoPlacementCost(bool value) { m_noPlacementCost = value; }
 
     public override bool InPlaceMode() => m_buildPieces != null;
 
@@ -816,35 +795,13 @@ public class PlayerProfile {
     }
 
     public string GetName() => m_playerName;
-    public void SetName(string name) { m_playerName = name; }
     public long GetPlayerID() => m_playerID;
-    public string GetFilename() => m_filename;
 
     public void SetCustomSpawnPoint(Vector3 point) { m_haveCustomSpawnPoint = true; m_customSpawnPoint = point; }
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
     public void ClearCustomSpawnPoint() { m_haveCustomSpawnPoint = false; }
-    public void SetLogoutPoint(Vector3 point) { m_haveLogoutPoint = true; m_logoutPoint = point; }
     public bool HaveLogoutPoint() => m_haveLogoutPoint;
-    public Vector3 GetLogoutPoint() => m_logoutPoint;
-    public void ClearLoguoutPoint() { m_haveLogoutPoint = false; }
-
-    public Dictionary<string, string> GetCustomData() => m_customData;
-
-    /// <summary>Takes the player's custom data into the profile.</summary>
-    public void SavePlayerData(Player player) {
-        if (player != null && player.m_customData != m_customData) {
-            m_customData.Clear();
-            foreach (KeyValuePair<string, string> pair in player.m_customData) m_customData[pair.Key] = pair.Value;
-        }
-    }
-
-    public void LoadPlayerData(Player player) {
-        if (player == null) return;
-        player.m_customData = m_customData;
-        player.m_playerID = m_playerID;
-        player.m_playerName = m_playerName;
-    }
 
     public bool Save() {
         if (string.IsNullOrEmpty(m_filename)) return false;

@@ -4,16 +4,13 @@ using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Audio {
-public class AudioMixer : Object {}
 public class AudioMixerGroup : Object {
-    public AudioMixer audioMixer { get; set; }
 }
 }
 
 namespace UnityEngine {
 public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM, XMA, VAG, AUDIOQUEUE }
 public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
 public class AudioClip : Object {
     [SerializeField] private float[] m_Data = new float[0];
@@ -29,21 +26,12 @@ public class AudioClip : Object {
     public int channels => m_Channels;
     public int frequency => m_Frequency;
     public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
-    public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-    public bool LoadAudioData() => true;
-    public bool UnloadAudioData() => true;
 
     // offsetSamples counts frames (one sample of every channel); data is interleaved.
     public bool SetData(float[] data, int offsetSamples) {
         if (data == null || offsetSamples < 0 || offsetSamples >= m_Samples) return false;
         int start = offsetSamples * m_Channels;
         Array.Copy(data, 0, m_Data, start, Math.Min(data.Length, m_Data.Length - start));
-        return true;
-    }
-    public bool GetData(float[] data, int offsetSamples) {
-        if (data == null || offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-        int start = offsetSamples * m_Channels;
-        Array.Copy(m_Data, start, data, 0, Math.Min(data.Length, m_Data.Length - start));
         return true;
     }
 }
@@ -62,9 +50,8 @@ public class AudioSource : Behaviour {
     public static readonly List<Played> played = new List<Played>();
 
     [SerializeField] private AudioClip m_Clip;
-    [SerializeField] private float m_Volume = 1f, m_Pitch = 1f, m_SpatialBlend, m_MinDistance = 1f, m_MaxDistance = 500f, m_DopplerLevel = 1f, m_Spread;
-    [SerializeField] private bool m_Loop, m_PlayOnAwake = true, m_Mute;
-    [SerializeField] private int m_Priority = 128;
+    [SerializeField] private float m_Volume = 1f, m_Pitch = 1f, m_SpatialBlend, m_MinDistance = 1f, m_MaxDistance = 500f;
+    [SerializeField] private bool m_Loop, m_PlayOnAwake = true;
     [SerializeField] private AudioRolloffMode m_RolloffMode;
     [SerializeField] private Audio.AudioMixerGroup m_OutputAudioMixerGroup;
     [NonSerialized] private bool playing, paused;
@@ -74,14 +61,10 @@ public class AudioSource : Behaviour {
     public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
     public float pitch { get => m_Pitch; set => m_Pitch = value; }
     public bool loop { get => m_Loop; set => m_Loop = value; }
-    public bool mute { get => m_Mute; set => m_Mute = value; }
     public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
-    public int priority { get => m_Priority; set => m_Priority = value; }
     public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
     public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
     public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
-    public float dopplerLevel { get => m_DopplerLevel; set => m_DopplerLevel = value; }
-    public float spread { get => m_Spread; set => m_Spread = value; }
     public AudioRolloffMode rolloffMode { get => m_RolloffMode; set => m_RolloffMode = value; }
     public Audio.AudioMixerGroup outputAudioMixerGroup { get => m_OutputAudioMixerGroup; set => m_OutputAudioMixerGroup = value; }
 
@@ -111,21 +94,11 @@ public class AudioSource : Behaviour {
         playing = true; paused = false; startedAt = Time.time;
         Note("play", m_Clip);
     }
-    public void Play(ulong delay) => Play();
-    public void PlayDelayed(float delay) { Play(); startedAt += delay; }
-    public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-    public void PlayOneShot(AudioClip clip, float volumeScale) {
-        if (clip == null || !isActiveAndEnabled) return;
-        oneShotUntil = Mathf.Max(oneShotUntil, Time.time + clip.length / Rate);
-        Note("oneshot", clip, volumeScale);
-    }
     public void Stop() {
         bool was = playing || Time.time < oneShotUntil;
         playing = paused = false; oneShotUntil = 0f;
         if (was) Note("stop", m_Clip);
     }
-    public void Pause() { if (playing && !paused) { paused = true; pausedAt = Time.time; } }
-    public void UnPause() { if (paused) { paused = false; startedAt += Time.time - pausedAt; } }
 
     private void OnEnable() { if (m_PlayOnAwake && m_Clip != null && !playing) Play(); }
     private void OnDisable() { playing = paused = false; oneShotUntil = 0f; }

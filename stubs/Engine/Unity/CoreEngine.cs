@@ -68,39 +68,18 @@ public static class Engine {
         s_behaviours.RemoveAll(b => b.m_destroyed);
         Object.s_live.RemoveAll(o => o.m_destroyed);
     }
-
-    // Clears every live object (for a new world): OnDisable/OnDestroy run, coroutines, invokes, input and pending destroys go.
-    public static void Reset() {
-        foreach (Object o in Object.s_live.ToArray())
-            if (o is GameObject go && !go.m_destroyed && go.transform != null && go.transform.m_parent == null) Lifecycle.DestroyNow(go);
-        foreach (Object o in Object.s_live.ToArray()) Lifecycle.DestroyNow(o);
-        Object.s_live.Clear();
-        s_behaviours.Clear();
-        s_destroy.Clear();
-        s_fixedAccumulator = 0;
-        Coroutines.Clear();
-        Invokes.Clear();
-        Input.Clear();
-        Physics.Clear();
-    }
 }
 
 public static class Time {
     public static float time { get; private set; }
-    public static double timeAsDouble => time;
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float realtimeSinceStartup { get; private set; }
-    public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-    public static float timeSinceLevelLoad => time;
-    public static float smoothDeltaTime => deltaTime;
     public static float fixedTime { get; private set; }
-    public static float fixedUnscaledTime => fixedTime;
     public static bool inFixedTimeStep { get; private set; }
     public static int frameCount { get; private set; }
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float maximumDeltaTime { get; set; } = 1f / 3f;
     public static float timeScale { get; set; } = 1f;
 
     internal static void Advance(float dt) {
@@ -120,7 +99,6 @@ public static class Time {
 public class YieldInstruction {}
 public sealed class WaitForSeconds : YieldInstruction { internal readonly float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
 public sealed class WaitForEndOfFrame : YieldInstruction {}
-public sealed class WaitForFixedUpdate : YieldInstruction {}
 public abstract class CustomYieldInstruction : IEnumerator {
     public abstract bool keepWaiting { get; }
     public object Current => null;
@@ -147,9 +125,6 @@ public sealed class WaitWhile : CustomYieldInstruction {
 public class AsyncOperation : YieldInstruction {
     bool m_done;
     public virtual bool isDone => m_done;
-    public virtual float progress => isDone ? 1f : 0f;
-    public bool allowSceneActivation { get; set; } = true;
-    public int priority { get; set; }
     public event Action<AsyncOperation> completed;
     protected void Finish() { m_done = true; completed?.Invoke(this); }
 }
@@ -236,7 +211,6 @@ static class Coroutines {
     internal static void StopAll(GameObject go) {
         foreach (Coroutine c in s_all.ToArray()) if (ReferenceEquals(c.m_owner?.m_gameObject, go)) Finish(c);
     }
-    internal static void Clear() { foreach (Coroutine c in s_all) c.m_done = true; s_all.Clear(); }
 }
 
 static class Invokes {
@@ -249,7 +223,6 @@ static class Invokes {
         if (mb is null) return;
         s_all.RemoveAll(e => ReferenceEquals(e.mb, mb) && (name == null || e.name == name));
     }
-    internal static bool Has(MonoBehaviour mb, string name) => s_all.Exists(e => ReferenceEquals(e.mb, mb) && (name == null || e.name == name));
     internal static void Run() {
         foreach (Entry e in s_all.ToArray()) {
             if (e.mb.m_destroyed) { s_all.Remove(e); continue; }
@@ -259,6 +232,5 @@ static class Invokes {
             Lifecycle.Call(e.mb, e.name);
         }
     }
-    internal static void Clear() => s_all.Clear();
 }
 }

@@ -44,52 +44,13 @@ public static class Input {
     // ---- host setters ----
     public static void Press(KeyCode key) { if (s_held.Add(key)) s_down[key] = EdgeFrame; }
     public static void Release(KeyCode key) { if (s_held.Remove(key)) s_up[key] = EdgeFrame; }
-    public static void ReleaseAll() { foreach (KeyCode k in s_held.ToArray()) Release(k); }
-    public static void Scroll(float delta) { s_scroll = delta; s_scrollFrame = EdgeFrame; }
-    public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-    public static void SetMousePosition(Vector3 position) => mousePosition = position;
-    internal static void Clear() { s_held.Clear(); s_down.Clear(); s_up.Clear(); s_axes.Clear(); s_scrollFrame = -1; mousePosition = Vector3.zero; }
 
-    // ---- Unity API ----
-    public static Vector3 mousePosition { get; set; }
     public static Vector2 mouseScrollDelta => Now(s_scrollFrame) ? new Vector2(0, s_scroll) : Vector2.zero;
-    public static bool mousePresent => true;
-    public static bool anyKey => s_held.Count > 0;
-    public static bool anyKeyDown => s_down.Values.Any(Now);
-    public static string inputString => "";
-    public static int touchCount => 0;
     public static bool GetKey(KeyCode key) => s_held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_down.TryGetValue(key, out int f) && Now(f);
-    public static bool GetKeyUp(KeyCode key) => s_up.TryGetValue(key, out int f) && Now(f);
-    public static bool GetKey(string name) => GetKey(Key(name));
-    public static bool GetKeyDown(string name) => GetKeyDown(Key(name));
-    public static bool GetKeyUp(string name) => GetKeyUp(Key(name));
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     public static float GetAxis(string axisName) {
         if (axisName == "Mouse ScrollWheel") return mouseScrollDelta.y;
         return s_axes.TryGetValue(axisName, out float v) ? v : 0f;
-    }
-    public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-    public static bool GetButton(string buttonName) => GetKey(Key(buttonName));
-    public static bool GetButtonDown(string buttonName) => GetKeyDown(Key(buttonName));
-    public static bool GetButtonUp(string buttonName) => GetKeyUp(Key(buttonName));
-    public static string[] GetJoystickNames() => new string[0];
-
-    // Unity's key names: "a", "1", "[1]", "left shift", "space", "up", "f1", "mouse 0", "joystick button 0" ...
-    static KeyCode Key(string name) {
-        string n = (name ?? "").Trim().ToLowerInvariant();
-        if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
-        if (n.Length == 3 && n[0] == '[' && n[2] == ']' && char.IsDigit(n[1])) return KeyCode.Keypad0 + (n[1] - '0');
-        switch (n) {
-            case "up": return KeyCode.UpArrow; case "down": return KeyCode.DownArrow; case "left": return KeyCode.LeftArrow; case "right": return KeyCode.RightArrow;
-            case "enter": return KeyCode.Return; case "left ctrl": return KeyCode.LeftControl; case "right ctrl": return KeyCode.RightControl;
-            case "left cmd": return KeyCode.LeftCommand; case "right cmd": return KeyCode.RightCommand; case "page up": return KeyCode.PageUp; case "page down": return KeyCode.PageDown;
-        }
-        if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int m)) return KeyCode.Mouse0 + m;
-        if (n.StartsWith("joystick button ") && int.TryParse(n.Substring(16), out int j)) return KeyCode.JoystickButton0 + j;
-        return Enum.TryParse(n.Replace(" ", ""), true, out KeyCode k) ? k : KeyCode.None;
     }
 }
 
@@ -101,41 +62,19 @@ public enum LogType { Error, Assert, Warning, Log, Exception }
 
 public static class Application {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
-    public static bool isPlaying => true;
-    public static bool isEditor => false;
-    public static bool isFocused => true;
     public static bool isBatchMode { get; set; }
-    public static bool runInBackground { get; set; } = true;
-    public static int targetFrameRate { get; set; } = -1;
     public static string version { get; set; } = "0.0.0";
-    public static string unityVersion => "2022.3.0f1";
-    public static string productName { get; set; } = "Game";
-    public static string companyName { get; set; } = "Host";
-    public static string identifier => companyName + "." + productName;
     public static RuntimePlatform platform { get; set; } =
         RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
         RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-    public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Game_Data");
-    public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-    public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "engine-persistent");
-    public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "engine-cache");
-    public static string consoleLogPath { get; set; } = "";
 
     // Every URL the program asked to open, in order (the host reads it).
     public static readonly List<string> OpenedUrls = new List<string>();
     public static void OpenURL(string url) { OpenedUrls.Add(url); Debug.Log("OpenURL: " + url); }
 
     public static event Action quitting;
-    public static event Func<bool> wantsToQuit;
     public static event LogCallback logMessageReceived;
     public static event LogCallback logMessageReceivedThreaded;
-    public static bool QuitRequested { get; private set; }
-    public static void Quit() => Quit(0);
-    public static void Quit(int exitCode) {
-        if (wantsToQuit != null) foreach (Func<bool> f in wantsToQuit.GetInvocationList()) if (!f()) return;
-        QuitRequested = true;
-        quitting?.Invoke();
-    }
     internal static void RaiseLog(string condition, string stackTrace, LogType type) {
         logMessageReceived?.Invoke(condition, stackTrace, type);
         logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
@@ -145,52 +84,27 @@ public static class Application {
 // Log lines go to the console (standard output), as the player log would have them.
 public static class Debug {
     static readonly object s_lock = new object();
-    public static bool isDebugBuild => false;
     static void Write(LogType type, string message, string stack = "") {
         string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[Error] ";
         lock (s_lock) System.Console.WriteLine(prefix + message);
         try { Application.RaiseLog(message, stack, type); } catch (Exception) {}
     }
     public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-    public static void Log(object message, Object context) => Log(message);
     public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-    public static void LogWarning(object message, Object context) => LogWarning(message);
     public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-    public static void LogError(object message, Object context) => LogError(message);
-    public static void LogException(Exception exception) => LogException(exception, null);
     public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.ToString(), exception.StackTrace ?? "");
-    public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-    public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-    public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-    public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-    public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message?.ToString()); }
-    public static void DrawLine(Vector3 start, Vector3 end) {}
-    public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) {}
-    public static void DrawRay(Vector3 start, Vector3 dir) {}
-    public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) {}
 }
 
 public static class Resources {
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();
     public static T Load<T>(string path) where T : Object => null;
     public static Object Load(string path) => null;
     public static Object Load(string path, Type systemTypeInstance) => null;
-    public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-    public static void UnloadAsset(Object assetToUnload) {}
 }
 
 public static class Screen {
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
-    public static float dpi => 96f;
-    public static bool fullScreen { get; set; } = true;
-}
-
-public enum CursorLockMode { None, Locked, Confined }
-public static class Cursor {
-    public static bool visible { get; set; } = true;
-    public static CursorLockMode lockState { get; set; }
 }
 
 public struct LayerMask {

@@ -3,7 +3,6 @@
 namespace UnityEngine.EventSystems {
 public interface IEventSystemHandler {}
 public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
 public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
 public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
@@ -14,17 +13,13 @@ public class BaseEventData {
     public EventSystem eventSystem;
     public bool used;
     public void Use() { used = true; }
-    public GameObject selectedObject { get => eventSystem != null ? eventSystem.currentSelectedGameObject : null; set { if (eventSystem != null) eventSystem.SetSelectedGameObject(value); } }
 }
 
 public class PointerEventData : BaseEventData {
     public enum InputButton { Left, Right, Middle }
     public PointerEventData(EventSystem eventSystem) : base(eventSystem) {}
-    public Vector2 position;
-    public Vector2 delta;
     public Vector2 scrollDelta;
     public InputButton button;
-    public int clickCount = 1;
     public GameObject pointerEnter;
     public GameObject pointerPress;
 }
@@ -35,10 +30,6 @@ public abstract class UIBehaviour : MonoBehaviour {
 
 public class EventSystem : UIBehaviour {
     public static EventSystem current;
-    private GameObject selected;
-    public GameObject currentSelectedGameObject => selected;
-    public void SetSelectedGameObject(GameObject selected) { this.selected = selected; }
-    public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) { this.selected = selected; }
     private void OnEnable() { if (current == null) current = this; }
     private void OnDisable() { if (current == this) current = null; }
 }
@@ -46,11 +37,9 @@ public class EventSystem : UIBehaviour {
 public static class ExecuteEvents {
     public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
     public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter((PointerEventData)d);
-    public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
     public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
     public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
     public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick((PointerEventData)d);
-    public static readonly EventFunction<IScrollHandler> scrollHandler = (h, d) => h.OnScroll((PointerEventData)d);
 
     // Calls the handler on every active, enabled component of target that implements T; true when one did.
     public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.Events {
 public delegate void UnityAction();
 public delegate void UnityAction<T0>(T0 arg0);
-public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
 // Listeners added at run time; Invoke calls them in order, on a copy, so a listener may add or remove others.
 public abstract class UnityEventBase {
@@ -15,8 +14,6 @@ public abstract class UnityEventBase {
 public class UnityEvent : UnityEventBase {
     private readonly List<UnityAction> calls = new List<UnityAction>();
     public void AddListener(UnityAction call) { if (call != null) calls.Add(call); }
-    public void RemoveListener(UnityAction call) { calls.Remove(call); }
-    public void RemoveAllListeners() { calls.Clear(); }
     public override int GetListenerCount() => calls.Count;
     public void Invoke() { foreach (UnityAction call in calls.ToArray()) call(); }
 }
@@ -24,8 +21,6 @@ public class UnityEvent : UnityEventBase {
 public class UnityEvent<T0> : UnityEventBase {
     private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
     public void AddListener(UnityAction<T0> call) { if (call != null) calls.Add(call); }
-    public void RemoveListener(UnityAction<T0> call) { calls.Remove(call); }
-    public void RemoveAllListeners() { calls.Clear(); }
     public override int GetListenerCount() => calls.Count;
     public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in calls.ToArray()) call(arg0); }
 }

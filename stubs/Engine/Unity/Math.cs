@@ -16,18 +16,10 @@ public struct Vector2 : IEquatable<Vector2> {
     public static Vector2 right => new Vector2(1, 0);
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? new Vector2(x / m, y / m) : zero; } }
-    public void Normalize() { this = normalized; }
     public void Set(float nx, float ny) { x = nx; y = ny; }
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
     public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-    public static Vector2 MoveTowards(Vector2 a, Vector2 b, float d) { Vector2 v = b - a; float m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
-    public static float Angle(Vector2 a, Vector2 b) { float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
@@ -62,57 +54,28 @@ public struct Vector3 : IEquatable<Vector3> {
     public static Vector3 right => new Vector3(1, 0, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public static Vector3 back => new Vector3(0, 0, -1);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
     public void Normalize() { this = Normalize(this); }
     public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-    public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < 1e-15f ? zero : n * (Dot(v, n) / d); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static Vector3 Reflect(Vector3 v, Vector3 n) => v - 2f * Dot(v, n) * n;
     public static float Angle(Vector3 a, Vector3 b) {
         float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
         return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg;
     }
-    public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) { float ang = Angle(a, b); return Dot(axis, Cross(a, b)) < 0 ? -ang : ang; }
     public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { Vector3 v = b - a; float m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-    public static Vector3 Slerp(Vector3 a, Vector3 b, float t) {
-        t = Mathf.Clamp01(t);
-        float la = a.magnitude, lb = b.magnitude;
-        if (la < 1e-6f || lb < 1e-6f) return Lerp(a, b, t);
-        Quaternion q = Quaternion.FromToRotation(a, b);
-        return Quaternion.SlerpUnclamped(Quaternion.identity, q, t) * a.normalized * Mathf.Lerp(la, lb, t);
-    }
-    public static Vector3 RotateTowards(Vector3 cur, Vector3 target, float maxRad, float maxMag) {
-        float la = cur.magnitude, lb = target.magnitude;
-        float ang = Angle(cur, target) * Mathf.Deg2Rad;
-        float t = ang <= 0 ? 1 : Math.Min(1, maxRad / ang);
-        Vector3 dir = la < 1e-6f || lb < 1e-6f ? target.normalized : Quaternion.SlerpUnclamped(Quaternion.identity, Quaternion.FromToRotation(cur, target), t) * cur.normalized;
-        return dir * Mathf.MoveTowards(la, lb, maxMag);
-    }
-    public static Vector3 SmoothDamp(Vector3 cur, Vector3 target, ref Vector3 vel, float time, float maxSpeed, float dt) {
-        float vx = vel.x, vy = vel.y, vz = vel.z;
-        Vector3 r = new Vector3(Mathf.SmoothDamp(cur.x, target.x, ref vx, time, maxSpeed, dt), Mathf.SmoothDamp(cur.y, target.y, ref vy, time, maxSpeed, dt), Mathf.SmoothDamp(cur.z, target.z, ref vz, time, maxSpeed, dt));
-        vel = new Vector3(vx, vy, vz);
-        return r;
-    }
-    public static Vector3 SmoothDamp(Vector3 cur, Vector3 target, ref Vector3 vel, float time) => SmoothDamp(cur, target, ref vel, time, float.PositiveInfinity, Time.deltaTime);
-    public static Vector3 SmoothDamp(Vector3 cur, Vector3 target, ref Vector3 vel, float time, float maxSpeed) => SmoothDamp(cur, target, ref vel, time, maxSpeed, Time.deltaTime);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -132,13 +95,8 @@ public struct Vector4 : IEquatable<Vector4> {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public Vector4(float x, float y, float z) : this(x, y, z, 0) {}
-    public float this[int i] {
-        get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException();
-        set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); }
-    }
     public static Vector4 zero => new Vector4(0, 0, 0, 0);
     public static Vector4 one => new Vector4(1, 1, 1, 1);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
     public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
@@ -183,8 +141,6 @@ public struct Vector3Int : IEquatable<Vector3Int> {
     public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
     public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
-    public static Vector3Int FloorToInt(Vector3 v) => new Vector3Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y), Mathf.FloorToInt(v.z));
-    public static Vector3Int RoundToInt(Vector3 v) => new Vector3Int(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y), Mathf.RoundToInt(v.z));
     public bool Equals(Vector3Int o) => this == o;
     public override bool Equals(object o) => o is Vector3Int v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -196,10 +152,6 @@ public struct Quaternion : IEquatable<Quaternion> {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-    public float this[int i] {
-        get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException();
-        set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); }
-    }
     public void Set(float nx, float ny, float nz, float nw) { x = nx; y = ny; z = nz; w = nw; }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -220,8 +172,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         float m = (float)Math.Sqrt(Dot(q, q));
         return m < 1e-10f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
-    public Quaternion normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
     public static Quaternion Inverse(Quaternion q) {
         float n = Dot(q, q);
         return n < 1e-20f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
@@ -232,13 +182,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         double h = angle * Mathf.Deg2Rad * 0.5;
         float s = (float)Math.Sin(h);
         return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
-    }
-    public void ToAngleAxis(out float angle, out Vector3 axis) {
-        Quaternion q = Normalize(this);
-        if (q.w < 0) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-        angle = 2f * (float)Math.Acos(Math.Min(1f, q.w)) * Mathf.Rad2Deg;
-        float s = (float)Math.Sqrt(Math.Max(0, 1 - q.w * q.w));
-        axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
     }
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
@@ -290,8 +233,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         r = r.normalized;
         return FromBasis(r, Vector3.Cross(f, r), f);
     }
-    public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
-    public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
     public static Quaternion FromToRotation(Vector3 from, Vector3 to) {
         Vector3 a = from.normalized, b = to.normalized;
         if (a.sqrMagnitude < 1e-10f || b.sqrMagnitude < 1e-10f) return identity;
@@ -304,29 +245,9 @@ public struct Quaternion : IEquatable<Quaternion> {
         Vector3 c = Vector3.Cross(a, b);
         return Normalize(new Quaternion(c.x, c.y, c.z, 1 + d));
     }
-    public void SetFromToRotation(Vector3 from, Vector3 to) { this = FromToRotation(from, to); }
     public static float Angle(Quaternion a, Quaternion b) {
         float d = Math.Min(Math.Abs(Dot(Normalize(a), Normalize(b))), 1f);
         return d > 0.999999f ? 0 : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) {
-        a = Normalize(a); b = Normalize(b);
-        float d = Dot(a, b);
-        if (d < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        if (d > 0.9995f) return LerpUnclamped(a, b, t);
-        double th = Math.Acos(d), s = Math.Sin(th);
-        float wa = (float)(Math.Sin((1 - t) * th) / s), wb = (float)(Math.Sin(t * th) / s);
-        return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) {
-        if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees) {
-        float ang = Angle(from, to);
-        return ang == 0 ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegrees / ang));
     }
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
@@ -356,25 +277,16 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
             }
         }
     }
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public static Matrix4x4 zero => new Matrix4x4();
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
     public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-    public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-    public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
     public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s) {
         Vector3 r = q * new Vector3(s.x, 0, 0), u = q * new Vector3(0, s.y, 0), f = q * new Vector3(0, 0, s.z);
         return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0), new Vector4(u.x, u.y, u.z, 0), new Vector4(f.x, f.y, f.z, 0), new Vector4(t.x, t.y, t.z, 1));
     }
-    public void SetTRS(Vector3 t, Quaternion q, Vector3 s) { this = TRS(t, q, s); }
     public static Matrix4x4 Translate(Vector3 t) => TRS(t, Quaternion.identity, Vector3.one);
     public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
     public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
-    public Vector3 MultiplyPoint(Vector3 p) {
-        float x = m00 * p.x + m01 * p.y + m02 * p.z + m03, y = m10 * p.x + m11 * p.y + m12 * p.z + m13, z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w == 1 || w == 0 ? new Vector3(x, y, z) : new Vector3(x / w, y / w, z / w);
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) {
@@ -387,36 +299,8 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Vector4 operator *(Matrix4x4 a, Vector4 v) => new Vector4(
         a.m00 * v.x + a.m01 * v.y + a.m02 * v.z + a.m03 * v.w, a.m10 * v.x + a.m11 * v.y + a.m12 * v.z + a.m13 * v.w,
         a.m20 * v.x + a.m21 * v.y + a.m22 * v.z + a.m23 * v.w, a.m30 * v.x + a.m31 * v.y + a.m32 * v.z + a.m33 * v.w);
-    public Matrix4x4 transpose { get { Matrix4x4 r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
     public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
     public Quaternion rotation => Quaternion.FromBasis(((Vector3)GetColumn(0)).normalized, ((Vector3)GetColumn(1)).normalized, ((Vector3)GetColumn(2)).normalized);
-    public bool isIdentity => this == identity;
-    public float determinant { get { Inverse(this, out float d); return d; } }
-    public Matrix4x4 inverse => Inverse(this, out _);
-    public static Matrix4x4 Inverse(Matrix4x4 m) => Inverse(m, out _);
-    static Matrix4x4 Inverse(Matrix4x4 m, out float det) {
-        // Gauss-Jordan on a 4x8 block.
-        double[,] a = new double[4, 8];
-        for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = m[i, j]; a[i, 4 + i] = 1; }
-        double d = 1;
-        for (int c = 0; c < 4; c++) {
-            int p = c;
-            for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-            if (Math.Abs(a[p, c]) < 1e-12) { det = 0; return zero; }
-            if (p != c) { for (int j = 0; j < 8; j++) (a[p, j], a[c, j]) = (a[c, j], a[p, j]); d = -d; }
-            double piv = a[c, c]; d *= piv;
-            for (int j = 0; j < 8; j++) a[c, j] /= piv;
-            for (int r = 0; r < 4; r++) {
-                if (r == c || a[r, c] == 0) continue;
-                double f = a[r, c];
-                for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j];
-            }
-        }
-        Matrix4x4 res = new Matrix4x4();
-        for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) res[i, j] = (float)a[i, 4 + j];
-        det = (float)d;
-        return res;
-    }
     public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false; return true; }
     public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
     public bool Equals(Matrix4x4 o) => this == o;
@@ -429,10 +313,6 @@ public struct Color : IEquatable<Color> {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1) {}
-    public float this[int i] {
-        get => i == 0 ? r : i == 1 ? g : i == 2 ? b : i == 3 ? a : throw new IndexOutOfRangeException();
-        set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else if (i == 3) a = value; else throw new IndexOutOfRangeException(); }
-    }
     public static Color white => new Color(1, 1, 1, 1);
     public static Color black => new Color(0, 0, 0, 1);
     public static Color clear => new Color(0, 0, 0, 0);
@@ -440,29 +320,6 @@ public struct Color : IEquatable<Color> {
     public static Color green => new Color(0, 1, 0, 1);
     public static Color blue => new Color(0, 0, 1, 1);
     public static Color yellow => new Color(1, 0.92156863f, 0.015686275f, 1);
-    public static Color cyan => new Color(0, 1, 1, 1);
-    public static Color magenta => new Color(1, 0, 1, 1);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
-    public static Color grey => gray;
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public float maxColorComponent => Math.Max(r, Math.Max(g, b));
-    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
-    public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    public static void RGBToHSV(Color c, out float h, out float s, out float v) {
-        float max = c.maxColorComponent, min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min;
-        v = max; s = max <= 0 ? 0 : d / max;
-        if (d <= 0) { h = 0; return; }
-        if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2 + (c.b - c.r) / d; else h = 4 + (c.r - c.g) / d;
-        h /= 6; if (h < 0) h += 1;
-    }
-    public static Color HSVToRGB(float h, float s, float v) {
-        h = (h - (float)Math.Floor(h)) * 6; int i = (int)Math.Floor(h); float f = h - i;
-        float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-        switch (i % 6) {
-            case 0: return new Color(v, t, p); case 1: return new Color(q, v, p); case 2: return new Color(p, v, t);
-            case 3: return new Color(p, q, v); case 4: return new Color(t, p, v); default: return new Color(v, p, q);
-        }
-    }
     public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
     public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -485,7 +342,6 @@ public struct Color32 : IEquatable<Color32> {
     static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
     public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color32 c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -506,10 +362,6 @@ public struct Rect : IEquatable<Rect> {
     public float yMin { get => Math.Min(y, y + height); set { float ym = yMax; y = value; height = ym - y; } }
     public float xMax { get => Math.Max(x, x + width); set => width = value - x; }
     public float yMax { get => Math.Max(y, y + height); set => height = value - y; }
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
     public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
     public static bool operator !=(Rect a, Rect b) => !(a == b);
     public bool Equals(Rect o) => this == o;
@@ -521,11 +373,6 @@ public struct Rect : IEquatable<Rect> {
 public struct RectInt : IEquatable<RectInt> {
     public int x, y, width, height;
     public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public int xMin => Math.Min(x, x + width);
-    public int yMin => Math.Min(y, y + height);
-    public int xMax => Math.Max(x, x + width);
-    public int yMax => Math.Max(y, y + height);
-    public bool Contains(Vector2Int p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public bool Equals(RectInt o) => x == o.x && y == o.y && width == o.width && height == o.height;
     public override bool Equals(object o) => o is RectInt r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -541,29 +388,12 @@ public struct Bounds : IEquatable<Bounds> {
     public Vector3 max { get => m_center + m_extents; set => SetMinMax(min, value); }
     public void SetMinMax(Vector3 mn, Vector3 mx) { m_extents = (mx - mn) * 0.5f; m_center = mn + m_extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public void Expand(float amount) { m_extents += new Vector3(amount, amount, amount) * 0.5f; }
     public void Expand(Vector3 amount) { m_extents += amount * 0.5f; }
     public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
     public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
     public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-    public bool IntersectRay(Ray ray, out float distance) {
-        float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
-        Vector3 a = min, b = max;
-        for (int i = 0; i < 3; i++) {
-            float o = ray.origin[i], d = ray.direction[i];
-            if (Math.Abs(d) < 1e-12f) { if (o < a[i] || o > b[i]) { distance = 0; return false; } continue; }
-            float u = (a[i] - o) / d, v = (b[i] - o) / d;
-            if (u > v) (u, v) = (v, u);
-            t0 = Math.Max(t0, u); t1 = Math.Min(t1, v);
-            if (t0 > t1) { distance = 0; return false; }
-        }
-        if (t1 < 0) { distance = 0; return false; }
-        distance = Math.Max(0, t0);
-        return true;
-    }
     public static bool operator ==(Bounds a, Bounds b) => a.m_center == b.m_center && a.m_extents == b.m_extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => m_center.Equals(o.m_center) && m_extents.Equals(o.m_extents);
@@ -577,7 +407,6 @@ public struct Ray {
     public Ray(Vector3 origin, Vector3 direction) { m_origin = origin; m_direction = direction.normalized; }
     public Vector3 origin { get => m_origin; set => m_origin = value; }
     public Vector3 direction { get => m_direction; set => m_direction = value.normalized; }
-    public Vector3 GetPoint(float d) => m_origin + m_direction * d;
     public override string ToString() => "Origin: " + m_origin + ", Dir: " + m_direction;
 }
 
@@ -585,15 +414,11 @@ public static class Mathf {
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
-    public static readonly float Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
@@ -601,18 +426,13 @@ public static class Mathf {
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (float f in v) if (f < m) m = f; return m; }
     public static int Min(int a, int b) => a < b ? a : b;
-    public static int Min(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int f in v) if (f < m) m = f; return m; }
     public static float Max(float a, float b) => a > b ? a : b;
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (float f in v) if (f > m) m = f; return m; }
     public static int Max(int a, int b) => a > b ? a : b;
-    public static int Max(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int f in v) if (f > m) m = f; return m; }
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static float Exp(float p) => (float)Math.Exp(p);
     public static float Log(float f) => (float)Math.Log(f);
     public static float Log(float f, float b) => (float)Math.Log(f, b);
-    public static float Log10(float f) => (float)Math.Log10(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
     public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
@@ -622,44 +442,15 @@ public static class Mathf {
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float LerpAngle(float a, float b, float t) { float d = Repeat(b - a, 360); if (d > 180) d -= 360; return a + d * Clamp01(t); }
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
     public static float MoveTowards(float cur, float target, float d) => Math.Abs(target - cur) <= d ? target : cur + Sign(target - cur) * d;
-    public static float MoveTowardsAngle(float cur, float target, float d) { float da = DeltaAngle(cur, target); if (-d < da && da < d) return target; return MoveTowards(cur, cur + da, d); }
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2); return length - Math.Abs(t - length); }
     public static float DeltaAngle(float cur, float target) { float d = Repeat(target - cur, 360); if (d > 180) d -= 360; return d; }
     public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
-    public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1 - t); }
-    public static float SmoothDamp(float cur, float target, ref float vel, float time, float maxSpeed, float dt) {
-        time = Math.Max(0.0001f, time);
-        float o = 2f / time, x = o * dt, e = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-        float change = cur - target, orig = target, maxc = maxSpeed * time;
-        change = Clamp(change, -maxc, maxc);
-        target = cur - change;
-        float tmp = (vel + o * change) * dt;
-        vel = (vel - o * tmp) * e;
-        float r = target + (change + tmp) * e;
-        if (orig - cur > 0 == r > orig) { r = orig; vel = (r - orig) / dt; }
-        return r;
-    }
-    public static float SmoothDamp(float cur, float target, ref float vel, float time) => SmoothDamp(cur, target, ref vel, time, float.PositiveInfinity, Time.deltaTime);
-    public static float SmoothDamp(float cur, float target, ref float vel, float time, float maxSpeed) => SmoothDamp(cur, target, ref vel, time, maxSpeed, Time.deltaTime);
-    public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-    public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-    public static float PerlinNoise(float x, float y) {
-        static float H(int i, int j) { uint h = (uint)(i * 374761393 + j * 668265263); h = (h ^ (h >> 13)) * 1274126177; return (h ^ (h >> 16)) / (float)uint.MaxValue; }
-        int xi = (int)Math.Floor(x), yi = (int)Math.Floor(y); float fx = x - xi, fy = y - yi;
-        float u = fx * fx * (3 - 2 * fx), v = fy * fy * (3 - 2 * fy);
-        return LerpUnclamped(LerpUnclamped(H(xi, yi), H(xi + 1, yi), u), LerpUnclamped(H(xi, yi + 1), H(xi + 1, yi + 1), u), v);
-    }
 }
 
 public static class Random {
     static System.Random s_rng = new System.Random(12345);
-    public static void InitState(int seed) { s_rng = new System.Random(seed); }
-    public static int seed { set => InitState(value); }
     public static float value => (float)s_rng.NextDouble();
     public static float Range(float min, float max) => min + (float)s_rng.NextDouble() * (max - min);
     public static int Range(int min, int max) => max <= min ? min : s_rng.Next(min, max);
@@ -667,7 +458,5 @@ public static class Random {
     public static Vector3 onUnitSphere { get { while (true) { Vector3 v = insideUnitSphere; if (v.sqrMagnitude > 1e-4f) return v.normalized; } } }
     public static Vector2 insideUnitCircle { get { while (true) { Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1) return v; } } }
     public static Quaternion rotation { get { Vector3 a = onUnitSphere; return Quaternion.AngleAxis(Range(0f, 360f), a); } }
-    public static Quaternion rotationUniform => rotation;
-    public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
 }
 }

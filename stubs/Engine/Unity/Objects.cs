@@ -8,15 +8,10 @@ using System.Reflection;
 namespace UnityEngine {
 
 public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
 public enum Space { World, Self }
 [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute {}
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute {}
-[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-[AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-[AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
 [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute {}
 
 public class Object {
@@ -40,17 +35,10 @@ public class Object {
     public static bool operator !=(Object a, Object b) => !(a == b);
     public static implicit operator bool(Object o) => !Gone(o);
 
-    // ---- Instantiate ----
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, false, position, rotation);
     public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, position, rotation);
 
     // ---- Destroy ----
     public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -62,7 +50,6 @@ public class Object {
         Engine.QueueDestroy(obj, Time.time + Math.Max(0, t));
     }
     public static void DestroyImmediate(Object obj) => Lifecycle.DestroyNow(obj);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Lifecycle.DestroyNow(obj);
     public static void DontDestroyOnLoad(Object target) {
         GameObject go = target as GameObject ?? (target as Component)?.gameObject;
         if (go != null) go.m_dontDestroy = true;
@@ -80,19 +67,9 @@ public class Object {
         foreach (Object o in s_live.ToArray())
             if (type.IsInstanceOfType(o) && Visible(o, includeInactive)) yield return o;
     }
-    public static T FindObjectOfType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Live(typeof(T), includeInactive).FirstOrDefault();
-    public static Object FindObjectOfType(Type type) => Live(type, false).FirstOrDefault();
-    public static Object FindObjectOfType(Type type, bool includeInactive) => Live(type, includeInactive).FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object => Live(typeof(T), false).Cast<T>().ToArray();
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live(typeof(T), includeInactive).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfType(Type type) => Live(type, false).ToArray();
-    public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Live(type, includeInactive).ToArray();
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sort(Live(typeof(T), false).Cast<T>(), sortMode);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Sort(Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>(), sortMode);
-    public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Sort(Live(type, false), sortMode);
-    public static T FindFirstObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-    public static T FindAnyObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
     static T[] Sort<T>(IEnumerable<T> all, FindObjectsSortMode mode) where T : Object => mode == FindObjectsSortMode.InstanceID ? all.OrderBy(o => o.m_id).ToArray() : all.ToArray();
 }
 
@@ -121,7 +98,6 @@ public class GameObject : Object {
     public int layer { get => m_layer; set => m_layer = value; }
     public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
     public bool CompareTag(string tag) => m_tag == tag;
-    public bool isStatic { get; set; }
     public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy {
         get {
@@ -152,8 +128,6 @@ public class GameObject : Object {
         }
         return null;
     }
-    public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject[] FindGameObjectsWithTag(string tag) => s_live.ToArray().OfType<GameObject>().Where(g => g && g.activeInHierarchy && g.m_tag == tag).ToArray();
 
     // ---- components ----
     public Component AddComponent(Type componentType) => AddComponentCore(componentType, true);
@@ -183,16 +157,7 @@ public class GameObject : Object {
         foreach (Component c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
         return null;
     }
-    public Component GetComponent(string type) {
-        foreach (Component c in m_components) if (!c.m_destroyed && Named(c.GetType(), type)) return c;
-        return null;
-    }
-    static bool Named(Type t, string name) { for (; t != null; t = t.BaseType) if (t.Name == name || t.FullName == name) return true; return false; }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
     public T[] GetComponents<T>() => Own(typeof(T)).Cast<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Own(typeof(T)).Cast<T>()); }
-    public Component[] GetComponents(Type type) => Own(type).ToArray();
     internal IEnumerable<Component> Own(Type type) {
         foreach (Component c in m_components.ToArray()) if (type.IsInstanceOfType(c) && !c.m_destroyed) yield return c;
     }
@@ -211,22 +176,10 @@ public class GameObject : Object {
     }
     public T GetComponentInChildren<T>() => (T)(object)Below(typeof(T), false).FirstOrDefault();
     public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)Below(typeof(T), includeInactive).FirstOrDefault();
-    public Component GetComponentInChildren(Type type) => Below(type, false).FirstOrDefault();
-    public Component GetComponentInChildren(Type type, bool includeInactive) => Below(type, includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>() => Below(typeof(T), false).Cast<T>().ToArray();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(typeof(T), includeInactive).Cast<T>().ToArray();
-    public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); results.AddRange(Below(typeof(T), false).Cast<T>()); }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Below(typeof(T), includeInactive).Cast<T>()); }
-    public Component[] GetComponentsInChildren(Type type) => Below(type, false).ToArray();
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Below(type, includeInactive).ToArray();
     public T GetComponentInParent<T>() => (T)(object)Above(typeof(T), false).FirstOrDefault();
     public T GetComponentInParent<T>(bool includeInactive) => (T)(object)Above(typeof(T), includeInactive).FirstOrDefault();
-    public Component GetComponentInParent(Type type) => Above(type, false).FirstOrDefault();
-    public Component GetComponentInParent(Type type, bool includeInactive) => Above(type, includeInactive).FirstOrDefault();
-    public T[] GetComponentsInParent<T>() => Above(typeof(T), false).Cast<T>().ToArray();
-    public T[] GetComponentsInParent<T>(bool includeInactive) => Above(typeof(T), includeInactive).Cast<T>().ToArray();
-    public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Above(typeof(T), includeInactive).Cast<T>()); }
-    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Above(type, includeInactive).ToArray();
 }
 
 public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) {} }
@@ -253,29 +206,13 @@ public class Component : Object {
     public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-    public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-    public bool TryGetComponent(Type type, out Component component) => m_gameObject.TryGetComponent(type, out component);
     public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-    public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
     public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
     public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-    public Component GetComponentInChildren(Type type) => m_gameObject.GetComponentInChildren(type);
-    public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
     public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(results);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
     public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
     public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-    public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
-    public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>();
-    public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-    public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInParent(includeInactive, results);
-    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInParent(type, includeInactive);
 }
 
 public class Behaviour : Component {
@@ -302,31 +239,13 @@ public class MonoBehaviour : Behaviour {
         }
         return Coroutines.Start(this, routine);
     }
-    public Coroutine StartCoroutine(string methodName) {
-        MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-        return m != null && m.Invoke(this, null) is IEnumerator e ? StartCoroutine(e) : null;
-    }
     public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
-    public void StopCoroutine(IEnumerator routine) { if (routine != null) Coroutines.Stop(this, routine); }
-    public void StopAllCoroutines() => Coroutines.StopAll(this);
 
     public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, -1);
     public void InvokeRepeating(string methodName, float time, float repeatRate) => Invokes.Add(this, methodName, time, repeatRate);
-    public void CancelInvoke() => Invokes.Cancel(this, null);
-    public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
-    public bool IsInvoking() => Invokes.Has(this, null);
-    public bool IsInvoking(string methodName) => Invokes.Has(this, methodName);
-    public static void print(object message) => Debug.Log(message);
 }
 
 public class ScriptableObject : Object {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type) {
-        ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);
-        Lifecycle.Call(so, "Awake");
-        Lifecycle.Call(so, "OnEnable");
-        return so;
-    }
 }
 
 public class Transform : Component, IEnumerable {
@@ -373,7 +292,6 @@ public class Transform : Component, IEnumerable {
         Lifecycle.ActiveChanged(gameObject, was);
     }
     static float Div(float a, float b) => b == 0 ? 0 : a / b;
-    public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
     public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
@@ -388,7 +306,6 @@ public class Transform : Component, IEnumerable {
         }
         return t;
     }
-    public Transform FindChild(string n) => Find(n);
     public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
     public void SetSiblingIndex(int index) {
         if (m_parent == null) return;
@@ -398,14 +315,11 @@ public class Transform : Component, IEnumerable {
     }
     public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null, true); }
     public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-    public int hierarchyCount { get { int n = 1; foreach (Transform c in m_children) n += c.hierarchyCount; return n; } }
 
     public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
     public Quaternion localRotation { get => m_localRotation; set { m_localRotation = Quaternion.Normalize(value); hasChanged = true; } }
     public Vector3 localScale { get => m_localScale; set { m_localScale = value; hasChanged = true; } }
-    public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     public Vector3 position {
         get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
         set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
@@ -414,15 +328,11 @@ public class Transform : Component, IEnumerable {
         get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
         set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-    public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
-    public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = m_localPosition; r = m_localRotation; }
 
     Matrix4x4 LocalMatrix => Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
     public Matrix4x4 localToWorldMatrix => m_parent == null ? LocalMatrix : m_parent.localToWorldMatrix * LocalMatrix;
@@ -437,55 +347,12 @@ public class Transform : Component, IEnumerable {
         Vector3 w = m_localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
         return m_parent == null ? w : m_parent.TransformPoint(w);
     }
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
     public Vector3 InverseTransformPoint(Vector3 p) {
         Vector3 l = m_parent == null ? p : m_parent.InverseTransformPoint(p);
         Vector3 v = Quaternion.Inverse(m_localRotation) * (l - m_localPosition);
         return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
     }
-    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-    public Vector3 TransformVector(Vector3 v) {
-        Vector3 w = m_localRotation * Vector3.Scale(m_localScale, v);
-        return m_parent == null ? w : m_parent.TransformVector(w);
-    }
-    public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
-    public Vector3 InverseTransformVector(Vector3 v) {
-        Vector3 l = m_parent == null ? v : m_parent.InverseTransformVector(v);
-        Vector3 r = Quaternion.Inverse(m_localRotation) * l;
-        return new Vector3(Div(r.x, m_localScale.x), Div(r.y, m_localScale.y), Div(r.z, m_localScale.z));
-    }
-
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { Vector3 d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp); }
-    public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-    public void Rotate(Vector3 eulers, Space relativeTo) {
-        Quaternion q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) localRotation = m_localRotation * q;
-        else rotation = q * rotation;
-    }
-    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-    public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-    public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo) {
-        if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle) {
-        Quaternion q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-    public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-    public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-    public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-    public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-    public void Translate(Vector3 translation, Transform relativeTo) => position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
 }
 
 // ---- lifecycle messages ----

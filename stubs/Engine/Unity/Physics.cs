@@ -8,10 +8,7 @@ using System.Linq;
 namespace UnityEngine {
 
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
 // A collider's world shape: a core (point, segment or oriented box) grown by a radius.
 struct Shape {
@@ -149,8 +146,6 @@ public class Collider : Component {
     bool m_enabled = true;
     public bool enabled { get => m_enabled; set => m_enabled = value; }
     public bool isTrigger;
-    public float contactOffset = 0.01f;
-    public bool providesContacts;
     public Collider() { Physics.Register(this); }
 
     public Rigidbody attachedRigidbody {
@@ -166,7 +161,6 @@ public class Collider : Component {
     internal new bool Live => !m_destroyed && m_enabled && gameObject != null && gameObject.activeInHierarchy;
     public Bounds bounds => Live && GetShape(out Shape s) ? s.Aabb() : new Bounds(Vector3.zero, Vector3.zero);
     public Vector3 ClosestPoint(Vector3 position) => GetShape(out Shape s) ? s.Closest(position) : position;
-    public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
     public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) {
         hitInfo = default;
         if (!Live || !GetShape(out Shape s) || !s.Ray(ray.origin, ray.direction, maxDistance, out float d, out Vector3 n)) return false;
@@ -223,7 +217,6 @@ public class CapsuleCollider : Collider {
 
 public class MeshCollider : Collider {
     public Mesh sharedMesh;
-    public bool convex;
     internal override bool GetShape(out Shape shape) {
         shape = default;
         if (sharedMesh == null) return false;
@@ -236,60 +229,18 @@ public class MeshCollider : Collider {
 
 public class Rigidbody : Component {
     Vector3 m_velocity, m_angularVelocity;
-    public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f, maxDepenetrationVelocity = 10f, sleepThreshold = 0.005f;
-    public bool useGravity = true, isKinematic, detectCollisions = true, freezeRotation;
+    public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
+    public bool useGravity = true, isKinematic, freezeRotation;
     public RigidbodyConstraints constraints;
-    public RigidbodyInterpolation interpolation;
-    public CollisionDetectionMode collisionDetectionMode;
-    public Vector3 centerOfMass, inertiaTensor = Vector3.one;
-    public Quaternion inertiaTensorRotation = Quaternion.identity;
     bool m_sleeping;
     public Rigidbody() { Physics.Register(this); }
 
     public Vector3 velocity { get => m_velocity; set { m_velocity = value; m_sleeping = false; } }
     public Vector3 linearVelocity { get => velocity; set => velocity = value; }
     public Vector3 angularVelocity { get => m_angularVelocity; set { m_angularVelocity = value; m_sleeping = false; } }
-    public float linearDamping { get => drag; set => drag = value; }
-    public float angularDamping { get => angularDrag; set => angularDrag = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-    public void MovePosition(Vector3 position) => transform.position = position;
-    public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-    public void Sleep() { m_sleeping = true; m_velocity = m_angularVelocity = Vector3.zero; }
     public void WakeUp() => m_sleeping = false;
-    public bool IsSleeping() => m_sleeping;
-    public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-    public void ResetInertiaTensor() { inertiaTensor = Vector3.one; inertiaTensorRotation = Quaternion.identity; }
-    public Vector3 GetPointVelocity(Vector3 worldPoint) => m_velocity + Vector3.Cross(m_angularVelocity, worldPoint - worldCenterOfMass);
-    public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-
-    static Vector3 Change(Vector3 f, ForceMode mode, float m) {
-        float dt = Time.fixedDeltaTime, inv = m > 0 ? 1f / m : 0f;
-        switch (mode) {
-            case ForceMode.Force: return f * (inv * dt);
-            case ForceMode.Acceleration: return f * dt;
-            case ForceMode.Impulse: return f * inv;
-            default: return f;
-        }
-    }
-    public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-    public void AddForce(Vector3 force, ForceMode mode) { if (!isKinematic) velocity += Change(force, mode, mass); }
-    public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-    public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-    public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode, mass); }
-    public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-    public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) {
-        AddForce(force, mode);
-        AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-    }
-    public void AddExplosionForce(float force, Vector3 at, float radius, float upwards = 0f, ForceMode mode = ForceMode.Force) {
-        Vector3 d = worldCenterOfMass - at;
-        float m = d.magnitude;
-        if (radius > 0 && m > radius) return;
-        Vector3 dir = (m > 1e-5f ? d / m : Vector3.up) + Vector3.up * upwards;
-        AddForce(dir.normalized * force * (radius > 0 ? 1 - m / radius : 1), mode);
-    }
 
     internal void Step(float dt) {
         if (isKinematic || m_sleeping || !gameObject.activeInHierarchy) return;
@@ -316,29 +267,19 @@ public struct RaycastHit {
     public float distance { get => m_Distance; set => m_Distance = value; }
     public Collider collider => m_Collider;
     public Transform transform => m_Collider != null ? m_Collider.transform : null;
-    public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-    public int triangleIndex => -1;
-    public Vector3 barycentricCoordinate => Vector3.zero;
-    public Vector2 textureCoord => Vector2.zero;
 }
 
 public static class Physics {
     public const int IgnoreRaycastLayer = 1 << 2;
     public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
     public const int AllLayers = ~0;
-    public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
     public static bool queriesHitTriggers { get; set; } = true;
-    public static bool queriesHitBackfaces { get; set; }
-    public static bool autoSyncTransforms { get; set; }
-    public static bool autoSimulation { get; set; } = true;
-    public static float defaultContactOffset { get; set; } = 0.01f;
 
     static readonly List<Collider> s_colliders = new List<Collider>();
     static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
     static readonly Dictionary<(int, int), (Collider, Collider)> s_touching = new Dictionary<(int, int), (Collider, Collider)>();
     internal static void Register(Collider c) => s_colliders.Add(c);
     internal static void Register(Rigidbody b) => s_bodies.Add(b);
-    internal static void Clear() { s_colliders.Clear(); s_bodies.Clear(); s_touching.Clear(); }
 
     static IEnumerable<(Collider c, Shape s)> Candidates(int layerMask, QueryTriggerInteraction q) {
         s_colliders.RemoveAll(c => c.m_destroyed);
@@ -359,8 +300,6 @@ public static class Physics {
                 hits.Add(new RaycastHit { m_Point = origin + dir * d, m_Normal = n, m_Distance = d, m_Collider = c });
         return hits.ToArray();
     }
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         hitInfo = default;
         bool any = false;
@@ -376,12 +315,6 @@ public static class Physics {
         => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-    public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Fill(RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction), results);
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(start, end - start, out _, (end - start).magnitude, layerMask, queryTriggerInteraction);
-    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
     static int Fill<T>(T[] found, T[] results) {
         int n = Math.Min(found.Length, results.Length);
         Array.Copy(found, results, n);
@@ -402,23 +335,12 @@ public static class Physics {
         => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
     public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Overlap(Shape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction);
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
     public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
-    public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) => OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
     public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Overlap(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction);
-    public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-    public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
     public static void SyncTransforms() {}
-    public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) {}
-    public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) {}
-    public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
     // The physics step of a fixed update: bodies move by their velocity, then trigger messages
     // (OnTriggerEnter/Stay/Exit(Collider)) go to both objects of each pair where one side is a trigger and a Rigidbody takes part.

@@ -19,12 +19,8 @@ public enum TextAlignmentOptions {
     CaplineLeft = 0x2001, Capline = 0x2002, CaplineRight = 0x2004, CaplineJustified = 0x2008,
     Converted = 0xffff
 }
-public enum HorizontalAlignmentOptions { Left = 0x1, Center = 0x2, Right = 0x4, Justified = 0x8, Flush = 0x10, Geometry = 0x20 }
-public enum VerticalAlignmentOptions { Top = 0x100, Middle = 0x200, Bottom = 0x400, Baseline = 0x800, Geometry = 0x1000, Capline = 0x2000 }
 public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-[Flags]
-public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
 
 public class TMP_FontAsset : ScriptableObject {}
 
@@ -37,34 +33,21 @@ public abstract class TMP_Text : MaskableGraphic {
     [SerializeField] private float m_fontSizeMin = 18f;
     [SerializeField] private float m_fontSizeMax = 72f;
     [SerializeField] private bool m_enableAutoSizing;
-    [SerializeField] private FontStyles m_fontStyle;
     [SerializeField] private TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
     [SerializeField] private bool m_isRichText = true;
     [SerializeField] private TextOverflowModes m_overflowMode;
     [SerializeField] private TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
     [SerializeField] private Vector4 m_margin;
-    [SerializeField] private float m_characterSpacing, m_lineSpacing, m_wordSpacing;
-    [SerializeField] private int m_maxVisibleCharacters = 99999;
+    [SerializeField] private float m_characterSpacing, m_lineSpacing;
 
     public virtual string text { get => m_text; set => m_text = value ?? ""; }
-    public void SetText(string sourceText) => text = sourceText;
-    public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
     public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
     public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
     public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
     public float fontSizeMax { get => m_fontSizeMax; set => m_fontSizeMax = value; }
     // With auto sizing on, the size the text was fitted at.
     public float fontSize { get => m_enableAutoSizing ? Fitted() : m_fontSize; set { m_fontSize = value; } }
-    public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
     public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
-    public HorizontalAlignmentOptions horizontalAlignment {
-        get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xff);
-        set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xff00) | (int)value);
-    }
-    public VerticalAlignmentOptions verticalAlignment {
-        get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xff00);
-        set => m_textAlignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xff) | (int)value);
-    }
     public bool richText { get => m_isRichText; set => m_isRichText = value; }
     public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
     public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => m_TextWrappingMode = value; }
@@ -74,16 +57,7 @@ public abstract class TMP_Text : MaskableGraphic {
     }
     // left, top, right, bottom
     public Vector4 margin { get => m_margin; set => m_margin = value; }
-    public float characterSpacing { get => m_characterSpacing; set => m_characterSpacing = value; }
-    public float lineSpacing { get => m_lineSpacing; set => m_lineSpacing = value; }
-    public float wordSpacing { get => m_wordSpacing; set => m_wordSpacing = value; }
-    public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => m_maxVisibleCharacters = value; }
 
-    public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) {}
-    public void UpdateMeshPadding() {}
-
-    // The text as shown: rich text tags taken out.
-    public string GetParsedText() => Shown(m_text);
     private string Shown(string value) => m_isRichText ? Regex.Replace(value ?? "", "<[^<>]*>", "") : value ?? "";
 
     private Vector2 Area() {
@@ -129,18 +103,6 @@ public abstract class TMP_Text : MaskableGraphic {
             if (need.x <= area.x + 0.01f && need.y <= area.y + 0.01f) return size;
         }
         return m_fontSizeMin;
-    }
-
-    private float Size() => m_enableAutoSizing ? m_fontSizeMax : m_fontSize;
-    public float preferredWidth => Measure(m_text, Size(), 0f).x;
-    public float preferredHeight => Measure(m_text, Size(), Area().x).y;
-    public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-    public Vector2 GetPreferredValues(float width, float height) => new Vector2(Measure(m_text, Size(), 0f).x, Measure(m_text, Size(), width).y);
-    public Vector2 GetPreferredValues(string text) => Measure(text, Size(), 0f);
-    public Vector2 GetPreferredValues(string text, float width, float height) => new Vector2(Measure(text, Size(), 0f).x, Measure(text, Size(), width).y);
-    public Vector2 GetRenderedValues() => Measure(m_text, fontSize, Area().x);
-    public bool isTextOverflowing {
-        get { Vector2 need = Measure(m_text, fontSize, Area().x + m_margin.x + m_margin.z); Rect r = rectTransform != null ? rectTransform.rect : default; return need.x > r.width + 0.01f || need.y > r.height + 0.01f; }
     }
 }
 

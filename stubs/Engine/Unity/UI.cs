@@ -17,7 +17,6 @@ public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
 public class RectTransform : Transform {
     public enum Axis { Horizontal, Vertical }
-    public enum Edge { Left, Right, Top, Bottom }
 
     [SerializeField] private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
     [SerializeField] private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -30,10 +29,6 @@ public class RectTransform : Transform {
     public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
     public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
     public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-    public Vector3 anchoredPosition3D {
-        get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z);
-        set { m_AnchoredPosition = new Vector2(value.x, value.y); Vector3 p = localPosition; p.z = value.z; localPosition = p; }
-    }
 
     public Vector2 offsetMin {
         get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
@@ -79,29 +74,6 @@ public class RectTransform : Transform {
         delta[i] = size - ParentSize()[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
         m_SizeDelta = delta;
     }
-
-    public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) {
-        int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-        bool end = edge == Edge.Top || edge == Edge.Right;
-        Vector2 anchorMin = m_AnchorMin, anchorMax = m_AnchorMax, sizeDelta = m_SizeDelta, position = m_AnchoredPosition;
-        anchorMin[axis] = anchorMax[axis] = end ? 1f : 0f;
-        sizeDelta[axis] = size;
-        position[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-        m_AnchorMin = anchorMin; m_AnchorMax = anchorMax; m_SizeDelta = sizeDelta; m_AnchoredPosition = position;
-    }
-
-    public void GetLocalCorners(Vector3[] fourCornersArray) {
-        Rect r = rect;
-        fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-        fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-        fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-        fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-    }
-
-    public void GetWorldCorners(Vector3[] fourCornersArray) {
-        GetLocalCorners(fourCornersArray);
-        for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-    }
 }
 
 [RequireComponent(typeof(RectTransform))]
@@ -114,20 +86,10 @@ public class Canvas : Behaviour {
 
     [SerializeField] private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
     [SerializeField] private int m_SortingOrder;
-    [SerializeField] private bool m_OverrideSorting;
-    [SerializeField] private Camera m_Camera;
-    [SerializeField] private float m_PlaneDistance = 100f;
-    [SerializeField] private bool m_PixelPerfect;
-    [SerializeField] private string m_SortingLayerName = "Default";
     [SerializeField] private float m_ScaleFactor = 1f;
 
     public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
     public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-    public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
-    public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-    public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
-    public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
-    public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
     public float scaleFactor {
         get {
             if (!isRootCanvas) return rootCanvas.scaleFactor;
@@ -157,18 +119,12 @@ public class Canvas : Behaviour {
             return top;
         }
     }
-
-    public static void ForceUpdateCanvases() {}
 }
 
 public class CanvasGroup : Behaviour {
-    [SerializeField] private float m_Alpha = 1f;
     [SerializeField] private bool m_Interactable = true;
-    [SerializeField] private bool m_BlocksRaycasts = true;
     [SerializeField] private bool m_IgnoreParentGroups;
-    public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
     public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-    public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
     public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
 }
 }

@@ -21,41 +21,22 @@ public abstract class Graphic : UIBehaviour {
     public virtual Texture mainTexture => null;
     public RectTransform rectTransform => transform as RectTransform;
     public Canvas canvas => GetComponentInParent<Canvas>();
-    public virtual void SetAllDirty() {}
-    public virtual void SetVerticesDirty() {}
-    public virtual void SetLayoutDirty() {}
-    public virtual void SetMaterialDirty() {}
     public virtual void SetNativeSize() {}
-    public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) {}
-    public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) {}
 }
 
 public abstract class MaskableGraphic : Graphic {
-    [SerializeField] private bool m_Maskable = true;
-    public bool maskable { get => m_Maskable; set => m_Maskable = value; }
 }
 
 public class Image : MaskableGraphic {
     public enum Type { Simple, Sliced, Tiled, Filled }
-    public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
     [SerializeField] private Sprite m_Sprite;
     [NonSerialized] private Sprite m_OverrideSprite;
     [SerializeField] private Type m_Type;
     [SerializeField] private bool m_PreserveAspect;
-    [SerializeField] private bool m_FillCenter = true;
-    [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
-    [SerializeField] private float m_FillAmount = 1f;
-    [SerializeField] private bool m_FillClockwise = true;
-    [SerializeField] private int m_FillOrigin;
     public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
     public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
     public Type type { get => m_Type; set => m_Type = value; }
     public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-    public bool fillCenter { get => m_FillCenter; set => m_FillCenter = value; }
-    public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
-    public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-    public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-    public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
     public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
     public override void SetNativeSize() {
         Sprite shown = overrideSprite;
@@ -112,10 +93,6 @@ public class Selectable : UIBehaviour {
     private static readonly List<Selectable> made = new List<Selectable>();
     public Selectable() { if ((made.Count & 255) == 255) made.RemoveAll(s => s == null); made.Add(this); }
 
-    // The selectables that are active and enabled, as the engine lists them.
-    public static Selectable[] allSelectablesArray { get { made.RemoveAll(s => s == null); return made.Where(s => s.isActiveAndEnabled).ToArray(); } }
-    public static int allSelectableCount => allSelectablesArray.Length;
-
     [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
     [SerializeField] private Transition m_Transition = Transition.ColorTint;
     [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
@@ -126,7 +103,6 @@ public class Selectable : UIBehaviour {
     public Transition transition { get => m_Transition; set => m_Transition = value; }
     public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
     public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-    public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
     public bool interactable { get => m_Interactable; set => m_Interactable = value; }
 
     private void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
@@ -143,13 +119,6 @@ public class Selectable : UIBehaviour {
         }
         return true;
     }
-
-    public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
-
-    public Selectable FindSelectableOnUp() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : null;
-    public Selectable FindSelectableOnDown() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : null;
-    public Selectable FindSelectableOnLeft() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null;
-    public Selectable FindSelectableOnRight() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null;
 }
 
 public class Button : Selectable, IPointerClickHandler {
@@ -170,7 +139,6 @@ public class Toggle : Selectable, IPointerClickHandler {
     public Graphic graphic;
     public ToggleEvent onValueChanged { get => m_OnValueChanged ??= new ToggleEvent(); set => m_OnValueChanged = value; }
     public bool isOn { get => m_IsOn; set => Set(value, true); }
-    public void SetIsOnWithoutNotify(bool value) => Set(value, false);
     private void Set(bool value, bool notify) {
         if (m_IsOn == value) return;
         m_IsOn = value;
@@ -250,7 +218,6 @@ public class Scrollbar : Selectable {
     public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
     public Direction direction { get => m_Direction; set => m_Direction = value; }
     public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-    public int numberOfSteps { get => m_NumberOfSteps; set => m_NumberOfSteps = value; }
     public float value { get => m_Value; set => Set(value, true); }
     public void SetValueWithoutNotify(float input) => Set(input, false);
     private void Set(float input, bool notify) {
@@ -273,10 +240,8 @@ public class ScrollRect : UIBehaviour, IScrollHandler {
     [SerializeField] private bool m_Vertical = true;
     [SerializeField] private MovementType m_MovementType = MovementType.Elastic;
     [SerializeField] private float m_ScrollSensitivity = 1f;
-    [SerializeField] private bool m_Inertia = true;
     [SerializeField] private Scrollbar m_HorizontalScrollbar;
     [SerializeField] private Scrollbar m_VerticalScrollbar;
-    [SerializeField] private ScrollbarVisibility m_HorizontalScrollbarVisibility;
     [SerializeField] private ScrollbarVisibility m_VerticalScrollbarVisibility;
     [NonSerialized] private ScrollRectEvent m_OnValueChanged;
     public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -285,11 +250,8 @@ public class ScrollRect : UIBehaviour, IScrollHandler {
     public bool vertical { get => m_Vertical; set => m_Vertical = value; }
     public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
     public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-    public bool inertia { get => m_Inertia; set => m_Inertia = value; }
     public Vector2 velocity { get; set; }
-    public Scrollbar horizontalScrollbar { get => m_HorizontalScrollbar; set => m_HorizontalScrollbar = value; }
     public Scrollbar verticalScrollbar { get => m_VerticalScrollbar; set => m_VerticalScrollbar = value; }
-    public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
     public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
     public ScrollRectEvent onValueChanged { get => m_OnValueChanged ??= new ScrollRectEvent(); set => m_OnValueChanged = value; }
     public void StopMovement() { velocity = Vector2.zero; }
@@ -328,8 +290,6 @@ public class ScrollRect : UIBehaviour, IScrollHandler {
         Move(position);
     }
 
-    public float horizontalNormalizedPosition { get => Normalized(0); set => SetNormalized(0, value); }
-    public float verticalNormalizedPosition { get => Normalized(1); set => SetNormalized(1, value); }
     public Vector2 normalizedPosition { get => new Vector2(Normalized(0), Normalized(1)); set { SetNormalized(0, value.x); SetNormalized(1, value.y); } }
 
     private void Move(Vector2 position) {
@@ -388,13 +348,8 @@ public class CanvasScaler : UIBehaviour {
     [SerializeField] private ScreenMatchMode m_ScreenMatchMode;
     [SerializeField] private float m_MatchWidthOrHeight;
     [SerializeField] private float m_ScaleFactor = 1f;
-    [SerializeField] private float m_ReferencePixelsPerUnit = 100f;
     public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
     public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
-    public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-    public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-    public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-    public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
 
     // The canvas scale for the current screen.
     internal float Scale() {
@@ -411,35 +366,14 @@ public class CanvasScaler : UIBehaviour {
 
 [RequireComponent(typeof(Canvas))]
 public class GraphicRaycaster : UIBehaviour {
-    public enum BlockingObjects { None, TwoD, ThreeD, All }
-    public bool ignoreReversedGraphics = true;
-    public BlockingObjects blockingObjects;
 }
 
 [RequireComponent(typeof(RectTransform))]
 public class RectMask2D : UIBehaviour {
-    public Vector4 padding;
-    public Vector2Int softness;
-}
-
-[RequireComponent(typeof(RectTransform))]
-public class Mask : UIBehaviour {
-    [SerializeField] private bool m_ShowMaskGraphic = true;
-    public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
 }
 
 [RequireComponent(typeof(RectTransform))]
 public abstract class LayoutGroup : UIBehaviour {}
-public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup {
-    public float spacing;
-    public bool childControlWidth, childControlHeight, childForceExpandWidth = true, childForceExpandHeight = true;
-}
-public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
-public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
-public class GridLayoutGroup : LayoutGroup {
-    public Vector2 cellSize = new Vector2(100f, 100f);
-    public Vector2 spacing;
-}
 
 // Host-only (not a Unity API): what the open windows show, and pressing it the way a click would.
 public static class UiDriver {
@@ -478,51 +412,10 @@ public static class UiDriver {
 
     public static bool Click(string text, GameObject within = null) => Click(FindButton(text, within));
 
-    // The mouse wheel over target (positive is up, one notch is 1).
-    public static bool Scroll(GameObject target, float wheel) {
-        PointerEventData data = new PointerEventData(EventSystem.current) { scrollDelta = new Vector2(0f, wheel), pointerEnter = target };
-        return ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.scrollHandler) != null;
-    }
-
-    public static bool Hover(GameObject target) {
-        PointerEventData data = new PointerEventData(EventSystem.current) { pointerEnter = target };
-        return ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerEnterHandler) != null;
-    }
-
-    // Sets a slider as a drag would, raising onValueChanged.
-    public static bool Drag(Slider slider, float value) {
-        if (slider == null || !slider.isActiveAndEnabled || !slider.IsInteractable()) return false;
-        slider.value = value;
-        return true;
-    }
-
     // Every active text under the windows (or within), in hierarchy order.
     public static List<string> Texts(GameObject within = null) {
         IEnumerable<GameObject> roots = within != null ? new[] { within } : Windows().Select(c => c.gameObject);
         return roots.SelectMany(r => r.GetComponentsInChildren<TMP_Text>(false)).Where(t => t.isActiveAndEnabled).Select(t => t.text ?? "").ToList();
-    }
-
-    // One line per active object: name, controls with their state, and text.
-    public static string Dump(GameObject within = null) {
-        StringBuilder sb = new StringBuilder();
-        IEnumerable<GameObject> roots = within != null ? new[] { within } : Windows().Select(c => c.gameObject);
-        foreach (GameObject root in roots) Dump(root.transform, 0, sb);
-        return sb.ToString();
-    }
-
-    private static void Dump(Transform at, int depth, StringBuilder sb) {
-        if (!at.gameObject.activeInHierarchy) return;
-        sb.Append(' ', depth * 2).Append(at.name);
-        foreach (Component c in at.GetComponents<Component>()) {
-            switch (c) {
-                case Button b: sb.Append(b.IsInteractable() ? " [button]" : " [button, off]"); break;
-                case Slider s: sb.Append($" [slider {s.value} of {s.minValue}..{s.maxValue}]"); break;
-                case Toggle t: sb.Append(t.isOn ? " [toggle on]" : " [toggle off]"); break;
-                case TMP_Text t: if (t.enabled) sb.Append(" \"").Append(t.text).Append('"'); break;
-            }
-        }
-        sb.Append('\n');
-        for (int i = 0; i < at.childCount; i++) Dump(at.GetChild(i), depth + 1, sb);
     }
 }
 }

@@ -336,9 +336,7 @@ namespace RailHost
                 }
                 case "useitem":
                 {
-                    var item = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == a[0])
-                        ?? throw new ArgumentException("no " + a[0] + " in the inventory");
-                    bool done = Player.UseItemOn(Target(string.Join(" ", a.Skip(1))), item);
+                    bool done = Player.UseItemOn(Target(string.Join(" ", a.Skip(1))), Stack(a[0]));
                     Frames(1);
                     return $"{(done ? "used" : "not used")} {a[0]} on [{Name(Player.GetHoverObject())}]" + Messages();
                 }
@@ -350,8 +348,7 @@ namespace RailHost
                     string item = a[^(counted ? 2 : 1)];
                     var target = Target(string.Join(" ", a.Take(a.Length - (counted ? 2 : 1))));
                     var box = target.GetComponentInParent<Container>() ?? throw new ArgumentException(target.name + " is no container");
-                    var stack = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == item)
-                        ?? throw new ArgumentException("no " + item + " in the inventory");
+                    var stack = Stack(item);
                     var inventory = box.GetInventory();
                     var free = Enumerable.Range(0, inventory.GetWidth() * inventory.GetHeight())
                         .Select(i => (x: i % inventory.GetWidth(), y: i / inventory.GetWidth())).FirstOrDefault(p => inventory.GetItemAt(p.x, p.y) == null);
@@ -488,6 +485,10 @@ namespace RailHost
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        // A stack of the inventory, by the name of its item's prefab
+        ItemDrop.ItemData Stack(string item) => Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == item)
+            ?? throw new ArgumentException("no " + item + " in the inventory");
 
         static Vector3 V(string[] a, int at) => new Vector3(F(a[at]), F(a[at + 1]), F(a[at + 2]));
 

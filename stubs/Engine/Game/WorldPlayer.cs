@@ -291,7 +291,7 @@ public class Player : Humanoid {
     }
 
     /// <summary>Stands so far from a point along a flat way, a little lower than it where the ground allows; turned
-    /// about the point a quarter at a time where the eye would be inside something.</summary>
+    /// about the point 45 degrees at a time where the eye would be inside something.</summary>
     void Step(Vector3 point, Vector3 away, float distance) {
         Vector3 feet = transform.position;
         for (int turn = 0; turn < 8; turn++) {

@@ -1,6 +1,6 @@
 /*
  * Holds every rail setting in public static fields that the rest of the mod reads directly. Bind
- * registers the BepInEx entries of ralbevik.railroads.cfg and moves retired entries to their new
+ * registers the BepInEx entries of the plug-in's .cfg file and moves retired entries to their new
  * names. Load and ReadServer copy the entry values into the fields. A server then writes its
  * fields into a ZPackage with Pack, and each client overwrites its own fields in OnSettings, so on
  * a connection the file's Server section counts only on the server. In debug mode the server
@@ -22,11 +22,11 @@ using UnityEngine.UI;
 
 namespace Belvodex;
 
-/// <summary>The settings rail reads from the configuration manager's file
-/// ralbevik.railroads.cfg.</summary>
+/// <summary>The settings rail reads from the configuration manager's file of
+/// the plug-in, named after its Id.</summary>
 public static class Settings
 {
-    /// <summary>The file.</summary>
+    /// <summary>The file when nothing bound the plug-in's own.</summary>
     public const string FileName = "ralbevik.railroads.cfg";
 
     /// <summary>The format of the settings a server sends by a routed RPC
@@ -862,8 +862,8 @@ public static class Settings
         HealthLines = healthLines.Value;
     }
 
-    /// <summary>Read the file of this machine: ralbevik.railroads.cfg, Bound on
-    /// the first call.</summary>
+    /// <summary>Read the file of this machine: the plug-in's own, or
+    /// ralbevik.railroads.cfg Bound on the first call when none was.</summary>
     public static void Load()
     {
         // Any failure while binding, reading or saving is caught at the end of the try. The fields
@@ -897,7 +897,7 @@ public static class Settings
             fileTime = WriteTime();
         }
         catch (System.Exception death)
-        { RailPlugin.Log.LogWarning("rail settings: the file " + FileName + " could not be read, the values stay as they were: " + death.Message); }
+        { RailPlugin.Log.LogWarning("rail settings: the file " + Path.GetFileName(file?.ConfigFilePath ?? FileName) + " could not be read, the values stay as they were: " + death.Message); }
 
         // Until OnSettings sets known, ShowTrack, ShowStations and ShowTrains are false on a
         // client.
@@ -1214,10 +1214,14 @@ public static class Settings
         RailPlugin.Host.InSync = ServerVersion == RailPlugin.Host.Version;
         known = true;
         RailPlugin.Log.LogInfo($"rail settings from the server{(changed ? ", changed in the session" : "")}: {Summary()}, admin {Admin}");
-        // The first package only resizes wagons. A later one also refreshes hammer pieces, the map
-        // and the debug menu.
+        // The first package only refreshes hammer pieces and resizes wagons. A later one also
+        // refreshes the map and the debug menu.
         if (changed) Applied();
-        else WagonSize.Apply();
+        else
+        {
+            if (Pieces.OnHammer) Pieces.Show();
+            WagonSize.Apply();
+        }
     }
 
     /// <summary>When the file of this machine was last written, minimum when there is none.</summary>
@@ -1249,7 +1253,7 @@ public static class Settings
             // Storing the failing file's time means it is skipped until it is written again,
             // instead of failing every 2 seconds.
             fileTime = written;
-            RailPlugin.Log.LogWarning("rail debug: the changed file " + FileName + " could not be read, the values stay as they were: " + death.Message);
+            RailPlugin.Log.LogWarning("rail debug: the changed file " + Path.GetFileName(file!.ConfigFilePath) + " could not be read, the values stay as they were: " + death.Message);
             return;
         }
 

@@ -288,7 +288,7 @@ namespace Belvodex
         bool free = row.cost >= 0 && row.coal >= row.cost;
         // a train you do not own is listed and grey: you can look at who has it,
         // but it cannot be called
-        string right = row.cost == Here ? Text.Pack("menu_here") : Text.Pack("menu_coal_has", ("coal", row.cost), ("has", row.coal), ("fuel", Fuel.Name));
+        string right = row.cost == Here ? Text.Pack("menu_here") : row.cost == Unreachable ? Text.Pack("menu_no_track") : Text.Pack("menu_coal_has", ("coal", row.cost), ("has", row.coal), ("fuel", Fuel.Name));
         // A locked row shows its owner in place of the cost.
         if (row.locked) right = Text.Pack("workshop_owner", ("owner", string.IsNullOrEmpty(row.owner) ? Text.Get("owner_unknown") : row.owner));
         list.Add(new Entry

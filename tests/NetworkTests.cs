@@ -114,6 +114,37 @@ namespace Belvodex.Tests
             Assert.Contains("bf_rail_map(ZPackage) to 3001", sent);
         }
 
+        // Job 4: a client's hammer takes the prices and switches of the server's first package.
+        [Fact]
+        public void FirstPackageSetsTheClientsHammer()
+        {
+            List<GameObject> hammer = W.Player.GetBuildPieces().m_pieces;
+            int Wood() => hammer.Single(p => p.name == "bf_track_straight_8").GetComponent<Piece>().m_resources.Single(r => r.m_resItem.name == "Wood").m_amount;
+            int full = Wood();
+            Field("Settings", "TrackCost", 50);
+            Field("Settings", "FlatbedWagon", false);
+            var package = (ZPackage)Call("Settings", "Pack", false);
+            Field("Settings", "TrackCost", 100);
+            Field("Settings", "FlatbedWagon", true);
+            Joined(3021);
+            ZNet.instance.GetPeer(3021).m_server = true;
+            ZNet.instance.m_isServer = false;
+            try
+            {
+                Field("Settings", "known", false);
+                Send(3021, "bf_rail_settings", package);
+                Assert.Equal(full / 2, Wood());
+                Assert.DoesNotContain(hammer, p => p.name == "bf_wagon_flat");
+            }
+            finally
+            {
+                ZNet.instance.m_isServer = true;
+                ZNet.instance.GetPeer(3021).m_server = false;
+                Call("Settings", "Load");
+                Call("Settings", "Applied");
+            }
+        }
+
         // Job 5: an admin in debug mode opens the menu with its key, it lists the server's values, and a press sets one.
         [Fact]
         public void AdminMenuListsAndSets()
@@ -165,6 +196,9 @@ namespace Belvodex.Tests
                 W.Run("seconds 3");
                 Assert.Equal(12f, (float)Field("Settings", "TopSpeed"));
                 Assert.Contains("bf_rail_settings(ZPackage) to 3003", W.Run("sent"));
+                File.Delete(file);
+                W.Run("seconds 3");
+                Assert.Contains($"the changed file {Path.GetFileName(file)} could not be read", loaded.Log);
             }
             finally
             {

@@ -100,7 +100,7 @@ namespace Belvodex.Tests
             Assert.Contains($"rail coal: the train {zdo.m_uid} has 10 left", loaded.Log);
         }
 
-        // Job 19: a train called from a station's console comes there.
+        // Job 19: a train called from a station's console comes there; one with no track to it is listed so.
         [Fact]
         public void CalledTrainComes()
         {
@@ -109,7 +109,11 @@ namespace Belvodex.Tests
             GameObject to = Station(620, 60, "CallTo");
             GameObject loco = Place("bf_locomotive", 620, 14);
             Z(loco).Set("bf_coal", 20);
+            Place("bf_track_straight_8", 620, 88);
+            Place("bf_track_straight_8", 620, 96);
+            Place("bf_locomotive", 620, 94);
             UsePart(to, "console");
+            Assert.Contains("no track", W.Run("windows"));
             Assert.Equal("clicked at CallFrom", W.Run("click at CallFrom"));
             W.Run("seconds 12");
             Near(StopZ(to), Z(loco).GetPosition().z);

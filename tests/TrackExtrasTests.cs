@@ -50,8 +50,8 @@ namespace Belvodex.Tests
             // Wood would lose 15% a metre and fall; track loses 4%: 100 less 8 m and 0.06 m up at 4% is 67.8
             Assert.InRange(raised.GetSupport(), 67f, 68.5f);
             Assert.Equal(raised.GetSupport(), station.GetSupport());
-            raised.Damage(new HitData { m_damage = { m_blunt = 500 } });
-            Run("frames 2");
+            Assert.StartsWith("hit [bf_track_straight_8", Run("hit bf_track_straight_8 500"));
+            Run("frames 1");
             Assert.True(raised != null && ground != null && station != null);
             Assert.Equal(raised.GetMaxHealth(), raised.GetHealth());
         }

@@ -145,7 +145,7 @@ namespace Belvodex.Tests
             foreach (var item in new[] { "Wood", "Stone", "Resin", "Tar", "Copper" }) W.Run($"put {Id(wagon)} {item}");
             W.Run("seconds 1.5");
             // 5 of 18 slots: over 0 and 25 percent
-            Assert.Equal(2, wagon.GetComponent<RailCargo>().m_stages.Count(s => s.activeSelf));
+            Assert.Equal(2, W.Run($"components {Id(wagon)}").Split('\n').Count(line => line == "cargo: MeshRenderer"));
 
             Assert.StartsWith("used", Use(wagon, "sign"));
             W.Run("text Hay for Southgate");
@@ -197,7 +197,7 @@ namespace Belvodex.Tests
         }
 
         // Job 40: a portal wagon and a game portal with the same tag are paired; the game's portal asks the
-        // server where the wagon stands and lands the player there, and the wagon sends them back.
+        // server where the wagon stands and lands the player there, and the wagon sends them back; a new tag unpairs.
         [Fact]
         public void PortalWagonPairsAndTeleports()
         {
@@ -211,6 +211,12 @@ namespace Belvodex.Tests
             Step(gate.GetComponentInChildren<TeleportWorldTrigger>().gameObject);
             Assert.True(Vector3.Distance(Me.transform.position, car.transform.position) < 3f);
             Step(Child(car, "TELEPORT"));
+            Assert.True(Vector3.Distance(Me.transform.position, gate.transform.position) < 3f);
+
+            // Tagged anew, the wagon is let go of by the game's portal too
+            Tag(car, "north7", "collider");
+            W.Run("seconds 6");
+            Step(gate.GetComponentInChildren<TeleportWorldTrigger>().gameObject);
             Assert.True(Vector3.Distance(Me.transform.position, gate.transform.position) < 3f);
         }
 

@@ -63,7 +63,9 @@ namespace RailHost
         public string Root { get; private set; }
         public Assembly Plugin { get; private set; }
         public Player Player => Player.m_localPlayer;
-        public readonly List<GameObject> Placed = new List<GameObject>();
+        // #n: the ZDO of the n-th placed or spawned object, and the object now made from it (null out of the area)
+        readonly List<ZDOID> m_placed = new List<ZDOID>();
+        public List<GameObject> Placed => m_placed.Select(ZNetScene.instance.FindInstance).ToList();
         GameObject m_prefabs;
         List<GameObject> m_items, m_builds;
         ObjectDB m_menuDB;
@@ -144,9 +146,10 @@ namespace RailHost
             var go = new GameObject(name) { layer = LayerMask.NameToLayer("item") };
             go.transform.SetParent(m_prefabs.transform);
             go.AddComponent<ZNetView>();
-            // A dropped item lies on its own body
+            // A dropped item lies on its own body, and its ZDO follows it
             go.AddComponent<Rigidbody>();
             go.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            go.AddComponent<ZSyncTransform>();
             var drop = go.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             drop.m_itemData.m_shared.m_maxStackSize = name == "Hammer" ? 1 : 999;
@@ -304,8 +307,8 @@ namespace RailHost
                     var made = Player.PlacePiece(prefab, new Vector3(F(a[1]), F(a[2]), F(a[3])), rot);
                     Frames(1);
                     if (made == null) return "refused " + Messages();
-                    Placed.Add(made);
-                    return $"#{Placed.Count} {a[0]} at {made.transform.position}";
+                    m_placed.Add(ZdoOf(made).m_uid);
+                    return $"#{m_placed.Count} {a[0]} at {made.transform.position}";
                 }
                 case "remove": return Player.Remove(Target(a[0])) ? "removed" : "not removed " + Messages();
                 case "hover":
@@ -333,6 +336,18 @@ namespace RailHost
                     ZInput.Release("AltPlace");
                     Frames(1);
                     return $"{(Player.m_used ? "used" : "not used")} [{Name(hovered)}]{(taken ? "" : ", a window holds the keys")}" + Messages();
+                }
+                case "hit":
+                {
+                    // A blow of so much blunt damage at the piece the aim finds there
+                    var hovered = Player.Hover(Target(string.Join(" ", a.Take(a.Length - 1))));
+                    var piece = hovered != null ? hovered.GetComponentInParent<WearNTear>() : null;
+                    if (piece == null) return $"no piece hit [{Name(hovered)}]";
+                    string struck = piece.name;
+                    piece.Damage(new HitData { m_damage = { m_blunt = F(a[^1]) }, m_point = hovered.transform.position, m_dir = Player.m_eye.forward,
+                        m_attacker = Player.GetZDOID(), m_hitType = HitData.HitType.PlayerHit });
+                    Frames(1);
+                    return $"hit [{struck}], " + (piece != null ? $"health {piece.GetHealth()} of {piece.GetMaxHealth()}" : "broken");
                 }
                 case "useitem":
                 {
@@ -363,7 +378,8 @@ namespace RailHost
                     Frames(1);
                     return "";
                 case "look":
-                    Player.SetLookDir(V(a, 0) - Player.m_eye.position);
+                    // Turned from where it stands, the camera with it
+                    Player.Aim(V(a, 0), float.PositiveInfinity);
                     Frames(1);
                     return "";
                 case "spawn":
@@ -371,9 +387,9 @@ namespace RailHost
                     var prefab = ZNetScene.instance.GetPrefab(a[0]) ?? throw new ArgumentException("no prefab " + a[0]);
                     var made = UnityEngine.Object.Instantiate(prefab, V(a, 1), Quaternion.identity);
                     if (a.Contains("tame")) made.GetComponent<Tameable>().Tame();
-                    Placed.Add(made);
+                    m_placed.Add(ZdoOf(made).m_uid);
                     Frames(1);
-                    return $"#{Placed.Count} {a[0]} at {made.transform.position}";
+                    return $"#{m_placed.Count} {a[0]} at {made.transform.position}";
                 }
                 case "key": Input.Press(Key(a[0])); Frames(1); Input.Release(Key(a[0])); Frames(1); return "";
                 case "hold": Input.Press(Key(a[0])); return "";
@@ -393,7 +409,7 @@ namespace RailHost
                 case "zdo": return Zdo(Target(a[0]));
                 case "components":
                     return string.Join("\n", Target(a[0]).GetComponentsInChildren<Component>(true)
-                        .Select(c => $"{c.gameObject.name}: {c.GetType().Name}"));
+                        .Select(c => $"{c.gameObject.name}: {c.GetType().Name}{(c.gameObject.activeInHierarchy ? "" : " (hidden)")}"));
                 case "windows": return string.Join("\n", UiDriver.Texts());
                 case "messages": return Messages().Trim();
                 case "give": Player.Give(a[0], a.Length > 1 ? int.Parse(a[1]) : 1); return "";
@@ -465,7 +481,7 @@ namespace RailHost
             foreach (var view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) UnityEngine.Object.Destroy(view.gameObject);
             foreach (var part in m_scene) UnityEngine.Object.Destroy(part);
             Frames(1);
-            Placed.Clear();
+            m_placed.Clear();
             Up(file);
         }
 
@@ -545,7 +561,7 @@ namespace RailHost
                     ?? throw new ArgumentException($"{whole.name} has no part {part}");
             }
             if (name == "player") return Player.gameObject;
-            if (name.StartsWith("#")) return Placed[int.Parse(name.Substring(1)) - 1];
+            if (name.StartsWith("#")) return ZNetScene.instance.FindInstance(m_placed[int.Parse(name.Substring(1)) - 1]) ?? throw new ArgumentException(name + " is gone or out of the active area");
             var found = UnityEngine.Object.FindObjectsOfType<ZNetView>()
                 .Where(v => v.GetZDO() != null && Utils.GetPrefabName(v.gameObject) == name)
                 .OrderBy(v => Vector3.Distance(v.transform.position, Player.transform.position)).FirstOrDefault();

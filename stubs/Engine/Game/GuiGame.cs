@@ -1,4 +1,4 @@
-// Stand-in for the game's Game class: the session's profile, spawning and logout (the game is the host; written from the mod's callers only).
+// Stand-in for the game's Game class: the session's profile, spawning, the server's portal links and logout (the game is the host; written from the mod's callers only).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -22,6 +22,7 @@ public class Game : MonoBehaviour {
     public Vector3 m_lastSpawnPoint;
     public readonly HashSet<int> PortalPrefabHash = new HashSet<int>();
     public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
+    float m_portalTimer;
 
     private void Awake() {
         instance = this;
@@ -47,6 +48,10 @@ public class Game : MonoBehaviour {
     }
 
     private void Update() {
+        if (ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null && (m_portalTimer += Time.deltaTime) >= 5f) {
+            m_portalTimer = 0f;
+            ConnectPortals();
+        }
         if (!m_requestRespawn || m_shuttingDown) return;
         if (!FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, Time.deltaTime)) return;
         m_requestRespawn = false;
@@ -87,6 +92,27 @@ public class Game : MonoBehaviour {
     public void SetConnection(ZDO portal, ZDOID target, bool ignoreOwnership = false) {
         if (portal == null || (!ignoreOwnership && !portal.IsOwner())) return;
         portal.SetConnection(ZDOExtraData.ConnectionType.Portal, target);
+    }
+
+    /// <summary>The server's pass over the listed portals: one whose far end is gone or carries another tag lets go,
+    /// and an unlinked tagged one links both ways with another unlinked one of the same tag.</summary>
+    void ConnectPortals() {
+        const ZDOExtraData.ConnectionType Portal = ZDOExtraData.ConnectionType.Portal;
+        List<ZDO> portals = ZDOMan.instance.GetPortalList();
+        foreach (ZDO portal in portals) {
+            ZDOID far = portal.GetConnectionZDOID(Portal);
+            if (far.IsNone()) continue;
+            ZDO target = ZDOMan.instance.GetZDO(far);
+            if (target == null || target.GetString(ZDOVars.s_tag, "") != portal.GetString(ZDOVars.s_tag, "")) SetConnection(portal, ZDOID.None, true);
+        }
+        foreach (ZDO portal in portals) {
+            string tag = portal.GetString(ZDOVars.s_tag, "");
+            if (tag.Length == 0 || !portal.GetConnectionZDOID(Portal).IsNone()) continue;
+            ZDO other = portals.Find(p => p != portal && p.GetString(ZDOVars.s_tag, "") == tag && p.GetConnectionZDOID(Portal).IsNone());
+            if (other == null) continue;
+            SetConnection(portal, other.m_uid, true);
+            SetConnection(other, portal.m_uid, true);
+        }
     }
 
     public void Logout() {

@@ -126,20 +126,20 @@ namespace Belvodex.Tests
             var package = (ZPackage)Call("Settings", "Pack", false);
             Field("Settings", "TrackCost", 100);
             Field("Settings", "FlatbedWagon", true);
-            Joined(3021);
-            ZNet.instance.GetPeer(3021).m_server = true;
+            Joined(3022);
+            ZNet.instance.GetPeer(3022).m_server = true;
             ZNet.instance.m_isServer = false;
             try
             {
                 Field("Settings", "known", false);
-                Send(3021, "bf_rail_settings", package);
+                Send(3022, "bf_rail_settings", package);
                 Assert.Equal(full / 2, Wood());
                 Assert.DoesNotContain(hammer, p => p.name == "bf_wagon_flat");
             }
             finally
             {
                 ZNet.instance.m_isServer = true;
-                ZNet.instance.GetPeer(3021).m_server = false;
+                ZNet.instance.RemovePeer(3022);
                 Call("Settings", "Load");
                 Call("Settings", "Applied");
             }

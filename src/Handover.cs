@@ -162,7 +162,9 @@ public static class Handover
             }
             if (index < 0 || index >= points.Length)
             {
+                state[SeatUser] = train.UserID.ToString(CultureInfo.InvariantCulture);
                 GiveUpSeat();
+                state.Remove(SeatUser);
                 return true;
             }
 

@@ -187,7 +187,7 @@ public class RailMotion : MonoBehaviour
                     $"rail sparks: {name} brakes from {m_speed:0.0} m/s");
             }
         }
-        else if (m_speed < SparkEnd || slowing > SparkBrake)
+        else if (m_speed < SparkEnd || slowing > -SparkBrake)
         {
             m_braking = false;
             RailPlugin.Log.LogInfo(

@@ -31,7 +31,7 @@ namespace Belvodex
 
       // The RPC name carries the index so that several torches on one piece each get their own
       // fuel.
-      m_nview.Register<long>(m_rpc, new Action<long>(OnAddFuel));
+      m_nview.Register(m_rpc, new Action<long>(OnAddFuel));
       // Only the owner seeds the start fuel; -1 marks a torch that has never been set, so a
       // burned-out torch at 0 is not refilled.
       if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(m_fuelKey, -1f) < 0f)

@@ -1068,6 +1068,7 @@ public static class Settings
         package.Write(FlatbedWagon);
         package.Write(HornScaredMobs);
         package.Write(UpgradeCatcher);
+        package.Write(BackUpShare);
         // The package is built anew on each call, so Changed calls Pack once per peer.
         return package;
     }
@@ -1209,6 +1210,7 @@ public static class Settings
         FlatbedWagon = package.GetPos() >= package.Size() || package.ReadBool();
         HornScaredMobs = package.GetPos() < package.Size() ? package.ReadString() : "Bjorn, Unbjorn";
         UpgradeCatcher = package.GetPos() < package.Size() ? package.ReadSingle() : 0f;
+        BackUpShare = package.GetPos() < package.Size() ? package.ReadInt() : 50;
         // Plain string comparison of the server's version with this one; an empty ServerVersion
         // never matches a set version.
         RailPlugin.Host.InSync = ServerVersion == RailPlugin.Host.Version;

@@ -114,7 +114,7 @@ namespace Belvodex.Tests
             Assert.Contains("bf_rail_map(ZPackage) to 3001", sent);
         }
 
-        // Job 4: a client's hammer takes the prices and switches of the server's first package.
+        // Job 4: a client takes the server's first package: its hammer the prices and switches, its routing the share that backs up.
         [Fact]
         public void FirstPackageSetsTheClientsHammer()
         {
@@ -123,9 +123,11 @@ namespace Belvodex.Tests
             int full = Wood();
             Field("Settings", "TrackCost", 50);
             Field("Settings", "FlatbedWagon", false);
+            Field("Settings", "BackUpShare", 80);
             var package = (ZPackage)Call("Settings", "Pack", false);
             Field("Settings", "TrackCost", 100);
             Field("Settings", "FlatbedWagon", true);
+            Field("Settings", "BackUpShare", 50);
             Joined(3022);
             ZNet.instance.GetPeer(3022).m_server = true;
             ZNet.instance.m_isServer = false;
@@ -135,6 +137,7 @@ namespace Belvodex.Tests
                 Send(3022, "bf_rail_settings", package);
                 Assert.Equal(full / 2, Wood());
                 Assert.DoesNotContain(hammer, p => p.name == "bf_wagon_flat");
+                Assert.Equal(80, Field("Settings", "BackUpShare"));
             }
             finally
             {

@@ -283,9 +283,9 @@ namespace Belvodex
         {
             /// <summary>
             /// Runs after the game's comfort calculation. When all of the checks pass, the result
-            /// is replaced with Comfort rather than added to it, so a computed 2 becomes 6. The
-            /// player must be attached to a seat below a RailRestaurant whose own object carries a
-            /// CookingStation with a valid network view and fuel above zero.
+            /// is raised to Comfort rather than added to it, so a computed 2 becomes 6 and a higher
+            /// one is kept. The player must be attached to a seat below a RailRestaurant whose own
+            /// object carries a CookingStation with a valid network view and fuel above zero.
             /// </summary>
             private static void Postfix(Player player, ref int __result)
             {
@@ -301,7 +301,7 @@ namespace Belvodex
                 if (cooking != null && cooking.m_nview != null && cooking.m_nview.IsValid() &&
                     cooking.GetFuel() > 0f)
                 {
-                    __result = Comfort;
+                    __result = Mathf.Max(__result, Comfort);
                 }
             }
         }

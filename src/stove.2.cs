@@ -195,8 +195,8 @@ public static class Stove
     private static class SeatedComfort
     {
         /// <summary>
-        /// Replaces the computed comfort with a flat 6 only for players attached inside a
-        /// restaurant whose stove has fuel; it can also lower a higher value.
+        /// Raises the computed comfort to a flat 6 only for players attached inside a
+        /// restaurant whose stove has fuel; a higher value is kept.
         /// </summary>
         private static void Postfix(Player player, ref int __result)
         {
@@ -205,7 +205,7 @@ public static class Stove
             RailRestaurant restaurant = player.m_attachPoint.GetComponentInParent<RailRestaurant>();
             CookingStation station = restaurant ? restaurant.GetComponent<CookingStation>() : null;
             if (station && station.m_nview && station.m_nview.IsValid() && station.GetFuel() > 0f)
-                __result = Comfort;
+                __result = Mathf.Max(__result, Comfort);
         }
     }
 }

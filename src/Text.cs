@@ -702,7 +702,13 @@ namespace Belvodex
                         // The guard requires four characters after the u. at += 4, together with
                         // the loop's at++, passes all four of them.
                         case 'u' when at + 4 < json.Length:
-                            text.Append((char)int.Parse(json.Substring(at + 1, 4), NumberStyles.HexNumber));
+                            if (!int.TryParse(json.Substring(at + 1, 4), NumberStyles.HexNumber,
+                                    CultureInfo.InvariantCulture, out var code))
+                            {
+                                return null;
+                            }
+
+                            text.Append((char)code);
                             at += 4;
 
                             break;

@@ -49,6 +49,12 @@ namespace Belvodex.Tests
                 Assert.Contains("1 key rail does not know, left out: no_such_text", loaded.Log);
             });
             Assert.Equal("Close", Text.Show(stored));
+            // A bad escape ends the reading there, and the texts before it count
+            In("German", "{\"menu_close\": \"Zu\", \"msg_coupled\": \"\\uZZZZ\"}", () =>
+            {
+                Assert.Equal("Zu", Text.Get("menu_close"));
+                Assert.Equal("Coupled", Text.Get("msg_coupled"));
+            });
         }
 
         // {count|one|many} by the number: English takes the first form for 1 only; Russian has three forms.

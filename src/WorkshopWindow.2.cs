@@ -196,6 +196,7 @@ public static class WorkshopWindow
 
       // A controller still has something to press.
       AddClose(part);
+      selected = 0;
       Highlight();
       return;
     }

@@ -323,6 +323,7 @@ public static class WorkshopWindow {
         26f, new Vector2(0f, 40f), new Vector2(900f, 60f), TextAlignmentOptions.Center, Color.white);
       DropCamera();
       AddClose(part);
+      selected = 0;
       Highlight();
       return;
     }

@@ -41,11 +41,14 @@ namespace Belvodex.Tests
                 var shown = world.Run("windows");
                 Assert.Contains("Locomotive Train", shown);
                 foreach (var tab in new[] { "Lights", "Upgrades", "Look" }) Assert.Contains(tab, shown);
+                for (int i = 0; i < 3; i++) world.Run("button JoyDPadDown");
                 WorkshopWindow.Close(false);
-                // Alone, it says there is nothing in reach
+                // Alone, it says there is nothing in reach, and the pad finds its close button
                 world.Run("place bf_train_workshop 600 0 -640");
                 world.Run("use #" + world.Placed.Count);
                 Assert.Contains("No locomotive or wagon within 20 m", world.Run("windows"));
+                world.Run("button JoyDPadDown");
+                Assert.Contains("rail workshop: the pad is on close, 1 of 1", loaded.Log);
             }
             finally { WorkshopWindow.Close(false); }
         }

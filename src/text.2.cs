@@ -365,7 +365,9 @@ public static class Text
                     case 'n': result.Append('\n'); break;
                     case 't': result.Append('\t'); break;
                     case 'u' when at + 4 < json.Length:
-                        result.Append((char)int.Parse(json.Substring(at + 1, 4), NumberStyles.HexNumber));
+                        if (!int.TryParse(json.Substring(at + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code))
+                            return null;
+                        result.Append((char)code);
                         at += 4;
                         break;
                     default: result.Append(json[at]); break;

@@ -80,7 +80,7 @@ namespace Belvodex.Tests
             Assert.False(Graph.Nearest(new Vector3(-1402, 0, 103), 1.5f, out _, out _));
         }
 
-        // Job 10: two straights and a curve placed end to end are one line a train runs along to the end.
+        // Two straights and a curve placed end to end are one line a train runs along to the end.
         [Fact]
         public void PlacedTrackJoinsIntoOneLine()
         {
@@ -93,7 +93,7 @@ namespace Belvodex.Tests
             Assert.Equal(Id(curve), walk.line.piece);
         }
 
-        // Job 8: railask track tells why a near end does not join, and route the trip to a named station.
+        // The railask command: track tells why a near end does not join, and route the trip to a named station.
         [Fact]
         public void RailaskTellsTrackEndsAndRoute()
         {
@@ -110,7 +110,7 @@ namespace Belvodex.Tests
             Assert.Contains("to Mill: ", Run("console railask route -420 395 Mill"));
         }
 
-        // Job 12: fitted track between two ends is a line joined to both.
+        // Fitted track between two ends is a line joined to both.
         [Fact]
         public void FittedTrackJoinsBothEnds()
         {
@@ -123,7 +123,7 @@ namespace Belvodex.Tests
             Assert.Contains(Graph.Next(line, true), s => s.line.piece == Id(to));
         }
 
-        // Job 16 and 8: a station stands only on a single line, a sign shows the stop beside it, a console needs a sign near.
+        // A station stands only on a single line, a sign shows the stop beside it, a console needs a sign near.
         [Fact]
         public void StationsStandOnSingleTrack()
         {
@@ -142,7 +142,7 @@ namespace Belvodex.Tests
             Assert.StartsWith("refused", Run("place bf_train_console -480 0 401"));
         }
 
-        // Job 15: a placed station gets its own id at once, and one kept without an id gets one when the session settles.
+        // A placed station gets its own id at once, and one kept without an id gets one when the session settles.
         [Fact]
         public void StationsGetIds()
         {
@@ -156,7 +156,7 @@ namespace Belvodex.Tests
             Assert.NotEqual(placed.GetLong("bf_sid"), kept.GetLong("bf_sid"));
         }
 
-        // Job 13: with stone poles chosen, a station gets pillars under the corners of its deck and hides its own legs.
+        // With stone poles chosen, a station gets pillars under the corners of its deck and hides its own legs.
         [Fact]
         public void StationStandsOnPoles()
         {
@@ -174,7 +174,7 @@ namespace Belvodex.Tests
             finally { Legs.Chosen = Legs.Kind.None; }
         }
 
-        // Job 17: a locomotive placed beside the rail stands on it, facing along it.
+        // A locomotive placed beside the rail stands on it, facing along it.
         [Fact]
         public void LocomotiveSnapsOntoTheRail()
         {

@@ -12,7 +12,7 @@ namespace Belvodex.Tests
         private readonly Loaded loaded;
         public LoadTests(Loaded loaded) { this.loaded = loaded; }
 
-        // Job 1: BepInEx wakes the plug-in, which patches the game, binds its settings and says it is ready.
+        // BepInEx wakes the plug-in, which patches the game, binds its settings and says it is ready.
         [Fact]
         public void PluginLoads()
         {

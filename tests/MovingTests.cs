@@ -92,7 +92,7 @@ namespace Belvodex.Tests
 
         private static void Near(float expected, float actual, float within = 0.1f) => Assert.InRange(actual, expected - within, expected + within);
 
-        // Job 25: the horn key in the seat whistles: it plays for the player within the horn's reach and not for one
+        // The horn key in the seat whistles: it plays for the player within the horn's reach and not for one
         // beyond it, and the boar within the scare's reach runs from it while one beyond stays.
         [Fact]
         public void WhistleIsHeardAndScaresWithinItsReach()
@@ -126,7 +126,7 @@ namespace Belvodex.Tests
             }
         }
 
-        // Job 26: a driven train hits the boar standing on its track, and its cow catcher breaks the log lying there.
+        // A driven train hits the boar standing on its track, and its cow catcher breaks the log lying there.
         [Fact]
         public void TrainHitsWhatStandsOnItsTrack()
         {
@@ -170,7 +170,7 @@ namespace Belvodex.Tests
             finally { Settings.Hits = was; }
         }
 
-        // Job 27: the player, a tamed boar and a dropped item on the flatbed go along with the train.
+        // The player, a tamed boar and a dropped item on the flatbed go along with the train.
         [Fact]
         public void RidersGoAlong()
         {
@@ -190,7 +190,7 @@ namespace Belvodex.Tests
             Near(moved, item.transform.position.z - thing.z);
         }
 
-        // Job 28: a train whose wagon holds a full load gathers speed at half the rate and burns twice the coal.
+        // A train whose wagon holds a full load gathers speed at half the rate and burns twice the coal.
         [Fact]
         public void LoadSlowsTheTrainAndCostsCoal()
         {
@@ -216,7 +216,7 @@ namespace Belvodex.Tests
             finally { Settings.CoalPer100 = was; }
         }
 
-        // Job 36: a floor and a bed built on the flatbed's deck go with the wagon, weigh on the train, and the player
+        // A floor and a bed built on the flatbed's deck go with the wagon, weigh on the train, and the player
         // respawns on the bed where the train took it.
         [Fact]
         public void FlatbedCarriesItsDeckAndBed()
@@ -262,7 +262,7 @@ namespace Belvodex.Tests
             Assert.Contains(Text.Get("msg_moving"), W.Run($"place wood_floor 400 {Flatbed.Floor} {flatbed.transform.position.z}"));
         }
 
-        // Job 46: the reload closes the dispatch window, and the floor on the flatbed sits on its one deck again and
+        // The reload closes the dispatch window, and the floor on the flatbed sits on its one deck again and
         // goes with it.
         [Fact]
         public void ReloadClosesWindowsAndRestoresTheDeck()

@@ -84,7 +84,7 @@ namespace Belvodex.Tests
             return (int)leg.GetType().GetField("way").GetValue(leg);
         }
 
-        // Job 19: the console of a station sign lists the trains, each where it stands.
+        // The console of a station sign lists the trains, each where it stands.
         [Fact]
         public void ConsoleListsTrains()
         {
@@ -104,7 +104,7 @@ namespace Belvodex.Tests
 
 
 
-        // Jobs 4 and 43: a player who joins gets the server's settings and the map the others have.
+        // A player who joins gets the server's settings and the map the others have.
         [Fact]
         public void JoiningPeerGetsSettingsAndMap()
         {
@@ -114,7 +114,7 @@ namespace Belvodex.Tests
             Assert.Contains("bf_rail_map(ZPackage) to 3001", sent);
         }
 
-        // Job 4: a client takes the server's first package: its hammer the prices and switches, its routing the share that backs up.
+        // A client takes the server's first package: its hammer the prices and switches, its routing the share that backs up.
         [Fact]
         public void FirstPackageSetsTheClientsHammer()
         {
@@ -148,7 +148,7 @@ namespace Belvodex.Tests
             }
         }
 
-        // Job 5: an admin in debug mode opens the menu with its key, it lists the server's values, and a press sets one.
+        // An admin in debug mode opens the menu with its key, it lists the server's values, and a press sets one.
         [Fact]
         public void AdminMenuListsAndSets()
         {
@@ -183,7 +183,7 @@ namespace Belvodex.Tests
             Assert.Contains("peer3002 sent bf_stations, which only the server sends", loaded.Log);
         }
 
-        // Job 6: in debug mode the server reads an edit of its file and sends it to every player.
+        // In debug mode the server reads an edit of its file and sends it to every player.
         [Fact]
         public void ServerFileEditReachesPlayers()
         {
@@ -210,7 +210,7 @@ namespace Belvodex.Tests
             }
         }
 
-        // Job 7: the minute line of the health log names the parts of the rail work the frames took.
+        // The minute line of the health log names the parts of the rail work the frames took.
         [Fact]
         public void HealthLogTimesTheParts()
         {
@@ -220,14 +220,14 @@ namespace Belvodex.Tests
             Assert.Contains(", server ", line);
         }
 
-        // Job 8: the railask command is on the console once a world runs.
+        // The railask command is on the console once a world runs.
         [Fact]
         public void RailaskAnswersOnTheConsole()
         {
             Assert.Matches(@"\d+ trains, \d+ track lines and \d+ stations known on the server", W.Run("console railask trains"));
         }
 
-        // Job 21: the controls go to the first who takes them, back only from that driver, and a train
+        // The controls go to the first who takes them, back only from that driver, and a train
         // another peer owns is passed on to it.
         [Fact]
         public void DriveClaims()
@@ -248,7 +248,7 @@ namespace Belvodex.Tests
             Assert.Contains($"bf_drive({loco.m_uid}, 3004, True, 1) to 3005", W.Run("sent"));
         }
 
-        // Job 23: coal goes in up to the box, the paid coal that does not fit goes back to its sender.
+        // Coal goes in up to the box, the paid coal that does not fit goes back to its sender.
         [Fact]
         public void CoalFillsTheBoxAndTheRestGoesBack()
         {
@@ -261,7 +261,7 @@ namespace Belvodex.Tests
             Assert.Contains($"bf_coal_back({loco.m_uid}, 10) to 3006", W.Run("sent"));
         }
 
-        // Job 24: the low coal warning shows to a player within the horn's reach.
+        // The low coal warning shows to a player within the horn's reach.
         [Fact]
         public void LowCoalWarningShows()
         {
@@ -271,7 +271,7 @@ namespace Belvodex.Tests
             Assert.Contains("Train 9 is low on Coal", W.Run("messages"));
         }
 
-        // Job 29: a train another machine owns is drawn easing over the frames toward where its owner's newer data
+        // A train another machine owns is drawn easing over the frames toward where its owner's newer data
         // has it, neither jumping there nor staying put.
         [Fact]
         public void OtherMachinesTrainIsFollowed()
@@ -291,7 +291,7 @@ namespace Belvodex.Tests
             Assert.InRange(drawn.position.z - from, 2.9f, 3.1f);
         }
 
-        // Job 22: a pump reaches the cart's owner, which writes who holds which end.
+        // A pump reaches the cart's owner, which writes who holds which end.
         [Fact]
         public void PumpReachesTheCart()
         {
@@ -302,7 +302,7 @@ namespace Belvodex.Tests
             Assert.Equal(0L, cart.GetLong("bf_front"));
         }
 
-        // Job 25: the server asks a player for a horn it does not have.
+        // The server asks a player for a horn it does not have.
         [Fact]
         public void ServerAsksForAnUnknownHorn()
         {
@@ -311,7 +311,7 @@ namespace Belvodex.Tests
             Assert.Contains("bf_horn_send(a3008) to 3008", W.Run("sent"));
         }
 
-        // Job 30: a train held for a body the server has elsewhere gets the body's real data sent to its owner.
+        // A train held for a body the server has elsewhere gets the body's real data sent to its owner.
         [Fact]
         public void RefereeTellsTheOwner()
         {
@@ -325,7 +325,7 @@ namespace Belvodex.Tests
             Assert.Contains($"bf_not_there({loco.m_uid}, {body.m_uid}", W.Run("sent"));
         }
 
-        // Job 30: on a client, a train the server says is not there is left out of the way until its owner's data
+        // On a client, a train the server says is not there is left out of the way until its owner's data
         // comes in.
         [Fact]
         public void DoubtedTrainComesBackWithItsData()
@@ -347,7 +347,7 @@ namespace Belvodex.Tests
             finally { ZNet.instance.m_isServer = true; }
         }
 
-        // Job 31: with owners on a stranger's trip request is dropped and told, and an admin changes the allow list.
+        // With owners on a stranger's trip request is dropped and told, and an admin changes the allow list.
         [Fact]
         public void OwnersGateAndList()
         {
@@ -370,7 +370,7 @@ namespace Belvodex.Tests
             finally { Field("Settings", "TrainOwners", false); }
         }
 
-        // Job 36: the server gives a flatbed its deck key, and tells a player where the flatbed of its bed is.
+        // The server gives a flatbed its deck key, and tells a player where the flatbed of its bed is.
         [Fact]
         public void FlatbedKeyAndDeckBed()
         {

@@ -15,7 +15,7 @@ namespace Belvodex.Tests
 
         private static Piece PieceOf(string prefab) => ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
 
-        // Job 2: every piece is in the scene and on the hammer, under the Railroads tab, with its price.
+        // Every piece is in the scene and on the hammer, under the Railroads tab, with its price.
         [Fact]
         public void EveryPieceIsOnTheHammer()
         {
@@ -30,7 +30,7 @@ namespace Belvodex.Tests
             Assert.NotNull(ZNetScene.instance.GetPrefab(TrainName.WorldPrefab));
         }
 
-        // Job 3: pieces learned again are counted in one message, not told one by one.
+        // Pieces learned again are counted in one message, not told one by one.
         [Fact]
         public void LearningTellsOnce()
         {
@@ -43,7 +43,7 @@ namespace Belvodex.Tests
             Assert.Contains(PieceOf("bf_wagon").m_name, player.m_knownRecipes);
         }
 
-        // Job 10: a piece gives back what it was paid, though its price changed since.
+        // A piece gives back what it was paid, though its price changed since.
         [Fact]
         public void RemovedTrackGivesBackWhatWasPaid()
         {

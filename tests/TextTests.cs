@@ -34,7 +34,7 @@ namespace Belvodex.Tests
             }
         }
 
-        // Job 9: the user's file wins where it has a text, English stays for the rest, a stored text follows the
+        // The user's file wins where it has a text, English stays for the rest, a stored text follows the
         // change, the game's table gets the words, and a key the mod has no text for is left out.
         [Fact]
         public void UserFileOverridesTheChosenLanguage()

@@ -37,7 +37,7 @@ namespace Belvodex.Tests
             return creature;
         }
 
-        // Job 11: raised track reaching 8 m out from the track under it stays strong, a station on it takes its support,
+        // Raised track reaching 8 m out from the track under it stays strong, a station on it takes its support,
         // and track takes no hits.
         [Fact]
         public void TrackIsStrongAndCarriesAStation()
@@ -56,7 +56,7 @@ namespace Belvodex.Tests
             Assert.Equal(raised.GetMaxHealth(), raised.GetHealth());
         }
 
-        // Job 14: track placed while far track is on is flagged distant, and the server flags it again when the setting changes.
+        // Track placed while far track is on is flagged distant, and the server flags it again when the setting changes.
         [Fact]
         public void FarTrackFollowsTheSetting()
         {
@@ -77,7 +77,7 @@ namespace Belvodex.Tests
             Assert.True(track.Distant);
         }
 
-        // Job 41: the lever raises the bridge, which holds a train sent over it and tells who sent it; lowered, the train goes on.
+        // The lever raises the bridge, which holds a train sent over it and tells who sent it; lowered, the train goes on.
         [Fact]
         public void LeverRaisesTheBridgeThatHoldsTheTrain()
         {
@@ -131,7 +131,7 @@ namespace Belvodex.Tests
             Assert.False(Zdo(bridge).GetBool(Drawbridge.Up));
         }
 
-        // Job 42: a locomotive near a level crossing lowers the barrier, flashes the lamps and rings the bell, until it goes.
+        // A locomotive near a level crossing lowers the barrier, flashes the lamps and rings the bell, until it goes.
         [Fact]
         public void CrossingActsWhileATrainIsNear()
         {
@@ -170,7 +170,7 @@ namespace Belvodex.Tests
             Assert.Contains(lights.m_lights, l => l.enabled);
         }
 
-        // Job 43: the map draws the track, and pins the station and the train where they stand.
+        // The map draws the track, and pins the station and the train where they stand.
         [Fact]
         public void MapShowsTrackStationsAndTrains()
         {
@@ -207,7 +207,7 @@ namespace Belvodex.Tests
             finally { ZDOMan.instance.DestroyZDO(station); }
         }
 
-        // Job 44: the feedback post opens the notice, and its button opens the report page.
+        // The feedback post opens the notice, and its button opens the report page.
         [Fact]
         public void FeedbackPostOpensTheSite()
         {
@@ -233,7 +233,7 @@ namespace Belvodex.Tests
             Assert.Equal(opened, Application.OpenedUrls.Count);
         }
 
-        // Job 45: without the VR mod there is no headset, rays come from the camera and windows show on the screen.
+        // Without the VR mod there is no headset, rays come from the camera and windows show on the screen.
         [Fact]
         public void VrStaysOffWithoutTheVrMod()
         {

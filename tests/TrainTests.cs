@@ -63,7 +63,7 @@ namespace Belvodex.Tests
 
         private static void Near(float expected, float actual, float within = 0.05f) => Assert.InRange(actual, expected - within, expected + within);
 
-        // Jobs 18 and 24: sent from its menu without the coal the trip takes, the train stays; with it, it runs to the
+        // Sent from its menu without the coal the trip takes, the train stays; with it, it runs to the
         // station burning coal by the metre, warns as it falls to the low mark, and stops there with its wagons behind.
         [Fact]
         public void SentTrainRunsToTheStationBurningCoal()
@@ -100,7 +100,7 @@ namespace Belvodex.Tests
             Assert.Contains($"rail coal: the train {zdo.m_uid} has 10 left", loaded.Log);
         }
 
-        // Job 19: a train called from a station's console comes there; one with no track to it is listed so.
+        // A train called from a station's console comes there; one with no track to it is listed so.
         [Fact]
         public void CalledTrainComes()
         {
@@ -148,7 +148,7 @@ namespace Belvodex.Tests
             Assert.Contains($"the train {Z(loco).m_uid} to Main turns", loaded.Log);
         }
 
-        // Job 21: from the seat the driver throws the switch and drives onto the branch, backs onto the main line,
+        // From the seat the driver throws the switch and drives onto the branch, backs onto the main line,
         // and getting up gives up the drive.
         [Fact]
         public void DriverDrivesForwardAndBack()
@@ -182,7 +182,7 @@ namespace Belvodex.Tests
             Assert.Equal(0f, zdo.GetFloat("bf_speed"));
         }
 
-        // Job 22: strokes on the handle pump the cart along; letting go gives up the drive.
+        // Strokes on the handle pump the cart along; letting go gives up the drive.
         [Fact]
         public void HandcartPumpsAlong()
         {
@@ -205,7 +205,7 @@ namespace Belvodex.Tests
             Assert.Equal(0L, zdo.GetLong("bf_driver"));
         }
 
-        // Job 20: wagons standing behind the train couple, and one uncoupled takes the one behind it along.
+        // Wagons standing behind the train couple, and one uncoupled takes the one behind it along.
         [Fact]
         public void WagonsCoupleAndUncouple()
         {
@@ -223,7 +223,7 @@ namespace Belvodex.Tests
             Assert.Null(Train.Pulling(Z(second).m_uid));
         }
 
-        // Job 33: the engine upgrade raises the top speed, the coal upgrade halves the coal burnt.
+        // The engine upgrade raises the top speed, the coal upgrade halves the coal burnt.
         [Fact]
         public void UpgradesTakeEffectOnTheRun()
         {
@@ -247,7 +247,7 @@ namespace Belvodex.Tests
             W.Run("key Space");
         }
 
-        // Job 30: a sent train stops short of a wagon standing in its way, and writes what holds it for the server.
+        // A sent train stops short of a wagon standing in its way, and writes what holds it for the server.
         [Fact]
         public void SentTrainWaitsForWhatHoldsTheTrack()
         {
@@ -266,7 +266,7 @@ namespace Belvodex.Tests
             Assert.Contains($"the train {zdo.m_uid} to Over stands", loaded.Log);
         }
 
-        // Job 15: after a restart every object has a new id, and the train still pulls its wagon by the wagon's.
+        // After a restart every object has a new id, and the train still pulls its wagon by the wagon's.
         [Fact]
         public void WagonsStayLinkedAfterARestart()
         {
@@ -283,7 +283,7 @@ namespace Belvodex.Tests
             Assert.Equal(new[] { At(car).m_uid }, Train.WagonIds(At(train)));
         }
 
-        // Job 46: the driver of a train sits in its seat again after the module reloads, with the controls he had.
+        // The driver of a train sits in its seat again after the module reloads, with the controls he had.
         [Fact]
         public void DriverIsReseatedAfterAReload()
         {

@@ -81,7 +81,7 @@ namespace Belvodex.Tests
         private static string[] Boards(GameObject go, string canvas) => go.GetComponentsInChildren<TextMeshProUGUI>(true)
             .Where(t => t.GetComponentInParent<Canvas>(true).name == canvas).Select(t => t.text).ToArray();
 
-        // Job 37: coal in the hatch lights the stove, which cooks; a seat by it is comfortable, food on the
+        // Coal in the hatch lights the stove, which cooks; a seat by it is comfortable, food on the
         // table shows as dishes, and the sign shows the words written on the wagon.
         [Fact]
         public void RestaurantCooksSeatsServesAndSigns()
@@ -136,7 +136,7 @@ namespace Belvodex.Tests
             Assert.Equal(0, Child(car, "table").GetComponent<Container>().GetInventory().NrOfItems());
         }
 
-        // Job 38: a wagon's crates stack up as it fills, its sign shows what is written, and a locomotive
+        // A wagon's crates stack up as it fills, its sign shows what is written, and a locomotive
         // is "Train N" on its boards until it is named.
         [Fact]
         public void WagonCargoSignAndTrainName()
@@ -177,7 +177,7 @@ namespace Belvodex.Tests
             Assert.True(Zdo(second).GetInt(TrainName.Number) > had);
         }
 
-        // Job 39: a trophy set on the locomotive's stand shows there, and falls off when it is taken down.
+        // A trophy set on the locomotive's stand shows there, and falls off when it is taken down.
         [Fact]
         public void TrophyStandHoldsAndDrops()
         {
@@ -196,7 +196,7 @@ namespace Belvodex.Tests
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("TrophyDeer") && Vector3.Distance(d.transform.position, drop) < 1f);
         }
 
-        // Job 40: a portal wagon and a game portal with the same tag are paired; the game's portal asks the
+        // A portal wagon and a game portal with the same tag are paired; the game's portal asks the
         // server where the wagon stands and lands the player there, and the wagon sends them back; a new tag unpairs.
         [Fact]
         public void PortalWagonPairsAndTeleports()

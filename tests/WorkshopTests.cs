@@ -29,7 +29,7 @@ namespace Belvodex.Tests
 
         private int Count(string item) => loaded.World.Player.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
 
-        // Job 32: the workshop piece's use opens the window on the vehicles around it, each with its tabs.
+        // The workshop piece's use opens the window on the vehicles around it, each with its tabs.
         [Fact]
         public void WorkshopOpensOnTheTrainsAround()
         {
@@ -53,7 +53,7 @@ namespace Belvodex.Tests
             finally { WorkshopWindow.Close(false); }
         }
 
-        // Job 31: the builder's name is kept; a stranger's call is dropped and told msg_owned until the owner
+        // The builder's name is kept; a stranger's call is dropped and told msg_owned until the owner
         // lets them on in the workshop's players tab.
         [Fact]
         public void OwnersLockAndTheAllowList()
@@ -122,7 +122,7 @@ namespace Belvodex.Tests
             }
         }
 
-        // Job 33: a tier bought in the workshop is paid, written and felt by the train (not while it moves);
+        // A tier bought in the workshop is paid, written and felt by the train (not while it moves);
         // pressed again it is given back.
         [Fact]
         public void UpgradesTakeEffect()
@@ -178,7 +178,7 @@ namespace Belvodex.Tests
             Assert.Equal(10, Dropped(at, "Iron"));
         }
 
-        // Job 34: paint recolours the model; a new wood is paid and gives the old one back, and the wood is
+        // Paint recolours the model; a new wood is paid and gives the old one back, and the wood is
         // refunded when the vehicle comes down.
         [Fact]
         public void LooksArePaidShownAndRefunded()
@@ -209,7 +209,7 @@ namespace Belvodex.Tests
             finally { WorkshopWindow.Close(false); }
         }
 
-        // Job 35: a torch taken off and another put on in the workshop; the lamp burns its fuel and takes more,
+        // A torch taken off and another put on in the workshop; the lamp burns its fuel and takes more,
         // and the vehicle gives back what its spots hold.
         [Fact]
         public void LightsOnTheSpots()

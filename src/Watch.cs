@@ -86,10 +86,10 @@ namespace Belvodex
                 else if (old.moving)
                 {
                     // The distance kept is from the look before, since a stopped train no longer
-                    // reports one; 2 m or less counts as at its stop.
-                    var held = old.left > StandsFor ? $"{old.left:0} m before its stop" : "at its stop";
-                    var driverGone = driver != 0 ? $", {RailAsk.Who(driver)} took the speed lever" : "";
-                    RailPlugin.Log.LogInfo($"rail watch: the trip of the train {id} to {old.to} is over at {where}, {held}{driverGone}");
+                    // reports one; 3 m or less counts as at its stop.
+                    var held = old.left > 3f ? $"{old.left:0} m before its stop" : "at its stop";
+                    var takenOver = driver != 0 ? $", {RailAsk.Who(driver)} took the speed lever" : "";
+                    RailPlugin.Log.LogInfo($"rail watch: the trip of the train {id} to {old.to} is over at {where}, {held}{takenOver}");
                 }
 
                 // A train on a trip with no driver and no speed stands; after a while it says why.

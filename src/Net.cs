@@ -175,12 +175,12 @@ public static class Net
         foreach (var peer in ZNet.instance.GetPeers()
                      .Where(p => p.IsReady() && p.m_socket != null))
         {
-            string the = minute.TryGetValue(peer.m_uid, out var s)
+            string numbers = minute.TryGetValue(peer.m_uid, out var s)
                 ? s.Text()
                 : "nothing measured";
             parts.Append(
                 $", {(peer.m_server ? "to the server" : Name(peer))} over " +
-                $"{Kind(peer)}, {the}");
+                $"{Kind(peer)}, {numbers}");
         }
         return parts.Append(". ").ToString();
     }

@@ -157,9 +157,9 @@ namespace Belvodex
                 // A single wagon that is not loaded here abandons the whole sum.
                 if (wagon == null) return false;
                 sum += ItemsOf(wagon);
-                foreach (ZDOID on in Flatbed.Riders(wagon.GetLong("bf_deck_key")))
+                foreach (ZDOID rider in Flatbed.Riders(wagon.GetLong("bf_deck_key")))
                 {
-                    ZDO piece = ZDOMan.instance.GetZDO(on);
+                    ZDO piece = ZDOMan.instance.GetZDO(rider);
                     // A rider whose ZDO is not loaded still counts its PieceWeight, and only its
                     // items are missed.
                     sum += PieceWeight + (piece != null ? ItemsOf(piece) : 0f);

@@ -52,8 +52,8 @@ namespace Belvodex
             if (point == null || (point.position - ghost.position).sqrMagnitude > 0.01f) return;
 
             float best = FloorReach;
-            Piece a_piece = null;
-            Vector3 b_point = Vector3.zero, b_normal = Vector3.zero;
+            Piece floorPiece = null;
+            Vector3 edgePoint = Vector3.zero, edgeNormal = Vector3.zero;
             // The search sphere is 2.7 m (1.2 + 1.5), wider than the 1.2 m an edge may be from the
             // point, so that floors whose colliders lie farther off are still found. Only the
             // first 64 colliders are looked at.
@@ -76,22 +76,22 @@ namespace Belvodex
                     if (d < best)
                     {
                         best = d;
-                        a_piece = p;
-                        b_point = w;
+                        floorPiece = p;
+                        edgePoint = w;
                         // The edge direction is flattened onto the ground plane, so a tilted floor
                         // still gives a level heading.
-                        b_normal = Vector3.ProjectOnPlane(p.transform.TransformDirection(side), Vector3.up).normalized;
+                        edgeNormal = Vector3.ProjectOnPlane(p.transform.TransformDirection(side), Vector3.up).normalized;
                     }
                 }
             }
             // A flattened direction that is close to zero, as from a steeply tilted piece, is
             // rejected.
-            if (a_piece == null || b_normal.sqrMagnitude < 0.5f) return;
+            if (floorPiece == null || edgeNormal.sqrMagnitude < 0.5f) return;
 
             // The ghost faces the edge's direction or its opposite, whichever
             // is nearer the way it is being held.
-            Vector3 normal = Vector3.Dot(Vector3.ProjectOnPlane(ghost.forward, Vector3.up), b_normal) >= 0f
-                ? b_normal : -b_normal;
+            Vector3 normal = Vector3.Dot(Vector3.ProjectOnPlane(ghost.forward, Vector3.up), edgeNormal) >= 0f
+                ? edgeNormal : -edgeNormal;
             ghost.rotation = Quaternion.LookRotation(normal, Vector3.up);
 
             // A single edge transform is made once and kept across scenes. It is moved on every
@@ -103,17 +103,17 @@ namespace Belvodex
                 floorPoint = new GameObject("edge").transform;
                 floorPoint.SetParent(anchor.transform, false);
             }
-            floorPoint.position = b_point;
+            floorPoint.position = edgePoint;
             a = point; b = floorPoint;
             // The floor joins the pieces the snap considers, with no duplicates.
-            if (!pieces.Contains(a_piece)) pieces.Add(a_piece);
+            if (!pieces.Contains(floorPiece)) pieces.Add(floorPiece);
 
             // One write per changed pairing: a line per frame would bury the log.
-            string shown = $"{Utils.GetPrefabName(a_piece.gameObject)} {b_point:0.00} {Quaternion.LookRotation(normal).eulerAngles.y:0}";
+            string shown = $"{Utils.GetPrefabName(floorPiece.gameObject)} {edgePoint:0.00} {Quaternion.LookRotation(normal).eulerAngles.y:0}";
             if (shown != floorShown)
             {
                 floorShown = shown;
-                RailPlugin.Log.LogInfo($"rail floor snap: {Utils.GetPrefabName(ghost.gameObject)} onto the edge of {Utils.GetPrefabName(a_piece.gameObject)} at {b_point:0.00}, heading {Quaternion.LookRotation(normal).eulerAngles.y:0}");
+                RailPlugin.Log.LogInfo($"rail floor snap: {Utils.GetPrefabName(ghost.gameObject)} onto the edge of {Utils.GetPrefabName(floorPiece.gameObject)} at {edgePoint:0.00}, heading {Quaternion.LookRotation(normal).eulerAngles.y:0}");
             }
         }
 
@@ -371,11 +371,11 @@ namespace Belvodex
                     part.transform.localRotation = rel.rotation;
                     part.transform.localScale = rel.lossyScale;
                     part.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
-                    MeshRenderer look_of = part.AddComponent<MeshRenderer>();
+                    MeshRenderer partRenderer = part.AddComponent<MeshRenderer>();
                     // One material per submesh, so every submesh is drawn.
-                    look_of.sharedMaterials = Enumerable.Repeat(look, mf.sharedMesh.subMeshCount).ToArray();
-                    look_of.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    look_of.receiveShadows = false;
+                    partRenderer.sharedMaterials = Enumerable.Repeat(look, mf.sharedMesh.subMeshCount).ToArray();
+                    partRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    partRenderer.receiveShadows = false;
                 }
                 return body;
             }
@@ -414,8 +414,8 @@ namespace Belvodex
                 int manual = __instance.m_manualSnapPoint;
                 // A negative value means no snap point was chosen by hand.
                 if (manual < 0 && Utils.GetPrefabName(ghost.gameObject) == "bf_track_drawbridge"
-                    && __instance.PieceRayTest(out var ray_point, out _, out _, out _, out _, false))
-                    ghost.position = ray_point;
+                    && __instance.PieceRayTest(out var rayPoint, out _, out _, out _, out _, false))
+                    ghost.position = rayPoint;
 
                 own.Clear();
                 ghost.GetComponent<Piece>().GetSnapPoints(own);

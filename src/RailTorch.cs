@@ -170,11 +170,11 @@ public class RailTorch : MonoBehaviour, Hoverable, Interactable
         var fire = Fire;
         if (!Burns)
             return;
-        float delta = Fuel;
+        float fuel = Fuel;
         // A part unit counts as whole: 9.2 fuel with m_maxFuel 10 ceils to 10 and takes no more.
-        if (Mathf.CeilToInt(delta) >= fire.m_maxFuel)
+        if (Mathf.CeilToInt(fuel) >= fire.m_maxFuel)
             return;
-        m_nview.GetZDO().Set(m_fuelKey, Mathf.Clamp(delta + 1f, 0f, fire.m_maxFuel));
+        m_nview.GetZDO().Set(m_fuelKey, Mathf.Clamp(fuel + 1f, 0f, fire.m_maxFuel));
         fire.m_fuelAddedEffects.Create(transform.position, transform.rotation);
         Show();
     }

@@ -358,7 +358,7 @@ public static class Legs
         var prefab = PrefabOf(name);
         if (prefab == null) return null;
         var covered = Measure(prefab);
-        var kit = new Beam { prefab = prefab, middle = covered.center, axis = Vector3.up, length = covered.size.y, thick = Mathf.Min(covered.size.x, covered.size.z) };
+        var beam = new Beam { prefab = prefab, middle = covered.center, axis = Vector3.up, length = covered.size.y, thick = Mathf.Min(covered.size.x, covered.size.z) };
         var local = prefab.transform.worldToLocalMatrix;
         var longest = 0f;
         foreach (var box in prefab.GetComponentsInChildren<BoxCollider>(true))
@@ -371,12 +371,12 @@ public static class Legs
                 longest = side.magnitude;
                 // The axis is flipped to point upward, so axis.y is never negative and later
                 // serves as the sine of the beam's rise.
-                kit.axis = side.y < 0 ? -side.normalized : side.normalized;
-                kit.length = side.magnitude;
-                kit.thick = sizes.Min(s => s.magnitude);
+                beam.axis = side.y < 0 ? -side.normalized : side.normalized;
+                beam.length = side.magnitude;
+                beam.thick = sizes.Min(s => s.magnitude);
             }
         }
-        return kit;
+        return beam;
     }
 
     /// <summary>The model's collider bounds in its own frame. Boxes, capsules and meshes; a model with none reads as a
@@ -386,12 +386,12 @@ public static class Legs
         // Each collider's local box is carried into the prefab's frame corner by corner, so
         // rotated or offset children still widen the bounds.
         var covered = new Bounds();
-        var first = false;
+        var any = false;
         var local = prefab.transform.worldToLocalMatrix;
-        foreach (var found in prefab.GetComponentsInChildren<Collider>(true))
+        foreach (var collider in prefab.GetComponentsInChildren<Collider>(true))
         {
             Bounds box;
-            switch (found)
+            switch (collider)
             {
                 case BoxCollider one:
                     box = new Bounds(one.center, one.size);
@@ -409,21 +409,21 @@ public static class Legs
                 default:
                     continue;
             }
-            var matrix = local * found.transform.localToWorldMatrix;
+            var matrix = local * collider.transform.localToWorldMatrix;
             for (var corner = 0; corner < 8; corner++)
             {
                 // Bits 0, 1 and 2 of corner pick the minus or plus side on x, y and z, so the loop
                 // visits all eight corners.
                 var point = matrix.MultiplyPoint3x4(box.center + Vector3.Scale(box.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1)));
-                if (!first)
+                if (!any)
                 {
                     covered = new Bounds(point, Vector3.zero);
-                    first = true;
+                    any = true;
                 }
                 covered.Encapsulate(point);
             }
         }
-        return first ? covered : new Bounds(Vector3.up, new Vector3(0.2f, 2, 0.2f));
+        return any ? covered : new Bounds(Vector3.up, new Vector3(0.2f, 2, 0.2f));
     }
 
     /// <returns>true when the piece is a rail or a station that is not a sign.</returns>
@@ -442,8 +442,8 @@ public static class Legs
         if (top <= ground) return ground;
         // The cast runs from the top to just under the terrain, so only things between the two are
         // seen.
-        var hit = Physics.RaycastNonAlloc(new Vector3(point.x, top, point.z), Vector3.down, hits, top - ground + 0.1f, GroundMask, QueryTriggerInteraction.Ignore);
-        for (var i = 0; i < hit; i++)
+        var count = Physics.RaycastNonAlloc(new Vector3(point.x, top, point.z), Vector3.down, hits, top - ground + 0.1f, GroundMask, QueryTriggerInteraction.Ignore);
+        for (var i = 0; i < count; i++)
         {
             var there = hits[i].collider;
             // Hits at or below the terrain, loose physics objects and terrain colliders are
@@ -454,8 +454,8 @@ public static class Legs
             if (piece && (!piece.m_supports || piece.GetComponent<RailTrack>() || piece.GetComponent<Station>())) continue;
             ground = hits[i].point.y;
             soil = false;
-            var name = there.GetComponentInParent<ZNetView>();
-            on = name ? Utils.GetPrefabName(name.gameObject) : there.gameObject.name;
+            var view = there.GetComponentInParent<ZNetView>();
+            on = view ? Utils.GetPrefabName(view.gameObject) : there.gameObject.name;
         }
 
         return ground;
@@ -526,7 +526,7 @@ public static class Legs
             }
             else
             {
-                for (var at2 = radius; at2 <= line.Length - radius; at2 += Every) rungs.Add(at2);
+                for (var rung = radius; rung <= line.Length - radius; rung += Every) rungs.Add(rung);
                 rungs.Add(line.Length - radius);
             }
 
@@ -608,11 +608,11 @@ public static class Legs
         var half = kit.pole.thick / 2;
         var gap = ColumnGap;
         var sign = Mathf.Sign(corner.z);
-        var across = new Vector3(Mathf.Clamp(corner.x, DeckNear + half, DeckFar - half), corner.y, sign * Mathf.Min(Mathf.Abs(corner.z), DeckHalf - half));
-        var low = across - Vector3.forward * sign * (kit.pole.thick + gap);
+        var outer = new Vector3(Mathf.Clamp(corner.x, DeckNear + half, DeckFar - half), corner.y, sign * Mathf.Min(Mathf.Abs(corner.z), DeckHalf - half));
+        var inner = outer - Vector3.forward * sign * (kit.pole.thick + gap);
         // Both columns face the station's right.
         var turn = Quaternion.LookRotation(station.right);
-        foreach (var point in new[] { across, low })
+        foreach (var point in new[] { outer, inner })
         {
             var at = station.TransformPoint(point);
             var ground = Ground(at, at.y, out var soil, out var on);
@@ -653,16 +653,16 @@ public static class Legs
         // The two posts stand Rail metres to either side of the track centre, across the track.
         var a = point - across * Rail;
         var b = point + across * Rail;
-        var low = Ground(a, top, out var soilA, out var onA);
-        var lowB = Ground(b, top, out var soilB, out var onB);
+        var groundA = Ground(a, top, out var soilA, out var onA);
+        var groundB = Ground(b, top, out var soilB, out var onB);
         // The pair is skipped when the higher of the two grounds is within Touch of the top.
-        if (top - Mathf.Max(low, lowB) <= Touch) return false;
+        if (top - Mathf.Max(groundA, groundB) <= Touch) return false;
         // The knee's level span. The ends of the knees are checked for tracks below together with
         // the posts.
         var reach = kit.slant == null ? 0f : kit.slant.length * Mathf.Sqrt(1 - kit.slant.axis.y * kit.slant.axis.y);
 
         // No leg is put down over another track below, checked at both posts and the ends of their knees.
-        if (OverTrack(new[] { a, b, a + forward * reach, a - forward * reach, b + forward * reach, b - forward * reach }, 2f + Settings.DeckReachLeftRight + kit.pole.thick / 2, top, Mathf.Min(low, lowB)))
+        if (OverTrack(new[] { a, b, a + forward * reach, a - forward * reach, b + forward * reach, b - forward * reach }, 2f + Settings.DeckReachLeftRight + kit.pole.thick / 2, top, Mathf.Min(groundA, groundB)))
         {
             plan.overTrack++;
             return false;
@@ -670,9 +670,9 @@ public static class Legs
 
         // Example: top 10, soil at 3 and step 2 give ceil((7 + 0.3) / 2) = 4 posts. The pair is
         // refused when either side needs more posts than the kit allows.
-        var counts = PoleCount(kit, top, low, soilA);
-        var countB = PoleCount(kit, top, lowB, soilB);
-        if (Mathf.Max(counts, countB) > kit.most) { plan.tooHigh++; return false; }
+        var countA = PoleCount(kit, top, groundA, soilA);
+        var countB = PoleCount(kit, top, groundB, soilB);
+        if (Mathf.Max(countA, countB) > kit.most) { plan.tooHigh++; return false; }
         // Both posts are counted under what they stand on, but only once the pair has been
         // accepted.
         foreach (var on in new[] { onA, onB })
@@ -683,7 +683,7 @@ public static class Legs
 
         var up = Vector3.up;
         var turn = Quaternion.LookRotation(forward, up);
-        foreach (var (leg, count, ground, soil) in new[] { (a, counts, low, soilA), (b, countB, lowB, soilB) })
+        foreach (var (leg, count, ground, soil) in new[] { (a, countA, groundA, soilA), (b, countB, groundB, soilB) })
         {
             Stack(plan, kit.pole.prefab, leg, turn, top, ground, soil, count, kit.step, kit.high, kit.low);
         }
@@ -695,7 +695,7 @@ public static class Legs
         var tilt = kit.slant.axis.y;
         var level = Mathf.Sqrt(1 - tilt * tilt);
         var span = kit.slant.length * level;
-        foreach (var (leg, ground) in new[] { (a, low), (b, lowB) })
+        foreach (var (leg, ground) in new[] { (a, groundA), (b, groundB) })
         {
             foreach (var forwards in new[] { forward, -forward })
             {
@@ -859,9 +859,9 @@ public static class Legs
             // Pieces.Strip runs, and then moved under the shown root.
             var copy = UnityEngine.Object.Instantiate(prefab, templates.transform, false);
             Pieces.Strip(copy);
-            var ghost = LayerMask.NameToLayer("ghost");
+            var ghostLayer = LayerMask.NameToLayer("ghost");
             // Every child goes on the ghost layer.
-            foreach (var there in copy.GetComponentsInChildren<Transform>(true)) there.gameObject.layer = ghost;
+            foreach (var there in copy.GetComponentsInChildren<Transform>(true)) there.gameObject.layer = ghostLayer;
             copy.transform.SetParent(shown.transform, false);
             spare.Add(copy);
         }
@@ -921,8 +921,8 @@ public static class Legs
     {
         // A plan that reaches too deep costs nothing here, so the price row shows no pole prices
         // for it.
-        var ask = PlanOf(piece);
-        return ask == null || ask.tooHigh > 0 ? new Dictionary<ItemDrop, int>() : PlanCost(ask);
+        var plan = PlanOf(piece);
+        return plan == null || plan.tooHigh > 0 ? new Dictionary<ItemDrop, int>() : PlanCost(plan);
     }
 
     /// <summary>
@@ -963,7 +963,7 @@ public static class Legs
         var spends = VanillaCost(plan);
         var gets = PlanCost(plan);
         var kept = new Dictionary<ItemDrop, int>();
-        var logged = new string[plan.parts.Count];
+        var stored = new string[plan.parts.Count];
         for (var i = 0; i < plan.parts.Count; i++)
         {
             var pieces = new List<string>();
@@ -972,14 +972,14 @@ public static class Legs
                 var had = kept.TryGetValue(part.m_resItem, out var count) ? count : 0;
                 var now = had + part.m_amount;
                 kept[part.m_resItem] = now;
-                var are = Mathf.RoundToInt(gets[part.m_resItem] * (float)now / spends[part.m_resItem]) -
+                var amount = Mathf.RoundToInt(gets[part.m_resItem] * (float)now / spends[part.m_resItem]) -
                           Mathf.RoundToInt(gets[part.m_resItem] * (float)had / spends[part.m_resItem]);
-                if (are > 0) pieces.Add($"{part.m_resItem.name} {are}");
+                if (amount > 0) pieces.Add($"{part.m_resItem.name} {amount}");
             }
 
-            logged[i] = pieces.Count > 0 ? string.Join(", ", pieces) : "-";
+            stored[i] = pieces.Count > 0 ? string.Join(", ", pieces) : "-";
         }
-        return logged;
+        return stored;
     }
 
     /// <summary>Adds slots to the hud's price row until it has <paramref name="count"/>; without a layout group they are placed on from the first two.</summary>
@@ -1027,9 +1027,9 @@ public static class Legs
 
         // Plus labels left from an earlier piece are hidden first, so a piece without pole prices
         // shows none.
-        foreach (var have in stock)
+        foreach (var slot in stock)
         {
-            var label = have.transform.Find(PlusName);
+            var label = slot.transform.Find(PlusName);
             if (label != null) label.gameObject.SetActive(false);
         }
 
@@ -1044,17 +1044,17 @@ public static class Legs
         Grow(hud, own + 1 + need.Count);
         stock = hud.m_requirementItems;
 
-        var shown = stock[own];
-        shown.SetActive(true);
+        var plusSlot = stock[own];
+        plusSlot.SetActive(true);
         // The plus slot shows no item, only the "+" label made below.
-        InventoryGui.HideRequirement(shown.transform);
+        InventoryGui.HideRequirement(plusSlot.transform);
 
         // The label is made once per slot by copying the amount text, centred and doubled in size,
         // and is reused after that.
-        if (shown.transform.Find(PlusName) is not { } plus)
+        if (plusSlot.transform.Find(PlusName) is not { } plus)
         {
-            var amount = shown.transform.Find("res_amount").GetComponent<TextMeshProUGUI>();
-            var label = UnityEngine.Object.Instantiate(amount.gameObject, shown.transform, false);
+            var amount = plusSlot.transform.Find("res_amount").GetComponent<TextMeshProUGUI>();
+            var label = UnityEngine.Object.Instantiate(amount.gameObject, plusSlot.transform, false);
             label.name = PlusName;
             var box = (RectTransform)label.transform;
             box.pivot = box.anchorMin = box.anchorMax = new Vector2(0.5f, 0.5f);
@@ -1080,12 +1080,12 @@ public static class Legs
 
             // A material counts as short against the piece's own need for it plus the poles' need,
             // since both are paid from the same stock.
-            var own2 = material.Value + piece.m_resources.Where(r => r.m_resItem == material.Key).Sum(r => r.m_amount);
-            var short2 = Timber.Have(player, material.Key.name) < own2 && !free;
-            PriceShort |= short2;
+            var total = material.Value + piece.m_resources.Where(r => r.m_resItem == material.Key).Sum(r => r.m_amount);
+            var isShort = Timber.Have(player, material.Key.name) < total && !free;
+            PriceShort |= isShort;
             // Short amounts blink red about 1.6 times a second, following the sign of a sine at 10
             // radians per second.
-            slot.transform.Find("res_amount").GetComponent<TextMeshProUGUI>().color = short2 && Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.white;
+            slot.transform.Find("res_amount").GetComponent<TextMeshProUGUI>().color = isShort && Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.white;
         }
     }
 
@@ -1109,9 +1109,9 @@ public static class Legs
         {
             if (Make(ghost, kind).tooHigh == 0)
             {
-                var has = PoleName(kind);
+                var name = PoleName(kind);
                 // The kind's name gets a capital first letter.
-                return Text.Get("poles_reach", ("kind", char.ToUpper(has[0]) + has[1..]), ("key", Settings.LegsKey));
+                return Text.Get("poles_reach", ("kind", char.ToUpper(name[0]) + name[1..]), ("key", Settings.LegsKey));
             }
         }
 
@@ -1278,11 +1278,11 @@ public static class Legs
             }
 
             // Counts copies per prefab, so each part takes the next pooled copy of its prefab.
-            var shown = new Dictionary<GameObject, int>();
+            var used = new Dictionary<GameObject, int>();
             foreach (var (prefab, pos, turn, _) in plan.parts)
             {
-                shown.TryGetValue(prefab, out var had);
-                shown[prefab] = had + 1;
+                used.TryGetValue(prefab, out var had);
+                used[prefab] = had + 1;
                 var there = Ghost(prefab, had);
                 there.transform.SetPositionAndRotation(pos, turn);
                 there.SetActive(true);
@@ -1301,8 +1301,8 @@ public static class Legs
             // The chord fires on a press of its main key while all its modifiers are held; a
             // button name that is not empty acts as a second trigger.
             var pressed = chord.MainKey != KeyCode.None && ZInput.GetKeyDown(chord.MainKey) && chord.Modifiers.All(m => ZInput.GetKey(m));
-            var published = Settings.PolesButton.Length > 0 && ZInput.GetButtonDown(Settings.PolesButton);
-            if (player == null || !player.InPlaceMode() || !Takes(player.GetSelectedPiece()) || (!pressed && !published)) return;
+            var buttonDown = Settings.PolesButton.Length > 0 && ZInput.GetButtonDown(Settings.PolesButton);
+            if (player == null || !player.InPlaceMode() || !Takes(player.GetSelectedPiece()) || (!pressed && !buttonDown)) return;
 
             var key = pressed ? chord.ToString() : Settings.PolesButton;
             // A press while the picker is open closes it before any other check, so the picker can
@@ -1386,11 +1386,11 @@ public static class Legs
                 spent[bill.Key] = spent.TryGetValue(bill.Key, out var had) ? had + bill.Value : bill.Value;
             // Each material is checked against the combined need, so a player who can pay for the
             // piece or for the poles, but not both, is refused.
-            var short2 = spent.Where(pair => Timber.Have(__instance, pair.Key.name) < pair.Value).ToList();
-            if (short2.Count == 0) return true;
-            var list = short2.Select(pair => $"{pair.Value} {Localization.instance.Localize(pair.Key.m_itemData.m_shared.m_name)}").ToList();
-            var shorted = string.Join(", ", short2.Select(pair => $"{pair.Key.name} needs {pair.Value}, has {Timber.Have(__instance, pair.Key.name)}, {Timber.InBackpack(__instance, pair.Key.name)} of it in the backpack").ToList());
-            RailPlugin.Log.LogInfo($"rail poles: {Utils.GetPrefabName(piece.gameObject)} on {Chosen} poles refused, {shorted}, counted from {Timber.Source()}");
+            var lacking = spent.Where(pair => Timber.Have(__instance, pair.Key.name) < pair.Value).ToList();
+            if (lacking.Count == 0) return true;
+            var list = lacking.Select(pair => $"{pair.Value} {Localization.instance.Localize(pair.Key.m_itemData.m_shared.m_name)}").ToList();
+            var shortages = string.Join(", ", lacking.Select(pair => $"{pair.Key.name} needs {pair.Value}, has {Timber.Have(__instance, pair.Key.name)}, {Timber.InBackpack(__instance, pair.Key.name)} of it in the backpack").ToList());
+            RailPlugin.Log.LogInfo($"rail poles: {Utils.GetPrefabName(piece.gameObject)} on {Chosen} poles refused, {shortages}, counted from {Timber.Source()}");
             __instance.Message(MessageHud.MessageType.Center, Text.Get("poles_need", ("count", plan.parts.Count), ("kind", PoleName(Chosen)), ("missing", string.Join(", ", list))));
             placing = null;
             __result = false;
@@ -1416,7 +1416,7 @@ public static class Legs
 
             // placing is taken only once, so a second SetCreator in the same placement does
             // nothing.
-            var of = placing;
+            var piece = placing;
             placing = null;
 
             // Stations placed by the local player get the Bare flag even when no pole kind is
@@ -1439,7 +1439,7 @@ public static class Legs
             }
 
             string[] shares = null;
-            if (!FreeParts && !Free(player, of))
+            if (!FreeParts && !Free(player, piece))
             {
                 // Resources are taken before spawning. The shares come from the same plan, so each
                 // part stores its portion of what was taken.

@@ -606,10 +606,9 @@ public static class Legs
         // The corner is pulled inside the deck by half the pole's thickness on each side. The
         // second column sits one thickness plus ColumnGap further toward the middle along z.
         var half = kit.pole.thick / 2;
-        var gap = ColumnGap;
         var sign = Mathf.Sign(corner.z);
         var outer = new Vector3(Mathf.Clamp(corner.x, DeckNear + half, DeckFar - half), corner.y, sign * Mathf.Min(Mathf.Abs(corner.z), DeckHalf - half));
-        var inner = outer - Vector3.forward * sign * (kit.pole.thick + gap);
+        var inner = outer - Vector3.forward * sign * (kit.pole.thick + ColumnGap);
         // Both columns face the station's right.
         var turn = Quaternion.LookRotation(station.right);
         foreach (var point in new[] { outer, inner })

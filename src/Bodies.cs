@@ -92,9 +92,9 @@ public static class Bodies
                 // again.
                 zdo.Created = false;
             }
-            var built2 = ZNetScene.instance.CreateObject(zdo);
+            var rebuilt = ZNetScene.instance.CreateObject(zdo);
             missingSince.Remove(zdo.m_uid);
-            var kind = built2 != null ? built2.name.Replace("(Clone)", "") : $"{zdo.GetPrefab()} not built";
+            var kind = rebuilt != null ? rebuilt.name.Replace("(Clone)", "") : $"{zdo.GetPrefab()} not built";
             // Counted by name, so one line of log tells how many of each kind were built.
             built[kind] = built.TryGetValue(kind, out var n) ? n + 1 : 1;
         }

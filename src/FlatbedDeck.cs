@@ -17,7 +17,7 @@ public class FlatbedDeck : MonoBehaviour
 	/// <summary>
 	/// Kept between calls so that following the decks each frame makes no new list
 	/// </summary>
-	private static readonly List<long> empty = new();
+	private static readonly List<long> gone = new();
 
 	private Vector3 burntAt;
 	private Quaternion burntTurn;
@@ -121,29 +121,29 @@ public class FlatbedDeck : MonoBehaviour
 
 	public bool Place()
 	{
-		var bed = Flatbed.Find(Key);
-		if (bed == null) return false;
+		var flatbed = Flatbed.Find(Key);
+		if (flatbed == null) return false;
 
-		var real = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(bed) : null;
+		var real = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(flatbed) : null;
 		// The loaded object is followed where there is one, otherwise the stored position and
 		// rotation
 		if (real != null) transform.SetPositionAndRotation(real.transform.position, real.transform.rotation);
-		else transform.SetPositionAndRotation(bed.GetPosition(), bed.GetRotation());
+		else transform.SetPositionAndRotation(flatbed.GetPosition(), flatbed.GetRotation());
 		return true;
 	}
 
 	public static void FollowAll()
 	{
-		empty.Clear();
+		gone.Clear();
 		foreach (var pair in all)
 		{
-			if (pair.Value == null) { empty.Add(pair.Key); continue; }
+			if (pair.Value == null) { gone.Add(pair.Key); continue; }
 
 			// A deck with nothing on it has no reason to be moved or kept
 			if (pair.Value.transform.childCount == 0)
 			{
 				Destroy(pair.Value.gameObject);
-				empty.Add(pair.Key);
+				gone.Add(pair.Key);
 				continue;
 			}
 
@@ -151,7 +151,7 @@ public class FlatbedDeck : MonoBehaviour
 			pair.Value.Rekindle();
 		}
 		// Removed after the loop, as the dictionary cannot change while it is walked
-		foreach (var key in empty) all.Remove(key);
+		foreach (var key in gone) all.Remove(key);
 	}
 
 	public static void Release()

@@ -103,7 +103,7 @@ namespace Belvodex
                     next = Time.time + .06f;
                     // Three puffs at a time at first, down to one by the end
                     float left = (until - Time.time) / seconds;
-                    for (int i = Mathf.RoundToInt(Mathf.Lerp(1f, 3f, left)), n = 0; n < i; n++)
+                    for (int puffs = Mathf.RoundToInt(Mathf.Lerp(1f, 3f, left)), n = 0; n < puffs; n++)
                     {
                         var puff = new ParticleSystem.EmitParams
                         {
@@ -151,9 +151,9 @@ namespace Belvodex
                     if (tag != m_board)
                         Pieces.Fit(tag, tag.text);
             }
-            string suffix = zdo.GetString("bf_dest");
-            if (m_board != null && m_board.text != suffix)
-                Pieces.Fit(m_board, suffix);
+            string destination = zdo.GetString("bf_dest");
+            if (m_board != null && m_board.text != destination)
+                Pieces.Fit(m_board, destination);
         }
 
         private void ShowCoal(int coal)

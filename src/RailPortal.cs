@@ -487,10 +487,10 @@ public class RailPortal : MonoBehaviour
             // A full run sends every standing wagon's ZDO; in between only newly listed ones go
             // out, so clients can find them.
             foreach (ZDOID id in now.Where(w => full || !open.Contains(w))) ZDOMan.instance.ForceSendZDO(id);
-            bool by = !now.SetEquals(open);
+            bool changed = !now.SetEquals(open);
             open = now;
             // The list goes out when its set changes, or at least every OpenEvery seconds.
-            if (!by && !full) return;
+            if (!changed && !full) return;
             nextOpen = Time.time + OpenEvery;
             var package = new ZPackage();
             package.Write(now.Count);
@@ -586,23 +586,23 @@ public class RailPortal : MonoBehaviour
         private static void Postfix(ZDOMan __instance, ref Dictionary<ZoneSystem.SectorIndex, List<ZDO>>? __result)
         {
             if (open.Count == 0 || __result is null) return;
-            Dictionary<ZoneSystem.SectorIndex, List<ZDO>>? then = null;
+            Dictionary<ZoneSystem.SectorIndex, List<ZDO>>? copy = null;
             foreach (ZDOID id in open)
             {
                 ZDO? own = __instance.GetZDO(id);
                 if (own is null || own.GetPrefab() != Hash) continue;
                 // The result is copied before any change, and lists are copied too, so the game's
                 // own lists are never changed.
-                then ??= new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>(__result);
+                copy ??= new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>(__result);
                 var key = own.GetSectorIndex();
                 List<ZDO> more;
-                if (then.TryGetValue(key, out var had)) more = new List<ZDO>(had);
+                if (copy.TryGetValue(key, out var had)) more = new List<ZDO>(had);
                 else more = new List<ZDO>();
                 more.Add(own);
-                then[key] = more;
+                copy[key] = more;
                 Remember(id, own.GetPosition());
             }
-            if (then is not null) __result = then;
+            if (copy is not null) __result = copy;
         }
     }
 

@@ -46,7 +46,7 @@ public static class Crossing
     private const float Damage = 15f;
 
     /// <summary>
-    /// Half the width of the hit box across the arm.
+    /// The raised fraction below which the arm hits, and half the width of the hit box across the arm.
     /// </summary>
     public const float HitsBelow = 0.3f;
 
@@ -210,8 +210,8 @@ public static class Crossing
                     return true;
                 }
             }
-            else if (Graph.Nearest(zdo.GetPosition(), OnTrack, out Line xl, out float xs)
-                && watch.reach.TryGetValue(xl, out (float, float) xr) && xs >= xr.Item1 - 0.5f && xs <= xr.Item2 + 0.5f)
+            else if (Graph.Nearest(zdo.GetPosition(), OnTrack, out Line line, out float at)
+                && watch.reach.TryGetValue(line, out (float, float) reach) && at >= reach.Item1 - 0.5f && at <= reach.Item2 + 0.5f)
             {
                 return true;
             }
@@ -458,7 +458,7 @@ public class RailCrossing : MonoBehaviour
         m_arm.localRotation = arm;
 
         // Only the owner hits, and only while the arm is coming down near the bottom.
-        if (near && raised < 0.3f && m_nview.IsOwner())
+        if (near && raised < Crossing.HitsBelow && m_nview.IsOwner())
         {
             Crossing.Hit(transform, arm, struck);
         }

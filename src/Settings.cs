@@ -62,7 +62,7 @@ public static class Settings
     public static string ServerVersion = "";
 
     /// <summary>What rail uses.</summary>
-    public static float TopSpeed = 10f;
+    public static float TopSpeed = DefaultTopSpeed;
 
     /// <summary>What rail uses: the coal a moving train burns per 100 m.</summary>
     public static float CoalPer100 = 1f;
@@ -238,12 +238,12 @@ public static class Settings
 
     /// <summary>What rail uses: how far along the track a train is when the
     /// crossing lights start and the barrier comes down.</summary>
-    public static float CrossingDistance = 50f;
+    public static float CrossingDistance = DefaultCrossingDistance;
 
     /// <summary>What rail uses: the strip of a road along which a crossing light
     /// and a barrier look for more tracks to protect, from its centre to each
     /// side of it.</summary>
-    public static float CrossingWidth = 20f;
+    public static float CrossingWidth = DefaultCrossingWidth;
 
     /// <summary>What rail uses: whether the flatbed wagon appears on the
     /// hammer.</summary>
@@ -255,7 +255,7 @@ public static class Settings
 
     /// <summary>What rail uses: how far away players hear the whistle of a
     /// locomotive.</summary>
-    public static float HornReach = 100f;
+    public static float HornReach = DefaultHornReach;
 
     /// <summary>What rail uses: how close a mob has to be for a whistle to send
     /// it running, 0 turns it off.</summary>
@@ -267,7 +267,7 @@ public static class Settings
 
     /// <summary>What rail uses: how far a locomotive or a wagon may stand from
     /// a train workshop for its window to show it.</summary>
-    public static float WorkshopReach = 20f;
+    public static float WorkshopReach = DefaultWorkshopReach;
 
     /// <summary>What rail uses: whether the train workshop sells upgrades for a
     /// locomotive at all.</summary>
@@ -657,12 +657,12 @@ public static class Settings
         if (AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(config) is not Dictionary<ConfigDefinition, string> orphans) return;
 
         // Dictionary.Remove is used as the counting predicate, so each definition in Gone is
-        // removed from the orphans, and were counts how many of them the file still had.
-        var were = Gone.Count(orphans.Remove);
-        // The non-short-circuit | makes both Carry calls run even when were is already above 0, so
+        // removed from the orphans, and dropped counts how many of them the file still had.
+        var dropped = Gone.Count(orphans.Remove);
+        // The non-short-circuit | makes both Carry calls run even when dropped is already above 0, so
         // every old entry is handled in one pass. The file is saved if any one of the three found
         // something.
-        if (were > 0
+        if (dropped > 0
             | Carry(orphans, "CoalPer100Meters", text =>
             {
                 // An old value that does not parse is dropped without a log line. Carry has
@@ -684,8 +684,8 @@ public static class Settings
             // Saved even when an old value was rejected above, so the old
             // entry leaves the file.
             try { config.Save(); }
-            catch (System.Exception death)
-            { carried.Add("rail settings: the file could not be saved after the old entries were carried over: " + death.Message); }
+            catch (System.Exception e)
+            { carried.Add("rail settings: the file could not be saved after the old entries were carried over: " + e.Message); }
     }
 
     /// <summary>Takes the entry of a name of a version that had it out of the
@@ -694,16 +694,16 @@ public static class Settings
                               string key, Action<string> take)
     {
         // Old names are always looked up in the Server section.
-        var title = new ConfigDefinition("Server", key);
-        if (!orphans.TryGetValue(title, out var text)) return false;
+        var definition = new ConfigDefinition("Server", key);
+        if (!orphans.TryGetValue(definition, out var text)) return false;
         // The orphan is removed before take runs, so it leaves the file even if the conversion
         // throws or refuses the value.
-        orphans.Remove(title);
+        orphans.Remove(definition);
         // An exception from the conversion becomes a line in carried, which Load logs, instead of
         // stopping Bind.
         try { take(text); }
-        catch (System.Exception death)
-        { carried.Add("rail settings: the old entry " + key + " could not be carried over: " + death.Message); }
+        catch (System.Exception e)
+        { carried.Add("rail settings: the old entry " + key + " could not be carried over: " + e.Message); }
         // True means only that the old entry was present, not that its value was accepted.
         // CarryOver uses this to decide whether to save.
         return true;
@@ -896,8 +896,8 @@ public static class Settings
             // above, for an outside change.
             fileTime = WriteTime();
         }
-        catch (System.Exception death)
-        { RailPlugin.Log.LogWarning("rail settings: the file " + Path.GetFileName(file?.ConfigFilePath ?? FileName) + " could not be read, the values stay as they were: " + death.Message); }
+        catch (System.Exception e)
+        { RailPlugin.Log.LogWarning("rail settings: the file " + Path.GetFileName(file?.ConfigFilePath ?? FileName) + " could not be read, the values stay as they were: " + e.Message); }
 
         // Until OnSettings sets known, ShowTrack, ShowStations and ShowTrains are false on a
         // client.
@@ -1187,7 +1187,7 @@ public static class Settings
         TrackTakesCoreWood = package.GetPos() >= package.Size() || package.ReadBool();
         HornScareReach = package.GetPos() < package.Size() ? package.ReadSingle() : 15f;
         LowCoalPercent = package.GetPos() < package.Size() ? package.ReadInt() : 10;
-        WorkshopReach = package.GetPos() < package.Size() ? package.ReadSingle() : 20f;
+        WorkshopReach = package.GetPos() < package.Size() ? package.ReadSingle() : DefaultWorkshopReach;
         // When the package has ended, Upgrades is false and every upgrade percent is 0, unlike the
         // defaults of the file.
         Upgrades = package.GetPos() < package.Size() && package.ReadBool();
@@ -1206,7 +1206,7 @@ public static class Settings
         WagonRows = package.GetPos() < package.Size() ? package.ReadInt() : 3;
         // Overwrites the value from the old flag when the exact percent was sent.
         if (package.GetPos() < package.Size()) SupportCost = package.ReadInt();
-        CrossingWidth = package.GetPos() < package.Size() ? package.ReadSingle() : 20f;
+        CrossingWidth = package.GetPos() < package.Size() ? package.ReadSingle() : DefaultCrossingWidth;
         FlatbedWagon = package.GetPos() >= package.Size() || package.ReadBool();
         HornScaredMobs = package.GetPos() < package.Size() ? package.ReadString() : "Bjorn, Unbjorn";
         UpgradeCatcher = package.GetPos() < package.Size() ? package.ReadSingle() : 0f;
@@ -1250,12 +1250,12 @@ public static class Settings
         // An unchanged write time means no disk read at all.
         if (written == fileTime) return;
         try { file!.Reload(); }
-        catch (System.Exception death)
+        catch (System.Exception e)
         {
             // Storing the failing file's time means it is skipped until it is written again,
             // instead of failing every 2 seconds.
             fileTime = written;
-            RailPlugin.Log.LogWarning("rail debug: the changed file " + Path.GetFileName(file!.ConfigFilePath) + " could not be read, the values stay as they were: " + death.Message);
+            RailPlugin.Log.LogWarning("rail debug: the changed file " + Path.GetFileName(file!.ConfigFilePath) + " could not be read, the values stay as they were: " + e.Message);
             return;
         }
 

@@ -90,16 +90,16 @@ public class RailFit : MonoBehaviour
     {
       return null;
     }
-    Vector3 vec = zdo.GetVec3(StartWay, Vector3.forward);
-    Vector3 vec2 = zdo.GetVec3(EndWay, Vector3.forward);
-    if (!Sane(end, vec, vec2))
+    Vector3 startWay = zdo.GetVec3(StartWay, Vector3.forward);
+    Vector3 endWay = zdo.GetVec3(EndWay, Vector3.forward);
+    if (!Sane(end, startWay, endWay))
     {
       return null;
     }
     Vector3 start = zdo.GetPosition();
     return new List<Vector3[]>
     {
-      Path(end, vec, vec2).Select((Vector3 p) => start + p).ToArray()
+      Path(end, startWay, endWay).Select((Vector3 p) => start + p).ToArray()
     };
   }
 
@@ -118,83 +118,83 @@ public class RailFit : MonoBehaviour
 
   private static Vector3[] Path(Vector3 end, Vector3 startWay, Vector3 endWay)
   {
-    float num = end.magnitude;
-    Vector3[] array = new Vector3[257];
-    float num2 = 0f;
+    float chord = end.magnitude;
+    Vector3[] dense = new Vector3[257];
+    float arc = 0f;
     for (int i = 0; i <= 256; i++)
     {
-      float num3 = (float)i / 256f;
+      float t = i / 256f;
       // Cubic Hermite curve from the origin to end, with tangents startWay and endWay scaled by
       // the chord length. At t=0 it gives the origin, at t=1 it gives end, so the piece always
       // starts at the object's own position.
-      array[i] = num3 * num3 * (3f - 2f * num3) * end + num3 * (num3 - 1f) * (num3 - 1f) * num * startWay + num3 * num3 * (num3 - 1f) * num * endWay;
+      dense[i] = t * t * (3f - 2f * t) * end + t * (t - 1f) * (t - 1f) * chord * startWay + t * t * (t - 1f) * chord * endWay;
       if (i > 0)
       {
-        num2 += Vector3.Distance(array[i - 1], array[i]);
+        arc += Vector3.Distance(dense[i - 1], dense[i]);
       }
     }
     // Resamples the dense curve to even spacing of about LineStep along its arc. Example: an arc
     // of 10.1 m gives ceil(40.4)+1 = 42 points. At least 2 points are always kept, so a
     // zero-length curve still forms a line.
-    int num4 = Mathf.Max(2, Mathf.CeilToInt(num2 / 0.25f) + 1);
-    Line line = new Line(ZDOID.None, array);
-    Vector3[] array2 = new Vector3[num4];
-    for (int j = 0; j < num4; j++)
+    int count = Mathf.Max(2, Mathf.CeilToInt(arc / LineStep) + 1);
+    Line line = new Line(ZDOID.None, dense);
+    Vector3[] even = new Vector3[count];
+    for (int j = 0; j < count; j++)
     {
-      line.At(line.Length * j / (num4 - 1), out array2[j], out var _);
+      line.At(line.Length * j / (count - 1), out even[j], out var _);
     }
     // Pins the last point exactly to end, so arc-length rounding cannot leave a gap at the joint
     // with the neighboring track.
-    array2[num4 - 1] = end;
-    return array2;
+    even[count - 1] = end;
+    return even;
   }
 
   private static string Refusal(Vector3[] points)
   {
     Line line = new Line(ZDOID.None, points);
-    if (line.Length > 32f)
+    if (line.Length > Longest)
     {
-      return Text.Get("fit_too_long", ("meters", line.Length.ToString("0.#")), ("most", 32f.ToString("0")));
+      return Text.Get("fit_too_long", ("meters", line.Length.ToString("0.#")), ("most", Longest.ToString("0")));
     }
-    if (line.Length < 0.5f)
+    if (line.Length < Shortest)
     {
       return Text.Get("fit_too_short");
     }
-    Vector3 vector = Flat(points[1] - points[0]);
-    float num = 0f;
-    float num2 = float.MaxValue;
+    Vector3 first = Flat(points[1] - points[0]);
+    float turned = 0f;
+    float radius = float.MaxValue;
     for (int i = 1; i + 1 < points.Length; i++)
     {
-      Vector3 vector2 = Flat(points[i] - points[i - 1]);
-      Vector3 vector3 = Flat(points[i + 1] - points[i]);
-      if (vector2 == Vector3.zero || vector3 == Vector3.zero)
+      Vector3 step = Flat(points[i] - points[i - 1]);
+      Vector3 next = Flat(points[i + 1] - points[i]);
+      if (step == Vector3.zero || next == Vector3.zero)
       {
         continue;
       }
-      float magnitude = vector2.magnitude;
+      float stepLength = step.magnitude;
       // The steepness limit is 0.52 rather than SteepestGrade (0.5), which leaves a little slack
       // for resampling noise. The 0.0001 floor keeps a purely vertical step from dividing by zero.
-      if (Mathf.Abs(points[i + 1].y - points[i].y) / Mathf.Max(vector3.magnitude, 0.0001f) > 0.52f)
+      if (Mathf.Abs(points[i + 1].y - points[i].y) / Mathf.Max(next.magnitude, 0.0001f) > 0.52f)
       {
         return Text.Get("fit_too_steep");
       }
       // Radius is estimated as segment length divided by turn angle. Example: 0.25 m with a 2.4
       // degree turn (0.0419 rad) gives a radius of about 6 m. Straight steps add nothing.
-      float num3 = Vector3.Angle(vector2, vector3) * (System.MathF.PI / 180f);
-      if (num3 > 0.0001f)
+      float turn = Vector3.Angle(step, next) * (System.MathF.PI / 180f);
+      if (turn > 0.0001f)
       {
-        num2 = Mathf.Min(num2, magnitude / num3);
+        radius = Mathf.Min(radius, stepLength / turn);
       }
       // Tracks the largest heading change measured against the first segment. If the whole piece
       // turns no more than SmallTurn, only the looser TightestSmallTurn limit applies.
-      num = Mathf.Max(num, Vector3.Angle(vector, vector3));
+      turned = Mathf.Max(turned, Vector3.Angle(first, next));
     }
     // A piece that turns only a little can have short tight kinks, while one that turns sharply
     // must keep TightestRadius throughout.
-    float num4 = ((num <= 22.5f) ? 2f : 6f);
-    if (num2 < num4)
+    float tightest = ((turned <= SmallTurn) ? TightestSmallTurn : TightestRadius);
+    if (radius < tightest)
     {
-      return Text.Get("fit_too_sharp", ("radius", num2.ToString("0.#")), ("most", num4.ToString("0")));
+      return Text.Get("fit_too_sharp", ("radius", radius.ToString("0.#")), ("most", tightest.ToString("0")));
     }
     return null;
   }
@@ -207,19 +207,19 @@ public class RailFit : MonoBehaviour
 
   private void Awake()
   {
-    ZNetView component = GetComponent<ZNetView>();
-    ZDO zDO = ((component != null) ? component.GetZDO() : null);
-    if (zDO != null && zDO.GetVec3(End, out var end))
+    ZNetView view = GetComponent<ZNetView>();
+    ZDO zdo = ((view != null) ? view.GetZDO() : null);
+    if (zdo != null && zdo.GetVec3(End, out var end))
     {
-      Vector3 vec = zDO.GetVec3(StartWay, Vector3.forward);
-      Vector3 vec2 = zDO.GetVec3(EndWay, Vector3.forward);
-      if (Sane(end, vec, vec2))
+      Vector3 startWay = zdo.GetVec3(StartWay, Vector3.forward);
+      Vector3 endWay = zdo.GetVec3(EndWay, Vector3.forward);
+      if (Sane(end, startWay, endWay))
       {
-        Show(Path(end, vec, vec2), placed: true);
+        Show(Path(end, startWay, endWay), placed: true);
       }
       else
       {
-        RailPlugin.Log.LogWarning($"rail: the fitted track {zDO.m_uid} has a shape no game builds, it has no lines");
+        RailPlugin.Log.LogWarning($"rail: the fitted track {zdo.m_uid} has a shape no game builds, it has no lines");
       }
     }
   }
@@ -241,26 +241,26 @@ public class RailFit : MonoBehaviour
     Vector3[] normals = model.mesh.normals;
     Vector2[] uv = model.mesh.uv;
     // The straight model, one unit long, is repeated about once per metre, and each copy is
-    // stretched by num2 so the copies exactly fill the arc. Example: 7.4 m gives 7 copies of about
+    // stretched so the copies exactly fill the arc. Example: 7.4 m gives 7 copies of about
     // 1.057 m each.
-    int num = Mathf.Max(1, Mathf.RoundToInt(line.Length));
-    float num2 = line.Length / (float)num;
-    List<Vector3> list = new List<Vector3>(vertices.Length * num);
-    List<Vector3> list2 = new List<Vector3>(vertices.Length * num);
-    List<Vector2> list3 = new List<Vector2>(vertices.Length * num);
-    for (int i = 0; i < num; i++)
+    int copies = Mathf.Max(1, Mathf.RoundToInt(line.Length));
+    float stretch = line.Length / copies;
+    List<Vector3> placedVertices = new List<Vector3>(vertices.Length * copies);
+    List<Vector3> placedNormals = new List<Vector3>(vertices.Length * copies);
+    List<Vector2> placedUv = new List<Vector2>(vertices.Length * copies);
+    for (int i = 0; i < copies; i++)
     {
       for (int j = 0; j < vertices.Length; j++)
       {
         // Each vertex's model z, in the range 0..1, becomes a distance along the curve, and x and
         // y are laid out in the curve's local side and up frame. Because the frame is built from
         // world up, banking is never applied.
-        line.At(((float)i + vertices[j].z) * num2, out var pos, out var fwd);
-        Vector3 vector = Vector3.Cross(Vector3.up, fwd).normalized;
-        Vector3 vector2 = Vector3.Cross(fwd, vector);
-        list.Add(pos + vector * vertices[j].x + vector2 * vertices[j].y);
-        list2.Add(vector * normals[j].x + vector2 * normals[j].y + fwd * normals[j].z);
-        list3.Add(uv[j]);
+        line.At((i + vertices[j].z) * stretch, out var pos, out var fwd);
+        Vector3 side = Vector3.Cross(Vector3.up, fwd).normalized;
+        Vector3 up = Vector3.Cross(fwd, side);
+        placedVertices.Add(pos + side * vertices[j].x + up * vertices[j].y);
+        placedNormals.Add(side * normals[j].x + up * normals[j].y + fwd * normals[j].z);
+        placedUv.Add(uv[j]);
       }
     }
     if (mesh == null)
@@ -272,36 +272,36 @@ public class RailFit : MonoBehaviour
       };
     }
     mesh.Clear();
-    mesh.SetVertices(list);
-    mesh.SetNormals(list2);
-    mesh.SetUVs(0, list3);
-    mesh.SetColors(Enumerable.Repeat(Color.white, list.Count).ToList());
+    mesh.SetVertices(placedVertices);
+    mesh.SetNormals(placedNormals);
+    mesh.SetUVs(0, placedUv);
+    mesh.SetColors(Enumerable.Repeat(Color.white, placedVertices.Count).ToList());
     mesh.subMeshCount = model.mesh.subMeshCount;
     for (int k = 0; k < model.mesh.subMeshCount; k++)
     {
       int[] triangles = model.mesh.GetTriangles(k);
-      List<int> list4 = new List<int>(triangles.Length * num);
-      for (int l = 0; l < num; l++)
+      List<int> indices = new List<int>(triangles.Length * copies);
+      for (int copy = 0; copy < copies; copy++)
       {
         // Each copy's triangle indices are shifted by its vertex block, so copies never share
         // vertices.
-        list4.AddRange(triangles.Select((int t) => t + l * vertices.Length));
+        indices.AddRange(triangles.Select((int t) => t + copy * vertices.Length));
       }
-      mesh.SetTriangles(list4, k);
+      mesh.SetTriangles(indices, k);
     }
     mesh.RecalculateBounds();
     mesh.RecalculateTangents();
-    MeshFilter componentInChildren = GetComponentInChildren<MeshFilter>();
-    componentInChildren.sharedMesh = mesh;
-    MeshRenderer component = ((Component)componentInChildren).GetComponent<MeshRenderer>();
-    string[] array = Models.Load("track_fit").slots;
+    MeshFilter filter = GetComponentInChildren<MeshFilter>();
+    filter.sharedMesh = mesh;
+    MeshRenderer meshRenderer = filter.GetComponent<MeshRenderer>();
+    string[] fitSlots = Models.Load("track_fit").slots;
     // The renderer's materials are ordered for the track_fit model's slots. When that slot list
     // differs from the straight model's, they are reordered to match the submeshes just copied
     // from the straight model.
-    if (component.sharedMaterials.Length == array.Length && array.Length != model.slots.Length)
+    if (meshRenderer.sharedMaterials.Length == fitSlots.Length && fitSlots.Length != model.slots.Length)
     {
-      Material[] all = component.sharedMaterials;
-      component.sharedMaterials = model.slots.Select((string slot) => all[System.Array.IndexOf(array, slot)]).ToArray();
+      Material[] all = meshRenderer.sharedMaterials;
+      meshRenderer.sharedMaterials = model.slots.Select((string slot) => all[System.Array.IndexOf(fitSlots, slot)]).ToArray();
     }
     if (placed)
     {
@@ -312,48 +312,48 @@ public class RailFit : MonoBehaviour
   private void Solid(Line line)
   {
     // Old colliders and snap points are removed first, so calling Solid again does not stack them.
-    foreach (Transform item in (from c in base.transform.Cast<Transform>()
-                                where ((Object)c).name == "collider" || ((Object)c).name == "_snappoint"
+    foreach (Transform child in (from c in base.transform.Cast<Transform>()
+                                where c.name == "collider" || c.name == "_snappoint"
                                 select c).ToList())
     {
-      Object.DestroyImmediate((Object)((Component)item).gameObject);
+      Object.DestroyImmediate(child.gameObject);
     }
     int layer = base.gameObject.layer;
     // One box is placed about every 2 m. Each box is lifted by half of DeckHeight so its bottom
     // rests on the curve.
-    int num = Mathf.Max(1, Mathf.RoundToInt(line.Length / 2f));
-    for (int i = 0; i < num; i++)
+    int boxes = Mathf.Max(1, Mathf.RoundToInt(line.Length / 2f));
+    for (int i = 0; i < boxes; i++)
     {
-      line.At(line.Length * i / num, out var pos, out var _);
-      line.At(line.Length * (i + 1) / num, out var pos2, out var _);
-      GameObject obj = new GameObject("collider")
+      line.At(line.Length * i / boxes, out var start, out var _);
+      line.At(line.Length * (i + 1) / boxes, out var end, out var _);
+      GameObject box = new GameObject("collider")
       {
         layer = layer
       };
-      obj.transform.SetParent(base.transform, worldPositionStays: false);
-      obj.transform.localPosition = (pos + pos2) / 2f + Vector3.up * 0.17f;
-      obj.transform.localRotation = Quaternion.LookRotation(pos2 - pos, Vector3.up);
-      obj.AddComponent<BoxCollider>().size = new Vector3(2.2f, 0.34f, Vector3.Distance(pos, pos2));
+      box.transform.SetParent(base.transform, worldPositionStays: false);
+      box.transform.localPosition = (start + end) / 2f + Vector3.up * DeckHeight / 2f;
+      box.transform.localRotation = Quaternion.LookRotation(end - start, Vector3.up);
+      box.AddComponent<BoxCollider>().size = new Vector3(DeckWidth, DeckHeight, Vector3.Distance(start, end));
     }
-    Vector3[] array = [line.A, line.B];
-    foreach (Vector3 position in array)
+    Vector3[] ends = [line.A, line.B];
+    foreach (Vector3 position in ends)
     {
-      GameObject obj2 = new GameObject("_snappoint")
+      GameObject snap = new GameObject("_snappoint")
       {
         tag = "snappoint",
         layer = layer
       };
-      obj2.transform.SetParent(base.transform, worldPositionStays: false);
-      obj2.transform.localPosition = position;
+      snap.transform.SetParent(base.transform, worldPositionStays: false);
+      snap.transform.localPosition = position;
     }
-    WearNTear component = GetComponent<WearNTear>();
-    if (component != null)
+    WearNTear wear = GetComponent<WearNTear>();
+    if (wear != null)
     {
-      line.At(line.Length / 2f, out var pos3, out var _);
-      component.m_comOffset = pos3;
+      line.At(line.Length / 2f, out var middle, out var _);
+      wear.m_comOffset = middle;
       // The collider cache is reset so that WearNTear picks up the new boxes.
-      component.m_colliders = null;
-      component.SetupColliders();
+      wear.m_colliders = null;
+      wear.SetupColliders();
     }
   }
 
@@ -363,22 +363,21 @@ public class RailFit : MonoBehaviour
     {
       return false;
     }
-    Vector3[] array = points;
-    foreach (Vector3 vector in array)
+    foreach (Vector3 point in points)
     {
-      Vector3 vector2 = start + vector;
+      Vector3 world = start + point;
       // If any point is within OnGround of the terrain, the piece counts as resting on the ground
       // and never breaks.
-      if (vector2.y - ZoneSystem.instance.GetGroundHeight(vector2) < 0.4f)
+      if (world.y - ZoneSystem.instance.GetGroundHeight(world) < OnGround)
       {
         return false;
       }
     }
-    float num = new Line(ZDOID.None, points).Length / 2f;
+    float half = new Line(ZDOID.None, points).Length / 2f;
     // Support drops by LossPerMeter over half the piece plus half the shorter neighbor. Example:
     // 20 m with a 4 m neighbor gives 1 - 0.04 * 12 = 0.52, which passes. It fails only when the
     // span term exceeds 22.5 m.
-    return 1f - (0.04f * (num + Mathf.Min(neighborA, neighborB) / 2f)) < 0.1f;
+    return 1f - (LossPerMeter * (half + Mathf.Min(neighborA, neighborB) / 2f)) < LeastSupport;
   }
 
   private static bool FindEnd(Vector3 near, out Vector3 point, out Vector3 leaving, out float neighbor)
@@ -386,28 +385,27 @@ public class RailFit : MonoBehaviour
     point = Vector3.zero;
     leaving = Vector3.forward;
     neighbor = 0f;
-    // 16 is EndReach squared, because the comparison uses squared distances.
-    float num = 16f;
-    bool flag = false;
+    // The limit is EndReach squared, because the comparison uses squared distances.
+    float nearest = EndReach * EndReach;
+    bool found = false;
     foreach (Line line in Graph.Lines)
     {
-      bool[] bothEnds = BothEnds;
-      foreach (bool flag2 in bothEnds)
+      foreach (bool atB in BothEnds)
       {
-        Vector3 vector = (flag2 ? line.B : line.A);
-        float sqrMagnitude = (vector - near).sqrMagnitude;
+        Vector3 end = (atB ? line.B : line.A);
+        float sqrDistance = (end - near).sqrMagnitude;
         // Only track ends with nothing connected beyond them are offered.
-        if (sqrMagnitude < num && Graph.Next(line, flag2).Count == 0)
+        if (sqrDistance < nearest && Graph.Next(line, atB).Count == 0)
         {
-          num = sqrMagnitude;
-          point = vector;
-          leaving = line.Leaving(flag2);
+          nearest = sqrDistance;
+          point = end;
+          leaving = line.Leaving(atB);
           neighbor = line.Length;
-          flag = true;
+          found = true;
         }
       }
     }
-    return flag;
+    return found;
   }
 
   private static void Clear()
@@ -469,11 +467,11 @@ public class RailFit : MonoBehaviour
       return player.PieceRayTest(out aim, out var _, out var _, out var _, out var _, false);
     }
     Ray ray = Vr.PlaceRay();
-    bool flag = Physics.Raycast(ray.origin, ray.direction, out var hitInfo, 50f, player.m_placeRayMask);
+    bool hit = Physics.Raycast(ray.origin, ray.direction, out var hitInfo, 50f, player.m_placeRayMask);
     aim = hitInfo.point;
-    if (flag)
+    if (hit)
     {
-      return Vector3.Distance(((Character)player).m_eye.position, hitInfo.point) < player.m_maxPlaceDistance;
+      return Vector3.Distance(player.m_eye.position, hitInfo.point) < player.m_maxPlaceDistance;
     }
     return false;
   }
@@ -488,8 +486,8 @@ public class RailFit : MonoBehaviour
       {
         return;
       }
-      Piece piece = (((Character)__instance).InPlaceMode() ? __instance.GetSelectedPiece() : null);
-      if (piece == null || ((Object)piece).name != "bf_track_fit")
+      Piece piece = (__instance.InPlaceMode() ? __instance.GetSelectedPiece() : null);
+      if (piece == null || piece.name != "bf_track_fit")
       {
         if (RailFit.anchored)
         {
@@ -506,40 +504,40 @@ public class RailFit : MonoBehaviour
       // Hovering within 0.1 m of the anchor counts as pointing at it. Confirming there drops the
       // anchor.
       RailFit.onAnchor = RailFit.hovered && RailFit.anchored && (RailFit.hoveredPoint - RailFit.anchor).sqrMagnitude < 0.01f;
-      Vector3 vector = (RailFit.anchored ? RailFit.anchor : (RailFit.hovered ? RailFit.hoveredPoint : aim));
-      Vector3 vector2 = (RailFit.anchored ? RailFit.anchorLeaving : (RailFit.hovered ? RailFit.hoveredLeaving : RailFit.Flat(((Component)__instance).transform.forward).normalized));
-      Vector3 vector3;
-      Vector3 vector4;
+      Vector3 start = (RailFit.anchored ? RailFit.anchor : (RailFit.hovered ? RailFit.hoveredPoint : aim));
+      Vector3 startWay = (RailFit.anchored ? RailFit.anchorLeaving : (RailFit.hovered ? RailFit.hoveredLeaving : RailFit.Flat(__instance.transform.forward).normalized));
+      Vector3 end;
+      Vector3 endWay;
       if (!RailFit.anchored)
       {
         // Before an anchor is chosen, a 2 m stub shows which way the track would leave.
-        vector3 = vector2 * 2f;
-        vector4 = vector2;
+        end = startWay * 2f;
+        endWay = startWay;
         RailFit.refusal = (RailFit.hovered ? null : Text.Get("fit_pick_end"));
       }
       else if (RailFit.hovered && !RailFit.onAnchor)
       {
-        vector3 = RailFit.hoveredPoint - RailFit.anchor;
+        end = RailFit.hoveredPoint - RailFit.anchor;
         // The way at the far end is reversed, so the curve arrives heading into the hovered end
         // rather than away from it.
-        vector4 = -RailFit.hoveredLeaving;
+        endWay = -RailFit.hoveredLeaving;
         RailFit.refusal = null;
       }
       else
       {
-        vector3 = (RailFit.onAnchor ? (RailFit.anchorLeaving * 2f) : (aim - RailFit.anchor));
-        vector4 = ((RailFit.onAnchor || vector3 == Vector3.zero) ? RailFit.anchorLeaving : vector3.normalized);
+        end = (RailFit.onAnchor ? (RailFit.anchorLeaving * 2f) : (aim - RailFit.anchor));
+        endWay = ((RailFit.onAnchor || end == Vector3.zero) ? RailFit.anchorLeaving : end.normalized);
         RailFit.refusal = (RailFit.onAnchor ? null : Text.Get("fit_pick_end"));
       }
-      placementGhost.transform.SetPositionAndRotation(vector, Quaternion.identity);
+      placementGhost.transform.SetPositionAndRotation(start, Quaternion.identity);
       // The mesh is rebuilt only when the shape changes by more than 1 cm, or when the ghost has
       // lost its lines.
-      if (!RailFit.shown || (vector3 - RailFit.shownEnd).sqrMagnitude > 0.0001f || (vector4 - RailFit.shownWay).sqrMagnitude > 0.0001f || !placementGhost.GetComponent<RailTrack>().HasOwnLines)
+      if (!RailFit.shown || (end - RailFit.shownEnd).sqrMagnitude > 0.0001f || (endWay - RailFit.shownWay).sqrMagnitude > 0.0001f || !placementGhost.GetComponent<RailTrack>().HasOwnLines)
       {
         RailFit.shown = true;
-        RailFit.shownEnd = vector3;
-        RailFit.shownWay = vector4;
-        placementGhost.GetComponent<RailFit>().Show(RailFit.Path(vector3, vector2, vector4), placed: false);
+        RailFit.shownEnd = end;
+        RailFit.shownWay = endWay;
+        placementGhost.GetComponent<RailFit>().Show(RailFit.Path(end, startWay, endWay), placed: false);
       }
       if (RailFit.anchored && !RailFit.onAnchor)
       {
@@ -550,8 +548,8 @@ public class RailFit : MonoBehaviour
           RailFit.refusal = Text.Get("fit_needs_support", ("key", Settings.LegsKey));
         }
         RailFit.Price(piece, Mathf.CeilToInt(new Line(ZDOID.None, points).Length));
-        RailFit.buildEnd = vector3;
-        RailFit.buildWay = vector4;
+        RailFit.buildEnd = end;
+        RailFit.buildWay = endWay;
       }
       else
       {
@@ -567,7 +565,7 @@ public class RailFit : MonoBehaviour
           return;
         }
         // Both endpoints must be buildable. Points in between are not checked.
-        if (!PrivateArea.CheckAccess(vector, 0f, flash: false) || !PrivateArea.CheckAccess(vector + vector3, 0f, flash: false))
+        if (!PrivateArea.CheckAccess(start, 0f, flash: false) || !PrivateArea.CheckAccess(start + end, 0f, flash: false))
         {
           __instance.m_placementStatus = Player.PlacementStatus.PrivateZone;
           __instance.SetPlacementGhostValid(valid: false);
@@ -585,13 +583,13 @@ public class RailFit : MonoBehaviour
     [HarmonyPriority(800)]
     private static bool Prefix(Player __instance, Piece piece, ref bool __result)
     {
-      if (__instance != Player.m_localPlayer || piece == null || ((Object)piece).name != "bf_track_fit")
+      if (__instance != Player.m_localPlayer || piece == null || piece.name != "bf_track_fit")
       {
         return true;
       }
       if (RailFit.refusal != null)
       {
-        ((Character)__instance).Message(MessageHud.MessageType.Center, RailFit.refusal);
+        __instance.Message(MessageHud.MessageType.Center, RailFit.refusal);
         __result = false;
         return false;
       }
@@ -605,7 +603,7 @@ public class RailFit : MonoBehaviour
       if (RailFit.onAnchor)
       {
         RailFit.Clear();
-        ((Character)__instance).Message(MessageHud.MessageType.Center, Text.Get("fit_cleared"));
+        __instance.Message(MessageHud.MessageType.Center, Text.Get("fit_cleared"));
         RailPlugin.Log.LogInfo("rail fit: the first end is dropped");
         return false;
       }
@@ -614,14 +612,14 @@ public class RailFit : MonoBehaviour
       RailFit.anchorLeaving = RailFit.hoveredLeaving;
       RailFit.anchorNeighbor = RailFit.hoveredNeighbor;
       RailFit.shown = false;
-      ((Character)__instance).Message(MessageHud.MessageType.Center, Text.Get("fit_first"));
+      __instance.Message(MessageHud.MessageType.Center, Text.Get("fit_first"));
       RailPlugin.Log.LogInfo("rail fit: the first end is " + RailAsk.Spot(RailFit.anchor));
       return false;
     }
 
     private static void Postfix(Piece piece, bool __result)
     {
-      if (__result && piece != null && ((Object)piece).name == "bf_track_fit")
+      if (__result && piece != null && piece.name == "bf_track_fit")
       {
         RailFit.Clear();
       }
@@ -634,18 +632,18 @@ public class RailFit : MonoBehaviour
     [HarmonyPriority(800)]
     private static void Postfix(Piece __instance)
     {
-      RailFit component = ((Component)__instance).GetComponent<RailFit>();
+      RailFit fit = __instance.GetComponent<RailFit>();
       ZNetView nview = __instance.m_nview;
       // The shape comes from the static ghost state, so this runs only for the local owner while
       // an anchor exists. The shape must be written to the ZDO before Graph.Rebuild so that Lines
       // can read it.
-      if (!(component == null) && RailFit.anchored && !(nview == null) && nview.IsValid() && nview.IsOwner())
+      if (!(fit == null) && RailFit.anchored && !(nview == null) && nview.IsValid() && nview.IsOwner())
       {
-        ZDO zDO = nview.GetZDO();
-        zDO.Set(RailFit.End, RailFit.buildEnd);
-        zDO.Set(RailFit.StartWay, RailFit.anchorLeaving);
-        zDO.Set(RailFit.EndWay, RailFit.buildWay);
-        component.Show(RailFit.Path(RailFit.buildEnd, RailFit.anchorLeaving, RailFit.buildWay), placed: true);
+        ZDO zdo = nview.GetZDO();
+        zdo.Set(RailFit.End, RailFit.buildEnd);
+        zdo.Set(RailFit.StartWay, RailFit.anchorLeaving);
+        zdo.Set(RailFit.EndWay, RailFit.buildWay);
+        fit.Show(RailFit.Path(RailFit.buildEnd, RailFit.anchorLeaving, RailFit.buildWay), placed: true);
         Graph.Rebuild();
         // The logged cost is read before Press.Postfix clears pricedMeters.
         RailPlugin.Log.LogInfo($"rail fit: built from {RailAsk.Spot(RailFit.anchor)} to {RailAsk.Spot(RailFit.anchor + RailFit.buildEnd)}, {RailFit.pricedMeters} m paid");

@@ -85,12 +85,12 @@ public class RailDrive : MonoBehaviour
         Aim(m_mainRods[i], side * LocoLayout.MainX, crank, crosshead);
         Put(m_crossheads[i], side * LocoLayout.RodX, crosshead);
         // The eccentric, 90 ahead of the crank, drives the valve rod at the valve's height.
-        Vector3 throttle = Around(angle + 90, LocoLayout.Eccentric);
+        Vector3 eccentric = Around(angle + 90, LocoLayout.Eccentric);
         // The valve head sits at ValveY, so its reach along the track comes from the rod length
         // and the height it climbs.
         Vector3 eye = new(0, LocoLayout.ValveY,
-            throttle.z + Mathf.Sqrt(LocoLayout.EccentricRod * LocoLayout.EccentricRod - (LocoLayout.ValveY - throttle.y) * (LocoLayout.ValveY - throttle.y)));
-        Aim(m_eccentricRods[i], side * LocoLayout.ValveX, throttle, eye);
+            eccentric.z + Mathf.Sqrt(LocoLayout.EccentricRod * LocoLayout.EccentricRod - (LocoLayout.ValveY - eccentric.y) * (LocoLayout.ValveY - eccentric.y)));
+        Aim(m_eccentricRods[i], side * LocoLayout.ValveX, eccentric, eye);
         Put(m_valveRods[i], side * LocoLayout.ValveX, eye);
 
         // One puff per half turn of each crank, out of that side's steam.

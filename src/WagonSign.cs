@@ -76,7 +76,7 @@ namespace Belvodex
             string text = GetText();
             string shown = string.IsNullOrEmpty(text)
                 ? Text.Get("hover_sign_empty")
-                : Text.Get("hover_sign", ("text", (object)text));
+                : Text.Get("hover_sign", ("text", text));
             return shown + "\n" + Text.Get("action_write") + "\n" + Text.Get("action_couple");
         }
 

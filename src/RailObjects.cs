@@ -146,8 +146,8 @@ public static class RailObjects
 
         // before is true only for an id already asked. It stays true until Forget or Reset, so the
         // log below appears once per body.
-        var before = asked.TryGetValue(blocker, out var a);
-        if (before && Time.time - a < AskEvery) return;
+        var before = asked.TryGetValue(blocker, out var last);
+        if (before && Time.time - last < AskEvery) return;
 
         asked[blocker] = Time.time;
         ZDOMan.instance.RequestZDO(blocker);
@@ -169,14 +169,14 @@ public static class RailObjects
     public static void Doubt(ZDOID id, string why)
     {
         if (OnServer || ZDOMan.instance == null) return;
-        var at = ZDOMan.instance.GetZDO(id);
-        if (at == null || at.IsOwner()) return;
+        var body = ZDOMan.instance.GetZDO(id);
+        if (body == null || body.IsOwner()) return;
 
         // The whole train is doubted, not just the named body. Otherwise the rest of the train
         // would still stand in the lists.
         var ids = new List<ZDOID> { id };
-        var loco = at.GetPrefab() == Train.LocomotiveHash || at.GetPrefab() == Handcart.Hash
-            ? at
+        var loco = body.GetPrefab() == Train.LocomotiveHash || body.GetPrefab() == Handcart.Hash
+            ? body
             : PullerOf(id);
         if (loco != null)
         {
@@ -191,7 +191,7 @@ public static class RailObjects
             // for bodies that are really new.
             if (zdo != null && !zdo.IsOwner() && doubted.Add(one)) marks++;
         }
-        RailPlugin.Log.LogInfo($"rail: {RailAsk.Kind(id)} {id} at {RailAsk.Spot(at.GetPosition())} is not there, {why}, {ids.Count} bodies are left out of the way until new data comes");
+        RailPlugin.Log.LogInfo($"rail: {RailAsk.Kind(id)} {id} at {RailAsk.Spot(body.GetPosition())} is not there, {why}, {ids.Count} bodies are left out of the way until new data comes");
     }
 
     /// <summary>

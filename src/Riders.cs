@@ -145,17 +145,17 @@ namespace Belvodex
             if (riders.Count == 0) return;
             foreach (Rider rider in riders.Values)
             {
-                Transform from = rider.body.transform;
+                Transform pose = rider.body.transform;
                 if (rider.character != null)
                 {
                     // A creature keeps its own rotation.
-                    from.position = rider.ride.TransformPoint(rider.spot);
+                    pose.position = rider.ride.TransformPoint(rider.spot);
                 }
                 else
                 {
                     // Example: if the ride has yawed 10° since it was measured, rotation * turn
                     // yaws the item by the same 10°.
-                    from.SetPositionAndRotation(rider.ride.TransformPoint(rider.spot), rider.ride.rotation * rider.turn);
+                    pose.SetPositionAndRotation(rider.ride.TransformPoint(rider.spot), rider.ride.rotation * rider.turn);
                 }
             }
             // Pushes the moved transforms into physics before the bodies are written, so the
@@ -163,21 +163,21 @@ namespace Belvodex
             Physics.SyncTransforms();
             foreach (Rider rider in riders.Values)
             {
-                Transform from = rider.body.transform;
+                Transform pose = rider.body.transform;
                 // Held is evaluated again here, from the creature's or cart's state at this
                 // moment.
                 if (rider.Held)
                 {
                     // The body follows its transform and is stopped.
-                    rider.body.position = from.position;
-                    rider.body.rotation = from.rotation;
+                    rider.body.position = pose.position;
+                    rider.body.rotation = pose.rotation;
                     Still(rider);
                 }
                 else
                 {
                     // One that moves itself keeps the step it made since it
                     // was measured.
-                    rider.body.position = from.position + rider.lead;
+                    rider.body.position = pose.position + rider.lead;
                 }
             }
         }
@@ -217,10 +217,10 @@ namespace Belvodex
         /// </summary>
         private static void Measure(Rider rider)
         {
-            Transform from = rider.body.transform;
-            rider.spot = rider.ride.InverseTransformPoint(from.position);
-            rider.turn = Quaternion.Inverse(rider.ride.rotation) * from.rotation;
-            rider.lead = rider.body.position - from.position;
+            Transform pose = rider.body.transform;
+            rider.spot = rider.ride.InverseTransformPoint(pose.position);
+            rider.turn = Quaternion.Inverse(rider.ride.rotation) * pose.rotation;
+            rider.lead = rider.body.position - pose.position;
         }
 
         private static void Scan()
@@ -336,11 +336,11 @@ namespace Belvodex
             // A cart is moved as its main body.
             Rigidbody body = cart != null ? cart.m_body : touched;
             // Already found in this scan through another collider.
-            Rider seen;
-            riders.TryGetValue(body, out seen);
+            Rider rider;
+            riders.TryGetValue(body, out rider);
             // Scan calls Take for every collider within a single frame, so an equal timestamp
             // means the body was already handled in this scan.
-            if (seen != null && seen.seen == Time.time) return;
+            if (rider != null && rider.seen == Time.time) return;
             Character character = cart == null ? body.GetComponent<Character>() : null;
             if (character == null && cart == null && body.GetComponent<ItemDrop>() == null) return; // not something that rides
             ZNetView view = body.GetComponent<ZNetView>();
@@ -348,25 +348,25 @@ namespace Belvodex
             if (character != null && !CanRide(character)) return;
             if (view == null || !view.IsValid() || !view.IsOwner()) return; // another game owns it and moves it anyway
             // The existing record is passed so that a creature in the air keeps its ride.
-            Transform ride = RideOf(body, character, seen);
+            Transform ride = RideOf(body, character, rider);
             if (ride == null)
             {
                 // A known rider with no train under it is released at once instead of waiting for
                 // KeepFor; an unknown one is simply ignored.
-                if (seen != null) Leave(body, character != null ? "it stands on " + (character.m_lastGroundCollider != null ? character.m_lastGroundCollider.name : "nothing") : "no train under it");
+                if (rider != null) Leave(body, character != null ? "it stands on " + (character.m_lastGroundCollider != null ? character.m_lastGroundCollider.name : "nothing") : "no train under it");
                 return;
             }
             // A different vehicle counts as freshly mounted, so the spot is
             // measured from where it is standing rather than kept for where
             // it used to stand on another train.
-            if (seen == null || seen.ride != ride)
+            if (rider == null || rider.ride != ride)
             {
-                seen = new Rider { body = body, view = view, character = character, cart = cart, ride = ride };
-                Measure(seen);
+                rider = new Rider { body = body, view = view, character = character, cart = cart, ride = ride };
+                Measure(rider);
                 // A rider that is held starts with no lead, so After snaps its body onto its
                 // transform.
-                seen.lead = seen.Held ? Vector3.zero : seen.lead;
-                riders[body] = seen;
+                rider.lead = rider.Held ? Vector3.zero : rider.lead;
+                riders[body] = rider;
                 RailPlugin.Log.LogInfo("rail: " + body.name + " rides " + ride.name);
                 // Others are sent where it stands on its ride.
                 ZSyncTransform sync = body.GetComponent<ZSyncTransform>();
@@ -374,7 +374,7 @@ namespace Belvodex
                 if (sync != null) sync.m_characterParentSync = true;
             }
             // Refreshed on every find, which keeps the rider inside KeepFor.
-            seen.seen = Time.time;
+            rider.seen = Time.time;
         }
 
         // What a body rides on: for a character the train under its feet,

@@ -447,14 +447,14 @@ public static class WorkshopWindow {
     // Tabs come in the order lights, upgrades, players, look, which is also the button order.
     // Example: a locomotive with torches and both settings on gives [0, 1, 2, 3], and a wagon
     // without torches gives [3].
-    var list = new List<int>();
-    if (vehicle != null && vehicle.GetComponentInChildren<RailTorch>(true) != null) list.Add(LightsTab);
+    var tabs = new List<int>();
+    if (vehicle != null && vehicle.GetComponentInChildren<RailTorch>(true) != null) tabs.Add(LightsTab);
     if (vehicle != null && Utils.GetPrefabName(vehicle.gameObject) == "bf_locomotive") {
-      if (Settings.Upgrades) list.Add(UpgradesTab);
-      if (Settings.TrainOwners) list.Add(PlayersTab);
+      if (Settings.Upgrades) tabs.Add(UpgradesTab);
+      if (Settings.TrainOwners) tabs.Add(PlayersTab);
     }
-    list.Add(LookTab); // the vehicle's colour and wood, on every vehicle
-    return list.ToArray();
+    tabs.Add(LookTab); // the vehicle's colour and wood, on every vehicle
+    return tabs.ToArray();
   }
 
   /// <summary>What the window shows, and the tab a vehicle without it falls to
@@ -462,7 +462,7 @@ public static class WorkshopWindow {
   private static int Shown {
     get {
       // With no vehicles this yields the lights tab.
-      var tabs = vehicles.Count > 0 ? Tabs(vehicles[current]) : [0];
+      var tabs = vehicles.Count > 0 ? Tabs(vehicles[current]) : [LightsTab];
       return tabs.Contains(shownTab) ? shownTab : tabs[0];
     }
   }
@@ -500,9 +500,9 @@ public static class WorkshopWindow {
     // A snapshot that Refresh compares every frame; any change in the stored list rebuilds the
     // tab.
     shownList = loco.GetString("bf_allowed", "");
-    var first = 325f; // the top of the card, where the tabs end
+    var top = 325f; // the top of the card, where the tabs end
     StationMenu.Label(part, Text.Pack("workshop_owner", ("owner", Owners.OwnerName(loco))),
-      24f, new Vector2(0f, first - 20f), new Vector2(PictureWidth, 32f), TextAlignmentOptions.Left, Color.white);
+      24f, new Vector2(0f, top - 20f), new Vector2(PictureWidth, 32f), TextAlignmentOptions.Left, Color.white);
 
     // Ownership decides whether rows can be pressed and whether they join controls, so a player
     // who is not the owner sees the list greyed and the pad never enters it.
@@ -530,8 +530,8 @@ public static class WorkshopWindow {
     // The view is 400 tall and the content at least that. Example: 10 rows make 10 × 50 = 500,
     // leaving 100 to scroll.
     playerWindow = 400f;
-    var window = Mathf.Max(playerWindow, rows.Count * PlayerStep);
-    playerList = StationMenu.ScrollList(part, new Vector2(0f, 75f), PictureWidth, playerWindow, window, PlayerStep);
+    var content = Mathf.Max(playerWindow, rows.Count * PlayerStep);
+    playerList = StationMenu.ScrollList(part, new Vector2(0f, 75f), PictureWidth, playerWindow, content, PlayerStep);
     if (rows.Count == 0) StationMenu.Label(playerList, Text.Pack("workshop_no_players"), 22f,
       new Vector2(0f, -25f), new Vector2(PictureWidth - 40f, 30f), TextAlignmentOptions.Center, Grey);
     // Rows hang from the top of the list: row i is centred at -25 - 50i, so the first sits at -25.
@@ -576,13 +576,13 @@ public static class WorkshopWindow {
   /// <summary>The upgrades of the train on show, a row each: what they add,
   /// and the three boxes of tiers under them.</summary>
   private static void BuildUpgrades(RectTransform part) {
-    var first = 325f; // below the tabs
+    var top = 325f; // below the tabs
     for (var k = 0; k < Upgrades.Kinds.Length; k++) {
       var kind = Upgrades.Kinds[k];
       // Row k is centred at 292 - 74k: 66 tall with an 8 gap, so 292 for the first row and 218 for
       // the second.
-      var y = first - 33f - k * 74f;
-      var row = StationMenu.Box(part, $"row {kind}", new Vector2(PictureWidth, 66f), SlotColor);
+      var y = top - RowHeight / 2f - k * (RowHeight + RowGap);
+      var row = StationMenu.Box(part, $"row {kind}", new Vector2(PictureWidth, RowHeight), SlotColor);
       row.anchoredPosition = new Vector2(0f, y);
       row.GetComponent<Image>().raycastTarget = false;
       StationMenu.Label(row, Upgrades.Name(kind), 24f, new Vector2(-240f, 14f),
@@ -618,22 +618,22 @@ public static class WorkshopWindow {
     var cost = Upgrades.Price(kind, tier);
     // Centres the materials on a pitch of 64. Example: two requirements start at -2 × 32 + 15 =
     // -49, then 15; each amount sits 29 to the right of its icon.
-    var x2 = -cost.Length * 64f / 2f + 15f;
+    var materialX = -cost.Length * 64f / 2f + 15f;
     // When Lights.Free holds for the player, every amount is white; otherwise an amount turns red
     // when fewer are carried. The colours are set once, at build.
     var freely = Player.m_localPlayer != null && Lights.Free(Player.m_localPlayer);
     foreach (var requirement in cost) {
       var back = StationMenu.Box(rect, "material", new Vector2(TierIcon, TierIcon), Color.white);
-      back.anchoredPosition = new Vector2(x2, -14f);
+      back.anchoredPosition = new Vector2(materialX, -14f);
       var icon = back.GetComponent<Image>();
       icon.sprite = requirement.m_resItem.m_itemData.GetIcon();
       icon.preserveAspect = true;
       icon.raycastTarget = false;
       var have = Player.m_localPlayer != null
         ? Player.m_localPlayer.GetInventory().CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) : 0;
-      StationMenu.Label(rect, requirement.m_amount.ToString(), 18f, new Vector2(x2 + 15f + 14f, -14f),
+      StationMenu.Label(rect, requirement.m_amount.ToString(), 18f, new Vector2(materialX + 15f + 14f, -14f),
         new Vector2(32f, 24f), TextAlignmentOptions.Left, freely || have >= requirement.m_amount ? Color.white : Short);
-      x2 += 64f;
+      materialX += 64f;
     }
     return slot;
   }
@@ -691,7 +691,7 @@ public static class WorkshopWindow {
     if (vehicles.Count == 0 || vehicles[current] == null || !vehicles[current].IsValid()) return;
     var zdo = vehicles[current].GetZDO();
     var moving = Moving(vehicles[current]);
-    var handed = ZInput.IsGamepadActive();
+    var pad = ZInput.IsGamepadActive();
     foreach (var seat in upgradeRows) {
       var tier = Upgrades.Tier(zdo, seat.kind);
       // The effect text is rewritten only when the tier has changed since it was last shown.
@@ -706,8 +706,8 @@ public static class WorkshopWindow {
       slot.button.interactable = !moving && (slot.tier == now || slot.tier == now + 1);
       // Highlight skips tier buttons, so this is their only colouring: pad selection with a
       // gamepad, then bought, then next, then locked.
-      var shown = handed && selected >= 0 && selected < controls.Count && controls[selected] == slot.button;
-      slot.back.color = shown ? ButtonSelected
+      var padded = pad && selected >= 0 && selected < controls.Count && controls[selected] == slot.button;
+      slot.back.color = padded ? ButtonSelected
         : slot.tier <= now ? SlotPicked
         : slot.tier == now + 1 ? ButtonColor : Locked;
     }
@@ -838,12 +838,12 @@ public static class WorkshopWindow {
       new Vector2(SlotSize, SlotSize), TextAlignmentOptions.Center, Grey);
 
     // A plate under the slot with the torch's number and what it holds.
-    var at = StationMenu.Box(slot.rect, "plate", new Vector2(150f, 28f), new Color(0.05f, 0.04f, 0.03f, 0.85f));
+    var plate = StationMenu.Box(slot.rect, "plate", new Vector2(150f, 28f), new Color(0.05f, 0.04f, 0.03f, 0.85f));
     // The plate sits 59 below the slot's centre: the slot's half is 42 and the plate's 14, so the
     // plate's top is 3 under the slot.
-    at.anchoredPosition = new Vector2(0f, -59f);
-    at.GetComponent<Image>().raycastTarget = false;
-    slot.caption = StationMenu.Label(at, "", 20f, Vector2.zero,
+    plate.anchoredPosition = new Vector2(0f, -59f);
+    plate.GetComponent<Image>().raycastTarget = false;
+    slot.caption = StationMenu.Label(plate, "", 20f, Vector2.zero,
       new Vector2(140f, 26f), TextAlignmentOptions.Center, Color.white);
     return slot;
   }
@@ -992,7 +992,7 @@ public static class WorkshopWindow {
       var top = -137f;
       // The grid is placed under the current part, so the next Build removes it with everything
       // else.
-      choices = StationMenu.Box(((Transform)panel).Find("part"), "choices", new Vector2(920f, height), Color.clear);
+      choices = StationMenu.Box(panel.Find("part"), "choices", new Vector2(920f, height), Color.clear);
       choices.GetComponent<Image>().raycastTarget = false;
       choices.anchoredPosition = new Vector2(0f, top - height / 2f);
       // Indexes like this place the cards after the next arrow and before Close.
@@ -1179,8 +1179,8 @@ public static class WorkshopWindow {
     if (camera == null || vehicles.Count == 0 || vehicles[current] == null) return;
     var tr = vehicles[current].transform;
     // The aim height is 1.7 above the vehicle's origin.
-    var height = tr.position + Vector3.up * 1.7f;
-    var toward = height;
+    var aim = tr.position + Vector3.up * 1.7f;
+    var toward = aim;
     // With slots, the camera aims toward the average position of the torches that still exist; Max
     // keeps the division from hitting zero.
     if (slots.Count > 0) {
@@ -1188,16 +1188,16 @@ public static class WorkshopWindow {
       foreach (var slot in slots.Where(s => s.torch != null)) toward += slot.torch.transform.position;
       toward /= Mathf.Max(1, slots.Count(s => s.torch != null));
     }
-    var out_ = Vector3.ProjectOnPlane(toward - tr.position, Vector3.up);
+    var offset = Vector3.ProjectOnPlane(toward - tr.position, Vector3.up);
     // outward is the horizontal direction from the vehicle to its torches; when they are within
     // 0.2 m of the origin (squared 0.04), or there are no slots, it falls back to the vehicle's
     // back.
-    var outward = out_.sqrMagnitude > 0.04f ? out_.normalized : -tr.forward;
+    var outward = offset.sqrMagnitude > 0.04f ? offset.normalized : -tr.forward;
     var side = Vector3.Cross(Vector3.up, outward).normalized;
 
     // Looks at a point 1.2 outward from the aim height, from 4.6 further out, 1.6 to the side and
     // 2.2 up, so the lit side faces the picture.
-    var look = height + outward * 1.2f;
+    var look = aim + outward * 1.2f;
     camera.transform.position = look + outward * 4.6f + side * 1.6f + Vector3.up * 2.2f;
     camera.transform.rotation = Quaternion.LookRotation(look - camera.transform.position, Vector3.up);
   }

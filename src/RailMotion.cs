@@ -141,33 +141,33 @@ public class RailMotion : MonoBehaviour
   private void LateUpdate()
   {
     float deltaTime = Time.deltaTime;
-    Vector3 position = ((Component) this).transform.position;
+    Vector3 position = this.transform.position;
     if (!this.m_placed)
     {
       this.m_last = position;
       this.m_placed = true;
     }
     // Only the signed move along her forward counts, so sideways drift turns no wheel.
-    float num1 = Vector3.Dot(position - this.m_last, ((Component) this).transform.forward);
+    float step = Vector3.Dot(position - this.m_last, this.transform.forward);
     this.m_last = position;
-    if ((double) Mathf.Abs(num1) > 5.0)
-      num1 = 0.0f;
+    if (Mathf.Abs(step) > MaxStep)
+      step = 0.0f;
     // The way stays at the last nonzero move, so a standing part keeps the direction the sparks
     // were thrown.
-    if ((double) num1 != 0.0)
-      this.m_way = Mathf.Sign(num1);
+    if (step != 0f)
+      this.m_way = Mathf.Sign(step);
     if (this.m_angles.Length != this.m_axles.Length)
       this.m_angles = new float[this.m_axles.Length];
     for (int index = 0; index < this.m_axles.Length; ++index)
     {
-      float num2 = index < this.m_radii.Length ? this.m_radii[index] : 0.42f;
+      float radius = index < this.m_radii.Length ? this.m_radii[index] : WheelRadius;
       // Distance over radius gives radians, and 57.29578 turns them to degrees. 0.1 m on a 0.42
       // radius turns the axle about 13.6 degrees.
-      this.m_angles[index] = Mathf.Repeat(this.m_angles[index] + num1 / num2 * 57.29578f, 360f);
+      this.m_angles[index] = Mathf.Repeat(this.m_angles[index] + step / radius * 57.29578f, 360f);
       this.m_axles[index].localRotation = Quaternion.Euler(this.m_angles[index], 0.0f, 0.0f);
     }
-    if ((double) deltaTime > 0.0)
-      this.m_speed = Mathf.Lerp(this.m_speed, Mathf.Abs(num1) / deltaTime, Mathf.Clamp01(deltaTime * 6f));
+    if (deltaTime > 0f)
+      this.m_speed = Mathf.Lerp(this.m_speed, Mathf.Abs(step) / deltaTime, Mathf.Clamp01(deltaTime * 6f));
     this.Sound();
     this.Sparks(deltaTime);
   }
@@ -175,51 +175,51 @@ public class RailMotion : MonoBehaviour
   private void BrakeSound(float dt)
   {
     // Only a part with an engine sound plays the brake sound.
-    if ((Object) this.m_engine == (Object) null)
+    if (this.m_engine == null)
       return;
     if (!Settings.BrakeSound)
     {
       // Turning the setting off stops a clip already playing.
-      if ((Object) this.m_brakeSound != (Object) null && this.m_brakeSound.isPlaying)
+      if (this.m_brakeSound != null && this.m_brakeSound.isPlaying)
         this.m_brakeSound.Stop();
       return;
     }
     // At most one clip per braking, and none sooner than 3 seconds after the last.
-    if (this.m_braking && !this.m_soundPlayed && (double) Time.time >= (double) this.m_nextSound)
+    if (this.m_braking && !this.m_soundPlayed && Time.time >= this.m_nextSound)
     {
-      if ((Object) this.m_brakeSound == (Object) null || !this.m_brakeSound.isPlaying)
+      if (this.m_brakeSound == null || !this.m_brakeSound.isPlaying)
       {
         // The clip is marked played and the gap started before it is fetched, so a missing clip is
         // not asked for again during the same braking.
         this.m_soundPlayed = true;
-        this.m_nextSound = Time.time + 3f;
+        this.m_nextSound = Time.time + BrakeSoundGap;
         AudioClip clip = Horn.BrakeClip();
-        if ((Object) clip == (Object) null)
+        if (clip == null)
           return;
-        if ((Object) this.m_brakeSound == (Object) null)
+        if (this.m_brakeSound == null)
         {
           // Made once and reused: fully 3D, fading linearly from 10 to silence at 120.
-          this.m_brakeSound = ((Component) this).gameObject.AddComponent<AudioSource>();
+          this.m_brakeSound = this.gameObject.AddComponent<AudioSource>();
           this.m_brakeSound.spatialBlend = 1f;
           this.m_brakeSound.rolloffMode = AudioRolloffMode.Linear;
           this.m_brakeSound.minDistance = 10f;
-          this.m_brakeSound.maxDistance = 120f;
+          this.m_brakeSound.maxDistance = BrakeSoundReach;
           this.m_brakeSound.playOnAwake = false;
-          this.m_brakeSound.outputAudioMixerGroup = Horn.Mixer(((Component) this).gameObject);
+          this.m_brakeSound.outputAudioMixerGroup = Horn.Mixer(this.gameObject);
         }
         this.m_brakeSound.clip = clip;
-        this.m_brakeSound.volume = 0.2f;
+        this.m_brakeSound.volume = BrakeSoundVolume;
         this.m_brakeSound.Play();
-        RailPlugin.Log.LogInfo((object) ("rail sparks: " + ((Object) this).name + " plays the brake sound"));
+        RailPlugin.Log.LogInfo("rail sparks: " + this.name + " plays the brake sound");
         return;
       }
     }
     // Once braking ends, a playing clip fades by 3 volume each second, so from 0.2 it stops after
     // about 0.07 seconds.
-    if (this.m_braking || !((Object) this.m_brakeSound != (Object) null) || !this.m_brakeSound.isPlaying)
+    if (this.m_braking || !(this.m_brakeSound != null) || !this.m_brakeSound.isPlaying)
       return;
-    this.m_brakeSound.volume = Mathf.MoveTowards(this.m_brakeSound.volume, 0f, 3f * dt);
-    if ((double) this.m_brakeSound.volume > 0.0)
+    this.m_brakeSound.volume = Mathf.MoveTowards(this.m_brakeSound.volume, 0f, BrakeSoundFade * dt);
+    if (this.m_brakeSound.volume > 0f)
       return;
     this.m_brakeSound.Stop();
   }
@@ -230,116 +230,116 @@ public class RailMotion : MonoBehaviour
     this.m_braking = true;
     this.m_strength = strength;
     // Hold must come again within 0.3 seconds, or Sparks ends the wagon's braking.
-    this.m_heldUntil = Time.time + 0.3f;
+    this.m_heldUntil = Time.time + BrakeHeld;
   }
 
   /// <summary>Decides, from how the speed is falling now, whether the locomotive brakes, and passes it on to her wagons.</summary>
   private void Braking()
   {
-    if ((Object) this.m_nview == (Object) null || !this.m_nview.IsValid())
+    if (this.m_nview == null || !this.m_nview.IsValid())
       return;
     ZDO zdo = this.m_nview.GetZDO();
     // Reads the speed shared on the network, so the windows see the same fall wherever she is
     // simulated.
-    float num1 = Mathf.Abs(zdo.GetFloat("bf_speed", 0.0f));
+    float speed = Mathf.Abs(zdo.GetFloat("bf_speed", 0.0f));
     float time = Time.time;
     float maxSpeed = Train.TopSpeedOf(zdo);
     // Strength runs from 0 at 2 m/s to 1 at top speed, from the smoothed speed. With a top speed
     // of 12, a speed of 7 gives 0.5.
-    this.m_strength = Mathf.InverseLerp(2f, maxSpeed, this.m_speed);
+    this.m_strength = Mathf.InverseLerp(SparkEnd, maxSpeed, this.m_speed);
     // The first call only opens a window.
-    if ((double) this.m_windowStart < 0.0)
+    if (this.m_windowStart < 0f)
     {
       this.m_windowStart = time;
-      this.m_windowSpeed = num1;
+      this.m_windowSpeed = speed;
     }
-    else if ((double) time - (double) this.m_windowStart >= 0.25)
+    else if (time - this.m_windowStart >= BrakeWindow)
     {
       // The change over the window, in m/s each second, is negative while slowing. With a top
       // speed of 12, a fall from 12 to 11.6 in 0.25 s gives -1.6. That starts braking, since 12 is
       // at least 10.8 (90 percent) and -1.6 is below -1.2.
-      float num2 = (num1 - this.m_windowSpeed) / (time - this.m_windowStart);
-      if (!this.m_braking && (double) this.m_windowSpeed >= (double) maxSpeed * 0.89999997615814209 && (double) num2 < -1.2000000476837158)
+      float change = (speed - this.m_windowSpeed) / (time - this.m_windowStart);
+      if (!this.m_braking && this.m_windowSpeed >= maxSpeed * SparkFrom && change < -SparkBrake)
       {
         this.m_braking = true;
         this.m_soundPlayed = false;
         this.m_lastFall = time;
         this.m_brakeSince = time;
-        RailPlugin.Log.LogInfo((object) string.Format("rail sparks: {0} brakes from {1:0.0} m/s, {2:0.0} m/s each second", (object) ((Object) this).name, (object) this.m_windowSpeed, (object) -num2));
+        RailPlugin.Log.LogInfo(string.Format("rail sparks: {0} brakes from {1:0.0} m/s, {2:0.0} m/s each second", this.name, this.m_windowSpeed, -change));
       }
-      else if (this.m_braking && (double) num2 < -0.60000002384185791)
+      else if (this.m_braking && change < -0.6f)
       {
         this.m_lastFall = time;
       }
       else
       {
         // Speeding up faster than 1.2 ends braking, but only after the least second.
-        if (this.m_braking && (double) num2 > 1.2000000476837158 && (double) time - (double) this.m_brakeSince >= 1.0)
-          this.EndBraking(num1, "speeds up again");
+        if (this.m_braking && change > SparkBrake && time - this.m_brakeSince >= BrakeLeast)
+          this.EndBraking(speed, "speeds up again");
       }
       this.m_windowStart = time;
-      this.m_windowSpeed = num1;
+      this.m_windowSpeed = speed;
     }
     // Both later ends also wait that least second: standing below 2 m/s, or no fall for 1.5
     // seconds.
-    bool flag1 = (double) time - (double) this.m_brakeSince >= 1.0;
-    if (this.m_braking & flag1 && (double) num1 < 2.0)
-      this.EndBraking(num1, "stands");
-    else if (this.m_braking & flag1 && (double) time - (double) this.m_lastFall > 1.5)
-      this.EndBraking(num1, "no longer slows");
+    bool lasted = time - this.m_brakeSince >= BrakeLeast;
+    if (this.m_braking & lasted && speed < SparkEnd)
+      this.EndBraking(speed, "stands");
+    else if (this.m_braking & lasted && time - this.m_lastFall > BrakeStill)
+      this.EndBraking(speed, "no longer slows");
     if (!this.m_braking)
       return;
     // Wagons not loaded on this client are skipped and get no sparks from her.
     foreach (ZDOID wagonId in Train.WagonIds(zdo))
     {
-      ZDO zdo1 = ZDOMan.instance.GetZDO(wagonId);
-      ZNetView znetView = (object) zdo1 != null ? ZNetScene.instance.FindInstance(zdo1) : (ZNetView) null;
-      if ((Object) znetView == (Object) null)
+      ZDO wagon = ZDOMan.instance.GetZDO(wagonId);
+      ZNetView wagonView = wagon != null ? ZNetScene.instance.FindInstance(wagon) : null;
+      if (wagonView == null)
         continue;
-      znetView.GetComponent<RailMotion>()?.Hold(this.m_strength);
+      wagonView.GetComponent<RailMotion>()?.Hold(this.m_strength);
     }
   }
 
   private void EndBraking(float speed, string why)
   {
     this.m_braking = false;
-    RailPlugin.Log.LogInfo((object) string.Format("rail sparks: {0} ends at {1:0.0} m/s, it {2}", (object) ((Object) this).name, (object) speed, (object) why));
+    RailPlugin.Log.LogInfo(string.Format("rail sparks: {0} ends at {1:0.0} m/s, it {2}", this.name, speed, why));
   }
 
   /// <summary>Sparks the rail under every axle, on both sides, while the train brakes.</summary>
   private void Sparks(float dt)
   {
-    if ((Object) this.m_sparks == (Object) null || (double) dt <= 0.0)
+    if (this.m_sparks == null || dt <= 0f)
       return;
     // Only the locomotive decides. A wagon ends braking by itself once Hold stops coming.
-    if ((Object) this.m_nview != (Object) null && this.m_nview.IsValid() && this.m_nview.GetZDO().GetPrefab() == Train.LocomotiveHash)
+    if (this.m_nview != null && this.m_nview.IsValid() && this.m_nview.GetZDO().GetPrefab() == Train.LocomotiveHash)
       this.Braking();
-    else if (this.m_braking && (double) Time.time > (double) this.m_heldUntil)
+    else if (this.m_braking && Time.time > this.m_heldUntil)
       this.m_braking = false;
     this.BrakeSound(dt);
     // The BrakeSparks setting gates only the particles; the sound is handled above. Bursts come at
     // most every 0.05 seconds.
-    if (!(this.m_braking & Settings.BrakeSparks) || (double) Time.time < (double) this.m_nextSpark)
+    if (!(this.m_braking & Settings.BrakeSparks) || Time.time < this.m_nextSpark)
       return;
-    this.m_nextSpark = Time.time + 0.05f;
+    this.m_nextSpark = Time.time + SparkEvery;
     // Particles per burst scale with strength: 0.5 gives 3, full strength 6, and zero strength
     // none.
-    int num = Mathf.CeilToInt(this.m_strength * 6f);
+    int count = Mathf.CeilToInt(this.m_strength * 6f);
     for (int index = 0; index < this.m_axles.Length; ++index)
     {
-      float num1 = index < this.m_radii.Length ? this.m_radii[index] : 0.42f;
+      float radius = index < this.m_radii.Length ? this.m_radii[index] : WheelRadius;
       // The axle's point moved down by its radius, where the wheel meets the rail.
-      Vector3 position = ((Component) this).transform.TransformPoint(this.m_axles[index].localPosition) - ((Component) this).transform.up * num1;
+      Vector3 position = this.transform.TransformPoint(this.m_axles[index].localPosition) - this.transform.up * radius;
       // One burst on each rail, 0.7 to either side of her middle.
-      foreach (float num2 in new float[2]{ -0.7f, 0.7f })
+      foreach (float side in new float[2]{ -RailFromMiddle, RailFromMiddle })
       {
         ParticleSystem.EmitParams emitParams = new ParticleSystem.EmitParams()
         {
-          position = position + ((Component) this).transform.right * num2,
+          position = position + this.transform.right * side,
           applyShapeToPosition = false,
-          velocity = ((Component) this).transform.forward * this.m_way * Random.Range(2f, 8f) + ((Component) this).transform.up * Random.Range(0.8f, 3.5f) + ((Component) this).transform.right * num2 * Random.Range(0.3f, 2.5f)
+          velocity = this.transform.forward * this.m_way * Random.Range(2f, 8f) + this.transform.up * Random.Range(0.8f, 3.5f) + this.transform.right * side * Random.Range(0.3f, 2.5f)
         };
-        this.m_sparks.Emit(emitParams, num);
+        this.m_sparks.Emit(emitParams, count);
       }
     }
   }
@@ -348,19 +348,19 @@ public class RailMotion : MonoBehaviour
   private void Sound()
   {
     // Pitch reaches its top share at 10 m/s.
-    float num1 = Mathf.Clamp01(this.m_speed / 10f);
-    if ((Object) this.m_wheels != (Object) null)
+    float share = Mathf.Clamp01(this.m_speed / 10f);
+    if (this.m_wheels != null)
     {
       // The wheels reach full volume at 3 m/s.
       this.m_wheels.SetVolumeModifier(Mathf.Clamp01(this.m_speed / 3f));
-      this.m_wheels.SetPitchModifier(Mathf.Lerp(0.55f, 0.8f, num1));
+      this.m_wheels.SetPitchModifier(Mathf.Lerp(0.55f, 0.8f, share));
     }
-    if (!((Object) this.m_engine != (Object) null))
+    if (!(this.m_engine != null))
       return;
-    bool flag = (Object) this.m_nview != (Object) null && this.m_nview.IsValid() && Train.Fired(this.m_nview.GetZDO());
+    bool fired = this.m_nview != null && this.m_nview.IsValid() && Train.Fired(this.m_nview.GetZDO());
     // The engine runs from 0.3 to full volume while fired and is silent otherwise; its pitch
     // follows the speed in both cases.
-    this.m_engine.SetVolumeModifier(flag ? Mathf.Lerp(0.3f, 1f, num1) : 0.0f);
-    this.m_engine.SetPitchModifier(Mathf.Lerp(0.75f, 1.2f, num1));
+    this.m_engine.SetVolumeModifier(fired ? Mathf.Lerp(0.3f, 1f, share) : 0.0f);
+    this.m_engine.SetPitchModifier(Mathf.Lerp(0.75f, 1.2f, share));
   }
 }

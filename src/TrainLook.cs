@@ -26,41 +26,41 @@ public class TrainLook : MonoBehaviour
   private void Start()
   {
     this.m_nview = this.GetComponent<ZNetView>();
-    if ((Object)this.m_nview != (Object)null && this.m_nview.IsValid())
+    if (this.m_nview != null && this.m_nview.IsValid())
       Looks.Register(this.m_nview);
   }
 
   private void Update()
   {
-    if ((double)Time.time < (double)this.m_next || (Object)this.m_nview == (Object)null || !this.m_nview.IsValid())
+    if (Time.time < this.m_next || this.m_nview == null || !this.m_nview.IsValid())
       return;
     // Polls every half second rather than every frame.
     this.m_next = Time.time + 0.5f;
     ZDO zdo = this.m_nview.GetZDO();
-    int num1 = Looks.Of(zdo, "wood");
-    int num2 = Looks.Of(zdo, "paint");
-    if (num1 == this.m_wood && num2 == this.m_paint)
+    int wood = Looks.Of(zdo, "wood");
+    int paint = Looks.Of(zdo, "paint");
+    if (wood == this.m_wood && paint == this.m_paint)
       return;
-    this.m_wood = num1;
-    this.m_paint = num2;
+    this.m_wood = wood;
+    this.m_paint = paint;
     // A null look means both numbers are zero, so each kept renderer gets its plain array back.
-    Material look = num1 == 0 && num2 == 0 ? (Material) null : Looks.Variant(num1, num2);
-    foreach (Renderer componentsInChild in this.GetComponentsInChildren<Renderer>(true))
+    Material look = wood == 0 && paint == 0 ? null : Looks.Variant(wood, paint);
+    foreach (Renderer renderer in this.GetComponentsInChildren<Renderer>(true))
     {
-      Material[] materialArray;
+      Material[] plain;
       // A renderer is stored only the first time it is seen wearing the moving wood. One without
       // it is skipped now and read again on the next change, since it is never stored.
-      if (!this.m_plain.TryGetValue(componentsInChild, out materialArray))
+      if (!this.m_plain.TryGetValue(renderer, out plain))
       {
-        materialArray = componentsInChild.sharedMaterials;
-        if (!materialArray.Contains(Pieces.MovingWood))
+        plain = renderer.sharedMaterials;
+        if (!plain.Contains(Pieces.MovingWood))
           continue;
-        this.m_plain[componentsInChild] = materialArray;
+        this.m_plain[renderer] = plain;
       }
       // The moving wood slots are replaced in a copy of the plain array, so the other slots keep
       // their own materials and the plain array stays untouched.
-      componentsInChild.sharedMaterials = look == (Object) null ? materialArray : materialArray.Select<Material, Material>((System.Func<Material, Material>) (m => m == (Object) Pieces.MovingWood ? look : m)).ToArray<Material>();
+      renderer.sharedMaterials = look == null ? plain : plain.Select(m => m == Pieces.MovingWood ? look : m).ToArray();
     }
-    RailPlugin.Log.LogInfo((object) string.Format("rail look: {0} {1} shows {2} with paint {3} on {4} parts", (object) Utils.GetPrefabName(this.gameObject), (object) zdo.m_uid, (object) Looks.Woods[num1].Item1, (object) Looks.Paints[num2].Item1, (object) this.m_plain.Count));
+    RailPlugin.Log.LogInfo(string.Format("rail look: {0} {1} shows {2} with paint {3} on {4} parts", Utils.GetPrefabName(this.gameObject), zdo.m_uid, Looks.Woods[wood].Name, Looks.Paints[paint].Name, this.m_plain.Count));
   }
 }

@@ -117,10 +117,10 @@ public class RailHandcart : MonoBehaviour
         {
             // Down runs from -1 to 1 and maps to 6 to 26 degrees of chest lean, so 0 gives 16
             // degrees.
-            float weight = Mathf.Lerp(LeanUp, LeanDown, (down + 1f) / 2f);
+            float lean = Mathf.Lerp(LeanUp, LeanDown, (down + 1f) / 2f);
             // The chest is turned before the arms are solved, because turning it moves the
             // shoulders the arms reach from.
-            chest.rotation = Quaternion.AngleAxis(weight, player.transform.right) * chest.rotation;
+            chest.rotation = Quaternion.AngleAxis(lean, player.transform.right) * chest.rotation;
         }
 
         // The grip centre sits 0.96 m along the beam toward this end and 0.09 m above it. The
@@ -143,7 +143,7 @@ public class RailHandcart : MonoBehaviour
             foreach (Transform bone in poses.Keys.Where(b => b == null).ToList()) poses.Remove(bone);
     }
 
-    static void Reach(Player player, Animator animator, HumanBodyBones upperBone, HumanBodyBones lowerBone, HumanBodyBones handBone, HumanBodyBones fingerBone, Vector3 grip, float side, long session)
+    static void Reach(Player player, Animator animator, HumanBodyBones upperBone, HumanBodyBones lowerBone, HumanBodyBones handBone, HumanBodyBones fingerBone, Vector3 grip, float side, long key)
     {
         Transform upper = animator.GetBoneTransform(upperBone);
         Transform lower = animator.GetBoneTransform(lowerBone);
@@ -161,7 +161,7 @@ public class RailHandcart : MonoBehaviour
 
         const string log = "handcart: {0} has arms of {1:0.00} and {2:0.00} m and a palm of {3:0.00} m, the shoulder {4:0.00} m over the feet, the handle {5:0.00} m and {6:0.00} m from it";
         // Logs once per player instance, from the right arm only.
-        if (side > 0f && logged.Add(session))
+        if (side > 0f && logged.Add(key))
             RailPlugin.Log.LogInfo(string.Format(log,
                 player.GetPlayerName(), length, forearm, palm, shoulder.y - player.transform.position.y,
                 grip.y - player.transform.position.y, Vector3.Distance(shoulder, grip)));
@@ -288,9 +288,9 @@ public class CartHandle : MonoBehaviour, Hoverable, Interactable, IDoodadControl
         long session = ZDOMan.GetSessionID();
 
         // jumping or a hand going down pumps, without stamina the handle rests
-        bool walk = ZInput.GetButton("Jump") || ZInput.GetButton("JoyJump") || HandGoesDown(player);
+        bool pumping = ZInput.GetButton("Jump") || ZInput.GetButton("JoyJump") || HandGoesDown(player);
         // 1 means pumping, -1 holding without pumping, and 0 out of stamina.
-        int want = player.HaveStamina() ? walk ? 1 : -1 : 0;
+        int want = player.HaveStamina() ? pumping ? 1 : -1 : 0;
         // The state is resent every 0.5 s even when unchanged, as well as at once on any change.
         if (want != m_sentState || Time.time >= m_nextSend)
         {
@@ -324,9 +324,9 @@ public class CartHandle : MonoBehaviour, Hoverable, Interactable, IDoodadControl
             push = -push;
         }
         // Without stored controls, pull starts at 1 and gear at 0.
-        if (!Train.Controls.TryGetValue(id, out var controll))
-            controll = (1f, 0);
-        int gear = controll.Item2;
+        if (!Train.Controls.TryGetValue(id, out var controls))
+            controls = (1f, 0);
+        int gear = controls.Item2;
         // Steps happen on the edge only: holding right from gear 0 gives 1 once, and the input
         // must return to 0 before it steps again.
         if (input != 0 && input != m_lastInput)
@@ -334,7 +334,7 @@ public class CartHandle : MonoBehaviour, Hoverable, Interactable, IDoodadControl
         m_lastInput = input;
 
         // forward and back input steps the pull
-        int pull = Mathf.RoundToInt(controll.Item1);
+        int pull = Mathf.RoundToInt(controls.Item1);
         if (push != 0 && push != m_lastPush)
             pull = Mathf.Clamp(pull + push, -1, 1);
         m_lastPush = push;

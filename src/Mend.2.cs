@@ -125,11 +125,11 @@ public static class Mend
         {
             if (!Exact(zdo, out var turn) && Graph.Nearest(zdo.GetPosition(), 0.5f, out var line, out var at))
             {
-                line.At(at, out _, out var out_);
+                line.At(at, out _, out var along);
                 // The track direction is flipped toward the station's facing, so the match cannot
                 // turn a station around.
-                if (Vector3.Dot(turn * Vector3.forward, out_) < 0) out_ = -out_;
-                var seen = Quaternion.LookRotation(out_, Vector3.up);
+                if (Vector3.Dot(turn * Vector3.forward, along) < 0) along = -along;
+                var seen = Quaternion.LookRotation(along, Vector3.up);
                 if (Quaternion.Angle(turn, seen) <= 0.6f) turn = seen;
                 else bent++;
             }

@@ -98,18 +98,18 @@ public static class Scan
 		// Cleared first; changes made while sorting mark it again
 		dirty = false;
 
-		var a = new List<ZDO>(); var b = new List<ZDO>(); var c = new List<ZDO>(); var s = new List<ZDO>();
+		var newTracks = new List<ZDO>(); var newLocomotives = new List<ZDO>(); var newWagons = new List<ZDO>(); var newStations = new List<ZDO>();
 		foreach (var (obj, kind) in known.Values)
 			switch (kind)
 			{
-				case Kind.Track: a.Add(obj); break;
-				case Kind.Locomotive: b.Add(obj); break;
-				case Kind.Wagon: c.Add(obj); break;
-				default: s.Add(obj); break;
+				case Kind.Track: newTracks.Add(obj); break;
+				case Kind.Locomotive: newLocomotives.Add(obj); break;
+				case Kind.Wagon: newWagons.Add(obj); break;
+				default: newStations.Add(obj); break;
 			}
 
 		// The lists are replaced, not filled in place, so one already handed out stays as it was
-		tracks = a; locomotives = b; wagons = c; stations = s;
+		tracks = newTracks; locomotives = newLocomotives; wagons = newWagons; stations = newStations;
 		Pass++;
 	}
 

@@ -71,7 +71,7 @@ namespace Belvodex
         private static MethodInfo take;
         private static MethodInfo keep;
         private static MethodInfo hold;
-        private static MethodInfo place;
+        private static MethodInfo containerPrefab;
         private static FieldInfo span;
 
         /// <summary>
@@ -227,9 +227,9 @@ namespace Belvodex
             if (!looked)
             {
                 looked = true;
-                Type pick = null;
-                Type changed = null;
-                Type wardrobe = null;
+                Type boxesMisc = null;
+                Type boxesPlugin = null;
+                Type boxesContainer = null;
                 Type drawersPull = null;
                 Type drawersConfig = null;
                 Type drawersKey = null;
@@ -242,9 +242,9 @@ namespace Belvodex
                 {
                     mod = mod ?? library.GetType("CraftFromContainers.BepInExPlugin", throwOnError: false);
                     boxes = boxes ?? library.GetType("AzuCraftyBoxes.Util.Functions.Boxes", throwOnError: false);
-                    pick = pick ?? library.GetType("AzuCraftyBoxes.Util.Functions.MiscFunctions", throwOnError: false);
-                    changed = changed ?? library.GetType("AzuCraftyBoxes.AzuCraftyBoxesPlugin", throwOnError: false);
-                    wardrobe = wardrobe ?? library.GetType("AzuCraftyBoxes.IContainers.IContainer", throwOnError: false);
+                    boxesMisc = boxesMisc ?? library.GetType("AzuCraftyBoxes.Util.Functions.MiscFunctions", throwOnError: false);
+                    boxesPlugin = boxesPlugin ?? library.GetType("AzuCraftyBoxes.AzuCraftyBoxesPlugin", throwOnError: false);
+                    boxesContainer = boxesContainer ?? library.GetType("AzuCraftyBoxes.IContainers.IContainer", throwOnError: false);
                     drawersPull = drawersPull ?? library.GetType("CraftFromDrawersAndChests.Pull.PullEngine", throwOnError: false);
                     drawersConfig = drawersConfig ?? library.GetType("CraftFromDrawersAndChests.PluginConfig", throwOnError: false);
                     drawersKey = drawersKey ?? library.GetType("CraftFromDrawersAndChests.Patches.PullKeyPatches", throwOnError: false);
@@ -283,23 +283,23 @@ namespace Belvodex
                 allowed = mod != null ? AccessTools.Method(mod, "AllowByKey") : null;
                 nearby = mod != null ? AccessTools.Method(mod, "GetNearbyContainers") : null;
 
-                if (boxes != null && pick != null && changed != null && wardrobe != null)
+                if (boxes != null && boxesMisc != null && boxesPlugin != null && boxesContainer != null)
                 {
-                    prevent = AccessTools.Method(pick, "ShouldPrevent");
+                    prevent = AccessTools.Method(boxesMisc, "ShouldPrevent");
                     // GetNearbyContainers is generic and is closed over Player here; a missing
                     // method stays null through the conditional call.
                     boxesNearby = AccessTools.Method(boxes, "GetNearbyContainers")?.MakeGenericMethod(typeof(Player));
                     take = AccessTools.Method(boxes, "CanItemBePulled");
                     keep = AccessTools.Method(boxes, "CheckAndDecrement");
-                    hold = AccessTools.Method(wardrobe, "ItemCount");
-                    place = AccessTools.Method(wardrobe, "GetPrefabName");
-                    span = AccessTools.Field(changed, "mRange");
+                    hold = AccessTools.Method(boxesContainer, "ItemCount");
+                    containerPrefab = AccessTools.Method(boxesContainer, "GetPrefabName");
+                    span = AccessTools.Field(boxesPlugin, "mRange");
                 }
 
                 // Every boxes handle must exist; one missing clears boxes, so neither Have nor
                 // Source will invoke a null handle.
                 bool reads = boxesNearby != null && prevent != null && take != null
-                    && keep != null && hold != null && place != null && span != null;
+                    && keep != null && hold != null && containerPrefab != null && span != null;
                 if (!reads)
                 {
                     boxes = null;
@@ -439,15 +439,15 @@ namespace Belvodex
 
             // mRange holds a config entry whose Value is read by reflection on each call, so a
             // change of range counts at once.
-            object radius = span.GetValue(null);
-            object range = AccessTools.Property(radius.GetType(), "Value").GetValue(radius);
+            object entry = span.GetValue(null);
+            object range = AccessTools.Property(entry.GetType(), "Value").GetValue(entry);
 
             int total = 0;
             foreach (object chest in (System.Collections.IEnumerable)boxesNearby.Invoke(null, new object[] { player, range }))
             {
                 // A chest is skipped when CanItemBePulled refuses its prefab name with this item's
                 // prefab name; the empty third argument is passed as it stands.
-                if (chest == null || !(bool)take.Invoke(null, new object[] { (string)place.Invoke(chest, null), drop.gameObject.name, "" }))
+                if (chest == null || !(bool)take.Invoke(null, new object[] { (string)containerPrefab.Invoke(chest, null), drop.gameObject.name, "" }))
                 {
                     continue;
                 }
@@ -484,7 +484,7 @@ namespace Belvodex
             // this player and passed to Collect with the same flags.
             object origin = drawersOrigin.Invoke(null, new object[] { player });
             // The argument array is built once and reused for every source.
-            object[] name = { drop.gameObject.name };
+            object[] args = { drop.gameObject.name };
 
             int total = 0;
             // Collect yields the store sources in reach of the origin; each one is asked about
@@ -497,7 +497,7 @@ namespace Belvodex
                 {
                     // Example: with LeaveOne on, a source holding 3 counts 2, and one holding 0
                     // counts 0.
-                    total += Mathf.Max(0, (int)drawersItems.Invoke(source, name) - leave);
+                    total += Mathf.Max(0, (int)drawersItems.Invoke(source, args) - leave);
                 }
             }
 

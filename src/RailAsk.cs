@@ -484,7 +484,7 @@ weather <player> <name>: only on Test, the game of that player keeps that weathe
     private static string Track(Vector3 at, float radius)
     {
         List<Line> all = Graph.Lines.ToList();
-        List<(float gap, string text)> probably = new();
+        List<(float gap, string text)> deadEnds = new();
         int inside = 0;
         foreach (Line line in all)
         {
@@ -539,19 +539,19 @@ weather <player> <name>: only on Test, the game of that player keeps that weathe
                 string why = gap > Suspect
                     ? $"nothing near, a real end of the track"
                     : $"the end of a {beside} is {gap.ToString("0.00", CultureInfo.InvariantCulture)} m away and turned {turn:0} degrees, {(gap <= 0.3f ? "too sharp to join, the limit is 60 degrees" : "too far to join, the limit is 0.3 m")}";
-                probably.Add((gap, Point(end) + " of a " + Kind(line.piece) + ": " + why));
+                deadEnds.Add((gap, Point(end) + " of a " + Kind(line.piece) + ": " + why));
             }
         }
-        int nearby = probably.Count(o => o.gap <= Suspect);
+        int nearby = deadEnds.Count(o => o.gap <= Suspect);
         List<string> lines = new()
         {
-            $"{inside} track lines within {radius:0} m of {Point(at)} on {Machine()}, {probably.Count} ends lead nowhere, {nearby} of them next to another end"
+            $"{inside} track lines within {radius:0} m of {Point(at)} on {Machine()}, {deadEnds.Count} ends lead nowhere, {nearby} of them next to another end"
         };
         // Smallest gaps first, since those are the ends most likely placed a little off.
-        lines.AddRange(probably.OrderBy(o => o.gap).Take(Most).Select(o => o.text));
-        if (probably.Count > Most)
+        lines.AddRange(deadEnds.OrderBy(o => o.gap).Take(Most).Select(o => o.text));
+        if (deadEnds.Count > Most)
         {
-            lines.Add($"and {probably.Count - Most} more ends");
+            lines.Add($"and {deadEnds.Count - Most} more ends");
         }
         return string.Join("\n", lines);
     }

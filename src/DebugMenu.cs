@@ -336,7 +336,7 @@ public static class DebugMenu
                 // the menu.
                 typedAt = Time.frameCount;
                 TextInput.instance.RequestText(new Typed(row.entry.key, row.entry.value),
-                    Text.Get("debug_input", ("key", (object)row.entry.key)), 1000);
+                    Text.Get("debug_input", ("key", row.entry.key)), 1000);
                 break;
         }
     }

@@ -180,7 +180,7 @@ public static class Flatbed {
     // not still, so its next stand is written: written standing at x=0, moving at x=5 is skipped,
     // then standing at x=6 is written.
     if (synced.TryGetValue(key, out var last)
-        && (last.pos - position).sqrMagnitude <= 8 * 8
+        && (last.pos - position).sqrMagnitude <= SyncEvery * SyncEvery
         && (!standing || last.still)) {
       if (!standing && last.still)
         synced[key] = (last.pos, last.rot, false);
@@ -616,8 +616,8 @@ public static class Flatbed {
       hover = Vr.Riding(__instance, hover, false);
 
       var left = Vr.LeftHover;
-      var raft = Vr.Riding(__instance, left, true);
-      if (raft != left) Vr.LeftHover = raft;
+      var riding = Vr.Riding(__instance, left, true);
+      if (riding != left) Vr.LeftHover = riding;
     }
   }
 
@@ -633,8 +633,8 @@ public static class Flatbed {
     static void Postfix(Player __instance, Piece piece, ref bool __result) {
       // Only while RemovePiece is running, and only when removal was otherwise allowed.
       if (!removing || !__result || piece == null) return;
-      var standing = piece.GetComponent<RailFlatbed>();
-      if (standing != null && Count(standing.DeckKey) > 0) {
+      var flatbed = piece.GetComponent<RailFlatbed>();
+      if (flatbed != null && Count(flatbed.DeckKey) > 0) {
         __instance.Message(MessageHud.MessageType.Center,
           Text.Get("deck_remove_first"));
         __result = false;

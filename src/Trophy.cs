@@ -33,9 +33,9 @@ namespace Belvodex
             {
                 // The vanilla attach point's position and rotation relative to its stand, copied
                 // onto this one.
-                Matrix4x4 box = vanilla.transform.worldToLocalMatrix * vanilla.m_attachOther.localToWorldMatrix;
-                attach.localPosition = box.GetColumn(3);
-                attach.localRotation = box.rotation;
+                Matrix4x4 relative = vanilla.transform.worldToLocalMatrix * vanilla.m_attachOther.localToWorldMatrix;
+                attach.localPosition = relative.GetColumn(3);
+                attach.localRotation = relative.rotation;
             }
             Transform drop = new GameObject("drop").transform;
             drop.SetParent(stand.transform, false);

@@ -110,7 +110,7 @@ public static class Handcart
     {
         // A player who logged out, or died, was never told to let go and
         // would leave the cart standing forever.
-        int effort = 0, whiles = 0;
+        int effort = 0, working = 0;
         if (pumpers.TryGetValue(zdo.m_uid, out var list))
         {
             // ToList copies the stale keys first, because removing from the dictionary while
@@ -132,7 +132,7 @@ public static class Handcart
                 effort += end * state;
                 if (state != 0)
                 {
-                    whiles++;
+                    working++;
                 }
             }
         }

@@ -410,8 +410,8 @@ namespace Belvodex
             RailMotion motion = train != null ? train.GetComponent<RailMotion>() : null;
             if (motion != null && motion.m_engine != null)
             {
-                AudioSource created = motion.m_engine.GetComponent<AudioSource>();
-                if (created != null && created.outputAudioMixerGroup != null) return created.outputAudioMixerGroup;
+                AudioSource source = motion.m_engine.GetComponent<AudioSource>();
+                if (source != null && source.outputAudioMixerGroup != null) return source.outputAudioMixerGroup;
             }
             return AudioMan.instance != null ? AudioMan.instance.m_ambientMixer : null;
         }
@@ -565,10 +565,10 @@ namespace Belvodex
             {
                 Rigidbody body = hit.collider.attachedRigidbody;
                 if (body != null && body.gameObject == player.gameObject) continue;
-                WhistleLever deck = hit.collider.GetComponent<WhistleLever>();
+                WhistleLever lever = hit.collider.GetComponent<WhistleLever>();
                 // The first hit that is not the player decides. Anything that is not a lever in
                 // reach ends the search with false.
-                return deck != null && Vector3.Distance(player.m_eye.position, hit.point) < player.m_maxInteractDistance && deck.Interact(player, false, false);
+                return lever != null && Vector3.Distance(player.m_eye.position, hit.point) < player.m_maxInteractDistance && lever.Interact(player, false, false);
             }
             return false;
         }

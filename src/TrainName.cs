@@ -155,9 +155,9 @@ namespace Belvodex
         {
             // Only the first board under the locomotive's parent registers the RPCs and redraws,
             // so each RPC is registered once on the shared ZNetView.
-            var self = transform.parent.GetComponentsInChildren<RailTrainName>(true);
+            var all = transform.parent.GetComponentsInChildren<RailTrainName>(true);
             m_nview = GetComponentInParent<ZNetView>();
-            m_writer = self.Length > 0 && self[0] == this;
+            m_writer = all.Length > 0 && all[0] == this;
             if (m_writer && m_nview != null && m_nview.IsValid())
             {
                 m_nview.Register<string>(TrainName.NameRpc, OnName);

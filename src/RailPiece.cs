@@ -108,8 +108,8 @@ public class RailPiece : MonoBehaviour
                 for (var i = 0; i < n; i++)
                 {
                     var hit = found[i];
-                    var at = hit.isTrigger ? null : hit.GetComponentInParent<Station>();
-                    if (at == null || at.m_sign) continue;
+                    var station = hit.isTrigger ? null : hit.GetComponentInParent<Station>();
+                    if (station == null || station.m_sign) continue;
                     var there = hit.GetComponentInParent<WearNTear>();
                     if (there == null || there == __instance) continue;
 

@@ -182,10 +182,10 @@ namespace Belvodex
             // The hover box over the slab is centred 0.195 above Middle and is 0.39 tall, so it
             // spans from Middle to 0.39 above it, with a 0.66 by 0.6 footprint. Its Switch becomes
             // the station's add-food switch.
-            var door = Target(root, layer, "stovetop", new Vector3(0f, 0.195f, 0f),
+            var top = Target(root, layer, "stovetop", new Vector3(0f, 0.195f, 0f),
                 new Vector3(Reach.x * 2f, 0.39f, Reach.y * 2f)).AddComponent<Switch>();
-            door.m_name = Text.Word("stove");
-            station.m_addFoodSwitch = door;
+            top.m_name = Text.Word("stove");
+            station.m_addFoodSwitch = top;
 
             // The hatch box fills the space from Underside down to Floor. It is centred 0.44 below
             // Middle, is 0.68 tall and has the same footprint as the top box, with RailStoveCoal

@@ -38,7 +38,7 @@ namespace Belvodex
                 // there instead of changing the train here.
                 Network.ToOwner(train.m_uid, "bf_uncouple", new object[] { train.m_uid, wagon, 0 });
                 user.Message(MessageHud.MessageType.Center,
-                    count > 1 ? Text.Get("msg_uncoupled_many", ("count", (object)count)) : Text.Get("msg_uncoupled"),
+                    count > 1 ? Text.Get("msg_uncoupled_many", ("count", count)) : Text.Get("msg_uncoupled"),
                     0, null, false);
                 return true;
             }
@@ -67,7 +67,7 @@ namespace Belvodex
                 // A full train within reach ends the search with a refusal; later trains are not
                 // tried.
                 if (Train.WagonIds(train).Count >= Upgrades.MaxWagons(train))
-                    return Text.Get("msg_wagons_most", ("max", (object)Upgrades.MaxWagons(train)));
+                    return Text.Get("msg_wagons_most", ("max", Upgrades.MaxWagons(train)));
                 Network.ToOwner(train.m_uid, "bf_couple", new object[] { train.m_uid, wagon, true, 0 });
                 return null;
             }
@@ -75,7 +75,7 @@ namespace Belvodex
             // Reach, is reported.
             if (!(nearest < float.MaxValue))
                 return Text.Get("msg_couple_behind");
-            return Text.Get("msg_couple_far", ("meters", (object)nearest.ToString("0.0")));
+            return Text.Get("msg_couple_far", ("meters", nearest.ToString("0.0")));
         }
 
         /// <summary>The place behind the last body of the train where a wagon of the given half length couples.</summary>
@@ -85,7 +85,7 @@ namespace Belvodex
             slot = default;
             if (!Train.Load(loco, out TrackCursor head))
                 return false;
-            List<Train.Body> bodies = Train.Layout(loco, head, Saved.Lines(loco, "bf_trail"), (IReadOnlyList<LineId>)null, out rest);
+            List<Train.Body> bodies = Train.Layout(loco, head, Saved.Lines(loco, "bf_trail"), null, out rest);
             TrackCursor next = bodies[bodies.Count - 1].cursor;
             // Distance from the last body's cursor to the new wagon's cursor: the last body's half
             // length, or 3.2 when the train is only its locomotive, plus the new wagon's half

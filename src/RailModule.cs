@@ -33,9 +33,9 @@ namespace Belvodex
         /// <summary>
         /// Null data leaves only the tag, because concatenating a null string adds nothing.
         /// </summary>
-        public void LogInfo(object data) => source.LogInfo((object)(tag + (data != null ? data.ToString() : null)));
-        public void LogWarning(object data) => source.LogWarning((object)(tag + (data != null ? data.ToString() : null)));
-        public void LogError(object data) => source.LogError((object)(tag + (data != null ? data.ToString() : null)));
+        public void LogInfo(object data) => source.LogInfo(tag + (data != null ? data.ToString() : null));
+        public void LogWarning(object data) => source.LogWarning(tag + (data != null ? data.ToString() : null));
+        public void LogError(object data) => source.LogError(tag + (data != null ? data.ToString() : null));
     }
 
     /// <summary>

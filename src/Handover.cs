@@ -38,12 +38,12 @@ public static class Handover
             Put(state, SeatUser, SeatId, trainView.GetZDO().m_uid);
             state[SeatIndex] = index.ToString(CultureInfo.InvariantCulture);
             state[SeatDrives] = player.m_doodadController is RailSeat ? "1" : "0";
-            if (player.m_doodadController is RailSeat && Train.Controls.TryGetValue(trainView.GetZDO().m_uid, out var controll))
+            if (player.m_doodadController is RailSeat && Train.Controls.TryGetValue(trainView.GetZDO().m_uid, out var controls))
             {
                 // SeatGear holds the first controls value and SeatSide the second. Restoring
                 // writes them back in that order.
-                state[SeatGear] = Mathf.RoundToInt(controll.Item1).ToString(CultureInfo.InvariantCulture);
-                state[SeatSide] = controll.Item2.ToString(CultureInfo.InvariantCulture);
+                state[SeatGear] = Mathf.RoundToInt(controls.Item1).ToString(CultureInfo.InvariantCulture);
+                state[SeatSide] = controls.Item2.ToString(CultureInfo.InvariantCulture);
             }
 
             // the old attach point despawns with the body, so the rider moves to an anchor of his own

@@ -59,8 +59,8 @@ namespace Belvodex
 
             // Of all the log prefabs, the known ones come first in their order,
             // and the first one with a damaging hit effect wins.
-            var trains = vanilla.Where(go => go != null).ToList();
-            log = trains
+            var prefabs = vanilla.Where(go => go != null).ToList();
+            log = prefabs
                 .Where(go => go.name.EndsWith("_log", StringComparison.OrdinalIgnoreCase))
                 .OrderBy(go =>
                 {
@@ -75,10 +75,10 @@ namespace Belvodex
 
             if (log != null)
             {
-                var hit = log.m_damages;
-                RailPlugin.Log.LogInfo($"train hits like {log.name} x{TopFactor}: blunt {hit.m_blunt}, slash {hit.m_slash}, pierce {hit.m_pierce}, chop {hit.m_chop}, pickaxe {hit.m_pickaxe}, log speeds {log.m_minVelocity} to {log.m_maxVelocity}");
+                var damages = log.m_damages;
+                RailPlugin.Log.LogInfo($"train hits like {log.name} x{TopFactor}: blunt {damages.m_blunt}, slash {damages.m_slash}, pierce {damages.m_pierce}, chop {damages.m_chop}, pickaxe {damages.m_pickaxe}, log speeds {log.m_minVelocity} to {log.m_maxVelocity}");
             }
-            else if (trains.Count > 500)
+            else if (prefabs.Count > 500)
             {
                 // Reported only when more than 500 prefabs were passed in; with fewer, a miss is
                 // silent.
@@ -217,16 +217,16 @@ namespace Belvodex
         private static bool Inside(Train.Body body, ZDO loco, bool catcher, Vector3 feet, out Vector3 local)
         {
             local = Quaternion.Inverse(body.rotation) * (feet - body.position);
-            var mine = body.id == loco.m_uid;
+            var engine = body.id == loco.m_uid;
 
             // the loco reaches to the catcher's front when it has one, every other
             // car reaches half its length both ways
-            var ahead = mine ? (catcher ? CatcherFront : 3f) : Train.Half(body.id);
-            var width = mine ? 3.2f : Train.Half(body.id);
+            var ahead = engine ? (catcher ? CatcherFront : 3f) : Train.Half(body.id);
+            var behind = engine ? 3.2f : Train.Half(body.id);
             // Example: a loco without a catcher covers z from -3.6 to 3.4, |x| under 1.2, and
             // heights from 1 below its origin up to the deck at 0.9.
             return local.y > -1f && local.y < Deck &&
-                   Mathf.Abs(local.x) < Side && local.z < ahead + Reach && local.z > -(width + Reach);
+                   Mathf.Abs(local.x) < Side && local.z < ahead + Reach && local.z > -(behind + Reach);
         }
 
         /// <summary>

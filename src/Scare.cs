@@ -64,13 +64,13 @@ namespace Belvodex
         {
             // A reach of zero or less turns the horn's scare off.
             if (Settings.HornScareReach <= 0f || ZDOMan.instance == null) return;
-            GameObject here = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(loco) : null;
+            GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(loco) : null;
             ZDO zdo = ZDOMan.instance.GetZDO(loco);
             // Uses the instance's position when the loco is loaded, otherwise the position stored
             // on its ZDO.
-            if (here == null && zdo == null) return;
+            if (instance == null && zdo == null) return;
             Forget();
-            whistles.Add((here != null ? here.transform.position : zdo.GetPosition(), Time.time));
+            whistles.Add((instance != null ? instance.transform.position : zdo.GetPosition(), Time.time));
         }
 
         // Whistles older than Lasts are dropped.
@@ -117,7 +117,7 @@ namespace Belvodex
             // their normal update.
             if (character == null || ai.m_nview == null || !ai.m_nview.IsValid() || !ai.m_nview.IsOwner() || character.IsTamed() || character.IsPlayer() || !Near(ai.transform.position, out Vector3 from)) return true;
             // The creature's own ZDO id, used as the key for logging.
-            ZDOID loco = ai.m_nview.GetZDO().m_uid;
+            ZDOID creature = ai.m_nview.GetZDO().m_uid;
             // A big one cannot be sent off, so it is alerted instead and a
             // monster without a target is turned on the nearest player.
             if ((character.IsBoss() || character.m_health >= Big) && !AlwaysScared(character))
@@ -129,11 +129,11 @@ namespace Belvodex
                     who = Player.GetClosestPlayer(from, Turns);
                     if (who != null && !who.IsDead()) monster.m_targetCreature = who;
                 }
-                if (logged.Add(loco)) RailPlugin.Log.LogInfo("rail horn: " + character.m_name + " is too big to scare" + (who != null ? " and turns on " + who.GetPlayerName() : ""));
+                if (logged.Add(creature)) RailPlugin.Log.LogInfo("rail horn: " + character.m_name + " is too big to scare" + (who != null ? " and turns on " + who.GetPlayerName() : ""));
                 // Returning true lets the alerted creature run its own update.
                 return true;
             }
-            if (logged.Add(loco)) RailPlugin.Log.LogInfo($"rail horn: {character.m_name} runs from the whistle {Vector3.Distance(from, ai.transform.position):0.0} m away");
+            if (logged.Add(creature)) RailPlugin.Log.LogInfo($"rail horn: {character.m_name} runs from the whistle {Vector3.Distance(from, ai.transform.position):0.0} m away");
             ai.SetAlerted(true);
             ai.Flee(dt, from);
             result = true;

@@ -14,9 +14,9 @@ public class RailCargo : MonoBehaviour
     {
         if (Time.time < m_next || m_container == null || m_container.GetInventory() == null) return;
         m_next = Time.time + 1f;
-        var fraction = m_container.GetInventory().SlotsUsedPercentage();
+        var percent = m_container.GetInventory().SlotsUsedPercentage();
         // Extra stacks or stages beyond the shorter of the two arrays are ignored.
         for (var i = 0; i < m_stages.Length && i < Stages.Length; i++)
-            if (m_stages[i].activeSelf != (fraction >= Stages[i])) m_stages[i].SetActive(fraction >= Stages[i]);
+            if (m_stages[i].activeSelf != (percent >= Stages[i])) m_stages[i].SetActive(percent >= Stages[i]);
     }
 }

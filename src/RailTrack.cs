@@ -25,7 +25,7 @@ public class RailTrack : MonoBehaviour
     {
         point = Vector3.zero;
         forward = Vector3.forward;
-        var most = float.MaxValue;
+        var nearest = float.MaxValue;
         foreach (var line in Lines)
         {
             for (var i = 0; i + 1 < line.Length; i++)
@@ -38,14 +38,14 @@ public class RailTrack : MonoBehaviour
                 var along = Vector3.Dot(project - a, b - a) / Mathf.Max((b - a).sqrMagnitude, 1e-6f);
                 project = Vector3.Lerp(a, b, Mathf.Clamp01(along));
                 var sqr = (project - world).sqrMagnitude;
-                if (sqr >= most) continue;
-                most = sqr;
+                if (sqr >= nearest) continue;
+                nearest = sqr;
                 point = project;
                 forward = (b - a).normalized;
             }
         }
         // false only when no line has two points. point and forward then keep their defaults.
-        return most < float.MaxValue;
+        return nearest < float.MaxValue;
     }
 
     /// <summary>How many lines of the piece run within a distance of a point.</summary>

@@ -124,8 +124,7 @@ public static class Drawbridge
     {
         // The share is read before Up flips, so a lever run mid-swing reverses from where the
         // leaves are and does not jump.
-        float share = Share(zdo);
-        zdo.Set(From, share);
+        zdo.Set(From, Share(zdo));
         zdo.Set(Since, Now);
         zdo.Set(Up, !zdo.GetBool(Up));
     }
@@ -137,10 +136,10 @@ public static class Drawbridge
         Vector3 origin = bridge.GetPosition();
         return Scan.Locomotives.Concat(Scan.Wagons).Any(body =>
         {
-            Vector3 o = Quaternion.Inverse(turn) * (body.GetPosition() - origin);
+            Vector3 local = Quaternion.Inverse(turn) * (body.GetPosition() - origin);
             // The deck box reaches 1.5 past either end and 2 to each side, in the bridge's own
             // frame, so a body at the lip counts as carried.
-            return o.z > -1.5f && o.z < Length + 1.5f && Mathf.Abs(o.x) < 2 && Mathf.Abs(o.y) < 4;
+            return local.z > -1.5f && local.z < Length + 1.5f && Mathf.Abs(local.x) < 2 && Mathf.Abs(local.y) < 4;
         });
     }
 
@@ -253,14 +252,14 @@ public static class Drawbridge
                 // One link per course of chain, each turned a quarter against the one before it.
                 for (int done = 0; Link * (done + 1) <= taken && done < 1000; done++)
                 {
-                    var (at3, direction) = OnChain(angle, Link * (done + 0.5f));
+                    var (point, direction) = OnChain(angle, Link * (done + 0.5f));
                     // On the far end the along-deck axis is flipped, so the direction's along part
                     // is negated too.
-                    Vector3 at2 = new(0, direction.y, side == 0 ? direction.x : -direction.x);
+                    Vector3 forward = new(0, direction.y, side == 0 ? direction.x : -direction.x);
                     // A link hanging near vertical would make LookRotation with up degenerate, so
                     // right is used as its up instead.
-                    Quaternion turn = Quaternion.LookRotation(at2, Mathf.Abs(at2.y) > 0.99f ? Vector3.right : Vector3.up);
-                    Vector3 place = new(across * ChainX, at3.y, Along(side, at3.x));
+                    Quaternion turn = Quaternion.LookRotation(forward, Mathf.Abs(forward.y) > 0.99f ? Vector3.right : Vector3.up);
+                    Vector3 place = new(across * ChainX, point.y, Along(side, point.x));
                     pose.links.Add((place, turn * Quaternion.Euler(0, 0, done % 2 == 0 ? 0 : 90)));
                 }
                 at++;
@@ -339,7 +338,7 @@ public static class Drawbridge
         {
             return;
         }
-        bool only = Settings.Hits == Hits.MobsOnly;
+        bool mobsOnly = Settings.Hits == Hits.MobsOnly;
         // Vehicle is in the mask so ships under the leaf are struck as well as creatures.
         var mask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv", "vehicle");
         for (int side = 0; side < 2; side++)
@@ -359,22 +358,22 @@ public static class Drawbridge
                 {
                     continue;
                 }
-                HitData hitData = new() { m_point = hit.bounds.center, m_dir = Vector3.down, m_hitType = HitData.HitType.Boulder };
+                HitData blow = new() { m_point = hit.bounds.center, m_dir = Vector3.down, m_hitType = HitData.HitType.Boulder };
                 if (body)
                 {
                     // With mobs only, players and tamed creatures are left unhurt.
-                    if (!only || !body.IsPlayer() && !body.IsTamed())
+                    if (!mobsOnly || !body.IsPlayer() && !body.IsTamed())
                     {
-                        hitData.m_damage.m_blunt = Damage;
-                        body.Damage(hitData);
+                        blow.m_damage.m_blunt = Damage;
+                        body.Damage(blow);
                         RailPlugin.Log.LogInfo($"drawbridge: a leaf hits {body.m_name} for {Damage}");
                     }
                 }
                 else if (ship.GetComponent<WearNTear>() is { } hull)
                 {
                     // Ten times the hull's health, so the ship breaks from one strike.
-                    hitData.m_damage.m_blunt = hull.m_health * 10;
-                    hull.Damage(hitData);
+                    blow.m_damage.m_blunt = hull.m_health * 10;
+                    hull.Damage(blow);
                     RailPlugin.Log.LogInfo($"drawbridge: a leaf breaks the ship {ship.name}");
                 }
             }
@@ -470,7 +469,7 @@ public class RailDrawbridge : MonoBehaviour
         if (squeaking != creaking)
         {
             creaking = squeaking;
-            foreach (var sound in m_creaks.Where(l => l))
+            foreach (var sound in m_creaks.Where(creak => creak))
             {
                 if (squeaking)
                 {
@@ -557,8 +556,7 @@ public class BridgeLever : MonoBehaviour, Hoverable, Interactable
         bool up = view.GetZDO().GetBool(Drawbridge.Up);
         string name = GetHoverName();
         string action = Text.Get(up ? "bridge_lower" : "bridge_raise");
-        string prompt = Localization.instance.Localize($"{name}\n[<color=yellow><b>$KEY_Use</b></color>] {action}");
-        return prompt;
+        return Localization.instance.Localize($"{name}\n[<color=yellow><b>$KEY_Use</b></color>] {action}");
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -214,12 +214,12 @@ namespace Belvodex
       List<Entry> rows = new List<Entry>();
       foreach (Row row in Sorted(stations))
       {
-        bool free = row.cost >= 0;
+        bool sendable = row.cost >= 0;
         rows.Add(new Entry
         {
           left = row.name,
-          right = row.cost == Here ? Text.Pack("menu_here") : (free ? Text.Pack("menu_coal", ("coal", row.cost), ("fuel", Fuel.Name)) : Text.Pack("menu_no_track")),
-          click = free ? () =>
+          right = row.cost == Here ? Text.Pack("menu_here") : (sendable ? Text.Pack("menu_coal", ("coal", row.cost), ("fuel", Fuel.Name)) : Text.Pack("menu_no_track")),
+          click = sendable ? () =>
           {
             // Each foreach pass has its own row, so every button sends its own station.
             ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, "bf_request", loco, row.station);
@@ -285,7 +285,7 @@ namespace Belvodex
       foreach (TrainRow row in rows)
       {
         // Calling needs a known cost, 0 or more, and at least that much coal on the train.
-        bool free = row.cost >= 0 && row.coal >= row.cost;
+        bool affordable = row.cost >= 0 && row.coal >= row.cost;
         // a train you do not own is listed and grey: you can look at who has it,
         // but it cannot be called
         string right = row.cost == Here ? Text.Pack("menu_here") : row.cost == Unreachable ? Text.Pack("menu_no_track") : Text.Pack("menu_coal_has", ("coal", row.cost), ("has", row.coal), ("fuel", Fuel.Name));
@@ -295,7 +295,7 @@ namespace Belvodex
         {
           left = row.wagons == 0 ? row.where : Text.Pack(row.wagons == 1 ? "menu_where_wagon" : "menu_where_wagons", ("where", row.where), ("wagons", row.wagons)),
           right = right,
-          click = free && !row.locked ? () =>
+          click = affordable && !row.locked ? () =>
           {
             ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, "bf_call", row.loco, station);
             Close();
@@ -359,9 +359,9 @@ namespace Belvodex
       for (int i = 0; i < rows.Count; i++)
       {
         Entry row = rows[i];
-        bool free = row.click != null;
+        bool clickable = row.click != null;
         // A no-op stands in for a missing click; such a row is not interactable anyway.
-        RectTransform line = StationRow(list, row.left, row.right, free, row.click ?? (() => { }), order, row.starred);
+        RectTransform line = StationRow(list, row.left, row.right, clickable, row.click ?? (() => { }), order, row.starred);
         line.anchorMin = line.anchorMax = new Vector2(0.5f, 1f);
         // Rows hang from the list's top, centred 28 down and 56 apart, so 48-high rows leave 8
         // between neighbours.
@@ -376,7 +376,7 @@ namespace Belvodex
         }
         // The pad cursor starts on the first clickable row; with none it stays -1 and A presses
         // nothing.
-        if (selected < 0 && free) selected = i;
+        if (selected < 0 && clickable) selected = i;
       }
       Button(panel, Text.Pack("menu_close"), true, Close).anchoredPosition = new Vector2(0f, -height / 2f + 40f);
       padHint = order ? Label(panel, Text.Pack("menu_pad_keys"), 22f, new Vector2(-260f, -height / 2f + 40f), new Vector2(240f, StarWidth), TextAlignmentOptions.Left, new Color(0.8f, 0.7f, 0.55f)) : null;
@@ -500,10 +500,9 @@ namespace Belvodex
     {
       RectTransform bar = Box(check, "stroke", size, TickMark);
       bar.anchoredPosition = at;
-      Transform pivot = bar.transform;
       // A turn of turn degrees about z: (0, 0, sin(turn/2), cos(turn/2)); 45° gives z ≈ 0.383, w ≈
       // 0.924.
-      pivot.localRotation = new Quaternion(0f, 0f, Mathf.Sin(turn * Mathf.Deg2Rad / 2f), Mathf.Cos(turn * Mathf.Deg2Rad / 2f));
+      bar.transform.localRotation = new Quaternion(0f, 0f, Mathf.Sin(turn * Mathf.Deg2Rad / 2f), Mathf.Cos(turn * Mathf.Deg2Rad / 2f));
     }
 
     // a column of entries the wheel scrolls one notch at a time, its content
@@ -733,7 +732,7 @@ namespace Belvodex
 
     internal static RectTransform Button(Transform parent, string text, bool enabled, UnityAction click)
     {
-      RectTransform rect = Box(parent, "button", new Vector2(240f, 48f), enabled ? new Color(0.3f, 0.22f, 0.14f, 1f) : new Color(0.18f, 0.16f, 0.15f, 1f));
+      RectTransform rect = Box(parent, "button", new Vector2(240f, 48f), enabled ? RowColor : new Color(0.18f, 0.16f, 0.15f, 1f));
       Button button = rect.gameObject.AddComponent<Button>();
       button.interactable = enabled;
       button.onClick.AddListener(click);
@@ -746,7 +745,7 @@ namespace Belvodex
     // place down the list
     private static RectTransform StationRow(Transform parent, string name, string cost, bool enabled, UnityAction click, bool withStar = false, bool starred = false)
     {
-      RectTransform rect = Box(parent, "row", new Vector2(RowWidth, 48f), enabled ? new Color(0.3f, 0.22f, 0.14f, 1f) : new Color(0.18f, 0.16f, 0.15f, 1f));
+      RectTransform rect = Box(parent, "row", new Vector2(RowWidth, 48f), enabled ? RowColor : new Color(0.18f, 0.16f, 0.15f, 1f));
       Button button = rect.gameObject.AddComponent<Button>();
       button.interactable = enabled;
       button.onClick.AddListener(click);

@@ -304,7 +304,7 @@ namespace Belvodex
             // Characters outside a packed text are copied as they are. Each Open starts a text
             // that is read in full, its values recursively, and the filled template is then
             // appended.
-            var open = new StringBuilder();
+            var result = new StringBuilder();
             while (at < text.Length)
             {
                 var one = text[at];
@@ -318,17 +318,17 @@ namespace Belvodex
                 at++;
                 if (one != Open)
                 {
-                    open.Append(one);
+                    result.Append(one);
                     continue;
                 }
 
-                var key = at;
+                var keyStart = at;
                 while (at < text.Length && text[at] != Part && text[at] != End)
                 {
                     at++;
                 }
 
-                var title = text.Substring(key, at - key);
+                var key = text.Substring(keyStart, at - keyStart);
                 var values = new Dictionary<string, string>();
                 // Each value name runs up to Is. The value is then unpacked with inside set to
                 // true, which stops at the next Part or End and leaves at pointing at it for this
@@ -336,16 +336,16 @@ namespace Belvodex
                 while (at < text.Length && text[at] == Part)
                 {
                     at++;
-                    var name = at;
+                    var nameStart = at;
                     while (at < text.Length && text[at] != Is)
                     {
                         at++;
                     }
 
-                    var value = text.Substring(name, at - name);
+                    var name = text.Substring(nameStart, at - nameStart);
                     at++;
                     // Keyed by the value name; a repeated name keeps its last value.
-                    values[value] = Unpack(text, ref at, true, table);
+                    values[name] = Unpack(text, ref at, true, table);
                 }
 
                 // Steps over the End; at the end of the input, this only moves at past the length.
@@ -353,12 +353,12 @@ namespace Belvodex
                 // With a table given, a missing key becomes the key itself, the same as Lookup
                 // does for the current words.
                 var template = table == null
-                    ? Lookup(title)
-                    : (table.TryGetValue(title, out var own) ? own : title);
-                open.Append(Fill(template, values, table == null ? language : "English"));
+                    ? Lookup(key)
+                    : (table.TryGetValue(key, out var own) ? own : key);
+                result.Append(Fill(template, values, table == null ? language : "English"));
             }
 
-            return open.ToString();
+            return result.ToString();
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace Belvodex
             // Walks the brace groups from left to right. A group is rewritten only if it holds a |
             // and its first part names a value; other groups, such as {coal}, are copied and left
             // for Fill.
-            var out_of = new StringBuilder();
+            var result = new StringBuilder();
             var from = 0;
             var open = template.IndexOf('{');
             while (open >= 0)
@@ -416,14 +416,14 @@ namespace Belvodex
                     // For example, {coal|coal|coals} with coal set to 3 in English: Form returns
                     // 1, so parts[2], "coals", is written. The number itself appears only if the
                     // chosen form holds its own {coal}.
-                    out_of.Append(template, from, open - from).Append(parts[1 + Form(number, tongue, parts.Length - 1)]);
+                    result.Append(template, from, open - from).Append(parts[1 + Form(number, tongue, parts.Length - 1)]);
                     from = close + 1;
                 }
 
                 open = template.IndexOf('{', close);
             }
 
-            return out_of.Append(template, from, template.Length - from).ToString();
+            return result.Append(template, from, template.Length - from).ToString();
         }
 
         /// <summary>Which of a language's plural forms a whole number makes, by its plural rules.</summary>
@@ -491,22 +491,22 @@ namespace Belvodex
             // language is set first, so Fill applies the chosen language's plural rules even where
             // every text falls back to English.
             language = chosen;
-            var english = Shipped("English");
-            if (english == null)
+            var englishJson = Shipped("English");
+            if (englishJson == null)
             {
                 RailPlugin.Log.LogError("rail text: the dll has no English.json, every text shows its key");
             }
 
             // English is always the base, so a translation can only replace keys and never add new
             // ones.
-            words = Read(english ?? "{}", "the dll");
-            var own = "";
+            words = Read(englishJson ?? "{}", "the dll");
+            var note = "";
             if (chosen != "English")
             {
                 var shipped = Shipped(chosen);
                 if (shipped != null)
                 {
-                    own = Over(Read(shipped, "the dll"), "the dll");
+                    note = Over(Read(shipped, "the dll"), "the dll");
                 }
 
                 // The user file is applied after the dll's texts for the same language, so its
@@ -517,7 +517,7 @@ namespace Belvodex
                 {
                     try
                     {
-                        own += Over(Read(File.ReadAllText(file), file), file);
+                        note += Over(Read(File.ReadAllText(file), file), file);
                     }
                     catch (IOException problem)
                     {
@@ -527,7 +527,7 @@ namespace Belvodex
                 }
                 else if (shipped == null)
                 {
-                    own = $", no texts in {chosen} in the dll and no file Railroads.{chosen}.json, so English";
+                    note = $", no texts in {chosen} in the dll and no file Railroads.{chosen}.json, so English";
                 }
             }
 
@@ -538,8 +538,8 @@ namespace Belvodex
                 Put(game);
             }
 
-            // own gathers the summary parts from Over, or the note about falling back to English.
-            RailPlugin.Log.LogInfo($"rail text: {words.Count} texts in {chosen}{own}");
+            // note gathers the summary parts from Over, or the note about falling back to English.
+            RailPlugin.Log.LogInfo($"rail text: {words.Count} texts in {chosen}{note}");
         }
 
         /// <summary>
@@ -551,13 +551,13 @@ namespace Belvodex
             // Requires words to already hold the English base. Returns a note for Load's log line,
             // such as ", 42 of them from the dll".
             var left = new List<string>();
-            var in_all = 0;
+            var replaced = 0;
             foreach (var pair in own)
             {
                 if (words.ContainsKey(pair.Key))
                 {
                     words[pair.Key] = pair.Value;
-                    in_all++;
+                    replaced++;
                 }
                 else
                 {
@@ -572,7 +572,7 @@ namespace Belvodex
                     $"rail text: {from} has {left.Count} {(left.Count == 1 ? "key" : "keys")} rail does not know, left out: {string.Join(", ", left.Take(5))}{(left.Count > 5 ? ", ..." : "")}");
             }
 
-            return $", {in_all} of them from {from}";
+            return $", {replaced} of them from {from}";
         }
 
         private static string Shipped(string chosen)
@@ -617,13 +617,13 @@ namespace Belvodex
         {
             // For example, {"a": "x", "b": "y"} gives a mapped to x and b mapped to y. A later
             // duplicate key overwrites the earlier one.
-            var words = new Dictionary<string, string>();
+            var texts = new Dictionary<string, string>();
             var at = 0;
             Skip(json, ref at);
             if (at >= json.Length || json[at] != '{')
             {
                 RailPlugin.Log.LogWarning($"rail text: {from} is no JSON object");
-                return words;
+                return texts;
             }
 
             at++;
@@ -632,7 +632,7 @@ namespace Belvodex
                 Skip(json, ref at);
                 if (at >= json.Length || json[at] == '}')
                 {
-                    return words;
+                    return texts;
                 }
 
                 var key = Quoted(json, ref at);
@@ -647,10 +647,10 @@ namespace Belvodex
                 {
                     RailPlugin.Log.LogWarning(
                         $"rail text: {from} breaks near character {at}, the texts after it are left out");
-                    return words;
+                    return texts;
                 }
 
-                words[key] = text;
+                texts[key] = text;
                 Skip(json, ref at);
                 // The comma is optional, so pairs with none between them are still read.
                 if (at < json.Length && json[at] == ',')

@@ -134,7 +134,7 @@ public static class Handover
             if ((!seat || !storage) && m_waited <= Watch) return;
 
             // nobody came back to the train, the rider stands up again
-            if (!seat) GiveUpSeat();
+            if (!seat) GiveUpSeat(Get(state, SeatUser, SeatId));
             // The anchor is destroyed on every exit, whether restored or given up.
             GameObject anchor = GameObject.Find(AnchorName);
             if (anchor != null) Destroy(anchor);
@@ -162,9 +162,7 @@ public static class Handover
             }
             if (index < 0 || index >= points.Length)
             {
-                state[SeatUser] = train.UserID.ToString(CultureInfo.InvariantCulture);
-                GiveUpSeat();
-                state.Remove(SeatUser);
+                GiveUpSeat(train);
                 return true;
             }
 
@@ -199,10 +197,9 @@ public static class Handover
         }
 
         // the rebuilt train did not show up - the rider stands up and the drive unclaims
-        void GiveUpSeat()
+        void GiveUpSeat(ZDOID train)
         {
             Player player = Player.m_localPlayer;
-            ZDOID train = Get(state, SeatUser, SeatId);
             // Stands the rider up only if he still sits on the anchor.
             if (player != null && player.m_attached && player.m_attachPoint != null && player.m_attachPoint.name == AnchorName)
             {

@@ -351,11 +351,19 @@ public static class Horn
             brakeLoaded = true;
             // The flag is set before reading, so a missing or bad brake.wav is tried once and its
             // null stays cached.
-            using (var stream = typeof(Horn).Assembly.GetManifestResourceStream("brake.wav"))
+            using (var stream = Resource("brake.wav"))
+            if (stream != null)
             using (var reader = new BinaryReader(stream)) brakeClip = Read(reader);
             RailPlugin.Log.LogInfo(brakeClip != null ? $"rail sparks: a brake sound of {brakeClip.length:0.0} s" : "rail sparks: brake.wav could not be read");
         }
         return brakeClip;
+    }
+
+    /// <summary>The embedded file of that name, matched by the end of its name as the horn is, since an embedded resource name may carry a namespace prefix; nothing where the dll has none.</summary>
+    private static Stream Resource(string file)
+    {
+        var name = typeof(Horn).Assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(file));
+        return name != null ? typeof(Horn).Assembly.GetManifestResourceStream(name) : null;
     }
 
     private static readonly Dictionary<string, AudioClip> embedded = new();
@@ -366,7 +374,7 @@ public static class Horn
         if (embedded.TryGetValue(file, out var clip)) return clip;
 
         clip = null;
-        using (var stream = typeof(Horn).Assembly.GetManifestResourceStream(file))
+        using (var stream = Resource(file))
         if (stream != null)
         using (var reader = new BinaryReader(stream)) clip = Read(reader);
 

@@ -423,11 +423,19 @@ namespace Belvodex
             {
                 // Set before reading, so the resource is tried only once.
                 brakeLoaded = true;
-                using (Stream stream = typeof(Horn).Assembly.GetManifestResourceStream("brake.wav"))
-                using (BinaryReader reader = new BinaryReader(stream)) brakeClip = Read(reader);
+                using (Stream stream = Resource("brake.wav"))
+                    if (stream != null) using (BinaryReader reader = new BinaryReader(stream)) brakeClip = Read(reader);
                 RailPlugin.Log.LogInfo(brakeClip != null ? $"rail sparks: a brake sound of {brakeClip.length:0.0} s" : "rail sparks: brake.wav could not be read");
             }
             return brakeClip;
+        }
+
+        // The embedded file of that name, matched by its ending as the horn is, since a manifest
+        // resource name may carry a prefix before the file name; null where the dll has none.
+        private static Stream Resource(string file)
+        {
+            string name = typeof(Horn).Assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(file));
+            return name != null ? typeof(Horn).Assembly.GetManifestResourceStream(name) : null;
         }
 
         // A WAV embedded in the dll under the given name, read once. A null stays cached, so a dll
@@ -437,7 +445,7 @@ namespace Belvodex
         {
             if (embedded.TryGetValue(file, out AudioClip cached)) return cached;
             AudioClip clip = null;
-            using (Stream stream = typeof(Horn).Assembly.GetManifestResourceStream(file))
+            using (Stream stream = Resource(file))
                 if (stream != null) using (BinaryReader reader = new BinaryReader(stream)) clip = Read(reader);
             embedded[file] = clip;
             RailPlugin.Log.LogInfo(clip != null ? $"rail sounds: {file} is a sound of {clip.length:0.0} s" : $"rail sounds: the dll has no {file} of 16 bit samples, it stays silent");
